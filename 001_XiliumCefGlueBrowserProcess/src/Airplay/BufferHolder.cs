@@ -1,0 +1,45 @@
+/*
+ * Counts users of a native pointer: each GetPointer returns a lock whose Dispose lowers the count,
+ * and Dispose here blocks until the count reaches zero before clearing the pointer.
+ */
+using System;
+using System.Threading;
+namespace Xilium.CefGlue.BrowserProcess.Airplay;
+
+public class BufferHolder : IDisposable
+{
+    public bool IsDisposed { get; set; }
+
+    private IntPtr pointer;
+    private int useCounter;
+    private ManualResetEventSlim disposeWaitEvent = new ManualResetEventSlim(true);
+
+    public BufferHolder(IntPtr pointer)
+    {
+        this.pointer = pointer;
+    }
+
+    public PointerLock GetPointer()
+    {
+        Interlocked.Increment(ref useCounter);
+        // The event is reset after the increment and is set again only by the release that brings
+        // the count back to zero.
+        disposeWaitEvent.Reset();
+        return new PointerLock(pointer, () => {
+            if(Interlocked.Decrement(ref useCounter) == 0)
+            {
+                disposeWaitEvent.Set();
+            }
+        });
+    }
+
+    public void Dispose()
+    {
+        disposeWaitEvent.Wait();
+
+        if(IsDisposed) return;
+
+        IsDisposed = true;
+        pointer = IntPtr.Zero;
+    }
+}

@@ -1,0 +1,18 @@
+/*
+ * State of one container being deserialized: its value, the current property, and the type of
+ * element to read next.
+ */
+using Xilium.CefGlue.Common.Shared.Serialization;
+
+namespace Xilium.CefGlue.Common.Shared.Serialization.State;
+
+internal interface IDeserializerState
+{
+    object Value { get; }
+
+    void SetCurrentPropertyName(string value);
+
+    JsonTypeInfo CurrentElementTypeInfo { get; }
+
+    void SetCurrentElementValue(object value);
+}
