@@ -69,9 +69,10 @@ internal static class Program
                     return NamedParam(mic, args);
             }
         }
-        catch (FormatException)
+        catch (Exception ex) when (ex is FormatException or OverflowException)
         {
-            // A FormatException from ParseByte, int.Parse or float.Parse ends here as exit code 2.
+            // A FormatException or OverflowException from ParseByte, int.Parse or float.Parse ends
+            // here as exit code 2.
             Console.Error.WriteLine("invalid numeric argument");
             return 2;
         }

@@ -251,6 +251,13 @@ internal sealed class MicWinUsbControl : IDisposable
     public bool SetParamFloat(byte resid, byte offset, float value, out string error)
         => SetParam(resid, offset, true, BitConverter.ToUInt32(BitConverter.GetBytes(value), 0), out error);
 
+    /// <summary>
+    /// Writes AGCONOFF (0x13/0x00) and then AGCGAIN (0x13/0x03), both as integers; the gain is
+    /// written only if the switch was.
+    /// </summary>
+    public bool SetAgc(bool on, int gain, out string error)
+        => SetParamInt(0x13, 0x00, on ? 1 : 0, out error) && SetParamInt(0x13, 0x03, gain, out error);
+
     /// <summary>Reads a parameter. Returns the raw 4-byte value and spec id.</summary>
     public bool GetParam(byte resid, byte offset, bool isFloat, out int value, out int specId, out string error)
     {
@@ -276,13 +283,13 @@ internal sealed class MicWinUsbControl : IDisposable
     }
 
     public bool GetParamInt(byte resid, byte offset, out int value, out string error)
-        => GetParam(resid, offset, true, out value, out _, out error);
+        => GetParam(resid, offset, false, out value, out _, out error);
 
     public bool GetParamFloat(byte resid, byte offset, out float value, out string error)
     {
         value = 0;
         // The float is returned as mantissa and exponent: value * 2^spec.
-        if (!GetParam(resid, offset, false, out var mantissa, out var spec, out error))
+        if (!GetParam(resid, offset, true, out var mantissa, out var spec, out error))
         {
             return false;
         }
