@@ -97,17 +97,17 @@ public class MicCliTests : IClassFixture<MicCliFixture>
     }
 
     [Theory]
-    [InlineData(2, new string[0])]                             // no arguments: usage
-    [InlineData(2, new[] { "NOSUCHPARAM" })]
-    [InlineData(2, new[] { "set", "0x13", "0", "int", "abc" })]  // bad number
-    [InlineData(2, new[] { "get", "300", "0", "int" })]          // resid past a byte
-    [InlineData(2, new[] { "set", "0x13", "0", "int", "99999999999" })]
-    [InlineData(2, new[] { "get", "0x13", "0" })]                // too few arguments
-    [InlineData(2, new[] { "write_upgrade", "/nonexistent/image.bin" })]
-    public void BadArgumentsExitWithTwo(int expected, string[] args)
+    [InlineData("")] // no arguments: usage
+    [InlineData("NOSUCHPARAM")]
+    [InlineData("set 0x13 0 int abc")] // bad number
+    [InlineData("get 300 0 int")] // resid past a byte
+    [InlineData("set 0x13 0 int 99999999999")]
+    [InlineData("get 0x13 0")] // too few arguments
+    [InlineData("write_upgrade /nonexistent/image.bin")]
+    public void BadArgumentsExitWithTwo(string commandLine)
     {
-        var (code, output, err) = cli.Run(args);
-        Assert.Equal(expected, code);
+        var (code, output, err) = cli.Run(commandLine.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+        Assert.Equal(2, code);
         Assert.Equal("", output);
         Assert.NotEqual("", err);
     }
