@@ -11,6 +11,10 @@ public enum NdiStatus
     Ready,
     RuntimeMissing,
     InitFailed,
+
+    // The names the NDI bridge uses for the same states.
+    Ok = Ready,
+    RuntimeNotFound = RuntimeMissing,
 }
 
 public interface INdiBackend
