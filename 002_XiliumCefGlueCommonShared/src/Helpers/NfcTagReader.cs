@@ -213,10 +213,10 @@ public static class NfcTagReader
         b1.CopyTo(mad, 0);
         b2.CopyTo(mad, 16);
         var sectors = new List<int>();
-        // The MAD has two bytes per sector, so sector i sits at 2*i. E1 03 marks an NDEF sector,
-        // and only sectors 1 to 15 are listed.
+        // The MAD has two bytes per sector, so sector i sits at 2*i. The NDEF AID E103 is stored
+        // low byte first, 03 E1, and only sectors 1 to 15 are listed.
         for (var i = 1; i <= 15; i++) {
-            if (mad[2 * i] == 0xE1 && mad[2 * i + 1] == 0x03) sectors.Add(i);
+            if (mad[2 * i] == 0x03 && mad[2 * i + 1] == 0xE1) sectors.Add(i);
         }
         if (sectors.Count == 0 || !card.LoadKey(NdefSectorKey)) return null;
         var area = new List<byte>();

@@ -40,7 +40,7 @@ namespace Xilium.CefGlue.Common.Shared.Helpers
         /// format rules are testable without a store or a file.</summary>
         public static ProxyFileContent? Parse(byte[] plain, bool legacyEnvelope, bool protectsOnWrite)
         {
-            var text = Encoding.UTF8.GetString(plain).Trim().TrimStart('\uFEFF');
+            var text = Encoding.UTF8.GetString(plain).TrimStart('\uFEFF').Trim();
             // v1 files are plain JSON; v0 files held one base64 string with the whole JSON inside.
             using var doc = JsonDocument.Parse(text.StartsWith("{", StringComparison.Ordinal)
                 ? Encoding.UTF8.GetBytes(text)

@@ -164,7 +164,7 @@ public static class SecurityPostures
     /// </summary>
     public static AntivirusProductsPosture AntivirusProducts(IEnumerable<(string? Name, int? State)> products) =>
         new("ok", null,
-            products.Where(p => p.Name is not null || p.State is not null)
+            products.Where(p => p.State is not null)
                 .Select(p => new AntivirusProduct((p.Name ?? "").Trim() is var n && n.Length > MaxProductNameLength
                                                    ? n[..MaxProductNameLength] : (p.Name ?? "").Trim(),
                                                    p.State!.Value))

@@ -1,0 +1,157 @@
+using System.Collections.Concurrent;
+using Xilium.CefGlue.Common.Shared.Helpers;
+
+namespace BraroNo.Tests.Shared;
+
+public class NfcTests
+{
+    static readonly byte[] Uid = [0x04, 0xA2, 0x3B, 0x11];
+    static readonly byte[] Message = [0xD1, 0x01, 0x04, 0x54, 0x02, 0x65, 0x6E, 0x68]; // NDEF text record "h"
+    static byte[] Atr(byte hi, byte lo) => [0x3B, 0x8F, 0x80, 0x01, 0x80, 0x4F, 0x0C, 0xA0, 0x00, 0x00, 0x03, 0x06, 0x03, hi, lo, 0, 0, 0, 0, 0x6A];
+    static readonly byte[] NtagAtr = Atr(0x00, 0x03);
+    static readonly byte[] Classic1KAtr = Atr(0x00, 0x01);
+    static readonly byte[] IsoDepAtr = [0x3B, 0x80, 0x80, 0x01, 0x01];
+
+    /// <summary>
+    /// A tag on a PC/SC reader, answering the reader's storage-card APDUs (GET DATA, LOAD KEY,
+    /// GENERAL AUTHENTICATE, READ BINARY) over its memory, and ISO 7816 SELECT/READ BINARY as a
+    /// Type 4 tag. Classic sectors answer only after authentication with their key.
+    /// </summary>
+    sealed class FakeTag(byte[] memory, int blockSize, Func<int, byte[]>? sectorKey = null, byte[]? type4File = null) : ICardChannel
+    {
+        static readonly byte[] Ok = [0x90, 0x00];
+        byte[] _key = [];
+        int _authenticatedSector = -1;
+        string _selected = "";
+        public int Transmits;
+
+        public byte[] Transmit(byte[] apdu)
+        {
+            Transmits++;
+            switch (apdu[0], apdu[1])
+            {
+                case (0xFF, 0xCA): return [.. Uid, .. Ok];
+                case (0xFF, 0x82): _key = apdu[5..]; return Ok;
+                case (0xFF, 0x86):
+                    var sector = apdu[7] / 4;
+                    if (sectorKey == null || !sectorKey(sector).SequenceEqual(_key)) return [0x63, 0x00];
+                    _authenticatedSector = sector;
+                    return Ok;
+                case (0xFF, 0xB0):
+                    var start = apdu[3] * blockSize;
+                    if ((sectorKey != null && apdu[3] / 4 != _authenticatedSector) || start + apdu[4] > memory.Length) return [0x6A, 0x82];
+                    return [.. memory.AsSpan(start, apdu[4]), .. Ok];
+                case (0x00, 0xA4): _selected = Convert.ToHexString(apdu[5..(5 + apdu[4])]); return Ok;
+                case (0x00, 0xB0) when type4File != null:
+                    var file = _selected == "E103" ? Type4Cc : type4File;
+                    var offset = apdu[2] << 8 | apdu[3];
+                    return [.. file.AsSpan(offset, Math.Min(apdu[4], file.Length - offset)), .. Ok];
+                default: return [0x6D, 0x00];
+            }
+        }
+
+        public void Dispose() { }
+    }
+
+    static readonly byte[] Type4Cc = [0x00, 0x0F, 0x20, 0x00, 0x3B, 0x00, 0x34, 0x04, 0x06, 0xE1, 0x04, 0x00, 0xFF, 0x00, 0x00];
+
+    static byte[] NdefTlv(int padTo) { var tlv = new byte[padTo]; tlv[0] = 0x03; tlv[1] = (byte)Message.Length; Message.CopyTo(tlv, 2); tlv[2 + Message.Length] = 0xFE; return tlv; }
+
+    static FakeTag Ntag()
+    {
+        var memory = new byte[4 * 45];
+        new byte[] { 0xE1, 0x10, 0x12, 0x00 }.CopyTo(memory, 12);
+        NdefTlv(32).CopyTo(memory, 16);
+        return new FakeTag(memory, 4);
+    }
+
+    static FakeTag Classic1K()
+    {
+        var memory = new byte[16 * 64];
+        // MAD sector 1 entry: AID E103 (NFC Forum NDEF), stored low byte first.
+        memory[16 + 2] = 0x03;
+        memory[16 + 3] = 0xE1;
+        NdefTlv(48).CopyTo(memory, 16 * 4);
+        return new FakeTag(memory, 16, sector => sector == 0 ? NfcTagReader.MadKey : NfcTagReader.NdefSectorKey);
+    }
+
+    [Fact]
+    public void Type2TagYieldsUidAndMessage()
+    {
+        var read = NfcTagReader.Read(Ntag(), NtagAtr);
+
+        Assert.Equal("04A23B11", read.Uid);
+        Assert.Equal(Message, read.Ndef);
+    }
+
+    [Fact]
+    public void ClassicTagFindsTheNdefSectorThroughItsMad()
+    {
+        var read = NfcTagReader.Read(Classic1K(), Classic1KAtr);
+
+        Assert.Equal("04A23B11", read.Uid);
+        Assert.Equal(Message, read.Ndef);
+    }
+
+    [Fact]
+    public void Type4TagReadsTheFileTheContainerNames()
+    {
+        byte[] file = [0x00, (byte)Message.Length, .. Message];
+        var read = NfcTagReader.Read(new FakeTag([], 4, type4File: file), IsoDepAtr);
+
+        Assert.Equal(Message, read.Ndef);
+    }
+
+    [Fact]
+    public void SilentOrEndlessTagsKeepTheUidWithinTheCommandBudget()
+    {
+        // A Type 2 container claiming 2 KB of zero padding never ends its TLVs.
+        var memory = new byte[4 * 600];
+        new byte[] { 0xE1, 0x10, 0xFF, 0x00 }.CopyTo(memory, 12);
+        var endless = new FakeTag(memory, 4);
+
+        Assert.Null(NfcTagReader.Read(endless, NtagAtr).Ndef);
+        Assert.InRange(endless.Transmits, 2, NfcTagReader.MaxTransmits);
+        Assert.Equal(new TagRead("04A23B11", null), NfcTagReader.Read(new FakeTag(new byte[64], 4), Atr(0x00, 0x44)));
+    }
+
+    /// <summary>One reader; a tag is laid on it at the first wait.</summary>
+    sealed class FakePcsc(byte[] atr, ICardChannel tag) : IPcscApi
+    {
+        public uint EstablishContext(out nint context) { context = 1; return 0; }
+        public uint ReleaseContext(nint context) => 0;
+        public uint Cancel(nint context) => 0;
+        public uint ListReaders(nint context, out IReadOnlyList<string> readers) { readers = ["ACR122U 0"]; return 0; }
+        public ICardChannel Connect(nint context, string reader) => tag;
+
+        public uint GetStatusChange(nint context, uint timeoutMs, PcscReaderState[] states)
+        {
+            var reader = states[1];
+            if (reader.CurrentState == PcscTagEvents.StateUnaware)
+            {
+                reader.EventState = PcscTagEvents.StatePresent | PcscTagEvents.StateChanged | 1u << 16;
+                reader.Atr = atr;
+                return PcscTagEvents.Success;
+            }
+            Thread.Sleep(20);
+            return PcscTagEvents.ErrorTimeout;
+        }
+    }
+
+    [Fact]
+    public void MonitorReportsTheReaderAndTheTagLaidOnIt()
+    {
+        var monitor = new PcscMonitor(new FakePcsc(NtagAtr, Ntag()), TimeSpan.FromMilliseconds(10), log: _ => { });
+        var events = new BlockingCollection<NfcEvent>();
+
+        using (monitor.Subscribe(events.Add))
+        {
+            Assert.True(events.TryTake(out var added, 2000));
+            Assert.Equal(("readerAdded", "ACR122U 0"), (added.Type, added.Reader));
+            Assert.True(events.TryTake(out var tag, 2000));
+            Assert.Equal(new NfcEvent("tagPresent", "ACR122U 0", "04A23B11", Convert.ToHexString(NtagAtr), Convert.ToHexString(Message)), tag);
+            Assert.True(Assert.Single(monitor.Readers).HasTag);
+        }
+        Assert.Empty(monitor.Readers);
+    }
+}
