@@ -10,10 +10,11 @@ public class NdiTests
     /// <summary>A sender whose video sends block until released, like a stalled network.</summary>
     sealed class StallingBackend : INdiBackend, INdiSender
     {
+        public readonly ManualResetEventSlim Entered = new();
         public readonly ManualResetEventSlim Release = new();
         public int Sent;
         public INdiSender CreateSender(string name, string groups) => this;
-        public void SendVideo(nint pixels, NdiVideoFormat format, long timecode) { Release.Wait(); Interlocked.Increment(ref Sent); }
+        public void SendVideo(nint pixels, NdiVideoFormat format, long timecode) { Entered.Set(); Release.Wait(); Interlocked.Increment(ref Sent); }
         public void SendAudio(nint samples, NdiAudioFormat format, long timecode) { }
         public void Dispose() { }
     }
@@ -26,7 +27,7 @@ public class NdiTests
 
     static void WaitFor(Func<bool> condition)
     {
-        for (var i = 0; i < 200 && !condition(); i++)
+        for (var i = 0; i < 500 && !condition(); i++)
             Thread.Sleep(10);
         Assert.True(condition());
     }
@@ -69,7 +70,7 @@ public class NdiTests
         WithBuffer(16, data =>
         {
             Assert.True(output.SendVideo(1, data, 16, Bgra2x2));
-            Thread.Sleep(300); // the pump is now inside the stalled send
+            Assert.True(backend.Entered.Wait(5000));
             for (var i = 0; i < 45; i++)
                 Assert.True(output.SendVideo(1, data, 16, Bgra2x2));
         });

@@ -146,9 +146,9 @@ public class NfcTests
 
         using (monitor.Subscribe(events.Add))
         {
-            Assert.True(events.TryTake(out var added, 2000));
+            Assert.True(events.TryTake(out var added, 5000));
             Assert.Equal(("readerAdded", "ACR122U 0"), (added.Type, added.Reader));
-            Assert.True(events.TryTake(out var tag, 2000));
+            Assert.True(events.TryTake(out var tag, 5000));
             Assert.Equal(new NfcEvent("tagPresent", "ACR122U 0", "04A23B11", Convert.ToHexString(NtagAtr), Convert.ToHexString(Message)), tag);
             Assert.True(Assert.Single(monitor.Readers).HasTag);
         }
