@@ -93,7 +93,7 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
             context.Enter();
             try
             {
-                ioBridge = RegisterDisposable(new IOBridge(Frame, formatter, V8Handler.Bridge, mainApp: false));
+                ioBridge = RegisterDisposable(new IOBridge(Frame, formatter, V8Handler.Bridge, allowHttpRequest: false));
             }
             finally
             {

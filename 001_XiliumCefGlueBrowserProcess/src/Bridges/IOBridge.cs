@@ -12,7 +12,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using Xilium.CefGlue.Common.Helpers;
 using Xilium.CefGlue.Common.Shared.Helpers;
 
 namespace Xilium.CefGlue.BrowserProcess.Bridges
@@ -789,9 +788,9 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
 
                 ExecuteTask(callback, () =>
                 {
-                    return Task.Run(() =>
+                    return Task.Run<Func<CefV8Value>>(() =>
                     {
-                        var isValid = VerifyAuthenticodeSignature(file, subjectPattern);
+                        var isValid = SignatureCheck(file, subjectPattern);
                         return () => CefV8Value.CreateBool(isValid);
                     }, CancellationToken);
                 });
@@ -799,6 +798,11 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
 
             return null;
         }
+
+        /// <summary>
+        /// The check CheckFileSignature runs: Authenticode, which only Windows has.
+        /// </summary>
+        internal static Func<string, string, bool> SignatureCheck = VerifyAuthenticodeSignature;
 
         /// <summary>
         /// Verifies the file's Authenticode signature with WinVerifyTrust and then checks

@@ -71,7 +71,7 @@ public sealed partial class CefFrame
     public void LoadUrl(string url) => Navigator?.Invoke(this, url);
 }
 
-public sealed partial class CefProcessMessage
+public sealed partial class CefProcessMessage : IDisposable
 {
     private CefProcessMessage(string name, CefListValue arguments)
     {
@@ -85,6 +85,8 @@ public sealed partial class CefProcessMessage
     public CefListValue Arguments { get; }
 
     public CefProcessMessage Copy() => new(Name, Arguments.Copy());
+
+    public void Dispose() { }
 }
 
 /// <summary>A list of strings, ints, bools, doubles (and nested values); unset slots are null.</summary>

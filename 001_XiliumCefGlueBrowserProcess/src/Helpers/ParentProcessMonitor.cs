@@ -1,6 +1,6 @@
 using System.Diagnostics;
 
-namespace BraroNo.Avalonia;
+namespace Xilium.CefGlue.BrowserProcess.Helpers;
 
 /// <summary>
 /// Monitors a parent process and terminates the current one when the parent exits.
@@ -10,7 +10,7 @@ public static class ParentProcessMonitor
 	/// <summary>
 	/// Starts a monitoring task for the specified parent process.
 	/// </summary>
-	public static void StartMonitorTask(int parentProcessId)
+	public static void StartMonitoring(int parentProcessId)
 	{
 		Task.Factory.StartNew(
 			() => AwaitParentProcessExit(parentProcessId),
