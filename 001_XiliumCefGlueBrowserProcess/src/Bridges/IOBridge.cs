@@ -775,7 +775,7 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
                 {
                     var options = arguments[0];
                     file = options.GetValue("file").GetStringValue();
-                    signerSubject = options.GetValue("signerSubject").GetStringValue();
+                    signerSubject = options.GetStringProperty("signerSubject") ?? signerSubject;
                 }
                 else
                 {
