@@ -41,8 +41,6 @@ public sealed partial class CefV8Context : IDisposable
     public static CefV8Context? GetCurrentContext()
         => _entered is { Count: > 0 } list ? list[^1] : null;
 
-    public static bool InContext => _entered is { Count: > 0 };
-
     public bool Enter()
     {
         if (!IsValid) return false;
@@ -62,8 +60,6 @@ public sealed partial class CefV8Context : IDisposable
     public CefV8Value GetGlobal() => new(Engine.Global);
 
     public bool IsSame(CefV8Context? that) => that is not null && ReferenceEquals(that.Engine, Engine);
-
-    public CefFrame? GetFrame() => Frame;
 
     public void Dispose() { }
 
@@ -140,9 +136,6 @@ public sealed partial class CefV8Value : IDisposable
         return new(promise.Promise);
     }
 
-    public bool IsValid => true;
-    public bool IsUndefined => Value.IsUndefined();
-    public bool IsNull => Value.IsNull();
     public bool IsBool => Value.IsBoolean();
     public bool IsInt => Value.IsNumber() && IsIntegral(out var d) && d >= int.MinValue && d <= int.MaxValue;
     public bool IsUInt => Value.IsNumber() && IsIntegral(out var d) && d >= 0 && d <= uint.MaxValue;
