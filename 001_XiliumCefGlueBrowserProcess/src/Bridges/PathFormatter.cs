@@ -25,6 +25,8 @@ public class PathFormatter : IPathFormatter
 
     public string FormatPath(string filepath)
     {
+        if (string.IsNullOrEmpty(filepath))
+            return filepath;
         if (filepath == "~")
             return BasePath;
         if (filepath.StartsWith("~/") || filepath.StartsWith("~\\"))
