@@ -39,4 +39,17 @@ public class SubprocessTests
         host.Dispose();
         Assert.Equal(0, await exited.Task.WaitAsync(TimeSpan.FromSeconds(10)));
     }
+
+    [Fact]
+    public async Task HelperEndsWithItsParent()
+    {
+        using var parent = System.Diagnostics.Process.Start("sleep", "5");
+        var exited = new TaskCompletionSource<int>();
+        using var host = CefRenderHost.Start(["--mpid=" + parent.Id], "dotnet", [typeof(HelperProgram).Assembly.Location]);
+        host.Terminated += code => exited.TrySetResult(code);
+
+        await host.Connected.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.False(exited.Task.IsCompleted);
+        await exited.Task.WaitAsync(TimeSpan.FromSeconds(30));
+    }
 }
