@@ -1,0 +1,19 @@
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
+
+namespace BraroNo.Avalonia;
+
+public partial class App : global::Avalonia.Application
+{
+	public override void Initialize()
+	{
+		AvaloniaXamlLoader.Load(this);
+	}
+
+	public override void OnFrameworkInitializationCompleted()
+	{
+		if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+			desktop.MainWindow = new MainWindow();
+		base.OnFrameworkInitializationCompleted();
+	}
+}
