@@ -15,6 +15,8 @@ public class PathFormatter: IPathFormatter
 		_appDataOverride = appDataOverride;
 	}
 
+	public string BasePath => _appDataOverride;
+
 	public string FormatPath(string filepath)
 	{
 		return AppPath.FormatPath(_appDataOverride, filepath);
@@ -36,6 +38,8 @@ public class AppPathFormatter: IPathFormatter
 		this.mainAppFormatter = mainAppFormatter;
 		this.appId = appId;
 	}
+
+	public string BasePath => mainAppFormatter.FormatPath("~/apps/" + appId);
 
 	public string FormatPath(string filepath)
 	{

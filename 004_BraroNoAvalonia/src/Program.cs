@@ -3,7 +3,6 @@ using Avalonia.Win32;
 using Xilium.CefGlue;
 using Xilium.CefGlue.BrowserProcess;
 using Xilium.CefGlue.Common;
-using Xilium.CefGlue.Common.Shared.Apple;
 using Xilium.CefGlue.Common.Shared.Helpers;
 
 

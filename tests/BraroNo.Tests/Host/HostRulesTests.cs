@@ -1,0 +1,110 @@
+using BraroNo.Avalonia;
+using Xilium.CefGlue.Common.Shared.Helpers;
+
+namespace BraroNo.Tests.Host;
+
+public class HostRulesTests
+{
+	[Fact]
+	public void RestartArgumentsCountUpAndSkipTheMutex()
+	{
+		Assert.Equal(new[] { "--starturl=x", "--restart=3", "--force" }, AppShutdown.RestartArguments(new[] { "--restart=2", "--starturl=x" }));
+		// A non-numeric count restarts from 0.
+		Assert.Equal(new[] { "--force", "--restart=1" }, AppShutdown.RestartArguments(new[] { "--force", "--restart=abc" }));
+	}
+
+	[Fact]
+	public void BootInfoTellsHowThePreviousRunEnded()
+	{
+		var dir = Directory.CreateTempSubdirectory().FullName;
+		try
+		{
+			File.WriteAllText(Path.Combine(dir, BootInfo.FileName), $"{{\"StartedAt\":\"{DateTimeOffset.Now.AddMinutes(-1):O}\"}}");
+			BootInfo.Initialize(dir);
+			// No reason recorded, machine up for longer than a minute: the process was killed.
+			Assert.Null(BootInfo.PreviousShutdownReason);
+			Assert.Equal(Environment.TickCount64 > 120_000 ? "ProcessKilled" : "HostRestarted", BootInfo.PreviousRunVerdict);
+
+			BootInfo.RecordShutdown("JsRequestedHardReload", "update");
+			BootInfo.RecordShutdown("JsRequestedRestart");
+			BootInfo.Initialize(dir);
+			Assert.Equal("JsRequestedHardReload", BootInfo.PreviousShutdownReason);
+			Assert.Equal("JsRequestedHardReload", BootInfo.PreviousRunVerdict);
+		}
+		finally { Directory.Delete(dir, true); }
+	}
+
+	[Fact]
+	public void CachePolicyPurgesSuspectAndEscalatesMissedReady()
+	{
+		var suspect = CacheRecoveryPolicy.Decide(null, new CacheHealthState { SuspectReason = "cache-errors:-401" }, "b1");
+		Assert.Equal(CachePurgeLevel.Suspect, suspect.Level);
+		Assert.Null(suspect.NextState.SuspectReason);
+
+		var missed = new CacheHealthState { ReadySeen = true, BootsWithoutReady = 2, Boot = new() { ExpectReady = true } };
+		var escalated = CacheRecoveryPolicy.Decide(null, missed, "b2");
+		Assert.Equal(CachePurgeLevel.Escalated, escalated.Level);
+		Assert.Equal(0, escalated.NextState.BootsWithoutReady);
+
+		// Never ready on this cache: not its fault.
+		Assert.Equal(CachePurgeLevel.None, CacheRecoveryPolicy.Decide(null, new CacheHealthState { BootsWithoutReady = 5, Boot = new() { ExpectReady = true } }, "b3").Level);
+		Assert.Equal(CachePurgeLevel.None, CacheRecoveryPolicy.Decide("UserQuit", CacheHealthState.Parse("{not json"), "b4").Level);
+	}
+
+	[Fact]
+	public void CacheErrorsMarkSuspectSoonerAfterAnAbruptEnd()
+	{
+		Assert.False(CacheRecoveryPolicy.IsCacheCorruptionError(-400));
+		var calm = CacheRecoveryPolicy.Decide("UserQuit", new CacheHealthState(), "b").NextState;
+		Assert.False(CacheRecoveryPolicy.RecordCacheErrors(calm, 1, new[] { -401 }));
+		Assert.True(CacheRecoveryPolicy.RecordCacheErrors(calm, 2, new[] { -401, -408 }));
+		Assert.False(CacheRecoveryPolicy.RecordCacheErrors(calm, 3, new[] { -401, -408 }));
+
+		var armed = CacheRecoveryPolicy.Decide("ProcessKilled", new CacheHealthState(), "b").NextState;
+		Assert.Equal("ProcessKilled", CacheHealthState.Parse(armed.Serialize()).ArmedBy);
+		Assert.True(CacheRecoveryPolicy.RecordCacheErrors(armed, 1, new[] { -401 }));
+	}
+
+	[Fact]
+	public void PurgeDeletesCachesOrWholeRoots()
+	{
+		var root = Directory.CreateTempSubdirectory().FullName;
+		try
+		{
+			Directory.CreateDirectory(Path.Combine(root, "Default", "Cache"));
+			Directory.CreateDirectory(Path.Combine(root, "Default", "Local Storage"));
+			var state = new CacheHealthState();
+			var entries = CachePurger.Purge(new CachePurgeDecision(CachePurgeLevel.Suspect, state, new[] { "x" }), root, new[] { Path.Combine(root, "Default") });
+			Assert.True(Assert.Single(entries).Deleted);
+			Assert.True(Directory.Exists(Path.Combine(root, "Default", "Local Storage")));
+			CachePurger.Purge(new CachePurgeDecision(CachePurgeLevel.Escalated, state, new[] { "x" }), root, new[] { Path.Combine(root, "Default") });
+			Assert.False(Directory.Exists(Path.Combine(root, "Default")));
+		}
+		finally { Directory.Delete(root, true); }
+	}
+
+	[Fact]
+	public void AppPathsAndFrameOwnership()
+	{
+		Assert.Equal(Path.Combine("/data", "x/y"), AppPath.FormatPath("/data", "~/x/y"));
+		Assert.Equal("~/x/y", AppPath.ToRelativePath("/data", "/data/x/y"));
+		Assert.Equal("/elsewhere/y", AppPath.ToRelativePath("/data", "/elsewhere/y"));
+		Assert.Equal("app1", AppFrameOwnership.ExtractAppId("app1|main"));
+		Assert.Equal("", AppFrameOwnership.ExtractAppId(null));
+		// main <- app <- nested: the app frame is the main frame's child.
+		var parents = new Dictionary<string, string?> { ["main"] = null, ["app"] = "main", ["nested"] = "app" };
+		Assert.Equal("app", AppFrameOwnership.FindAppFrame("nested", f => f == "main", f => parents[f]));
+		Assert.Null(AppFrameOwnership.FindAppFrame("main", f => f == "main", f => parents[f]));
+		Assert.True(AppServiceWorkerScope.BelongsToApp("https://a.example/app/index.html", "https://a.example/app/", "https://a.example/app/sw.js"));
+		Assert.False(AppServiceWorkerScope.BelongsToApp("https://a.example/app/index.html", "https://a.example/", "https://a.example/sw.js"));
+	}
+
+	[Fact]
+	public void MediaDiagnosticsGroupRepeats()
+	{
+		Assert.True(MediaDiagnosticFilter.ShouldReport("[1218/1:ERROR:x.cc(1)] [LV_MEDIA] decoder error 0x8004"));
+		Assert.False(MediaDiagnosticFilter.ShouldReport("[LV_MEDIA] decoder started"));
+		Assert.Equal(MediaDiagnosticFilter.Signature("[LV_MEDIA] frame 12 failed"), MediaDiagnosticFilter.Signature("[LV_MEDIA] frame 4711 failed"));
+		Assert.NotEqual(MediaDiagnosticFilter.Signature("[LV_MEDIA] frame 12 failed"), MediaDiagnosticFilter.Signature("[LV_AUDIO] frame 12 failed"));
+	}
+}

@@ -1,0 +1,139 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+
+namespace BraroNo.Tests.Host;
+
+/// <summary>
+/// Runs the main program as the README starts it (dotnet braroNo.dll), on an app data folder of
+/// its own ($XDG_DATA_HOME/braroNo), and collects what it prints. Disposing ends every process of
+/// the run, relaunched ones included (they inherit the environment).
+/// </summary>
+sealed class HostRun : IDisposable
+{
+	public readonly string Root = Directory.CreateTempSubdirectory("brarono-host-").FullName;
+	public string AppData => Path.Combine(Root, "braroNo");
+	private readonly ConcurrentQueue<string> _lines = new();
+
+	public HostRun() => Directory.CreateDirectory(AppData);
+
+	public static string ProgramDll
+	{
+		get
+		{
+			var bin = AppContext.BaseDirectory.TrimEnd('/');
+			var config = Path.GetFileName(Path.GetDirectoryName(bin)!);
+			var root = Path.GetFullPath(Path.Combine(bin, "../../../../.."));
+			return Path.Combine(root, "004_BraroNoAvalonia", "bin", config, "net10.0", "braroNo.dll");
+		}
+	}
+
+	public string Output => string.Join("\n", _lines);
+
+	public Process Start(params string[] args)
+	{
+		var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+		psi.ArgumentList.Add(ProgramDll);
+		foreach (var arg in args)
+			psi.ArgumentList.Add(arg);
+		psi.Environment["XDG_DATA_HOME"] = Root;
+		var process = new Process { StartInfo = psi };
+		process.OutputDataReceived += (_, e) => { if (e.Data != null) _lines.Enqueue(e.Data); };
+		process.ErrorDataReceived += (_, e) => { if (e.Data != null) _lines.Enqueue(e.Data); };
+		process.Start();
+		process.BeginOutputReadLine();
+		process.BeginErrorReadLine();
+		return process;
+	}
+
+	public bool WaitFor(Func<bool> condition, int seconds)
+	{
+		var until = DateTime.UtcNow.AddSeconds(seconds);
+		while (DateTime.UtcNow < until)
+		{
+			if (condition())
+				return true;
+			Thread.Sleep(200);
+		}
+		return condition();
+	}
+
+	public bool WaitForOutput(string text, int seconds) => WaitFor(() => Output.Contains(text), seconds);
+
+	/// <summary>Processes of this run still alive (the program, its relaunches and helpers).</summary>
+	public List<int> Alive()
+	{
+		var marker = "XDG_DATA_HOME=" + Root;
+		var pids = new List<int>();
+		foreach (var dir in Directory.GetDirectories("/proc"))
+		{
+			if (!int.TryParse(Path.GetFileName(dir), out var pid))
+				continue;
+			try
+			{
+				if (File.ReadAllText(Path.Combine(dir, "environ")).Split('\0').Contains(marker)
+					&& !File.ReadAllText(Path.Combine(dir, "stat")).Contains(") Z "))
+					pids.Add(pid);
+			}
+			catch (Exception) { }
+		}
+		return pids;
+	}
+
+	/// <summary>The boot record the last run wrote (BootInfo).</summary>
+	public JsonElement BootRecord() => JsonDocument.Parse(File.ReadAllText(Path.Combine(AppData, "boot_info.json"))).RootElement;
+
+	public string WritePage(string name, string html)
+	{
+		var path = Path.Combine(Root, name);
+		File.WriteAllText(path, html);
+		return path;
+	}
+
+	/// <summary>Writes app.asar with these files into the app data folder, and app.yml naming its SHA-512.</summary>
+	public void WriteDataAsar(params (string Name, string Text)[] files)
+	{
+		var bytes = PackAsar(files);
+		File.WriteAllBytes(Path.Combine(AppData, "app.asar"), bytes);
+		File.WriteAllText(Path.Combine(AppData, "app.yml"), $"version: 1.2.3\nsha512: {Convert.ToBase64String(SHA512.HashData(bytes))}\n");
+	}
+
+	public static byte[] PackAsar((string Name, string Text)[] files)
+	{
+		var body = new MemoryStream();
+		var entries = new Dictionary<string, object>();
+		foreach (var (name, text) in files)
+		{
+			var data = Encoding.UTF8.GetBytes(text);
+			entries[name] = new { size = data.Length, offset = body.Length.ToString() };
+			body.Write(data);
+		}
+		var json = JsonSerializer.SerializeToUtf8Bytes(new { files = entries });
+		var padded = (json.Length + 3) / 4 * 4;
+		var output = new MemoryStream();
+		var writer = new BinaryWriter(output);
+		writer.Write(4);
+		writer.Write(8 + padded);
+		writer.Write(4 + padded);
+		writer.Write(json.Length);
+		writer.Write(json);
+		writer.Write(new byte[padded - json.Length]);
+		writer.Write(body.ToArray());
+		return output.ToArray();
+	}
+
+	public void Dispose()
+	{
+		for (var round = 0; round < 3; round++)
+		{
+			foreach (var pid in Alive())
+			{
+				try { Process.GetProcessById(pid).Kill(true); } catch (Exception) { }
+			}
+			Thread.Sleep(300);
+		}
+		try { Directory.Delete(Root, true); } catch (Exception) { }
+	}
+}
