@@ -1,0 +1,36 @@
+// Stand-in for CefGlue Common's browser events and their arguments.
+using Xilium.CefGlue;
+
+namespace Xilium.CefGlue.Common.Events;
+
+public delegate void LoadStartEventHandler(object sender, LoadStartEventArgs e);
+public delegate void LoadEndEventHandler(object sender, LoadEndEventArgs e);
+public delegate void LoadErrorEventHandler(object sender, LoadErrorEventArgs e);
+public delegate void TitleChangedEventHandler(object sender, string title);
+public delegate void ConsoleMessageEventHandler(object sender, ConsoleMessageEventArgs e);
+
+public class LoadStartEventArgs(CefFrame frame) : EventArgs
+{
+    public CefFrame Frame { get; } = frame;
+}
+
+public class LoadEndEventArgs(CefFrame frame, int httpStatusCode) : EventArgs
+{
+    public CefFrame Frame { get; } = frame;
+    public int HttpStatusCode { get; } = httpStatusCode;
+}
+
+public class LoadErrorEventArgs(CefFrame frame, CefErrorCode errorCode, string errorText, string failedUrl) : EventArgs
+{
+    public CefFrame Frame { get; } = frame;
+    public CefErrorCode ErrorCode { get; } = errorCode;
+    public string ErrorText { get; } = errorText;
+    public string FailedUrl { get; } = failedUrl;
+}
+
+public class ConsoleMessageEventArgs(string message, string source, int line) : EventArgs
+{
+    public string Message { get; } = message;
+    public string Source { get; } = source;
+    public int Line { get; } = line;
+}
