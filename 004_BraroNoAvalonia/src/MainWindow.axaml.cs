@@ -16,7 +16,7 @@ namespace BraroNo.Avalonia;
 /// fill the window on the first title change, on a load failure, or after a 10 s timeout, whichever
 /// comes first.
 /// </summary>
-public class MainWindow : AvaloniaWindow
+public partial class MainWindow : AvaloniaWindow
 {
 	private BrowserView? _browserView;
 	private Border? _browserContainer;
