@@ -32,6 +32,9 @@ sealed class HostRun : IDisposable
 
 	public string Output => string.Join("\n", _lines);
 
+	/// <summary>Start the program with no X display to open.</summary>
+	public bool NoDisplay;
+
 	public Process Start(params string[] args)
 	{
 		var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
@@ -39,6 +42,8 @@ sealed class HostRun : IDisposable
 		foreach (var arg in args)
 			psi.ArgumentList.Add(arg);
 		psi.Environment["XDG_DATA_HOME"] = Root;
+		if (NoDisplay)
+			psi.Environment.Remove("DISPLAY");
 		var process = new Process { StartInfo = psi };
 		process.OutputDataReceived += (_, e) => { if (e.Data != null) _lines.Enqueue(e.Data); };
 		process.ErrorDataReceived += (_, e) => { if (e.Data != null) _lines.Enqueue(e.Data); };
@@ -126,7 +131,8 @@ sealed class HostRun : IDisposable
 
 	public void Dispose()
 	{
-		for (var round = 0; round < 3; round++)
+		// A relaunch chain may start a new process between two rounds.
+		for (var round = 0; round < 20 && Alive().Count > 0; round++)
 		{
 			foreach (var pid in Alive())
 			{

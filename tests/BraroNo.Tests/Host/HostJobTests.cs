@@ -1,0 +1,139 @@
+using System.Net;
+using System.Text.Json;
+
+namespace BraroNo.Tests.Host;
+
+/// <summary>
+/// The main program's jobs, each run as the README starts it. One collection: the program's
+/// single-instance mutex is machine-wide.
+/// </summary>
+[Collection("braroNo program")]
+public class HostJobTests
+{
+	private const string BootedPage =
+		"<html><head><title>Booted app</title></head><body><script>" +
+		"console.log('start ' + braroNoNative.host.GetStartUrl()); braroNoNative.host.WebBooted(); braroNoNative.host.Exit('done');" +
+		"</script></body></html>";
+
+	private static string Reason(HostRun run) => run.BootRecord().GetProperty("ShutdownReason").GetString()!;
+
+	[Fact]
+	public void DefaultStartUrlIsServedFromTheDataAsarAndExitEndsTheProgram()
+	{
+		using var run = new HostRun();
+		run.WriteDataAsar(("index.html", BootedPage));
+		var program = run.Start("--skip-healthcheck");
+		Assert.True(program.WaitForExit(60_000), run.Output);
+		Assert.Equal(0, program.ExitCode);
+		Assert.Contains("start https://app.appshell.example/", run.Output);
+		Assert.Contains("First title change, expanding browser", run.Output);
+		Assert.Equal("JsRequestedExit", Reason(run));
+	}
+
+	[Fact]
+	public void UnreachableHealthcheckRedirectsToTheStartUrl()
+	{
+		using var run = new HostRun();
+		run.WriteDataAsar(("index.html", BootedPage));
+		var program = run.Start();
+		Assert.True(program.WaitForExit(60_000), run.Output);
+		Assert.Contains("Boot watchdog started", run.Output);
+		Assert.Contains("start https://app.appshell.example/", run.Output);
+	}
+
+	[Fact]
+	public void StartUrlFileAndHttpPagesRunWithTheHostBridge()
+	{
+		using var run = new HostRun();
+		var file = run.WritePage("page.html", "<html><head><title>File page</title></head><body><script>" +
+			"braroNoNative.host.NotifyShutdown('KioskUpdate', 'v2'); braroNoNative.host.Exit('bye');</script></body></html>");
+		var program = run.Start("--skip-healthcheck", "--starturl=file://" + file);
+		Assert.True(program.WaitForExit(60_000), run.Output);
+		// The reason the page announced stands over the exit that followed it.
+		Assert.Equal("KioskUpdate", Reason(run));
+		Assert.Equal("v2", run.BootRecord().GetProperty("ShutdownDetail").GetString());
+
+		using var listener = new HttpListener();
+		var port = 18000 + Environment.ProcessId % 1000;
+		listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+		listener.Start();
+		_ = Task.Run(() =>
+		{
+			var context = listener.GetContext();
+			var body = System.Text.Encoding.UTF8.GetBytes("<html><head><title>Http page</title></head><body><script>" +
+				"console.log('over http ' + braroNoNative.host.GetStartUrl()); braroNoNative.host.Exit('http');</script></body></html>");
+			context.Response.ContentType = "text/html";
+			context.Response.OutputStream.Write(body);
+			context.Response.Close();
+		});
+		program = run.Start("--skip-healthcheck", $"--starturl=http://127.0.0.1:{port}/");
+		Assert.True(program.WaitForExit(60_000), run.Output);
+		Assert.Contains($"over http http://127.0.0.1:{port}/", run.Output);
+		Assert.Equal("JsRequestedExit", Reason(run));
+	}
+
+	[Fact]
+	public void SecondStartExitsUnlessForced()
+	{
+		using var run = new HostRun();
+		run.WriteDataAsar(("index.html", "<html><head><title>Stays</title></head><body></body></html>"));
+		run.Start("--skip-healthcheck");
+		Assert.True(run.WaitForOutput("First title change", 60), run.Output);
+		var second = run.Start("--skip-healthcheck");
+		Assert.True(second.WaitForExit(30_000));
+		Assert.Equal(0, second.ExitCode);
+		Assert.Single(run.Output.Split('\n'), l => l.Contains("event ProcessStarted"));
+
+		var forced = run.Start("--skip-healthcheck", "--force");
+		Assert.True(run.WaitFor(() => run.Output.Split('\n').Count(l => l.Contains("event ProcessStarted")) == 2, 30), run.Output);
+		Assert.False(forced.HasExited);
+	}
+
+	[Fact]
+	public void HardReloadRestartsWithTheNextRestartCount()
+	{
+		using var run = new HostRun();
+		var page = run.WritePage("page.html", "<html><head><title>Reload</title></head><body><script>" +
+			"var io = braroNoNative.io, host = braroNoNative.host;" +
+			"if (!io.FileExists('~/reloaded')) { io.WriteFile('~/reloaded', '1'); host.HardReload('again'); } else { host.Exit('after'); }" +
+			"</script></body></html>");
+		run.Start("--skip-healthcheck", "--starturl=file://" + page);
+		Assert.True(run.WaitFor(() => run.Output.Contains("shutdown reason=JsRequestedExit") && run.Alive().Count == 0, 90), run.Output);
+		Assert.Contains("--restart=1", run.Output);
+		Assert.Equal(1, run.BootRecord().GetProperty("RestartCount").GetInt32());
+		Assert.Equal("JsRequestedExit", Reason(run));
+	}
+
+	[Fact]
+	public void CrashWritesCrashFileAndRestarts()
+	{
+		// No display to open: the desktop lifetime throws inside the app's run.
+		using var run = new HostRun { NoDisplay = true };
+		run.Start("--skip-healthcheck");
+		Assert.True(run.WaitForOutput("restart=1 previous=UnhandledException", 60), run.Output);
+		Assert.Contains("XOpenDisplay", File.ReadAllText(Path.Combine(run.AppData, "crash.txt")));
+	}
+
+	[Fact]
+	public void DataAsarThatNeverBootsIsRejectedAfterItsDeadline()
+	{
+		// Both archives ask for the boot signal; only the second page gives it.
+		using var silent = new HostRun();
+		silent.WriteDataAsar(("index.html", "<html><head><title>Silent</title></head><body></body></html>"), ("lv-boot-signal.txt", "1"));
+		using var booting = new HostRun();
+		booting.WriteDataAsar(("index.html", "<html><head><title>Booting</title></head><body><script>braroNoNative.host.WebBooted();</script></body></html>"),
+			("lv-boot-signal.txt", "1"));
+		silent.Start("--skip-healthcheck", "--force");
+		booting.Start("--skip-healthcheck", "--force");
+
+		Assert.True(silent.WaitForOutput("restart=1 previous=WebNeverBooted", 180), silent.Output);
+		Assert.True(File.Exists(Path.Combine(silent.AppData, "app.asar.rejected")));
+		Assert.Contains("never-booted", File.ReadAllText(Path.Combine(silent.AppData, "app.asar.rejected.json")));
+		Assert.True(File.Exists(Path.Combine(silent.AppData, "app.asar.never-booted")));
+
+		Assert.True(File.Exists(Path.Combine(booting.AppData, "app.asar")));
+		// The boot signal also proves the cache ready once its dwell has passed.
+		var cacheHealth = JsonDocument.Parse(File.ReadAllText(Path.Combine(booting.AppData, "cache_health.json"))).RootElement;
+		Assert.True(cacheHealth.GetProperty("boot").GetProperty("ready").GetBoolean());
+	}
+}
