@@ -18,7 +18,7 @@ public static class BraroNoCefConfig
 
 	/// <summary>The per-user data folder of the program (on Linux under $XDG_DATA_HOME or ~/.local/share).</summary>
 	public static string AppDataPath { get; private set; } = Path.Combine(
-		Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "braroNo");
+		Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "braroNo");
 
 	public static string CachePath => Path.Combine(AppDataPath, "cache");
 
