@@ -14,6 +14,21 @@ public class HostRulesTests
 	}
 
 	[Fact]
+	public void ConfigSplitsValuesAtTheFirstEqualsAndTellsTheHelperApart()
+	{
+		BraroNoCefConfig.Initialize(new[] { "--starturl=http://127.0.0.1/a?b=c", "--force", "--type=renderer" }, _ => new List<System.Diagnostics.Process>());
+		Assert.Equal("http://127.0.0.1/a?b=c", BraroNoCefConfig.StartUrl);
+		Assert.Equal(new[] { "--force" }, BraroNoCefConfig.ArgsFlags);
+		Assert.False(BraroNoCefConfig.IsMainProcess);
+		Assert.Null(BraroNoCefConfig.AppShutdown);
+
+		BraroNoCefConfig.Initialize(new[] { "--starturl= " }, _ => new List<System.Diagnostics.Process>());
+		Assert.Equal(BraroNoCefConfig.DefaultStartUrl, BraroNoCefConfig.StartUrl);
+		Assert.True(BraroNoCefConfig.IsHealthcheckUrl("https://SVC.vendor.example/healthcheck/?x=1"));
+		Assert.False(BraroNoCefConfig.IsHealthcheckUrl("http://svc.vendor.example/healthcheck"));
+	}
+
+	[Fact]
 	public void BootInfoTellsHowThePreviousRunEnded()
 	{
 		var dir = Directory.CreateTempSubdirectory().FullName;
