@@ -97,10 +97,10 @@ public partial class BrowserView : UserControl
 
         _browser.RegisterProcessMessageHandler("RegisterAppAuthorizations", (browser, frame, sourceProcess, message) =>
         {
-            var callId = message.Arguments.GetString(0)!;
-            var cmds = message.Arguments.GetString(1)?.Split(',', StringSplitOptions.RemoveEmptyEntries) ?? Array.Empty<string>();
-            var registeredFrame = message.Arguments.Count > 2 ? message.Arguments.GetString(2) : null;
-            _requestHandler.RegisterAppAuthorizations(callId, cmds, registeredFrame);
+            var appId = message.Arguments.GetString(0)!;
+            var authorizations = message.Arguments.GetString(1)?.Split(',', StringSplitOptions.RemoveEmptyEntries) ?? Array.Empty<string>();
+            var connectorUrl = message.Arguments.Count > 2 ? message.Arguments.GetString(2) : null;
+            _requestHandler.RegisterAppAuthorizations(appId, authorizations, connectorUrl);
         });
 
         BraroNoCorsBypassIpc.Register(_requestHandler);
@@ -135,9 +135,11 @@ public partial class BrowserView : UserControl
                 }, 0);
             }
 
-            // The caller is the frame that sent the message; the name it
-            // gives must be its own.
-            var callerFrame = frame != null && frame.Name == frameName ? frame : null;
+            // The host bridge sends from the main frame and names the app
+            // frame it calls for.
+            var callerFrame = frame is { IsMain: true }
+                ? browser.GetFrameIdentifiers().Select(browser.GetFrameByIdentifier).FirstOrDefault(f => f?.Name == frameName)
+                : null;
             if (callerFrame == null) { Finish(false, null, "app frame not found"); return; }
 
             var callerParent = callerFrame.Parent;
@@ -254,16 +256,16 @@ public partial class BrowserView : UserControl
 
         _browser.RegisterProcessMessageHandler("RegisterProcessOnExit", (browser, frame, sourceProcess, message) =>
         {
-            var pid = message.Arguments.GetValue(0).GetString();
-            var title = message.Arguments.GetValue(1).GetString();
-            var action = message.Arguments.GetValue(2).GetString();
-            BraroNoCefConfig.AppShutdown?.RegisterExitProcess(pid, title, action);
+            var key = message.Arguments.GetValue(0).GetString();
+            var path = message.Arguments.GetValue(1).GetString();
+            var args = message.Arguments.GetValue(2).GetString();
+            BraroNoCefConfig.AppShutdown?.RegisterExitProcess(key, path, args);
         });
 
         _browser.RegisterProcessMessageHandler("UnregisterProcessOnExit", (browser, frame, sourceProcess, message) =>
         {
-            var pid = message.Arguments.GetValue(0).GetString();
-            BraroNoCefConfig.AppShutdown?.UnregisterExitProcess(pid);
+            var key = message.Arguments.GetValue(0).GetString();
+            BraroNoCefConfig.AppShutdown?.UnregisterExitProcess(key);
         });
 
         _browser.RegisterProcessMessageHandler("SetWebRTCUDPPortRange", (browser, frame, sourceProcess, message) =>

@@ -3,8 +3,8 @@
  * engine per frame. A document makes a frame: the render process handler's OnContextCreated runs
  * first, then the page's <script> blocks (inline, or src through Fetch), then each
  * <iframe name src> becomes a child frame the same way. Replacing or closing a frame releases it
- * (and its children) through OnContextReleased. The channel's renderer end drives this class over
- * a socket; tests may drive it in-process.
+ * (and its children) through OnContextReleased. Pages get console and setTimeout. The channel's
+ * renderer end drives this class over a socket; tests may drive it in-process.
  */
 using System.Collections.Concurrent;
 using System.Net;
@@ -210,6 +210,21 @@ public sealed partial class CefRenderer : IDisposable
             }));
         }
         engine.SetValue("console", console);
+
+        // setTimeout(callback, ms): the callback runs later on the renderer thread, unless the
+        // frame is gone by then.
+        engine.SetValue("setTimeout", new ClrFunction(engine, "setTimeout", (_, args) =>
+        {
+            var callback = args.Length > 0 ? args[0] : JsValue.Undefined;
+            Post(() =>
+            {
+                if (frame.V8Context is not { } ctx || !ctx.Enter()) return;
+                try { engine.Invoke(callback); }
+                catch (Exception ex) { ConsoleMessage?.Invoke(frame, "Uncaught " + ex.Message); }
+                finally { ctx.Exit(); }
+            }, args.Length > 1 ? (long)TypeConverter.ToNumber(args[1]) : 0);
+            return JsValue.Undefined;
+        }));
     }
 
     private static string Resolve(string baseUrl, string src)

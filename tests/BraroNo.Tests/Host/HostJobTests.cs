@@ -1,5 +1,8 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
+using BraroNo.Avalonia;
+using Xilium.CefGlue;
 
 namespace BraroNo.Tests.Host;
 
@@ -135,5 +138,60 @@ public class HostJobTests
 		// The boot signal also proves the cache ready once its dwell has passed.
 		var cacheHealth = JsonDocument.Parse(File.ReadAllText(Path.Combine(booting.AppData, "cache_health.json"))).RootElement;
 		Assert.True(cacheHealth.GetProperty("boot").GetProperty("ready").GetBoolean());
+	}
+
+	[Fact]
+	public void AppFramesGetTheirGrantsAndTheShellRunsScriptsInThem()
+	{
+		// The shell grants two apps; each app page waits for its io, and embeds a site that refuses framing.
+		var pages = new Dictionary<string, string>
+		{
+			["/"] = "<html><head><title>Shell</title></head><body><script>var host = braroNoNative.host, tries = 0;" +
+				"host.RegisterAppAuthorizations('shop', ['appsStorage', 'injectScriptIntoFrame', 'stripHeaderFrameAncestors']);" +
+				"host.RegisterAppAuthorizations('other', ['crossOriginRequests']);" +
+				"(function run() { host.ExecuteInFrame('shop|v1', 'site', 'return ua').then(function (r) { console.log('shop site ' + r);" +
+				"host.ExecuteInFrame('other|v1', 'site', 'return ua').catch(function (e) { console.log('other ' + e); host.Exit('done'); }); }," +
+				"function (e) { if (++tries < 300) setTimeout(run, 50); else host.Exit('gave up: ' + e); }); })();" +
+				"</script><iframe name='shop|v1' src='/app'></iframe><iframe name='other|v1' src='/app'></iframe></body></html>",
+			["/app"] = "<html><body><script>var n = 0; (function wait() { var io = braroNoNative.io;" +
+				"if (io) { io.WriteFile('~/a.txt', 'x'); console.log('app io ' + io.FormatPath('~/a.txt')); } else if (++n < 300) setTimeout(wait, 50); })();" +
+				"</script><iframe name='site' src='/site'></iframe></body></html>",
+		};
+		var probe = new TcpListener(IPAddress.Loopback, 0);
+		probe.Start();
+		var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+		probe.Stop();
+		using var listener = new HttpListener();
+		listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+		listener.Start();
+		_ = Task.Run(() =>
+		{
+			while (listener.IsListening)
+			{
+				var context = listener.GetContext();
+				var path = context.Request.Url!.AbsolutePath;
+				var body = path == "/site" ? $"<script>var ua = {JsonSerializer.Serialize(context.Request.UserAgent ?? "")}; console.log('site ran');</script>"
+					: pages.GetValueOrDefault(path);
+				if (path == "/site")
+					context.Response.Headers["Content-Security-Policy"] = "frame-ancestors 'none'";
+				context.Response.StatusCode = body == null ? 404 : 200;
+				context.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes(body ?? ""));
+				context.Response.Close();
+			}
+		});
+
+		using var run = new HostRun();
+		var program = run.Start("--skip-healthcheck", "--force", $"--starturl=http://127.0.0.1:{port}/");
+		Assert.True(program.WaitForExit(60_000), run.Output);
+		var lines = run.Output.Split('\n');
+		// Only the app that may embed third-party sites shows the site, and asks for it as a desktop Chrome.
+		var userAgent = EmbeddedSiteUserAgent.Build(EmbeddedSiteUserAgent.MajorOf(CefRuntime.ChromeVersion), EmbeddedSiteUserAgent.CurrentPlatform());
+		Assert.Contains($"shop site {JsonSerializer.Serialize(userAgent)}", run.Output);
+		Assert.Single(lines, l => l.Contains("site ran"));
+		Assert.Contains("other Error: not authorized: injectScriptIntoFrame", run.Output);
+		// Only the app with a storage grant gets io, kept in its own folder.
+		var file = Path.Combine(run.AppData, "apps", "shop", "a.txt");
+		Assert.EndsWith("app io " + file, Assert.Single(lines, l => l.Contains("app io")));
+		Assert.True(File.Exists(file));
 	}
 }
