@@ -124,6 +124,21 @@ public partial class ProxyPromptWindow : Window
     {
         // Stops the timer so a closed window never runs OkResult again.
         _retryTimer.Stop();
+        // Closed without OK (Cancel or the title-bar X): the waiting sign-in requests are cancelled
+        // and the shared slot is freed, so IsShowing no longer holds back the watchdogs.
+        while (_callbacks.TryTake(out CefAuthCallback callback))
+        {
+            callback.Cancel();
+        }
+
+        lock (InstanceLock)
+        {
+            if (ReferenceEquals(_instance, this))
+            {
+                _instance = null;
+            }
+        }
+
         base.OnClosed(e);
     }
 
@@ -185,7 +200,7 @@ public partial class ProxyPromptWindow : Window
         Proxy.SaveProxy(mode, server, login, password);
 
         // Continue callbacks with credentials
-        foreach (CefAuthCallback callback in _callbacks)
+        while (_callbacks.TryTake(out CefAuthCallback callback))
         {
             callback.Continue(login, password);
         }
@@ -211,20 +226,7 @@ public partial class ProxyPromptWindow : Window
 
     private void CancelResult()
     {
-        // Cancel callbacks
-        foreach (CefAuthCallback callback in _callbacks)
-        {
-            callback.Cancel();
-        }
-
-        lock (InstanceLock)
-        {
-            if (ReferenceEquals(_instance, this))
-            {
-                _instance = null;
-            }
-        }
-
+        // OnClosed cancels the callbacks and frees the slot.
         Close();
     }
 
