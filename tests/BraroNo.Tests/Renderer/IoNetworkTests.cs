@@ -1,4 +1,7 @@
 using System.Security.Cryptography;
+using Xilium.CefGlue;
+using Xilium.CefGlue.BrowserProcess;
+using Xilium.CefGlue.Common.Shared.Helpers;
 
 namespace BraroNo.Tests.Renderer;
 
@@ -105,5 +108,24 @@ public class IoNetworkTests(AppData appData)
         var trace = Directory.GetFiles(appData.Path, "proxy_*_cef_*.log").Select(File.ReadAllText).Single(t => t.Contains("traced line"));
         Assert.DoesNotContain("before enabling", trace);
         Assert.Empty(Directory.GetFiles(appData.Path, "trace*"));
+    }
+
+    [Fact]
+    public void ReloadProxyRereadsTheSavedProxy()
+    {
+        using var page = new Page();
+        page.Load("");
+        var file = Path.Combine(appData.Path, "proxy");
+        ProxyFile.Write(file, "FixedServer", "127.0.0.1:3128", "alice", "s3cret", LocalSecretStore.Default);
+        try
+        {
+            Assert.True(page.Renderer.DeliverProcessMessage(CefProcessMessage.Create("ReloadProxy")).Result);
+            Assert.Equal((ProxyMode.FixedServer, "127.0.0.1:3128", "s3cret"), (Proxy.CurrentMode, Proxy.CurrentServer, Proxy.CurrentPassword));
+        }
+        finally
+        {
+            File.Delete(file);
+            Proxy.Reload();
+        }
     }
 }
