@@ -111,7 +111,7 @@ public class IoNetworkTests(AppData appData)
     }
 
     [Fact]
-    public void ReloadProxyRereadsTheSavedProxy()
+    public async Task ReloadProxyRereadsTheSavedProxy()
     {
         using var page = new Page();
         page.Load("");
@@ -119,7 +119,7 @@ public class IoNetworkTests(AppData appData)
         ProxyFile.Write(file, "FixedServer", "127.0.0.1:3128", "alice", "s3cret", LocalSecretStore.Default);
         try
         {
-            Assert.True(page.Renderer.DeliverProcessMessage(CefProcessMessage.Create("ReloadProxy")).Result);
+            Assert.True(await page.Renderer.DeliverProcessMessage(CefProcessMessage.Create("ReloadProxy")));
             Assert.Equal((ProxyMode.FixedServer, "127.0.0.1:3128", "s3cret"), (Proxy.CurrentMode, Proxy.CurrentServer, Proxy.CurrentPassword));
         }
         finally
