@@ -72,6 +72,7 @@ class Program
 			BootInfo.PreviousRunVerdict,
 			BootInfo.BootId
 		);
+		MediaErrorUplink.RotateAtStartup(BraroNoCefConfig.AppDataPath);
 
 		int exit;
 		try
