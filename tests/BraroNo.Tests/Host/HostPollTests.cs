@@ -14,11 +14,11 @@ public class HostPollTests
 {
 	private const string TraceName = "proxy_2026-01-01T00-00-00_host_42.log";
 
-	/// <summary>Answers ping with no reboot, beacons and traces 404 for token "old", else 200; /hold waits for the first beacon of token "now".</summary>
+	/// <summary>Answers ping with no reboot, beacons and traces 404 for token "old", else 200; /hold waits for the first ping of token "now".</summary>
 	private sealed class PollServer : IDisposable
 	{
 		private readonly HttpListener _listener = new();
-		private readonly ManualResetEventSlim _beacon = new();
+		private readonly ManualResetEventSlim _pinged = new();
 		public readonly ConcurrentQueue<(string Auth, string Path, string Body)> Requests = new();
 		public readonly string Url;
 
@@ -45,10 +45,10 @@ public class HostPollTests
 			var auth = context.Request.Headers["Authorization"] ?? "";
 			var path = context.Request.Url!.AbsolutePath;
 			Requests.Enqueue((auth, path, new StreamReader(context.Request.InputStream).ReadToEnd()));
-			if (path.EndsWith("/boot-beacon") && auth == "Bearer now")
-				_beacon.Set();
+			if (path.EndsWith("/ping") && auth == "Bearer now")
+				_pinged.Set();
 			if (path == "/hold")
-				_beacon.Wait(TimeSpan.FromSeconds(90));
+				_pinged.Wait(TimeSpan.FromSeconds(90));
 			context.Response.StatusCode = auth == "Bearer old" && !path.EndsWith("/ping") ? 404 : 200;
 			context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(path.EndsWith("/ping") ? "{\"rebootTriggered\":false}" : "{}"));
 			context.Response.Close();
@@ -82,7 +82,7 @@ public class HostPollTests
 		using var current = new HostRun();
 		using var old = new HostRun();
 		using var noAuth = new HostRun();
-		// The page boots once the server has seen a first beacon: the next beacon tells of the change.
+		// The page boots after the first poll cycle (boot beacon, then ping): the next beacon tells of the change.
 		var page = "<html><head><title>Poll</title></head><body><script>braroNoNative.io.Fetch({ url: '" + server.Url +
 			"hold' }, function () { braroNoNative.host.WebBooted(); });</script></body></html>";
 		foreach (var (run, token) in new[] { (current, "now"), (old, "old"), (noAuth, null) })
