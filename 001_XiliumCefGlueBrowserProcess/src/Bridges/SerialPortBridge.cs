@@ -24,7 +24,8 @@ public class SerialPortBridge : BaseBridge
     private readonly object _lock = new();
 
     // Set only when this instance was created with exposeChooserResponder=true
-    // (i.e. the main-frame instance that can respond to requestDevice).
+    // (i.e. the main-frame instance that can respond to requestDevice); the latest
+    // such instance, so that a reloaded page takes over the chooser.
     private static SerialPortBridge? _mainFrameInstance;
     private CefV8Value? _chooserRequestHandler;
 
@@ -53,7 +54,7 @@ public class SerialPortBridge : BaseBridge
             {
                 handler.RegisterJsFunction(SerialChooserRespond, "SerialChooserRespond");
                 handler.RegisterJsFunction(SetChooserRequestHandler, "SetChooserRequestHandler");
-                Interlocked.CompareExchange(ref _mainFrameInstance, this, null);
+                Volatile.Write(ref _mainFrameInstance, this);
             }
         }
 

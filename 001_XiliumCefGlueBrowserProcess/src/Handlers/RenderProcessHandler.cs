@@ -1,8 +1,9 @@
 /*
  * Gives each frame its native bridges and routes browser messages to them. The main frame gets
- * the host bridge. A direct child of the main frame named "appId|..." is an app frame: it gets
- * the apps host bridge and reports itself with "AppFrameReady", and the browser answers with the
- * app's authorizations. Other frames get no bridge. A frame's bridge is disposed with its context.
+ * the host bridge (with the serial port bridge). A direct child of the main frame named
+ * "appId|..." is an app frame: it gets the apps host bridge and reports itself with
+ * "AppFrameReady", and the browser answers with the app's authorizations. Other frames get no
+ * bridge. A frame's bridge is disposed with its context.
  */
 using System.Collections.Concurrent;
 using Xilium.CefGlue.BrowserProcess.Bridges;
@@ -26,7 +27,7 @@ public class RenderProcessHandler : CefRenderProcessHandler
             // every bridge those create is in the build.
             if (frame.IsMain)
             {
-                bridges[frame.Identifier] = new HostBridge(frame, browser, Bridges.PathFormatter.Instance);
+                bridges[frame.Identifier] = new SerialHostBridge(frame, browser, Bridges.PathFormatter.Instance);
             }
             else if (frame.Parent is { IsMain: true } && (frame.Name ?? "").Contains('|'))
             {
@@ -64,5 +65,19 @@ public class RenderProcessHandler : CefRenderProcessHandler
         // Host messages come to the main frame, whose bridge also holds the pending
         // ExecuteInFrame calls their results answer.
         return bridge is HostBridge host && host.OnProcessMessageReceived(browser, frame, sourceProcess, message);
+    }
+
+    /// <summary>
+    /// The host bridge plus the serial port bridge (with the port chooser) that WinHostBridge hangs on
+    /// the main frame; it goes when WinHostBridge comes in.
+    /// </summary>
+    private sealed class SerialHostBridge(CefFrame frame, CefBrowser browser, IPathFormatter pathFormatter)
+        : HostBridge(frame, browser, pathFormatter)
+    {
+        protected override void InitializeBridges(CefFrame frame)
+        {
+            base.InitializeBridges(frame);
+            RegisterDisposable(new SerialPortBridge(frame, Frame.V8Context.GetGlobal().GetValue("braroNoNative"), frame.IsMain, false));
+        }
     }
 }

@@ -32,6 +32,9 @@ sealed class HostRun : IDisposable
 
 	public string Output => string.Join("\n", _lines);
 
+	/// <summary>The file the libcef stand-in reads a serial chooser request from.</summary>
+	public string SerialChooserRequest => Path.Combine(Root, "serial-chooser-request");
+
 	/// <summary>Start the program with no X display to open.</summary>
 	public bool NoDisplay;
 
@@ -42,6 +45,7 @@ sealed class HostRun : IDisposable
 		foreach (var arg in args)
 			psi.ArgumentList.Add(arg);
 		psi.Environment["XDG_DATA_HOME"] = Root;
+		psi.Environment["BRARONO_SERIAL_CHOOSER_REQUEST"] = SerialChooserRequest;
 		if (NoDisplay)
 			psi.Environment.Remove("DISPLAY");
 		var process = new Process { StartInfo = psi };
