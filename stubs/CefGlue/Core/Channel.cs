@@ -14,6 +14,7 @@
  *     console      {frame, text}               console.log and uncaught errors
  *     fetch        {id, url}                   a script src or iframe document is needed
  *     navigate     {frame, url}                frame.LoadUrl
+ *     popup        {frame, url, name}          window.open
  *     frameCreated {frame, name, parent?, url} / frameReleased {frame}
  * Message args are [type, value] pairs: ["s", text], ["i", int], ["b", bool], ["d", double], ["n", null].
  */
@@ -101,6 +102,7 @@ internal static class CefRendererClient
         renderer.ProcessMessageSent += (f, m) => Send(new() { ["kind"] = "msg", ["frame"] = f.Identifier, ["name"] = m.Name, ["args"] = CefChannel.Encode(m.Arguments) });
         renderer.ConsoleMessage += (f, text) => Send(new() { ["kind"] = "console", ["frame"] = f.Identifier, ["text"] = text });
         renderer.NavigationRequested += (f, url) => Send(new() { ["kind"] = "navigate", ["frame"] = f.Identifier, ["url"] = url });
+        renderer.PopupRequested += (f, url, name) => Send(new() { ["kind"] = "popup", ["frame"] = f.Identifier, ["url"] = url, ["name"] = name });
         renderer.FrameCreated += f => Send(new() { ["kind"] = "frameCreated", ["frame"] = f.Identifier, ["name"] = f.Name, ["parent"] = f.Parent?.Identifier, ["url"] = f.Url });
         renderer.FrameReleased += f => Send(new() { ["kind"] = "frameReleased", ["frame"] = f.Identifier });
         renderer.Fetch = url =>
@@ -163,6 +165,8 @@ public sealed partial class CefRenderHost : IDisposable
     public event Action<string, CefProcessMessage>? ProcessMessageReceived;
     public event Action<string, string>? ConsoleMessage;
     public event Action<string, string>? NavigationRequested;
+    /// <summary>window.open in a frame: frame, URL, target name.</summary>
+    public event Action<string, string, string>? PopupRequested;
     public event Action<CefRenderFrameInfo>? FrameCreated;
     public event Action<string>? FrameReleased;
     /// <summary>The helper ended; its exit code.</summary>
@@ -243,6 +247,9 @@ public sealed partial class CefRenderHost : IDisposable
                     break;
                 case "navigate":
                     NavigationRequested?.Invoke(frame, (string?)m["url"] ?? "");
+                    break;
+                case "popup":
+                    PopupRequested?.Invoke(frame, (string?)m["url"] ?? "", (string?)m["name"] ?? "");
                     break;
                 case "frameCreated":
                     var info = new CefRenderFrameInfo(frame, (string?)m["name"] ?? "", (string?)m["parent"], (string?)m["url"] ?? "");

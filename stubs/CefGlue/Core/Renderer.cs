@@ -33,6 +33,8 @@ public sealed partial class CefRenderer : IDisposable
     public event Action<CefFrame, CefProcessMessage>? ProcessMessageSent;
     public event Action<CefFrame, string>? ConsoleMessage;
     public event Action<CefFrame, string>? NavigationRequested;
+    /// <summary>window.open(url, name) in a frame: the URL resolved against the frame's.</summary>
+    public event Action<CefFrame, string, string>? PopupRequested;
     public event Action<CefFrame>? FrameCreated;
     public event Action<CefFrame>? FrameReleased;
 
@@ -210,6 +212,14 @@ public sealed partial class CefRenderer : IDisposable
             }));
         }
         engine.SetValue("console", console);
+        // window.open asks the browser for a popup; no window is opened here, so it returns null.
+        engine.SetValue("window", engine.Global);
+        engine.SetValue("open", new ClrFunction(engine, "open", (_, args) =>
+        {
+            string Arg(int i) => args.Length > i && !args[i].IsUndefined() ? TypeConverter.ToString(args[i]) : "";
+            PopupRequested?.Invoke(frame, Resolve(frame.Url, Arg(0)), Arg(1));
+            return JsValue.Null;
+        }));
     }
 
     private static string Resolve(string baseUrl, string src)

@@ -1,3 +1,5 @@
+using System.Runtime.InteropServices;
+
 namespace BraroNo.Tests.Host;
 
 /// <summary>The browser chrome around the page: the serial port chooser, keys, menus, popups, prefs, crashes.</summary>
@@ -24,5 +26,38 @@ public class ChromeTests
 			Assert.True(run.WaitForOutput($"serial chooser {n} chose port /dev/ttyS{n}", 30), run.Output);
 			Assert.Contains($"chooser {n} kiosk-app [{{\"usbVendorId\":1027}}]", run.Output);
 		}
+	}
+
+	[DllImport("libc", SetLastError = true)] private static extern int kill(int pid, int signal);
+
+	[Fact]
+	public void ChromePolicyAndARendererCrashRestartingTheProgram()
+	{
+		using var run = new HostRun();
+		var page = run.WritePage("chrome.html", "<html><head><title>Chrome</title></head><body><script>" +
+			"console.log('popup gave ' + window.open('popup.html', 'side'));" +
+			"braroNoNative.webRTC.SetUDPPortRange('10000-10100'); console.log('chrome loaded');</script></body></html>");
+		run.Start("--skip-healthcheck", "--force", "--starturl=file://" + page);
+		Assert.True(run.WaitForOutput("Expanding browser to 100%", 60), run.Output);
+		Assert.Contains($"[cef] popup file://{run.Root}/popup.html refused", run.Output);
+		Assert.Contains("popup gave null", run.Output);
+		Assert.Contains("[cef] preference webrtc.udp_port_range = \"10000-10100\"", run.Output);
+
+		// The window lies at 100,100: a right click on the page focuses it and asks for its menu.
+		Assert.True(run.WaitFor(() => { XInput.RightClick(400, 400); return run.Output.Contains("[cef] context menu"); }, 30), run.Output);
+		Assert.Contains("[cef] context menu: empty, none shown", run.Output);
+		foreach (var chord in new[] { "F12", "Control_L+equal", "Control_L+minus", "Control_L+minus", "F5" })
+			XInput.Press(chord);
+		Assert.True(run.WaitFor(() => run.Output.Split('\n').Count(l => l.Contains("chrome loaded")) == 2, 30), run.Output);
+		Assert.Contains("[cef] DevTools requested", run.Output);
+		Assert.Contains("Navigating to file://" + page, run.Output);
+		// Zoom keys a page took would show as a zoom level reset on the new load.
+		Assert.DoesNotContain("Page zoom level", run.Output);
+
+		// A renderer that crashes (a bad system call, as a sandboxed one gets) restarts the program.
+		var renderer = run.Alive().Single(pid => File.ReadAllText($"/proc/{pid}/cmdline").Contains("--type=renderer"));
+		Assert.Equal(0, kill(renderer, 31));
+		Assert.True(run.WaitForOutput("restart=1 previous=RenderProcessCrashed", 60), run.Output);
+		Assert.Contains("shutdown reason=RenderProcessCrashed", run.Output);
 	}
 }

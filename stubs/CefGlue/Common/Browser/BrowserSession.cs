@@ -250,6 +250,13 @@ internal sealed class BrowserSession : IDisposable
                     Navigate(frame, target.ToString());
                 }
             };
+            // The LifeSpanHandler may refuse a popup; one it lets through has no window to open here.
+            renderer.PopupRequested += (id, url, name) =>
+            {
+                if (Browser.GetFrameByIdentifier(id) is { } frame)
+                    CefUiThread.Post(() => Console.WriteLine("[cef] popup " + url
+                        + (_owner.OnBeforePopup(frame, url, name) ? " refused" : " allowed (no window opens in this stand-in)")));
+            };
             renderer.Terminated += code => OnTerminated(renderer, code);
             return _renderer = renderer;
         }
@@ -265,10 +272,12 @@ internal sealed class BrowserSession : IDisposable
             _renderer = null;
         }
         if (_disposed || exitCode == 0) return;
+        // As Chromium maps an end by signal (exit code 128 + signal): ABRT, BUS, FPE, ILL, SEGV, TRAP
+        // and SYS (a sandboxed renderer's bad system call) are crashes; INT, KILL and TERM kills.
         var status = exitCode switch
         {
-            134 or 139 or 132 or 135 or 136 => CefTerminationStatus.ProcessCrashed,
-            137 => CefTerminationStatus.ProcessWasKilled,
+            134 or 135 or 136 or 132 or 139 or 133 or 159 => CefTerminationStatus.ProcessCrashed,
+            130 or 137 or 143 => CefTerminationStatus.ProcessWasKilled,
             _ => CefTerminationStatus.AbnormalTermination,
         };
         CefUiThread.Post(() => _owner.RequestHandler?.CallOnRenderProcessTerminated(Browser, status, exitCode,

@@ -1,6 +1,8 @@
 // Stand-in for CEF's CefBrowserHost and CefRequestContext (browser side): audio mute, zoom,
-// preferences and content settings kept in memory.
+// preferences and content settings kept in memory; a change of mute or of a preference is printed.
 using System.Collections.Concurrent;
+using System.Globalization;
+using System.Text.Json;
 
 namespace Xilium.CefGlue;
 
@@ -21,7 +23,11 @@ public sealed class CefBrowserHost
 
     public CefRequestContext GetRequestContext() => CefRequestContext.GetGlobalContext();
 
-    public void SetAudioMuted(bool mute) => IsAudioMuted = mute;
+    public void SetAudioMuted(bool mute)
+    {
+        if (mute != IsAudioMuted) Console.WriteLine("[cef] audio " + (mute ? "muted" : "unmuted"));
+        IsAudioMuted = mute;
+    }
 
     public double GetZoomLevel() => Volatile.Read(ref _zoomLevel);
 
@@ -49,10 +55,24 @@ public sealed class CefRequestContext
             error = "Trying to modify an unregistered preference";
             return false;
         }
+        var text = value is null ? "default" : Describe(value.Data);
+        if (!_preferences.TryGetValue(name, out var old) ? value is not null : Describe(old.Data) != text)
+            Console.WriteLine($"[cef] preference {name} = {text}");
         if (value is null) _preferences.TryRemove(name, out _);
         else _preferences[name] = value;
         return true;
     }
+
+    private static string Describe(object data) => data switch
+    {
+        null => "null",
+        string s => JsonSerializer.Serialize(s),
+        bool b => b ? "true" : "false",
+        double d => d.ToString(CultureInfo.InvariantCulture),
+        CefListValue l => "[" + String.Join(", ", l.Items.Select(Describe)) + "]",
+        CefDictionaryValue d => "{" + String.Join(", ", d.Items.Select(kv => kv.Key + ": " + Describe(kv.Value))) + "}",
+        _ => Convert.ToString(data, CultureInfo.InvariantCulture),
+    };
 
     public CefContentSettingValue GetContentSetting(string requestingUrl, string topLevelUrl,
         CefContentSettingType contentType)
