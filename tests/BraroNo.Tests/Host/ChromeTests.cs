@@ -67,7 +67,7 @@ public class ChromeTests
 	}
 
 	[Fact]
-	public void AudioMessagesSetTheMuteAndTheirPreferences()
+	public async Task AudioMessagesSetTheMuteAndTheirPreferences()
 	{
 		// The program's browser view in this process; its renderer helper is this test program
 		// sending AudioBridge's messages over the stand-in's channel, as the bridge would.
@@ -83,8 +83,8 @@ public class ChromeTests
 		try
 		{
 			browser.CreateBrowser();
-			Assert.True(sent.Task.Wait(30_000));
-			Assert.True(sent.Task.Result.GetHost().IsAudioMuted);
+			var host = (await sent.Task.WaitAsync(TimeSpan.FromSeconds(30))).GetHost();
+			Assert.True(host.IsAudioMuted);
 			object? Pref(string name) => CefRequestContext.GetGlobalContext().GetPreference(name)?.Data;
 			Assert.Equal(true, Pref("brarono.audio_companion.room_microphone_zeroed"));
 			var filter = Assert.IsType<CefDictionaryValue>(Pref("brarono.audio_filter")).Items;

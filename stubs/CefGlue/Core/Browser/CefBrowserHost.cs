@@ -63,7 +63,7 @@ public sealed class CefRequestContext
         return true;
     }
 
-    private static string Describe(object data) => data switch
+    private static string Describe(object? data) => data switch
     {
         null => "null",
         string s => JsonSerializer.Serialize(s),
