@@ -1,0 +1,99 @@
+using System.Runtime.InteropServices;
+using Avalonia.Controls;
+using BraroNo.Avalonia;
+using Xilium.CefGlue;
+using Xilium.CefGlue.Avalonia;
+using Xilium.CefGlue.Common;
+
+namespace BraroNo.Tests.Host;
+
+/// <summary>The browser chrome around the page: the serial port chooser, keys, menus, popups, prefs, crashes.</summary>
+[Collection("braroNo program")]
+public class ChromeTests
+{
+	[Fact]
+	public void SerialChooserRequestReachesThePageHandlerAndItsAnswerCompletesItAlsoAfterReload()
+	{
+		using var run = new HostRun();
+		var page = run.WritePage("serial.html", "<html><head><title>Serial</title></head><body><script>" +
+			"var sp = braroNoNative.serialport, io = braroNoNative.io, n = io.FileExists('~/reloaded') ? 2 : 1;" +
+			"sp.SetChooserRequestHandler(function (r) {" +
+			"  console.log('chooser ' + r.requestId + ' ' + r.appId + ' ' + r.filtersJson);" +
+			"  sp.SerialChooserRespond(r.requestId, '/dev/ttyS' + n);" +
+			"  if (n == 1) { io.WriteFile('~/reloaded', '1'); braroNoNative.host.Reload(); }" +
+			"});" +
+			"console.log('chooser ready ' + n);</script></body></html>");
+		run.Start("--skip-healthcheck", "--force", "--starturl=file://" + page);
+		for (var n = 1; n <= 2; n++)
+		{
+			Assert.True(run.WaitForOutput("chooser ready " + n, 60), run.Output);
+			File.WriteAllText(run.SerialChooserRequest, "kiosk-app [{\"usbVendorId\":1027}]\n");
+			Assert.True(run.WaitForOutput($"serial chooser {n} chose port /dev/ttyS{n}", 30), run.Output);
+			Assert.Contains($"chooser {n} kiosk-app [{{\"usbVendorId\":1027}}]", run.Output);
+		}
+	}
+
+	[DllImport("libc", SetLastError = true)] private static extern int kill(int pid, int signal);
+
+	[Fact]
+	public void ChromePolicyAndARendererCrashRestartingTheProgram()
+	{
+		using var run = new HostRun();
+		var page = run.WritePage("chrome.html", "<html><head><title>Chrome</title></head><body><script>" +
+			"console.log('popup gave ' + window.open('popup.html', 'side'));" +
+			"braroNoNative.webRTC.SetUDPPortRange('10000-10100'); console.log('chrome loaded');</script></body></html>");
+		run.Start("--skip-healthcheck", "--force", "--starturl=file://" + page);
+		Assert.True(run.WaitForOutput("Expanding browser to 100%", 60), run.Output);
+		Assert.Contains($"[cef] popup file://{run.Root}/popup.html refused", run.Output);
+		Assert.Contains("popup gave null", run.Output);
+		Assert.Contains("[cef] preference webrtc.udp_port_range = \"10000-10100\"", run.Output);
+
+		// The window lies at 100,100: a right click on the page focuses it and asks for its menu.
+		Assert.True(run.WaitFor(() => { XInput.RightClick(400, 400); return run.Output.Contains("[cef] context menu"); }, 30), run.Output);
+		Assert.Contains("[cef] context menu: empty, none shown", run.Output);
+		foreach (var chord in new[] { "F12", "Control_L+equal", "Control_L+minus", "Control_L+minus", "F5" })
+			XInput.Press(chord);
+		Assert.True(run.WaitFor(() => run.Output.Split('\n').Count(l => l.Contains("chrome loaded")) == 2, 30), run.Output);
+		Assert.Contains("[cef] DevTools requested", run.Output);
+		Assert.Contains("Navigating to file://" + page, run.Output);
+		// Zoom keys a page took would show as a zoom level reset on the new load.
+		Assert.DoesNotContain("Page zoom level", run.Output);
+
+		// A renderer that crashes (a bad system call, as a sandboxed one gets) restarts the program.
+		var renderer = run.Alive().Single(pid => File.ReadAllText($"/proc/{pid}/cmdline").Contains("--type=renderer"));
+		Assert.Equal(0, kill(renderer, 31));
+		Assert.True(run.WaitForOutput("restart=1 previous=RenderProcessCrashed", 60), run.Output);
+		Assert.Contains("shutdown reason=RenderProcessCrashed", run.Output);
+	}
+
+	[Fact]
+	public async Task AudioMessagesSetTheMuteAndTheirPreferences()
+	{
+		// The program's browser view in this process; its renderer helper is this test program
+		// sending AudioBridge's messages over the stand-in's channel, as the bridge would.
+		var dir = Directory.CreateTempSubdirectory("audio-prefs").FullName;
+		var page = Path.Combine(dir, "page.html");
+		File.WriteAllText(page, "<html><head><title>Audio</title></head><body></body></html>");
+		BraroNoCefConfig.Initialize(["--skip-healthcheck", "--starturl=file://" + page], _ => []);
+		CefRuntimeLoader.Initialize(new CefSettings { BrowserSubprocessPath = typeof(Renderer.HelperProgram).Assembly.Location });
+		CefRuntimeLoader.CustomArgs["--audio-sender"] = "";
+		var browser = new BrowserView().FindControl<Panel>("browserPanel")!.Children.OfType<AvaloniaCefBrowser>().Single();
+		var sent = new TaskCompletionSource<CefBrowser>();
+		browser.RegisterProcessMessageHandler("AudioSent", (b, _, _, _) => sent.TrySetResult(b));
+		try
+		{
+			browser.CreateBrowser();
+			var host = (await sent.Task.WaitAsync(TimeSpan.FromSeconds(30))).GetHost();
+			Assert.True(host.IsAudioMuted);
+			object? Pref(string name) => CefRequestContext.GetGlobalContext().GetPreference(name)?.Data;
+			Assert.Equal(true, Pref("brarono.audio_companion.room_microphone_zeroed"));
+			var filter = Assert.IsType<CefDictionaryValue>(Pref("brarono.audio_filter")).Items;
+			Assert.Equal(new Dictionary<string, object?> { ["enabled"] = true, ["attenLimDb"] = 12.5, ["postFilterBeta"] = 0.25 }, filter);
+		}
+		finally
+		{
+			browser.Dispose();
+			Directory.Delete(dir, true);
+		}
+	}
+}
