@@ -16,11 +16,11 @@ public class ChromeTests
 	{
 		using var run = new HostRun();
 		var page = run.WritePage("serial.html", "<html><head><title>Serial</title></head><body><script>" +
-			"var sp = braroNoNative.serialport, io = braroNoNative.io, n = io.FileExists('~/reloaded') ? 2 : 1;" +
-			"sp.SetChooserRequestHandler(function (r) {" +
+			"var sp = braroNoNative.serialport, io = braroNoNative.io, n = io.FileExists('~/reloaded') ? Number(io.ReadFile('~/reloaded')) + 1 : 1;" +
+			"if (n < 3) sp.SetChooserRequestHandler(function (r) {" +
 			"  console.log('chooser ' + r.requestId + ' ' + r.appId + ' ' + r.filtersJson);" +
 			"  sp.SerialChooserRespond(r.requestId, '/dev/ttyS' + n);" +
-			"  if (n == 1) { io.WriteFile('~/reloaded', '1'); braroNoNative.host.Reload(); }" +
+			"  io.WriteFile('~/reloaded', String(n)); braroNoNative.host.Reload();" +
 			"});" +
 			"console.log('chooser ready ' + n);</script></body></html>");
 		run.Start("--skip-healthcheck", "--force", "--starturl=file://" + page);
@@ -31,6 +31,10 @@ public class ChromeTests
 			Assert.True(run.WaitForOutput($"serial chooser {n} chose port /dev/ttyS{n}", 30), run.Output);
 			Assert.Contains($"chooser {n} kiosk-app [{{\"usbVendorId\":1027}}]", run.Output);
 		}
+		// A page with no chooser handler: the request is cancelled, not left open.
+		Assert.True(run.WaitForOutput("chooser ready 3", 60), run.Output);
+		File.WriteAllText(run.SerialChooserRequest, "kiosk-app []\n");
+		Assert.True(run.WaitForOutput("serial chooser 3 cancelled", 30), run.Output);
 	}
 
 	[DllImport("libc", SetLastError = true)] private static extern int kill(int pid, int signal);
