@@ -104,33 +104,9 @@ sealed class HostRun : IDisposable
 	/// <summary>Writes app.asar with these files into the app data folder, and app.yml naming its SHA-512.</summary>
 	public void WriteDataAsar(params (string Name, string Text)[] files)
 	{
-		var bytes = PackAsar(files);
+		var bytes = Shared.AsarTests.Pack(files);
 		File.WriteAllBytes(Path.Combine(AppData, "app.asar"), bytes);
 		File.WriteAllText(Path.Combine(AppData, "app.yml"), $"version: 1.2.3\nsha512: {Convert.ToBase64String(SHA512.HashData(bytes))}\n");
-	}
-
-	public static byte[] PackAsar((string Name, string Text)[] files)
-	{
-		var body = new MemoryStream();
-		var entries = new Dictionary<string, object>();
-		foreach (var (name, text) in files)
-		{
-			var data = Encoding.UTF8.GetBytes(text);
-			entries[name] = new { size = data.Length, offset = body.Length.ToString() };
-			body.Write(data);
-		}
-		var json = JsonSerializer.SerializeToUtf8Bytes(new { files = entries });
-		var padded = (json.Length + 3) / 4 * 4;
-		var output = new MemoryStream();
-		var writer = new BinaryWriter(output);
-		writer.Write(4);
-		writer.Write(8 + padded);
-		writer.Write(4 + padded);
-		writer.Write(json.Length);
-		writer.Write(json);
-		writer.Write(new byte[padded - json.Length]);
-		writer.Write(body.ToArray());
-		return output.ToArray();
 	}
 
 	public void Dispose()
