@@ -27,11 +27,11 @@ public class RenderProcessHandler : CefRenderProcessHandler
             // every bridge those create is in the build.
             if (frame.IsMain)
             {
-                bridges[frame.Identifier] = new SerialHostBridge(frame, browser, Bridges.PathFormatter.Instance);
+                bridges[frame.Identifier] = new InterimHostBridge(frame, browser, Bridges.PathFormatter.Instance);
             }
             else if (frame.Parent is { IsMain: true } && (frame.Name ?? "").Contains('|'))
             {
-                bridges[frame.Identifier] = new AppsHostBridge(frame, context, Bridges.PathFormatter.Instance);
+                bridges[frame.Identifier] = new InterimAppsHostBridge(frame, context, Bridges.PathFormatter.Instance);
 
                 var ready = CefProcessMessage.Create("AppFrameReady");
                 ready.Arguments.SetString(0, frame.Name);
@@ -68,16 +68,33 @@ public class RenderProcessHandler : CefRenderProcessHandler
     }
 
     /// <summary>
-    /// The host bridge plus the serial port bridge (with the port chooser) that WinHostBridge hangs on
-    /// the main frame; it goes when WinHostBridge comes in.
+    /// The host bridge plus those bridges of WinHostBridge that are in the build, built as
+    /// WinHostBridge builds them; it goes when WinHostBridge comes in.
     /// </summary>
-    private sealed class SerialHostBridge(CefFrame frame, CefBrowser browser, IPathFormatter pathFormatter)
+    private sealed class InterimHostBridge(CefFrame frame, CefBrowser browser, IPathFormatter pathFormatter)
         : HostBridge(frame, browser, pathFormatter)
     {
         protected override void InitializeBridges(CefFrame frame)
         {
             base.InitializeBridges(frame);
-            RegisterDisposable(new SerialPortBridge(frame, Frame.V8Context.GetGlobal().GetValue("braroNoNative"), frame.IsMain, false));
+
+            var global = Frame.V8Context.GetGlobal().GetValue("braroNoNative");
+            RegisterDisposable(new SerialPortBridge(frame, global, frame.IsMain, false));
+        }
+    }
+
+    /// <summary>
+    /// The apps host bridge plus those bridges of WinAppsHostBridge that are in the build, built as
+    /// WinAppsHostBridge builds them; it goes when WinAppsHostBridge comes in.
+    /// </summary>
+    private sealed class InterimAppsHostBridge(CefFrame frame, CefV8Context context, IPathFormatter parentPathFormatter)
+        : AppsHostBridge(frame, context, parentPathFormatter)
+    {
+        protected override void InitializeBridges(CefFrame frame)
+        {
+            base.InitializeBridges(frame);
+
+            CefV8Value v8Bridge = V8Handler.Bridge;
         }
     }
 }

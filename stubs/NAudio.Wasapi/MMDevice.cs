@@ -1,0 +1,76 @@
+/*
+ * Stand-in for NAudio.CoreAudioApi's device enumerator and endpoints: each endpoint is one of the
+ * simulated media devices (Windows.Simulation.SimulatedMediaDevices); capture devices are
+ * DataFlow.Capture, render devices DataFlow.Render.
+ */
+using Windows.Simulation;
+
+namespace NAudio.CoreAudioApi;
+
+public enum DataFlow
+{
+    Render,
+    Capture,
+    All,
+}
+
+public enum Role
+{
+    Console,
+    Multimedia,
+    Communications,
+}
+
+[Flags]
+public enum DeviceState
+{
+    Active = 1,
+    Disabled = 2,
+    NotPresent = 4,
+    Unplugged = 8,
+    All = 15,
+}
+
+public class MMDevice : IDisposable
+{
+    internal MMDevice(SimulatedMediaDevice device) => Device = device;
+
+    internal SimulatedMediaDevice Device { get; }
+
+    public string ID => Device.EndpointId;
+
+    public string FriendlyName => Device.Name;
+
+    public DataFlow DataFlow => Device.Kind == MediaDeviceKind.AudioRender ? DataFlow.Render : DataFlow.Capture;
+
+    public DeviceState State => DeviceState.Active;
+
+    public void Dispose() { }
+}
+
+public class MMDeviceEnumerator : IDisposable
+{
+    public MMDevice GetDefaultAudioEndpoint(DataFlow dataFlow, Role role)
+        => Endpoints(dataFlow).FirstOrDefault(d => d.Device.IsDefault)
+           ?? throw new System.Runtime.InteropServices.COMException("Element not found.", unchecked((int)0x80070490));
+
+    public MMDevice GetDevice(string id)
+        => Endpoints(DataFlow.All).FirstOrDefault(d => d.ID == id)
+           ?? throw new System.Runtime.InteropServices.COMException("Element not found.", unchecked((int)0x80070490));
+
+    public IEnumerable<MMDevice> EnumerateAudioEndPoints(DataFlow dataFlow, DeviceState stateMask)
+        => stateMask.HasFlag(DeviceState.Active) ? Endpoints(dataFlow) : [];
+
+    private static List<MMDevice> Endpoints(DataFlow dataFlow)
+        => SimulatedMediaDevices.Load()
+            .Where(d => d.Kind switch
+            {
+                MediaDeviceKind.AudioCapture => dataFlow != DataFlow.Render,
+                MediaDeviceKind.AudioRender => dataFlow != DataFlow.Capture,
+                _ => false,
+            })
+            .Select(d => new MMDevice(d))
+            .ToList();
+
+    public void Dispose() { }
+}
