@@ -1,7 +1,8 @@
 /*
  * Stand-in for Windows.Devices.Enumeration: DeviceInformation lists and watches the devices that a
  * selector names. The media selectors (Windows.Media.Devices.MediaDevice) and device classes list
- * the simulated media devices (Windows.Simulation.SimulatedMediaDevices); a watcher raises Added for
+ * the simulated media devices (Windows.Simulation.SimulatedMediaDevices), BluetoothDevice's selector
+ * the paired devices of the simulated radio; a watcher raises Added for
  * each device, then EnumerationCompleted, then Added, Removed and Updated as the list changes.
  */
 using Windows.Foundation;
@@ -46,6 +47,8 @@ public sealed class DeviceInformation
     /// <summary>The devices a selector names now.</summary>
     internal static List<DeviceInformation> List(string selector)
     {
+        if (selector == Bluetooth.BluetoothDevice.PairedSelector)
+            return BluetoothRadio.PairedDevices().Select(d => new DeviceInformation(Bluetooth.BluetoothDevice.IdOf(d.Address), d.Name, false)).ToList();
         MediaDeviceKind? kind = selector switch
         {
             Media.Devices.MediaDevice.AudioCaptureSelector => MediaDeviceKind.AudioCapture,
