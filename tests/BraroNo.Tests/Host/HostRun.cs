@@ -35,16 +35,23 @@ sealed class HostRun : IDisposable
 	/// <summary>The file the libcef stand-in reads a serial chooser request from.</summary>
 	public string SerialChooserRequest => Path.Combine(Root, "serial-chooser-request");
 
+	/// <summary>The simulated media devices of the run ($BRARONO_MEDIA_DEVICES).</summary>
+	public string MediaDevices => Path.Combine(Root, "media-devices.json");
+
 	/// <summary>Start the program with no X display to open.</summary>
 	public bool NoDisplay;
+
+	/// <summary>The device ids the README's start passes (MachineBridge reads them, else the registry).</summary>
+	public string[] DeviceIds = ["--lv-deviceid=kiosk-1", "--lv-deviceid2=kiosk-2"];
 
 	public Process Start(params string[] args)
 	{
 		var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
 		psi.ArgumentList.Add(ProgramDll);
-		foreach (var arg in args)
+		foreach (var arg in args.Concat(DeviceIds))
 			psi.ArgumentList.Add(arg);
 		psi.Environment["XDG_DATA_HOME"] = Root;
+		psi.Environment["BRARONO_MEDIA_DEVICES"] = MediaDevices;
 		psi.Environment["BRARONO_SERIAL_CHOOSER_REQUEST"] = SerialChooserRequest;
 		if (NoDisplay)
 			psi.Environment.Remove("DISPLAY");

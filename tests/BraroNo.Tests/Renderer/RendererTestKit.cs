@@ -15,6 +15,10 @@ public sealed class AppData
 
     public AppData()
     {
+        // This process is the renderer helper here, whose command line carries the device ids the
+        // README's start passes on (MachineBridge reads them from the command line).
+        typeof(Environment).GetField("s_commandLineArgs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!
+            .SetValue(null, (string[])[.. Environment.GetCommandLineArgs(), "--lv-deviceid=kiosk-1", "--lv-deviceid2=kiosk-2"]);
         // Without --type this is the browser process: the start code runs and returns -1.
         Assert.Equal(-1, SubprocessEntry.Run(["--appdata-path=" + Path, "--starturl=" + StartUrl]));
     }

@@ -1,0 +1,71 @@
+using System.Net.NetworkInformation;
+using System.Text.Json;
+using Windows.Simulation;
+
+namespace BraroNo.Tests.Host;
+
+/// <summary>braroNoNative.machine from a page of the program started as the README starts it.</summary>
+[Collection("braroNo program")]
+public class MachineJobTests
+{
+	private const string Page = "<html><head><title>Machine</title></head><body><script>" + """
+		const m = braroNoNative.machine, log = s => console.log('machine ' + s);
+		log(`ids ${m.id1} ${m.id2} macs ${m.macs.join()} mode ${m.userMode} ${m.GetUserMode()} counter ${m.mediaDevicesChangedCounter}`);
+		try { m.GetRebootPending(); } catch (e) { log('reboot ' + e.message); }
+		m.GetPendingSecurityUpdates().then(r => log('updates ' + JSON.stringify(r)));
+		m.GetSecurityPosture().then(r => log('posture ' + JSON.stringify(r)));
+		m.onMediaDevicesChanged = () => log('changed ' + m.mediaDevicesChangedCounter);
+		setTimeout(() => log('hw ' + JSON.stringify(m.GetHardwareInfo())), 2500);
+		""" + "</script></body></html>";
+
+	private static JsonElement Json(HostRun run, string name)
+	{
+		var prefix = "[renderer] machine " + name + " ";
+		Assert.True(run.WaitForOutput(prefix, 60), run.Output);
+		return JsonDocument.Parse(run.Output.Split('\n').First(l => l.StartsWith(prefix))[prefix.Length..]).RootElement;
+	}
+
+	private static string Sections(JsonElement posture)
+		=> string.Join(" ", new[] { "os", "defender", "antivirusProducts", "firewall", "bitLocker" }
+			.Select(s => $"{s}:{posture.GetProperty(s).GetProperty("outcome")}:{posture.GetProperty(s).GetProperty("errorCode")}"));
+
+	[Fact]
+	public void MachineReportsThisMachineAndCountsMediaDeviceChanges()
+	{
+		using var run = new HostRun();
+		run.Start("--skip-healthcheck", "--starturl=file://" + run.WritePage("machine.html", Page));
+
+		// The ids come from --lv-deviceid(2); no Program Files folder here: every path is under "".
+		var macs = NetworkInterface.GetAllNetworkInterfaces().Select(n => n.GetPhysicalAddress().ToString()).Where(m => m != "");
+		Assert.True(run.WaitForOutput($"machine ids kiosk-1 kiosk-2 macs {string.Join(",", macs)} mode AllUsers AllUsers counter 0", 60), run.Output);
+
+		// Registry, COM and the Windows Update Agent are not here: each fails the way the code handles it.
+		Assert.True(run.WaitForOutput("machine reboot Object reference not set to an instance of an object.", 30), run.Output);
+		var updates = Json(run, "updates");
+		Assert.Equal("failed 0x80131539 False 0", $"{updates.GetProperty("outcome")} {updates.GetProperty("errorCode")} {updates.GetProperty("rebootRequired")} {updates.GetProperty("updates").GetArrayLength()}");
+		// Defender and Security Center namespaces have no counterpart: WMI's "Invalid namespace".
+		Assert.Equal("os:failed:0x80004003 defender:unsupported:0x8004100E antivirusProducts:unsupported:0x8004100E firewall:failed:0x80131539 bitLocker:failed:0x80131539",
+			Sections(Json(run, "posture")));
+		Assert.Contains("[SecurityPosture] DefenderPosture read failed: 0x8004100E Invalid namespace", run.Output);
+
+		// Hardware from WMI: the network interfaces, /proc/meminfo and /proc/stat of this machine.
+		var hw = Json(run, "hw");
+		var nics = NetworkInterface.GetAllNetworkInterfaces().Where(n => n.GetPhysicalAddress().GetAddressBytes().Any(b => b != 0))
+			.Select(n => $"{string.Join(":", n.GetPhysicalAddress().GetAddressBytes().Select(b => b.ToString("X2")))} {n.Name} "
+				+ string.Join(",", n.GetIPProperties().UnicastAddresses.Select(a => a.Address.ToString().Split('%')[0])));
+		Assert.Equal(nics.Order(), hw.GetProperty("NetworkInterfaces").EnumerateArray()
+			.Select(n => $"{n.GetProperty("MacAddress")} {n.GetProperty("NetConnectionId")} {string.Join(",", n.GetProperty("IPAddresses").EnumerateArray())}").Order());
+		var available = File.ReadLines("/proc/meminfo").First(l => l.StartsWith("MemAvailable:")).Split(' ', StringSplitOptions.RemoveEmptyEntries)[1];
+		Assert.InRange(hw.GetProperty("MemoryAvailable").GetDouble(), double.Parse(available) / 1024 - 2048, double.Parse(available) / 1024 + 2048);
+		Assert.InRange(hw.GetProperty("CPUUsage").GetDouble(), 0, 100);
+
+		// A headset plugged in, then unplugged while the default mic is renamed (an update, not counted).
+		var headset = new SimulatedMediaDevice { EndpointId = "{0.0.1.00000000}.{5a1c0009-0000-4000-8000-000000000009}", Name = "USB Headset", Kind = MediaDeviceKind.AudioCapture };
+		File.WriteAllText(run.MediaDevices, JsonSerializer.Serialize(SimulatedMediaDevices.Defaults.Append(headset)));
+		Assert.True(run.WaitForOutput("machine changed 1", 30), run.Output);
+		File.WriteAllText(run.MediaDevices, JsonSerializer.Serialize(SimulatedMediaDevices.Defaults.Select(d => d.Kind == MediaDeviceKind.AudioCapture ? d with { Name = "Desk Mic" } : d)));
+		Assert.True(run.WaitForOutput("machine changed 2", 30), run.Output);
+		Thread.Sleep(2000);
+		Assert.DoesNotContain("machine changed 3", run.Output);
+	}
+}
