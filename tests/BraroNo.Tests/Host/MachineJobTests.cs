@@ -68,4 +68,15 @@ public class MachineJobTests
 		Thread.Sleep(2000);
 		Assert.DoesNotContain("machine changed 3", run.Output);
 	}
+
+	[Fact]
+	public void WithoutDeviceIdsTheRegistryReadFailsAndTheMainFrameKeepsOnlyTheHostBridges()
+	{
+		using var run = new HostRun { DeviceIds = [] };
+		run.Start("--skip-healthcheck", "--starturl=file://" + run.WritePage("ids.html", "<html><head><title>Ids</title></head><body><script>" +
+			"console.log('bridges ' + Object.keys(braroNoNative).join() + ' machine ' + Object.keys(braroNoNative.machine).join() + '.');</script></body></html>"));
+		// The machine object is made before the constructor fails; the bridges after it never are.
+		Assert.True(run.WaitForOutput("[renderer] bridges host,io,logs,webRTC,machine machine .", 60), run.Output);
+		Assert.Contains("OnContextCreated failed: System.PlatformNotSupportedException: Registry is not supported on this platform.", run.Output);
+	}
 }
