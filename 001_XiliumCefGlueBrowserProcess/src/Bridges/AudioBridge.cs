@@ -58,8 +58,9 @@ public class AudioBridge : BaseBridge
 		handler.RegisterJsFunction(SetRoomMicrophoneZeroed, "SetRoomMicrophoneZeroed");
 		handler.RegisterJsFunction(SetGlobalAudioFilter, "SetGlobalAudioFilter");
 
-		// Starts at 0 and is read-only and undeletable, so page script cannot reset or remove it.
-		bridge.SetValue("volumeChangedCounter", CefV8Value.CreateInt(0), CefV8PropertyAttribute.ReadOnly | CefV8PropertyAttribute.DontDelete);
+		// Starts at 0 and is read-only, so page script cannot reset it. It stays deletable: V8 lets
+		// nobody, this bridge included, change the value of a read-only undeletable property.
+		bridge.SetValue("volumeChangedCounter", CefV8Value.CreateInt(0), CefV8PropertyAttribute.ReadOnly);
 
 		// Without a manager at construction, no handler is subscribed and the counter never
 		// changes for this bridge.
@@ -359,7 +360,7 @@ public class AudioBridge : BaseBridge
 			// The counter is bumped on every change, so the page can detect updates by polling
 			// even when level and mute are unchanged.
 			var newValue = Interlocked.Increment(ref _volumeChangedCounter);
-			bridge.SetValue("volumeChangedCounter", CefV8Value.CreateInt(newValue), CefV8PropertyAttribute.ReadOnly | CefV8PropertyAttribute.DontDelete);
+			bridge.SetValue("volumeChangedCounter", CefV8Value.CreateInt(newValue), CefV8PropertyAttribute.ReadOnly);
 			bridge.SetValue("volumeLevel", CefV8Value.CreateDouble(info.Level), CefV8PropertyAttribute.None);
 			bridge.SetValue("volumeMuted", CefV8Value.CreateBool(info.IsMuted), CefV8PropertyAttribute.None);
 			if (info.DefaultDeviceId != null)

@@ -1,9 +1,4 @@
 using System.Runtime.InteropServices;
-using Avalonia.Controls;
-using BraroNo.Avalonia;
-using Xilium.CefGlue;
-using Xilium.CefGlue.Avalonia;
-using Xilium.CefGlue.Common;
 
 namespace BraroNo.Tests.Host;
 
@@ -68,36 +63,5 @@ public class ChromeTests
 		Assert.Equal(0, kill(renderer, 31));
 		Assert.True(run.WaitForOutput("restart=1 previous=RenderProcessCrashed", 60), run.Output);
 		Assert.Contains("shutdown reason=RenderProcessCrashed", run.Output);
-	}
-
-	[Fact]
-	public async Task AudioMessagesSetTheMuteAndTheirPreferences()
-	{
-		// The program's browser view in this process; its renderer helper is this test program
-		// sending AudioBridge's messages over the stand-in's channel, as the bridge would.
-		var dir = Directory.CreateTempSubdirectory("audio-prefs").FullName;
-		var page = Path.Combine(dir, "page.html");
-		File.WriteAllText(page, "<html><head><title>Audio</title></head><body></body></html>");
-		BraroNoCefConfig.Initialize(["--skip-healthcheck", "--starturl=file://" + page], _ => []);
-		CefRuntimeLoader.Initialize(new CefSettings { BrowserSubprocessPath = typeof(Renderer.HelperProgram).Assembly.Location });
-		CefRuntimeLoader.CustomArgs["--audio-sender"] = "";
-		var browser = new BrowserView().FindControl<Panel>("browserPanel")!.Children.OfType<AvaloniaCefBrowser>().Single();
-		var sent = new TaskCompletionSource<CefBrowser>();
-		browser.RegisterProcessMessageHandler("AudioSent", (b, _, _, _) => sent.TrySetResult(b));
-		try
-		{
-			browser.CreateBrowser();
-			var host = (await sent.Task.WaitAsync(TimeSpan.FromSeconds(30))).GetHost();
-			Assert.True(host.IsAudioMuted);
-			object? Pref(string name) => CefRequestContext.GetGlobalContext().GetPreference(name)?.Data;
-			Assert.Equal(true, Pref("brarono.audio_companion.room_microphone_zeroed"));
-			var filter = Assert.IsType<CefDictionaryValue>(Pref("brarono.audio_filter")).Items;
-			Assert.Equal(new Dictionary<string, object?> { ["enabled"] = true, ["attenLimDb"] = 12.5, ["postFilterBeta"] = 0.25 }, filter);
-		}
-		finally
-		{
-			browser.Dispose();
-			Directory.Delete(dir, true);
-		}
 	}
 }

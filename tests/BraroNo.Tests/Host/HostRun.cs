@@ -38,6 +38,12 @@ sealed class HostRun : IDisposable
 	/// <summary>Start the program with no X display to open.</summary>
 	public bool NoDisplay;
 
+	/// <summary>More environment for the program (e.g. the stand-ins' state files).</summary>
+	public readonly Dictionary<string, string> Env = new();
+
+	/// <summary>Start the program in its own folder, as a shortcut to it does.</summary>
+	public bool InProgramFolder;
+
 	public Process Start(params string[] args)
 	{
 		var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
@@ -48,6 +54,10 @@ sealed class HostRun : IDisposable
 		psi.Environment["BRARONO_SERIAL_CHOOSER_REQUEST"] = SerialChooserRequest;
 		if (NoDisplay)
 			psi.Environment.Remove("DISPLAY");
+		foreach (var (name, value) in Env)
+			psi.Environment[name] = value;
+		if (InProgramFolder)
+			psi.WorkingDirectory = Path.GetDirectoryName(ProgramDll)!;
 		var process = new Process { StartInfo = psi };
 		process.OutputDataReceived += (_, e) => { if (e.Data != null) _lines.Enqueue(e.Data); };
 		process.ErrorDataReceived += (_, e) => { if (e.Data != null) _lines.Enqueue(e.Data); };
