@@ -80,6 +80,9 @@ public class RenderProcessHandler : CefRenderProcessHandler
 
             var global = Frame.V8Context.GetGlobal().GetValue("braroNoNative");
             RegisterDisposable(new SerialPortBridge(frame, global, frame.IsMain, false));
+            RegisterDisposable(new SpeechBridge(frame, global));
+            RegisterDisposable(new SpeechToTextBridge(frame, global));
+            RegisterDisposable(new TextToSpeechBridge(frame, global));
         }
     }
 
