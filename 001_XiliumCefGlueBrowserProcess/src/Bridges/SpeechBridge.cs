@@ -297,7 +297,7 @@ public class SpeechBridge : BaseBridge
 
                             value.SetValue("errorCode", CefV8Value.CreateString(e.ErrorCode.ToString()), CefV8PropertyAttribute.None);
                             value.SetValue("errorDetails", CefV8Value.CreateString(e.ErrorDetails), CefV8PropertyAttribute.None);
-                            value.SetValue("offset", CefV8Value.CreateUInt((uint)e.Offset), CefV8PropertyAttribute.None);
+                            value.SetValue("offset", CefV8Value.CreateDouble(e.Offset), CefV8PropertyAttribute.None);
                             value.SetValue("reason", CefV8Value.CreateString(e.Reason.ToString()), CefV8PropertyAttribute.None);
                             value.SetValue("sessionId", CefV8Value.CreateString(e.SessionId), CefV8PropertyAttribute.None);
                             value.SetValue("text", e.Result?.Text != null ? CefV8Value.CreateString(e.Result.Text) : CefV8Value.CreateNull(), CefV8PropertyAttribute.None);
@@ -334,7 +334,7 @@ public class SpeechBridge : BaseBridge
                             var value = CefV8Value.CreateObject(null);
 
                             value.SetValue("detectedLanguageId", CefV8Value.CreateString(lidResult), CefV8PropertyAttribute.None);
-                            value.SetValue("offsetInTicks", CefV8Value.CreateUInt((uint)e.Result.OffsetInTicks), CefV8PropertyAttribute.None);
+                            value.SetValue("offsetInTicks", CefV8Value.CreateDouble(e.Result.OffsetInTicks), CefV8PropertyAttribute.None);
                             value.SetValue("duration", CefV8Value.CreateDouble(e.Result.Duration.TotalSeconds), CefV8PropertyAttribute.None);
                             value.SetValue("sessionId", CefV8Value.CreateString(e.SessionId), CefV8PropertyAttribute.None);
                             value.SetValue("resultId", CefV8Value.CreateString(e.Result.ResultId), CefV8PropertyAttribute.None);
@@ -361,7 +361,7 @@ public class SpeechBridge : BaseBridge
                                 var value = CefV8Value.CreateObject(null);
 
                                 value.SetValue("detectedLanguageId", CefV8Value.CreateString(lidResult), CefV8PropertyAttribute.None);
-                                value.SetValue("offsetInTicks", CefV8Value.CreateUInt((uint)e.Result.OffsetInTicks), CefV8PropertyAttribute.None);
+                                value.SetValue("offsetInTicks", CefV8Value.CreateDouble(e.Result.OffsetInTicks), CefV8PropertyAttribute.None);
                                 value.SetValue("duration", CefV8Value.CreateDouble(e.Result.Duration.TotalSeconds), CefV8PropertyAttribute.None);
                                 value.SetValue("sessionId", CefV8Value.CreateString(e.SessionId), CefV8PropertyAttribute.None);
                                 value.SetValue("resultId", CefV8Value.CreateString(e.Result.ResultId), CefV8PropertyAttribute.None);
@@ -380,7 +380,7 @@ public class SpeechBridge : BaseBridge
                             var value = CefV8Value.CreateObject(null);
                             value.SetValue("eventType", CefV8Value.CreateString("SpeechStartDetected"), CefV8PropertyAttribute.None);
                             value.SetValue("sessionId", CefV8Value.CreateString(e.SessionId), CefV8PropertyAttribute.None);
-                            value.SetValue("offsetInTicks", CefV8Value.CreateUInt((uint)e.Offset), CefV8PropertyAttribute.None);
+                            value.SetValue("offsetInTicks", CefV8Value.CreateDouble(e.Offset), CefV8PropertyAttribute.None);
                             return value;
                         }, onSpeechStartDetected);
                     };
@@ -393,7 +393,7 @@ public class SpeechBridge : BaseBridge
                             var value = CefV8Value.CreateObject(null);
                             value.SetValue("eventType", CefV8Value.CreateString("SpeechEndDetected"), CefV8PropertyAttribute.None);
                             value.SetValue("sessionId", CefV8Value.CreateString(e.SessionId), CefV8PropertyAttribute.None);
-                            value.SetValue("offsetInTicks", CefV8Value.CreateUInt((uint)e.Offset), CefV8PropertyAttribute.None);
+                            value.SetValue("offsetInTicks", CefV8Value.CreateDouble(e.Offset), CefV8PropertyAttribute.None);
                             return value;
                         }, onSpeechEndDetected);
                     };

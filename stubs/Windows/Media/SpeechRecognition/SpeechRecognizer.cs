@@ -121,7 +121,7 @@ public sealed class SpeechRecognizer : IDisposable
     {
         var stopped = Interlocked.Exchange(ref listening, new CancellationTokenSource());
         stopped.Cancel();
-        return AsyncInfo.Run(() => Task.CompletedTask);
+        return new AsyncAction(Task.CompletedTask);
     }
 
     public void Dispose() => listening.Cancel();
