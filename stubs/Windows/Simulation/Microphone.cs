@@ -22,7 +22,7 @@ public sealed record Utterance(string Text, TimeSpan Offset, TimeSpan Duration)
 public static class SimulatedMicrophone
 {
     private static readonly object Gate = new();
-    private static readonly Dictionary<string, (int Lines, TimeSpan End)> Heard = new();
+    private static readonly Dictionary<string, (string Text, TimeSpan End)> Heard = new();
 
     /// <summary>The transcript of the default capture device now; null when it hears silence.</summary>
     public static string? DefaultTranscript()
@@ -41,11 +41,11 @@ public static class SimulatedMicrophone
 
     private static Utterance? TryHear(string transcript)
     {
-        string[] lines;
+        string text;
         try
         {
             using var reader = new StreamReader(new FileStream(transcript, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
-            lines = reader.ReadToEnd().Split('\n');
+            text = reader.ReadToEnd();
         }
         catch (IOException)
         {
@@ -53,21 +53,23 @@ public static class SimulatedMicrophone
         }
         lock (Gate)
         {
-            var (heard, end) = Heard.GetValueOrDefault(transcript);
-            // The last line counts once it is ended, so a line being written is not heard half.
-            for (; heard < lines.Length - 1; heard++)
+            var (heard, end) = Heard.GetValueOrDefault(transcript, ("", TimeSpan.Zero));
+            // A transcript written anew is heard from its start.
+            if (!text.StartsWith(heard, StringComparison.Ordinal))
+                (heard, end) = ("", TimeSpan.Zero);
+            Utterance? utterance = null;
+            for (int newline; utterance == null && (newline = text.IndexOf('\n', heard.Length)) >= 0; heard = text[..(newline + 1)])
             {
-                var match = Regex.Match(lines[heard].Trim(), @"^(?:\[(\d+(?:\.\d+)?)\])?\s*(.*)$");
-                var text = match.Groups[2].Value;
-                if (text.Length == 0)
+                var match = Regex.Match(text[heard.Length..newline].Trim(), @"^(?:\[(\d+(?:\.\d+)?)\])?\s*(.*)$");
+                var words = match.Groups[2].Value;
+                if (words.Length == 0)
                     continue;
                 var offset = match.Groups[1].Success ? TimeSpan.FromSeconds(double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture)) : end;
-                var utterance = new Utterance(text, offset, Utterance.WordTime * text.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length);
-                Heard[transcript] = (heard + 1, offset + utterance.Duration);
-                return utterance;
+                utterance = new Utterance(words, offset, Utterance.WordTime * words.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length);
+                end = offset + utterance.Duration;
             }
             Heard[transcript] = (heard, end);
-            return null;
+            return utterance;
         }
     }
 }
