@@ -16,28 +16,25 @@ namespace Microsoft.CognitiveServices.Speech;
 
 public enum PropertyId
 {
-    SpeechServiceConnection_EndSilenceTimeoutMs = 3201,
-    SpeechServiceConnection_AutoDetectSourceLanguageResult = 3301,
+    SpeechServiceConnection_EndSilenceTimeoutMs,
+    SpeechServiceConnection_AutoDetectSourceLanguageResult,
 }
 
 public enum ResultReason
 {
-    NoMatch = 0,
-    Canceled = 1,
-    TranslatingSpeech = 6,
-    TranslatedSpeech = 7,
+    Canceled,
+    TranslatingSpeech,
+    TranslatedSpeech,
 }
 
 public enum CancellationReason
 {
-    Error = 1,
-    EndOfStream = 2,
+    Error,
 }
 
 public enum CancellationErrorCode
 {
-    NoError = 0,
-    ConnectionFailure = 4,
+    ConnectionFailure,
 }
 
 /// <summary>Named string properties; a property never set reads as empty.</summary>
@@ -186,8 +183,9 @@ public abstract class Recognizer : IDisposable
         {
             await current.Loop;
         }
-        catch (OperationCanceledException)
+        catch (Exception)
         {
+            // the session is over either way
         }
         SessionStopped?.Invoke(this, new SessionEventArgs(current.Id));
     }
@@ -213,8 +211,9 @@ public abstract class Recognizer : IDisposable
                 SpeechEndDetected?.Invoke(this, new RecognitionEventArgs(current.Id, (ulong)(utterance.Offset + utterance.Duration).Ticks));
             }
         }
-        catch (OperationCanceledException)
+        catch (Exception) when (current.Stop.IsCancellationRequested)
         {
+            // stopped
         }
     }
 

@@ -16,17 +16,15 @@ namespace Windows.Media.SpeechRecognition;
 
 public enum SpeechRecognitionConfidence
 {
-    High = 0,
-    Medium = 1,
-    Low = 2,
-    Rejected = 3,
+    High,
+    Rejected,
 }
 
 public enum SpeechRecognitionResultStatus
 {
-    Success = 0,
-    UserCanceled = 6,
-    TimeoutExceeded = 8,
+    Success,
+    UserCanceled,
+    TimeoutExceeded,
 }
 
 public interface ISpeechRecognitionConstraint

@@ -12,8 +12,8 @@ namespace Windows.Media.SpeechSynthesis;
 
 public enum SpeechAppendedSilence
 {
-    Default = 0,
-    Min = 1,
+    Default,
+    Min,
 }
 
 public sealed class VoiceInformation

@@ -8,9 +8,7 @@ namespace Windows.Storage.Streams;
 
 public enum InputStreamOptions
 {
-    None = 0,
-    Partial = 1,
-    ReadAhead = 2,
+    None,
 }
 
 public interface IInputStream
