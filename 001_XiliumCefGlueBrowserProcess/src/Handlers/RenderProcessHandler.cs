@@ -82,6 +82,9 @@ public class RenderProcessHandler : CefRenderProcessHandler
             RegisterDisposable(new MachineBridge(frame, global, PathFormatter));
             RegisterDisposable(new AudioBridge(frame, PathFormatter, global));
             RegisterDisposable(new SerialPortBridge(frame, global, frame.IsMain, false));
+            RegisterDisposable(new SpeechBridge(frame, global));
+            RegisterDisposable(new SpeechToTextBridge(frame, global));
+            RegisterDisposable(new TextToSpeechBridge(frame, global));
         }
     }
 
