@@ -8,6 +8,7 @@ using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Storage.Streams;
 using WinRTStorage = Windows.Storage.Streams.DataWriter;
+using Buffer = System.Buffer;
 
 namespace Xilium.CefGlue.BrowserProcess.Bridges;
 

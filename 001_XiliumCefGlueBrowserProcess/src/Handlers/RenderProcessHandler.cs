@@ -79,6 +79,8 @@ public class RenderProcessHandler : CefRenderProcessHandler
             base.InitializeBridges(frame);
 
             var global = Frame.V8Context.GetGlobal().GetValue("braroNoNative");
+            RegisterDisposable(new BluetoothBridge(frame, global));
+            RegisterDisposable(new BluetoothDiscoveryBridge(frame, global));
             RegisterDisposable(new SerialPortBridge(frame, global, frame.IsMain, false));
         }
     }
@@ -95,6 +97,7 @@ public class RenderProcessHandler : CefRenderProcessHandler
             base.InitializeBridges(frame);
 
             CefV8Value v8Bridge = V8Handler.Bridge;
+            RegisterDisposable(new BluetoothBridge(frame, v8Bridge));
         }
     }
 }
