@@ -201,6 +201,7 @@ public class BluetoothBridge : BaseBridge
 
                 var buffer = CefV8Value.CreateArrayBufferWithCopy(pointer, (ulong)bufferLength);
                 bufferCallback.ExecuteFunction(null, new CefV8Value[] { buffer });
+                Marshal.Copy(buffer.GetArrayBufferData(), bytes, 0, bufferLength);
 
                 // The buffer is neutered after the callback, so a reference the page keeps cannot
                 // be used later.
@@ -233,7 +234,7 @@ public class BluetoothBridge : BaseBridge
                 {
                     throw new Exception("No characteristic found with this id");
                 }
-                await gc.WriteValueAsync(bytes.AsBuffer());
+                (await gc.WriteValueAsync(bytes.AsBuffer())).EnsureSuccess();
                 return () =>
                 {
                     var obj = CefV8Value.CreateObject();
@@ -321,10 +322,9 @@ public class BluetoothBridge : BaseBridge
 
     public CefV8Value StartReadEventsFromCharacteristic(CefV8Value obj, CefV8Value[] arguments)
     {
-        if (arguments.Length >= 2)
+        if (arguments.Length >= 1)
         {
             CefV8Value first = arguments[0];
-            var second = arguments[1];
 
             if (
                 !Guid.TryParse(first.GetStringProperty("requestId").GetValueOrFail("requestId is missing"), out var requestId)
@@ -420,7 +420,7 @@ public class BluetoothBridge : BaseBridge
 
                 if (!btState.EventHandlers.TryGetValue(handlerId, out handler))
                 {
-                    throw new Exception("No characteristic found with this id");
+                    throw new Exception("No event handler found with this handlerId");
                 }
                 btState.EventHandlers.Remove(handlerId);
             }
