@@ -13,10 +13,6 @@ namespace Windows.Devices.Bluetooth;
 public enum BluetoothError
 {
     Success,
-    RadioNotAvailable,
-    ResourceInUse,
-    DeviceNotConnected,
-    OtherError,
 }
 
 public sealed class BluetoothDeviceId
@@ -45,29 +41,21 @@ public sealed class BluetoothAdapter
 
 public sealed class BluetoothLEDevice : IDisposable
 {
-    private BluetoothLEDevice(ulong address, string? name)
-    {
-        BluetoothAddress = address;
-        Name = name ?? "";
-    }
+    private BluetoothLEDevice(ulong address) => BluetoothAddress = address;
 
-    public ulong BluetoothAddress { get; }
-
-    public string Name { get; }
+    internal ulong BluetoothAddress { get; }
 
     /// <summary>The device on air at this address, or null as the real API answers when none is in reach.</summary>
     public static IAsyncOperation<BluetoothLEDevice?> FromBluetoothAddressAsync(ulong bluetoothAddress)
-        => AsyncInfo.FromResult(BluetoothLERadio.Find(bluetoothAddress) is { } device ? new BluetoothLEDevice(bluetoothAddress, device.Name) : null);
+        => AsyncInfo.FromResult(BluetoothLERadio.Find(bluetoothAddress) != null ? new BluetoothLEDevice(bluetoothAddress) : null);
 
     /// <summary>Connects and lists the device's services with this UUID.</summary>
     public IAsyncOperation<GattDeviceServicesResult> GetGattServicesForUuidAsync(Guid serviceUuid)
     {
         var device = BluetoothLERadio.Find(BluetoothAddress);
         var session = new GattSession(BluetoothAddress);
-        return AsyncInfo.FromResult(device == null
-            ? new GattDeviceServicesResult(GattCommunicationStatus.Unreachable, [])
-            : new GattDeviceServicesResult(GattCommunicationStatus.Success,
-                device.Services.Where(s => s.Uuid == serviceUuid).Select(s => new GattDeviceService(this, session, s)).ToList()));
+        return AsyncInfo.FromResult(new GattDeviceServicesResult(
+            device?.Services.Where(s => s.Uuid == serviceUuid).Select(s => new GattDeviceService(this, session, s)).ToList() ?? []));
     }
 
     public void Dispose() { }

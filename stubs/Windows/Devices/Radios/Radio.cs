@@ -5,19 +5,12 @@ namespace Windows.Devices.Radios;
 
 public enum RadioState
 {
-    Unknown,
     On,
-    Off,
-    Disabled,
 }
 
 public enum RadioKind
 {
-    Other,
-    WiFi,
-    MobileBroadband,
     Bluetooth,
-    FM,
 }
 
 public sealed class Radio

@@ -43,15 +43,9 @@ public enum BluetoothLEScanningMode
 
 public sealed class BluetoothLEAdvertisementReceivedEventArgs
 {
-    internal BluetoothLEAdvertisementReceivedEventArgs(ulong address, BluetoothLEAdvertisement advertisement)
-    {
-        BluetoothAddress = address;
-        Advertisement = advertisement;
-    }
+    internal BluetoothLEAdvertisementReceivedEventArgs(ulong address) => BluetoothAddress = address;
 
     public ulong BluetoothAddress { get; }
-
-    public BluetoothLEAdvertisement Advertisement { get; }
 }
 
 public sealed class BluetoothLEAdvertisementWatcher
@@ -79,15 +73,8 @@ public sealed class BluetoothLEAdvertisementWatcher
         {
             foreach (var record in device.Advertisements)
             {
-                if (!wanted.ServiceUuids.All(record.ServiceUuids.Contains))
-                    continue;
-                var advertisement = new BluetoothLEAdvertisement();
-                foreach (var uuid in record.ServiceUuids)
-                    advertisement.ServiceUuids.Add(uuid);
-                foreach (var data in record.ManufacturerData)
-                    advertisement.ManufacturerData.Add(new BluetoothLEManufacturerData(data.CompanyId, data.Data.AsBuffer()));
-                if (scan != null)
-                    Received?.Invoke(this, new BluetoothLEAdvertisementReceivedEventArgs(address, advertisement));
+                if (scan != null && wanted.ServiceUuids.All(record.ServiceUuids.Contains))
+                    Received?.Invoke(this, new BluetoothLEAdvertisementReceivedEventArgs(address));
             }
         }
     }
@@ -98,9 +85,7 @@ public enum BluetoothLEAdvertisementPublisherStatus
     Created,
     Waiting,
     Started,
-    Stopping,
     Stopped,
-    Aborted,
 }
 
 public sealed class BluetoothLEAdvertisementPublisherStatusChangedEventArgs

@@ -15,7 +15,6 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile;
 [Flags]
 public enum GattCharacteristicProperties : uint
 {
-    None = 0,
     Read = 2,
     WriteWithoutResponse = 4,
     Write = 8,
@@ -28,7 +27,6 @@ public enum GattCommunicationStatus
     Success,
     Unreachable,
     ProtocolError,
-    AccessDenied,
 }
 
 public enum GattSharingMode
@@ -43,10 +41,7 @@ public enum GattOpenStatus
 {
     Unspecified,
     Success,
-    AlreadyOpened,
     NotFound,
-    SharingViolation,
-    AccessDenied,
 }
 
 public enum GattClientCharacteristicConfigurationDescriptorValue
@@ -68,13 +63,7 @@ public sealed class GattSession : IDisposable
 
 public sealed class GattDeviceServicesResult
 {
-    internal GattDeviceServicesResult(GattCommunicationStatus status, IReadOnlyList<GattDeviceService> services)
-    {
-        Status = status;
-        Services = services;
-    }
-
-    public GattCommunicationStatus Status { get; }
+    internal GattDeviceServicesResult(IReadOnlyList<GattDeviceService> services) => Services = services;
 
     public IReadOnlyList<GattDeviceService> Services { get; }
 }
@@ -83,22 +72,14 @@ public sealed class GattCharacteristicsResult
 {
     internal GattCharacteristicsResult(IReadOnlyList<GattCharacteristic> characteristics) => Characteristics = characteristics;
 
-    public GattCommunicationStatus Status => GattCommunicationStatus.Success;
-
     public IReadOnlyList<GattCharacteristic> Characteristics { get; }
 }
 
 public sealed class GattReadResult
 {
-    internal GattReadResult(GattCommunicationStatus status, IBuffer? value)
-    {
-        Status = status;
-        Value = value;
-    }
+    internal GattReadResult(IBuffer? value) => Value = value;
 
-    public GattCommunicationStatus Status { get; }
-
-    /// <summary>The value read, null unless Status is Success.</summary>
+    /// <summary>The value read, null when the read failed.</summary>
     public IBuffer? Value { get; }
 }
 
@@ -106,8 +87,6 @@ public sealed class GattReadClientCharacteristicConfigurationDescriptorResult
 {
     internal GattReadClientCharacteristicConfigurationDescriptorResult(GattClientCharacteristicConfigurationDescriptorValue value)
         => ClientCharacteristicConfigurationDescriptor = value;
-
-    public GattCommunicationStatus Status => GattCommunicationStatus.Success;
 
     public GattClientCharacteristicConfigurationDescriptorValue ClientCharacteristicConfigurationDescriptor { get; }
 }
@@ -117,8 +96,6 @@ public sealed class GattValueChangedEventArgs
     internal GattValueChangedEventArgs(IBuffer value) => CharacteristicValue = value;
 
     public IBuffer CharacteristicValue { get; }
-
-    public DateTimeOffset Timestamp { get; } = DateTimeOffset.Now;
 }
 
 public sealed class GattDeviceService : IDisposable
@@ -187,7 +164,7 @@ public sealed class GattCharacteristic
         => AsyncInfo.Run(async () =>
         {
             var (status, value) = await BluetoothLERadio.Exchange(service.Device.BluetoothAddress, "read", service.Uuid, Uuid);
-            return new GattReadResult(status, status == GattCommunicationStatus.Success ? (value ?? []).AsBuffer() : null);
+            return new GattReadResult(status == GattCommunicationStatus.Success ? (value ?? []).AsBuffer() : null);
         });
 
     public IAsyncOperation<GattCommunicationStatus> WriteValueAsync(IBuffer value)

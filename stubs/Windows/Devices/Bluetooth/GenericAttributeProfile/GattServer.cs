@@ -14,9 +14,6 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile;
 public enum GattProtectionLevel
 {
     Plain,
-    AuthenticationRequired,
-    EncryptionRequired,
-    EncryptionAndAuthenticationRequired,
 }
 
 public enum GattServiceProviderAdvertisementStatus
@@ -24,7 +21,6 @@ public enum GattServiceProviderAdvertisementStatus
     Created,
     Stopped,
     Started,
-    Aborted,
     StartedWithoutAllAdvertisementData,
 }
 
