@@ -2,12 +2,12 @@
  * The Bluetooth LE side of the simulated radio (stand-in state, not a Windows API). Every device
  * on air is a file in the radio's state folder, le/<address as 12 hex digits>.json:
  *
- *   {"Name":"...","Pid":0,"Port":0,
+ *   {"Pid":0,"Port":0,
  *    "Advertisements":[{"ServiceUuids":["<uuid>"],"ManufacturerData":[{"CompanyId":65535,"Data":"<base64>"}]}],
  *    "Services":[{"Uuid":"<uuid>","Characteristics":[{"Uuid":"<uuid>","Properties":"Read, Write, Notify",
  *                 "Description":"...","Value":"<base64>"}]}]}
  *
- * A process that publishes or serves (this machine's adapter, address C0000000 + its pid) writes
+ * A process that publishes or serves (this machine's adapter, address 0xC00000000000 + its pid) writes
  * its own file with its Pid and the loopback Port where it answers read and write requests; the
  * file goes when the process ends, and a file whose process is gone is ignored. A file with Pid 0
  * is a peripheral made by hand: its values are read from and written to the file. A served
@@ -24,30 +24,29 @@ using Windows.Devices.Bluetooth.GenericAttributeProfile;
 
 namespace Windows.Simulation;
 
-public sealed class LEDeviceRecord
+internal sealed class LEDeviceRecord
 {
-    public string? Name { get; set; }
     public int Pid { get; set; }
     public int Port { get; set; }
     public List<LEAdvertisementRecord> Advertisements { get; set; } = [];
     public List<LEServiceRecord> Services { get; set; } = [];
 }
 
-public sealed class LEAdvertisementRecord
+internal sealed class LEAdvertisementRecord
 {
     public List<Guid> ServiceUuids { get; set; } = [];
     public List<LEManufacturerRecord> ManufacturerData { get; set; } = [];
 }
 
-public sealed record LEManufacturerRecord(ushort CompanyId, byte[] Data);
+internal sealed record LEManufacturerRecord(ushort CompanyId, byte[] Data);
 
-public sealed class LEServiceRecord
+internal sealed class LEServiceRecord
 {
     public Guid Uuid { get; set; }
     public List<LECharacteristicRecord> Characteristics { get; set; } = [];
 }
 
-public sealed class LECharacteristicRecord
+internal sealed class LECharacteristicRecord
 {
     public Guid Uuid { get; set; }
     [JsonConverter(typeof(JsonStringEnumConverter))]
@@ -56,11 +55,11 @@ public sealed class LECharacteristicRecord
     public byte[]? Value { get; set; }
 }
 
-public static class BluetoothLERadio
+internal static class BluetoothLERadio
 {
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
     private static readonly object Gate = new();
-    private static readonly LEDeviceRecord local = new() { Name = Environment.MachineName, Pid = Environment.ProcessId };
+    private static readonly LEDeviceRecord local = new() { Pid = Environment.ProcessId };
     private static readonly Dictionary<object, LEAdvertisementRecord> localAdvertisements = new();
     private static readonly Dictionary<object, (LEServiceRecord Record, GattLocalService Service)> localServices = new();
     private static TcpListener? listener;

@@ -96,7 +96,7 @@ public class BluetoothJobTests
 		Directory.CreateDirectory(Path.Combine(radio, "le"));
 		var peripheral = Path.Combine(radio, "le", "00a0c0ffee01.json");
 		File.WriteAllText(peripheral, """
-			{"Name": "Sensor", "Advertisements": [{"ServiceUuids": ["0000181a-0000-1000-8000-00805f9b34fb"]}],
+			{"Advertisements": [{"ServiceUuids": ["0000181a-0000-1000-8000-00805f9b34fb"]}],
 			 "Services": [{"Uuid": "0000181a-0000-1000-8000-00805f9b34fb", "Characteristics": [
 			   {"Uuid": "00002a6e-0000-1000-8000-00805f9b34fb", "Properties": "Read, Write, Notify", "Value": "aGk="}]}]}
 			""");
