@@ -81,6 +81,8 @@ public class RenderProcessHandler : CefRenderProcessHandler
             var global = Frame.V8Context.GetGlobal().GetValue("braroNoNative");
             RegisterDisposable(new MachineBridge(frame, global, PathFormatter));
             RegisterDisposable(new AudioBridge(frame, PathFormatter, global));
+            RegisterDisposable(new BluetoothBridge(frame, global));
+            RegisterDisposable(new BluetoothDiscoveryBridge(frame, global));
             RegisterDisposable(new SerialPortBridge(frame, global, frame.IsMain, false));
             RegisterDisposable(new SpeechBridge(frame, global));
             RegisterDisposable(new SpeechToTextBridge(frame, global));
@@ -100,6 +102,7 @@ public class RenderProcessHandler : CefRenderProcessHandler
             base.InitializeBridges(frame);
 
             CefV8Value v8Bridge = V8Handler.Bridge;
+            RegisterDisposable(new BluetoothBridge(frame, v8Bridge));
         }
     }
 }

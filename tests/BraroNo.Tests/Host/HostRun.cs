@@ -37,6 +37,8 @@ sealed class HostRun : IDisposable
 
 	/// <summary>The simulated media devices of the run ($BRARONO_MEDIA_DEVICES).</summary>
 	public string MediaDevices => Path.Combine(Root, "media-devices.json");
+	/// <summary>More environment for the program (e.g. a shared simulated radio).</summary>
+	public readonly Dictionary<string, string> Env = new();
 
 	/// <summary>Start the program with no X display to open.</summary>
 	public bool NoDisplay;
@@ -59,6 +61,8 @@ sealed class HostRun : IDisposable
 		psi.Environment["XDG_DATA_HOME"] = Root;
 		psi.Environment["BRARONO_MEDIA_DEVICES"] = MediaDevices;
 		psi.Environment["BRARONO_SERIAL_CHOOSER_REQUEST"] = SerialChooserRequest;
+		foreach (var (name, value) in Env)
+			psi.Environment[name] = value;
 		if (NoDisplay)
 			psi.Environment.Remove("DISPLAY");
 		foreach (var (name, value) in Env)
