@@ -2,7 +2,8 @@
  * Gives each frame its native bridges and routes browser messages to them. The main frame gets
  * the host bridge (with the serial port bridge). A direct child of the main frame named
  * "appId|..." is an app frame: it gets the apps host bridge and reports itself with
- * "AppFrameReady", and the browser answers with the app's authorizations. Other frames get no
+ * "AppFrameReady", and the browser answers with the app's authorizations (which add the serial
+ * port bridge on "webSerial" and the NFC bridge on "nfc"). Other frames get no
  * bridge. A frame's bridge is disposed with its context.
  */
 using System.Collections.Concurrent;
@@ -90,11 +91,43 @@ public class RenderProcessHandler : CefRenderProcessHandler
     private sealed class InterimAppsHostBridge(CefFrame frame, CefV8Context context, IPathFormatter parentPathFormatter)
         : AppsHostBridge(frame, context, parentPathFormatter)
     {
+        private SerialPortBridge? _serialBridge;
+        private NfcBridge? _nfcBridge;
+
         protected override void InitializeBridges(CefFrame frame)
         {
             base.InitializeBridges(frame);
 
             CefV8Value v8Bridge = V8Handler.Bridge;
+        }
+
+        /// <summary>
+        /// The serial and NFC bridges on their grants, each created once.
+        /// </summary>
+        public override void ApplyAuthorizations(string[] authorizations)
+        {
+            base.ApplyAuthorizations(authorizations);
+
+            bool Has(string name) => Array.Exists(authorizations, a => string.Equals(a, name, StringComparison.OrdinalIgnoreCase));
+            bool wantSerial = _serialBridge == null && Has("webSerial");
+            bool wantNfc = _nfcBridge == null && Has("nfc");
+            CefV8Context context = Frame.V8Context;
+            if ((!wantSerial && !wantNfc) || context == null)
+                return;
+
+            context.Enter();
+            try
+            {
+                CefV8Value v8Bridge = V8Handler.Bridge;
+                if (wantSerial)
+                    _serialBridge = RegisterDisposable(new SerialPortBridge(Frame, v8Bridge, false, false));
+                if (wantNfc)
+                    _nfcBridge = RegisterDisposable(new NfcBridge(Frame, v8Bridge));
+            }
+            finally
+            {
+                context.Exit();
+            }
         }
     }
 }
