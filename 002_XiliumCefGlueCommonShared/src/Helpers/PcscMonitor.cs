@@ -133,7 +133,11 @@ namespace Xilium.CefGlue.Common.Shared.Helpers
             var token = session.Cts.Token;
             while (!token.IsCancellationRequested)
             {
-                if (_api.EstablishContext(out var context) != 0)
+                uint established;
+                nint context;
+                try { established = _api.EstablishContext(out context); }
+                catch (Exception ex) { _log($"SCardEstablishContext failed: {ex.Message}"); (established, context) = (uint.MaxValue, 0); }
+                if (established != 0)
                 {
                     SyncReaderList(session, Array.Empty<string>());
                     token.WaitHandle.WaitOne(_retryDelay);

@@ -138,6 +138,32 @@ public class NfcTests
         }
     }
 
+    /// <summary>A machine without the smart-card library: every call fails to load it.</summary>
+    sealed class MissingPcsc : IPcscApi
+    {
+        public uint EstablishContext(out nint context) => throw new DllNotFoundException("Unable to load shared library 'winscard.dll'");
+        public uint ReleaseContext(nint context) => throw new DllNotFoundException();
+        public uint Cancel(nint context) => throw new DllNotFoundException();
+        public uint ListReaders(nint context, out IReadOnlyList<string> readers) => throw new DllNotFoundException();
+        public uint GetStatusChange(nint context, uint timeoutMs, PcscReaderState[] states) => throw new DllNotFoundException();
+        public ICardChannel Connect(nint context, string reader) => throw new DllNotFoundException();
+    }
+
+    [Fact]
+    public void MonitorWithoutTheSmartCardLibraryReportsNoReadersAndKeepsTrying()
+    {
+        var logged = new BlockingCollection<string>();
+        var monitor = new PcscMonitor(new MissingPcsc(), TimeSpan.FromMilliseconds(10), log: logged.Add);
+
+        using (monitor.Subscribe(_ => { }))
+        {
+            // Before, the exception ended the monitor's thread and with it the whole process.
+            Assert.True(logged.TryTake(out var first, 5000) && logged.TryTake(out _, 5000), "no retry logged");
+            Assert.Contains("winscard.dll", first);
+            Assert.Empty(monitor.Readers);
+        }
+    }
+
     [Fact]
     public void MonitorReportsTheReaderAndTheTagLaidOnIt()
     {
