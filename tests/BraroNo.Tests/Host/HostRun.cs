@@ -35,6 +35,9 @@ sealed class HostRun : IDisposable
 	/// <summary>The file the libcef stand-in reads a serial chooser request from.</summary>
 	public string SerialChooserRequest => Path.Combine(Root, "serial-chooser-request");
 
+	/// <summary>The file the winscard stand-in reads the tag on its reader from.</summary>
+	public string NfcTag => Path.Combine(Root, "nfc-tag");
+
 	/// <summary>Start the program with no X display to open.</summary>
 	public bool NoDisplay;
 
@@ -46,6 +49,7 @@ sealed class HostRun : IDisposable
 			psi.ArgumentList.Add(arg);
 		psi.Environment["XDG_DATA_HOME"] = Root;
 		psi.Environment["BRARONO_SERIAL_CHOOSER_REQUEST"] = SerialChooserRequest;
+		psi.Environment["BRARONO_NFC_TAG"] = NfcTag;
 		if (NoDisplay)
 			psi.Environment.Remove("DISPLAY");
 		var process = new Process { StartInfo = psi };
