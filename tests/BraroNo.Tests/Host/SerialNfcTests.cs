@@ -6,8 +6,8 @@ namespace BraroNo.Tests.Host;
 
 /// <summary>
 /// Serial ports and NFC tags in one program run: the shell page talks through one end of a
-/// pseudo-terminal pair (socat) while the test holds the other; an app frame granted "nfc" reads
-/// the tags the test lays on the simulated reader.
+/// pseudo-terminal pair (socat) while the test holds the other; an app frame granted "nfc" and
+/// "webSerial" reads the tags the test lays on the simulated reader.
 /// </summary>
 [Collection("braroNo program")]
 public class SerialNfcTests
@@ -59,9 +59,9 @@ public class SerialNfcTests
 				"nfc.AddTagHandler(function (e) { console.log('nfc ' + e.type + ' ' + (e.uid || '') + ' ' + (e.ndef || '')" +
 				"+ (e.type == 'tagPresent' ? ' listed ' + nfc.GetReaders()[0].tag.uid : '')); });" +
 				"nfc.RemoveTagHandler(nfc.AddTagHandler(function () { console.log('nfc removed handler called'); }));" +
-				"console.log('nfc ready'); })();</script></body></html>");
+				"var sp = braroNoNative.serialport; console.log('nfc ready, serial ' + typeof sp.OpenSerialPort + ' ' + typeof sp.SerialChooserRespond); })();</script></body></html>");
 			var page = run.WritePage("page.html", "<html><head><title>Shell</title></head><body><script>" +
-				"var sp = braroNoNative.serialport, got = ''; braroNoNative.host.RegisterAppAuthorizations('kiosk', ['nfc']);" +
+				"var sp = braroNoNative.serialport, got = ''; braroNoNative.host.RegisterAppAuthorizations('kiosk', ['nfc', 'webSerial']);" +
 				"try { sp.Write({}); } catch (e) { console.log('serial mistake: ' + e.message); }" +
 				"console.log('ports ' + JSON.stringify(sp.GetSerialPorts()) + ' described ' + sp.GetSerialPortsWithDescription().length);" +
 				$"var port = sp.OpenSerialPort({{ portName: {JsonSerializer.Serialize(ours)}, baudRate: 57600, parity: 2, dataBits: 7, stopBits: 2," +
@@ -101,7 +101,7 @@ public class SerialNfcTests
 			Assert.True(run.WaitFor(() => run.Output.Split('\n').Count(l => l.Contains("nfc tagRemoved")) == 2, 30), run.Output);
 			string[] nfc = [.. run.Output.Split('\n').Where(l => l.StartsWith("[renderer] nfc")).Select(l => l["[renderer] ".Length..].Trim())];
 			Assert.Equal([
-				"nfc mistake: addTagHandler expects a function", "nfc ready", "nfc readerAdded",
+				"nfc mistake: addTagHandler expects a function", "nfc ready, serial function undefined", "nfc readerAdded",
 				$"nfc tagPresent 04A23B11223344 {Ndef} listed 04A23B11223344", "nfc tagRemoved",
 				$"nfc tagPresent 11223344 {Ndef} listed 11223344", "nfc tagRemoved"], nfc);
 		}
