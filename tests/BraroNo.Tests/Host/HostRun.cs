@@ -39,6 +39,8 @@ sealed class HostRun : IDisposable
 	public string MediaDevices => Path.Combine(Root, "media-devices.json");
 	/// <summary>More environment for the program (e.g. a shared simulated radio).</summary>
 	public readonly Dictionary<string, string> Env = new();
+	/// <summary>The file the winscard stand-in reads the tag on its reader from.</summary>
+	public string NfcTag => Path.Combine(Root, "nfc-tag");
 
 	/// <summary>Start the program with no X display to open.</summary>
 	public bool NoDisplay;
@@ -63,6 +65,7 @@ sealed class HostRun : IDisposable
 		psi.Environment["BRARONO_SERIAL_CHOOSER_REQUEST"] = SerialChooserRequest;
 		foreach (var (name, value) in Env)
 			psi.Environment[name] = value;
+		psi.Environment["BRARONO_NFC_TAG"] = NfcTag;
 		if (NoDisplay)
 			psi.Environment.Remove("DISPLAY");
 		foreach (var (name, value) in Env)
