@@ -284,8 +284,8 @@ public class AirplayMDns
             QR = false
         };
 
-        m.Questions.Add(new Question { Name = raoplocal,        Class = Class.IN, Type = DnsType.PTR });
-        m.Questions.Add(new Question { Name = airplaylocal,        Class = Class.IN, Type = DnsType.PTR });
+        m.Questions.Add(new Question { Name = raoplocal,        Class = DnsClass.IN, Type = DnsType.PTR });
+        m.Questions.Add(new Question { Name = airplaylocal,        Class = DnsClass.IN, Type = DnsType.PTR });
         mdnsService.SendQuery(m);
     }
 

@@ -80,6 +80,7 @@ public class RenderProcessHandler : CefRenderProcessHandler
 
             var global = Frame.V8Context.GetGlobal().GetValue("braroNoNative");
             RegisterDisposable(new SerialPortBridge(frame, global, frame.IsMain, false));
+            RegisterDisposable(new AirplayBridge(frame, global));
         }
     }
 

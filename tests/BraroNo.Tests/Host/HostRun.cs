@@ -38,9 +38,14 @@ sealed class HostRun : IDisposable
 	/// <summary>Start the program with no X display to open.</summary>
 	public bool NoDisplay;
 
+	/// <summary>A command the program runs under (e.g. unshare), "dotnet ..." appended to it.</summary>
+	public string[] Prefix = [];
+
 	public Process Start(params string[] args)
 	{
-		var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+		var psi = new ProcessStartInfo(Prefix.FirstOrDefault() ?? "dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+		foreach (var arg in Prefix.Skip(1).Concat(Prefix.Length > 0 ? ["dotnet"] : []))
+			psi.ArgumentList.Add(arg);
 		psi.ArgumentList.Add(ProgramDll);
 		foreach (var arg in args)
 			psi.ArgumentList.Add(arg);
