@@ -88,6 +88,7 @@ public class RenderProcessHandler : CefRenderProcessHandler
             RegisterDisposable(new SpeechBridge(frame, global));
             RegisterDisposable(new SpeechToTextBridge(frame, global));
             RegisterDisposable(new TextToSpeechBridge(frame, global));
+            RegisterDisposable(new AirplayBridge(frame, global));
         }
     }
 
