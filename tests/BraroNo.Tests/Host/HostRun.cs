@@ -37,8 +37,7 @@ sealed class HostRun : IDisposable
 
 	/// <summary>The simulated media devices of the run ($BRARONO_MEDIA_DEVICES).</summary>
 	public string MediaDevices => Path.Combine(Root, "media-devices.json");
-	/// <summary>More environment for the program (e.g. a shared simulated radio).</summary>
-	public readonly Dictionary<string, string> Env = new();
+
 	/// <summary>The file the winscard stand-in reads the tag on its reader from.</summary>
 	public string NfcTag => Path.Combine(Root, "nfc-tag");
 
@@ -53,6 +52,7 @@ sealed class HostRun : IDisposable
 
 	/// <summary>Start the program in its own folder, as a shortcut to it does.</summary>
 	public bool InProgramFolder;
+
 	/// <summary>A command the program runs under (e.g. unshare), "dotnet ..." appended to it.</summary>
 	public string[] Prefix = [];
 
@@ -67,8 +67,6 @@ sealed class HostRun : IDisposable
 		psi.Environment["XDG_DATA_HOME"] = Root;
 		psi.Environment["BRARONO_MEDIA_DEVICES"] = MediaDevices;
 		psi.Environment["BRARONO_SERIAL_CHOOSER_REQUEST"] = SerialChooserRequest;
-		foreach (var (name, value) in Env)
-			psi.Environment[name] = value;
 		psi.Environment["BRARONO_NFC_TAG"] = NfcTag;
 		if (NoDisplay)
 			psi.Environment.Remove("DISPLAY");
