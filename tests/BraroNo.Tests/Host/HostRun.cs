@@ -56,7 +56,7 @@ sealed class HostRun : IDisposable
 	/// <summary>A command the program runs under (e.g. unshare), "dotnet ..." appended to it.</summary>
 	public string[] Prefix = [];
 
-	public Process Start(params string[] args)
+	public ProgramProcess Start(params string[] args)
 	{
 		var psi = new ProcessStartInfo(Prefix.FirstOrDefault() ?? "dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
 		foreach (var arg in Prefix.Skip(1).Concat(Prefix.Length > 0 ? ["dotnet"] : []))
@@ -74,7 +74,7 @@ sealed class HostRun : IDisposable
 			psi.Environment[name] = value;
 		if (InProgramFolder)
 			psi.WorkingDirectory = Path.GetDirectoryName(ProgramDll)!;
-		var process = new Process { StartInfo = psi };
+		var process = new ProgramProcess { StartInfo = psi };
 		process.OutputDataReceived += (_, e) => { if (e.Data != null) _lines.Enqueue(e.Data); };
 		process.ErrorDataReceived += (_, e) => { if (e.Data != null) _lines.Enqueue(e.Data); };
 		process.Start();
@@ -147,5 +147,17 @@ sealed class HostRun : IDisposable
 			Thread.Sleep(300);
 		}
 		try { Directory.Delete(Root, true); } catch (Exception) { }
+	}
+}
+
+/// <summary>The program's process: a wait that sees it exit also waits for the last of its output.</summary>
+sealed class ProgramProcess : Process
+{
+	public new bool WaitForExit(int milliseconds)
+	{
+		if (!base.WaitForExit(milliseconds))
+			return false;
+		base.WaitForExit();
+		return true;
 	}
 }
