@@ -97,10 +97,10 @@ public partial class BrowserView : UserControl
 
         _browser.RegisterProcessMessageHandler("RegisterAppAuthorizations", (browser, frame, sourceProcess, message) =>
         {
-            var appId = message.Arguments.GetString(0)!;
-            var authorizations = message.Arguments.GetString(1)?.Split(',', StringSplitOptions.RemoveEmptyEntries) ?? Array.Empty<string>();
-            var connectorUrl = message.Arguments.Count > 2 ? message.Arguments.GetString(2) : null;
-            _requestHandler.RegisterAppAuthorizations(appId, authorizations, connectorUrl);
+            var callId = message.Arguments.GetString(0)!;
+            var cmds = message.Arguments.GetString(1)?.Split(',', StringSplitOptions.RemoveEmptyEntries) ?? Array.Empty<string>();
+            var registeredFrame = message.Arguments.Count > 2 ? message.Arguments.GetString(2) : null;
+            _requestHandler.RegisterAppAuthorizations(callId, cmds, registeredFrame);
         });
 
         BraroNoCorsBypassIpc.Register(_requestHandler);
@@ -256,16 +256,16 @@ public partial class BrowserView : UserControl
 
         _browser.RegisterProcessMessageHandler("RegisterProcessOnExit", (browser, frame, sourceProcess, message) =>
         {
-            var key = message.Arguments.GetValue(0).GetString();
-            var path = message.Arguments.GetValue(1).GetString();
-            var args = message.Arguments.GetValue(2).GetString();
-            BraroNoCefConfig.AppShutdown?.RegisterExitProcess(key, path, args);
+            var pid = message.Arguments.GetValue(0).GetString();
+            var title = message.Arguments.GetValue(1).GetString();
+            var action = message.Arguments.GetValue(2).GetString();
+            BraroNoCefConfig.AppShutdown?.RegisterExitProcess(pid, title, action);
         });
 
         _browser.RegisterProcessMessageHandler("UnregisterProcessOnExit", (browser, frame, sourceProcess, message) =>
         {
-            var key = message.Arguments.GetValue(0).GetString();
-            BraroNoCefConfig.AppShutdown?.UnregisterExitProcess(key);
+            var pid = message.Arguments.GetValue(0).GetString();
+            BraroNoCefConfig.AppShutdown?.UnregisterExitProcess(pid);
         });
 
         _browser.RegisterProcessMessageHandler("SetWebRTCUDPPortRange", (browser, frame, sourceProcess, message) =>

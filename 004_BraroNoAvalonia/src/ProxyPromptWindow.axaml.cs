@@ -124,21 +124,7 @@ public partial class ProxyPromptWindow : Window
     {
         // Stops the timer so a closed window never runs OkResult again.
         _retryTimer.Stop();
-        // Closed without OK (Cancel or the title-bar X): the waiting sign-in requests are cancelled
-        // and the shared slot is freed, so IsShowing no longer holds back the watchdogs.
-        while (_callbacks.TryTake(out CefAuthCallback callback))
-        {
-            callback.Cancel();
-        }
-
-        lock (InstanceLock)
-        {
-            if (ReferenceEquals(_instance, this))
-            {
-                _instance = null;
-            }
-        }
-
+        CancelResult();
         base.OnClosed(e);
     }
 
@@ -226,7 +212,20 @@ public partial class ProxyPromptWindow : Window
 
     private void CancelResult()
     {
-        // OnClosed cancels the callbacks and frees the slot.
+        // Cancel callbacks
+        while (_callbacks.TryTake(out CefAuthCallback callback))
+        {
+            callback.Cancel();
+        }
+
+        lock (InstanceLock)
+        {
+            if (ReferenceEquals(_instance, this))
+            {
+                _instance = null;
+            }
+        }
+
         Close();
     }
 

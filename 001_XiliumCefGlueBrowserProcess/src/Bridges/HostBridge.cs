@@ -162,7 +162,7 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
 
         /// <summary>
         /// JS -&gt; host: persist additional authorizations for this app.
-        /// args: (appId: string, authorizations: string[], connectorUrl?: string)
+        /// args: (appId: string, authorizations: string[], ownerFileName?: string)
         /// </summary>
         public CefV8Value RegisterAppAuthorizations(CefV8Value obj, CefV8Value[] arguments)
         {
@@ -209,12 +209,12 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
             _pendingFrameCalls = new();
 
         /// <summary>
-        /// JS -> Host: run a script inside a frame of an app.
-        /// Returns a Promise that resolves with the script's return value as JSON.
-        /// Arguments: (appFrameName: string, targetFrameName: string, script: string)
-        ///   appFrameName     name of the app frame, which needs "injectScriptIntoFrame"
-        ///   targetFrameName  name of a frame nested in that app
-        ///   script           function body whose return value is the result
+        /// JS -> Host: execute a callback inside a browser or popup frame.
+        /// Returns a Promise that resolves with the callback return value.
+        /// Arguments: (kind: string, popupId: string, callbackName: string)
+        ///   kind      "browser" | "popup"
+        ///   popupId   ignored when kind === "browser"
+        ///   callback  name of a property on frameApi.callbacks
         /// </summary>
         public CefV8Value ExecuteInFrame(CefV8Value obj, CefV8Value[] arguments)
         {
@@ -226,9 +226,9 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
                 return CefV8Value.CreateNull();
             }
 
-            var appFrameName = arguments[0].GetStringValue();
-            var targetFrameName = arguments[1].GetStringValue();
-            var script = arguments[2].GetStringValue();
+            var kind = arguments[0].GetStringValue();
+            var popupId = arguments[1].GetStringValue();
+            var callbackName = arguments[2].GetStringValue();
 
             var callId = Interlocked.Increment(ref _lastFrameCallId);
             var context = CefV8Context.GetCurrentContext();
@@ -264,9 +264,9 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
 
             var msg = CefProcessMessage.Create("ExecuteInFrameRequest");
             msg.Arguments.SetInt(0, callId);
-            msg.Arguments.SetString(1, appFrameName);
-            msg.Arguments.SetString(2, targetFrameName);
-            msg.Arguments.SetString(3, script);
+            msg.Arguments.SetString(1, kind);
+            msg.Arguments.SetString(2, popupId);
+            msg.Arguments.SetString(3, callbackName);
             browserFrame.SendProcessMessage(CefProcessId.Browser, msg);
 
             return promise;

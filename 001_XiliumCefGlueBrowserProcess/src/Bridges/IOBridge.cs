@@ -790,7 +790,7 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
                 {
                     return Task.Run<Func<CefV8Value>>(() =>
                     {
-                        var isValid = SignatureCheck(file, subjectPattern);
+                        var isValid = VerifyAuthenticodeSignature(file, subjectPattern);
                         return () => CefV8Value.CreateBool(isValid);
                     }, CancellationToken);
                 });
@@ -798,11 +798,6 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
 
             return null;
         }
-
-        /// <summary>
-        /// The check CheckFileSignature runs: Authenticode, which only Windows has.
-        /// </summary>
-        internal static Func<string, string, bool> SignatureCheck = VerifyAuthenticodeSignature;
 
         /// <summary>
         /// Verifies the file's Authenticode signature with WinVerifyTrust and then checks

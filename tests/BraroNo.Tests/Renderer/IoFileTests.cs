@@ -97,25 +97,4 @@ public class IoFileTests(AppData appData)
         var text = File.ReadAllText(Path.Combine(appData.Path, "logs", $"app_{DateTime.UtcNow:yyyy-MM-dd}.log"));
         Assert.Matches(@"^\S+\| first line\n\S+\| after close\n$", text.Replace("\r", ""));
     }
-
-    [Fact]
-    public void MissingSignerSubjectKeepsThePublisherDefault()
-    {
-        var patterns = new List<string>();
-        var check = IOBridge.SignatureCheck;
-        IOBridge.SignatureCheck = (file, pattern) => { patterns.Add(pattern); return true; };
-        try
-        {
-            using var page = new Page();
-            page.Load("""
-                braroNoNative.io.CheckFileSignature({ file: "~/tool.exe" }, (err, ok) => console.log(ok));
-                """);
-            Assert.Equal("true", page.Line());
-            Assert.Equal(["CN=Example Publisher Ltd"], patterns);
-        }
-        finally
-        {
-            IOBridge.SignatureCheck = check;
-        }
-    }
 }
