@@ -156,14 +156,12 @@ public sealed partial class CefRenderHost : IDisposable
     private readonly TcpListener _listener;
     private readonly BlockingCollection<JsonObject> _outbound = new();
     private readonly ConcurrentDictionary<int, TaskCompletionSource<string?>> _evals = new();
-    private readonly ConcurrentDictionary<string, CefRenderFrameInfo> _frames = new();
     private readonly TaskCompletionSource _connected = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private Process? _process;
     private TcpClient? _client;
     private int _lastEval;
 
     public event Action<string, CefProcessMessage>? ProcessMessageReceived;
-    public event Action<string, string>? ConsoleMessage;
     public event Action<string, string>? NavigationRequested;
     /// <summary>window.open in a frame: frame, URL, target name.</summary>
     public event Action<string, string, string>? PopupRequested;
@@ -177,7 +175,6 @@ public sealed partial class CefRenderHost : IDisposable
 
     public Task Connected => _connected.Task;
     public int ProcessId => _process?.Id ?? 0;
-    public IReadOnlyDictionary<string, CefRenderFrameInfo> Frames => _frames;
 
     private CefRenderHost()
     {
@@ -243,7 +240,6 @@ public sealed partial class CefRenderHost : IDisposable
                     break;
                 case "console":
                     Console.WriteLine($"[renderer] {(string?)m["text"]}");
-                    ConsoleMessage?.Invoke(frame, (string?)m["text"] ?? "");
                     break;
                 case "navigate":
                     NavigationRequested?.Invoke(frame, (string?)m["url"] ?? "");
@@ -252,12 +248,9 @@ public sealed partial class CefRenderHost : IDisposable
                     PopupRequested?.Invoke(frame, (string?)m["url"] ?? "", (string?)m["name"] ?? "");
                     break;
                 case "frameCreated":
-                    var info = new CefRenderFrameInfo(frame, (string?)m["name"] ?? "", (string?)m["parent"], (string?)m["url"] ?? "");
-                    _frames[frame] = info;
-                    FrameCreated?.Invoke(info);
+                    FrameCreated?.Invoke(new CefRenderFrameInfo(frame, (string?)m["name"] ?? "", (string?)m["parent"], (string?)m["url"] ?? ""));
                     break;
                 case "frameReleased":
-                    _frames.TryRemove(frame, out _);
                     FrameReleased?.Invoke(frame);
                     break;
                 case "fetch":

@@ -84,8 +84,6 @@ public sealed partial class CefProcessMessage : IDisposable
     public string Name { get; }
     public CefListValue Arguments { get; }
 
-    public CefProcessMessage Copy() => new(Name, Arguments.Copy());
-
     public void Dispose() { }
 }
 
@@ -97,13 +95,6 @@ public sealed partial class CefListValue
     public static CefListValue Create() => new();
 
     public int Count => Items.Count;
-
-    public CefListValue Copy()
-    {
-        var copy = new CefListValue();
-        copy.Items.AddRange(Items);
-        return copy;
-    }
 
     private bool Set(int index, object? value)
     {

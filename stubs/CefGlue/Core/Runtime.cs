@@ -10,10 +10,6 @@ namespace Xilium.CefGlue
     public enum CefThreadId
     {
         UI,
-        FileBackground,
-        FileUserVisible,
-        FileUserBlocking,
-        ProcessLauncher,
         IO,
         Renderer,
     }

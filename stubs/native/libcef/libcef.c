@@ -15,15 +15,15 @@ typedef void (*chooser_handler_t)(uint64_t id, const cef_string_t* app_id, const
 #define MAX_REQUESTS 64
 #define MAX_PORT 128
 
-/* A request stays here from raising until completion: state 0 free, 1 pending, 2 chose a port, 3 cancelled. */
-static struct { uint64_t id; int state; uint16_t port[MAX_PORT]; size_t port_len; } requests[MAX_REQUESTS];
+/* A request stays here from raising until completion: state 0 free or done, 1 pending. */
+static struct { uint64_t id; int state; } requests[MAX_REQUESTS];
 static chooser_handler_t handler;
 static uint64_t next_id = 1;
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static char request_path[4096];
 
-uint64_t cef_serial_chooser_request(const uint16_t* app_id, size_t app_id_len,
-                                    const uint16_t* filters_json, size_t filters_len);
+static uint64_t chooser_request(const uint16_t* app_id, size_t app_id_len,
+                                const uint16_t* filters_json, size_t filters_len);
 
 static size_t utf16_of(const char* s, uint16_t* out)
 {
@@ -58,7 +58,7 @@ static void* watch_requests(void* unused)
         line[n - 1] = 0;
         char* json = strchr(line, ' ');
         if (json) *json++ = 0; else json = line + n - 1;
-        uint64_t id = cef_serial_chooser_request(app, utf16_of(line, app), filters, utf16_of(json, filters));
+        uint64_t id = chooser_request(app, utf16_of(line, app), filters, utf16_of(json, filters));
         fprintf(stderr, "[libcef] serial chooser %llu requested for app '%s'\n", (unsigned long long)id, line);
     }
     return NULL;
@@ -87,22 +87,13 @@ void cef_serial_chooser_complete(uint64_t id, const cef_string_t* port_name)
     for (int i = 0; i < MAX_REQUESTS; i++)
     {
         if (requests[i].state != 1 || requests[i].id != id) continue;
-        if (port_name && port_name->str && port_name->length > 0)
-        {
-            size_t n = port_name->length < MAX_PORT ? port_name->length : MAX_PORT;
-            memcpy(requests[i].port, port_name->str, n * sizeof(uint16_t));
-            requests[i].port_len = n;
-            requests[i].state = 2;
-        }
-        else
-        {
-            requests[i].state = 3;
-        }
+        requests[i].state = 0;
         char name[MAX_PORT + 1];
-        for (size_t k = 0; k < requests[i].port_len; k++) name[k] = requests[i].port[k] < 128 ? (char)requests[i].port[k] : '?';
-        name[requests[i].port_len] = 0;
+        size_t n = port_name && port_name->str ? (port_name->length < MAX_PORT ? port_name->length : MAX_PORT) : 0;
+        for (size_t k = 0; k < n; k++) name[k] = port_name->str[k] < 128 ? (char)port_name->str[k] : '?';
+        name[n] = 0;
         fprintf(stderr, "[libcef] serial chooser %llu %s%s\n", (unsigned long long)id,
-                requests[i].state == 2 ? "chose port " : "cancelled", name);
+                n > 0 ? "chose port " : "cancelled", name);
         break;
     }
     pthread_mutex_unlock(&lock);
@@ -110,20 +101,18 @@ void cef_serial_chooser_complete(uint64_t id, const cef_string_t* port_name)
 
 /* What a page's navigator.serial.requestPort() makes the real chooser do: raise a request to the
  * handler. Returns the request id, or 0 when no handler is set or too many requests are open. */
-uint64_t cef_serial_chooser_request(const uint16_t* app_id, size_t app_id_len,
-                                    const uint16_t* filters_json, size_t filters_len)
+static uint64_t chooser_request(const uint16_t* app_id, size_t app_id_len,
+                                const uint16_t* filters_json, size_t filters_len)
 {
     pthread_mutex_lock(&lock);
     chooser_handler_t h = handler;
     uint64_t id = 0;
-    /* Slots go round, so a finished request's outcome stays readable for the next 63 requests. */
     int slot = (int)(next_id % MAX_REQUESTS);
     if (h && requests[slot].state != 1)
     {
         id = next_id++;
         requests[slot].id = id;
         requests[slot].state = 1;
-        requests[slot].port_len = 0;
     }
     pthread_mutex_unlock(&lock);
     if (id == 0) return 0;
@@ -131,22 +120,4 @@ uint64_t cef_serial_chooser_request(const uint16_t* app_id, size_t app_id_len,
     cef_string_t filters = { (uint16_t*)filters_json, filters_len, 0 };
     h(id, &app, &filters);
     return id;
-}
-
-/* The outcome of a request: -1 pending or unknown, -2 cancelled, else the chosen port's length
- * (its name copied into buf, up to cap characters). */
-int cef_serial_chooser_result(uint64_t id, uint16_t* buf, int cap)
-{
-    int result = -1;
-    pthread_mutex_lock(&lock);
-    for (int i = 0; i < MAX_REQUESTS; i++)
-    {
-        if (requests[i].id != id || requests[i].state < 2) continue;
-        if (requests[i].state == 3) { result = -2; break; }
-        result = (int)requests[i].port_len;
-        memcpy(buf, requests[i].port, (size_t)(result < cap ? result : cap) * sizeof(uint16_t));
-        break;
-    }
-    pthread_mutex_unlock(&lock);
-    return result;
 }

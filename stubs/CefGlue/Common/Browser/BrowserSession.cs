@@ -240,8 +240,6 @@ internal sealed class BrowserSession : IDisposable
             {
                 if (Browser.GetFrameByIdentifier(id) is { } frame) CefUiThread.Post(() => _owner.OnProcessMessage(frame, message));
             };
-            renderer.ConsoleMessage += (id, text) => CefUiThread.Post(() =>
-                _owner.OnConsoleMessage(new ConsoleMessageEventArgs(text, Browser.GetFrameByIdentifier(id)?.Url, 0)));
             renderer.NavigationRequested += (id, url) =>
             {
                 if (Browser.GetFrameByIdentifier(id) is { } frame
@@ -300,7 +298,6 @@ internal interface IBrowserOwner
     void OnLoadEnd(LoadEndEventArgs e);
     void OnLoadError(LoadErrorEventArgs e);
     void OnTitleChanged(string title);
-    void OnConsoleMessage(ConsoleMessageEventArgs e);
     void OnProcessMessage(CefFrame frame, CefProcessMessage message);
     // True refuses the popup.
     bool OnBeforePopup(CefFrame frame, string url, string name);

@@ -69,14 +69,13 @@ public sealed class CefPermissionPromptCallback
 [Flags]
 public enum CefMediaAccessPermissionTypes
 {
-    None = 0, DeviceAudioCapture = 1, DeviceVideoCapture = 2, DesktopAudioCapture = 4, DesktopVideoCapture = 8,
+    None = 0, DeviceAudioCapture = 1, DeviceVideoCapture = 2,
 }
 
 [Flags]
 public enum CefPermissionRequestTypes
 {
-    None = 0, CameraStream = 1 << 3, Geolocation = 1 << 8, MicStream = 1 << 12, MultipleDownloads = 1 << 13,
-    Notifications = 1 << 14,
+    None = 0, CameraStream = 1 << 3, MicStream = 1 << 12,
 }
 
-public enum CefPermissionRequestResult { Accept, Deny, Dismiss, Ignore }
+public enum CefPermissionRequestResult { Accept }

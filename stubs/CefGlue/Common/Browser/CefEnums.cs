@@ -5,36 +5,33 @@ public enum CefRuntimeStyle { Default, Chrome, Alloy }
 
 public enum CefReturnValue { Cancel = 0, Continue = 1, ContinueAsync = 2 }
 
-public enum CefUrlRequestStatus { Unknown = 0, Success, IOPending, Canceled, Failed }
+public enum CefUrlRequestStatus { Unknown = 0, Success, Canceled, Failed }
 
 public enum CefTerminationStatus { AbnormalTermination, ProcessWasKilled, ProcessCrashed, OutOfMemory }
 
-public enum CefKeyEventType { RawKeyDown = 0, KeyDown, KeyUp, Char }
+public enum CefKeyEventType { RawKeyDown = 0, KeyDown, KeyUp }
 
 [Flags]
 public enum CefEventFlags
 {
-    None = 0, CapsLockOn = 1 << 0, ShiftDown = 1 << 1, ControlDown = 1 << 2, AltDown = 1 << 3,
-    LeftMouseButton = 1 << 4, MiddleMouseButton = 1 << 5, RightMouseButton = 1 << 6, CommandDown = 1 << 7,
+    None = 0, ShiftDown = 1 << 1, ControlDown = 1 << 2, AltDown = 1 << 3, CommandDown = 1 << 7,
 }
 
 public enum CefWindowOpenDisposition
 {
-    Unknown, CurrentTab, SingletonTab, NewForegroundTab, NewBackgroundTab, NewPopup, NewWindow, SaveToDisk,
-    OffTheRecord, IgnoreAction,
+    Unknown, NewPopup,
 }
 
-public enum CefLogSeverity { Default, Verbose, Info, Warning, Error, Fatal, Disable = 99 }
+public enum CefLogSeverity { Default, Info, Warning, Error, Disable = 99 }
 
 // Chromium's net error codes, those the stand-in's loader gives.
 public enum CefErrorCode
 {
     None = 0, Failed = -2, Aborted = -3, FileNotFound = -6, TimedOut = -7, AccessDenied = -10,
-    BlockedByResponse = -27, ConnectionClosed = -100, ConnectionReset = -101, ConnectionRefused = -102,
-    ConnectionAborted = -103, ConnectionFailed = -104, NameNotResolved = -105, InternetDisconnected = -106,
-    AddressUnreachable = -109, TunnelConnectionFailed = -111, ConnectionTimedOut = -118,
+    BlockedByResponse = -27, ConnectionReset = -101, ConnectionRefused = -102, ConnectionFailed = -104,
+    NameNotResolved = -105, AddressUnreachable = -109, TunnelConnectionFailed = -111, ConnectionTimedOut = -118,
     ProxyAuthRequested = -127, ProxyConnectionFailed = -130, InvalidUrl = -300, UnknownUrlScheme = -302,
-    InvalidResponse = -320, EmptyResponse = -324,
+    InvalidResponse = -320,
 }
 
 public readonly struct CefColor
@@ -57,8 +54,6 @@ public sealed class CefBrowserSettings
 
 public sealed class CefWindowInfo
 {
-    public IntPtr ParentHandle { get; set; }
-    public string WindowName { get; set; }
     public CefRuntimeStyle RuntimeStyle { get; set; }
 }
 
@@ -80,16 +75,9 @@ public sealed class CefSettings
     public string RootCachePath { get; set; }
     public string CachePath { get; set; }
     public string UserAgent { get; set; }
-    public string UserAgentProduct { get; set; }
-    public string Locale { get; set; }
-    public string AcceptLanguageList { get; set; }
     public string LogFile { get; set; }
     public CefLogSeverity LogSeverity { get; set; }
     public bool PersistSessionCookies { get; set; }
-    public bool WindowlessRenderingEnabled { get; set; }
-    public bool MultiThreadedMessageLoop { get; set; }
-    public bool NoSandbox { get; set; }
-    public int RemoteDebuggingPort { get; set; }
     public string BrowserSubprocessPath { get; set; }
     public CefColor BackgroundColor { get; set; }
 }

@@ -23,22 +23,11 @@ public sealed class CefMenuModel
     }
 }
 
-public sealed class CefContextMenuParams
-{
-    public int X { get; init; }
-    public int Y { get; init; }
-    public string PageUrl { get; init; }
-    public string FrameUrl { get; init; }
-}
+public sealed class CefContextMenuParams { }
 
 public sealed class CefKeyEvent
 {
     public CefKeyEventType EventType { get; set; }
     public CefEventFlags Modifiers { get; set; }
     public int WindowsKeyCode { get; set; }
-    public int NativeKeyCode { get; set; }
-    public bool IsSystemKey { get; set; }
-    public char Character { get; set; }
-    public char UnmodifiedCharacter { get; set; }
-    public bool FocusOnEditableField { get; set; }
 }

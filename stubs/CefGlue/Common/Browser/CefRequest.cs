@@ -12,7 +12,6 @@ public sealed class CefRequest
 
     public string Url { get; set; } = "";
     public string Method { get; set; } = "GET";
-    public string ReferrerUrl { get; set; }
     public byte[] PostData { get; set; }
     // Set once the request has been sent, as CEF does after OnBeforeResourceLoad.
     public bool IsReadOnly { get; internal set; }
@@ -37,8 +36,6 @@ public sealed class CefResponse
     public int Status { get; set; }
     public string StatusText { get; set; } = "";
     public string MimeType { get; set; } = "";
-    public string Charset { get; set; } = "";
-    public string Url { get; set; } = "";
     public CefErrorCode Error { get; set; }
     public bool IsReadOnly { get; internal set; }
 
@@ -50,9 +47,4 @@ public sealed class CefResponse
     }
 
     public NameValueCollection GetHeaderMap() => new(_headers);
-
-    public void SetHeaderMap(NameValueCollection headers)
-    {
-        _headers = new NameValueCollection(StringComparer.OrdinalIgnoreCase) { headers };
-    }
 }

@@ -47,7 +47,6 @@ internal static class ResourceLoader
         var result = new LoadResult { Request = CefRequest.Create() };
         var request = result.Request;
         request.Url = url;
-        request.ReferrerUrl = initiator;
         if (CefRuntimeLoader.Settings?.UserAgent is { Length: > 0 } userAgent)
         {
             request.SetHeaderByName("User-Agent", userAgent, true);
@@ -78,7 +77,6 @@ internal static class ResourceLoader
         {
             return Fail(result, result.Error, resourceHandler, browser, frame, CefUrlRequestStatus.Failed);
         }
-        result.Response.Url = url;
         result.Response.IsReadOnly = true;
         if (redirectUrl is null)
         {
@@ -173,11 +171,9 @@ internal static class ResourceLoader
                 case "file":
                     result.Body = File.ReadAllBytes(uri.LocalPath);
                     result.Response.Status = 200;
-                    result.Response.MimeType = MimeTypeOf(uri.LocalPath);
                     break;
                 case "about":
                     result.Response.Status = 200;
-                    result.Response.MimeType = "text/html";
                     break;
                 default:
                     result.Error = CefErrorCode.UnknownUrlScheme;
@@ -304,8 +300,6 @@ internal static class ResourceLoader
         var r = result.Response;
         r.Status = (int)response.StatusCode;
         r.StatusText = response.ReasonPhrase ?? "";
-        r.MimeType = response.Content.Headers.ContentType?.MediaType ?? "";
-        r.Charset = response.Content.Headers.ContentType?.CharSet ?? "";
         foreach (var header in response.Headers.Concat(response.Content.Headers))
         {
             r.SetHeaderByName(header.Key, String.Join(", ", header.Value), true);
@@ -348,17 +342,4 @@ internal static class ResourceLoader
             ? CefErrorCode.TunnelConnectionFailed
             : CefErrorCode.ConnectionFailed;
     }
-
-    internal static string MimeTypeOf(string path) => Path.GetExtension(path).ToLowerInvariant() switch
-    {
-        ".html" or ".htm" => "text/html",
-        ".js" or ".mjs" => "text/javascript",
-        ".css" => "text/css",
-        ".json" => "application/json",
-        ".svg" => "image/svg+xml",
-        ".png" => "image/png",
-        ".jpg" or ".jpeg" => "image/jpeg",
-        ".txt" => "text/plain",
-        _ => "application/octet-stream",
-    };
 }

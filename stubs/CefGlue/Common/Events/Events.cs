@@ -7,7 +7,6 @@ public delegate void LoadStartEventHandler(object sender, LoadStartEventArgs e);
 public delegate void LoadEndEventHandler(object sender, LoadEndEventArgs e);
 public delegate void LoadErrorEventHandler(object sender, LoadErrorEventArgs e);
 public delegate void TitleChangedEventHandler(object sender, string title);
-public delegate void ConsoleMessageEventHandler(object sender, ConsoleMessageEventArgs e);
 
 public class LoadStartEventArgs(CefFrame frame) : EventArgs
 {
@@ -26,11 +25,4 @@ public class LoadErrorEventArgs(CefFrame frame, CefErrorCode errorCode, string e
     public CefErrorCode ErrorCode { get; } = errorCode;
     public string ErrorText { get; } = errorText;
     public string FailedUrl { get; } = failedUrl;
-}
-
-public class ConsoleMessageEventArgs(string message, string source, int line) : EventArgs
-{
-    public string Message { get; } = message;
-    public string Source { get; } = source;
-    public int Line { get; } = line;
 }

@@ -105,9 +105,4 @@ public abstract class PermissionHandler
     protected virtual bool OnShowPermissionPrompt(CefBrowser browser, ulong promptId, string requestingOrigin,
         CefPermissionRequestTypes requestedPermissions, CefPermissionPromptCallback callback)
         => false;
-
-    protected virtual void OnDismissPermissionPrompt(CefBrowser browser, ulong promptId,
-        CefPermissionRequestResult result)
-    {
-    }
 }

@@ -5,5 +5,5 @@ public sealed partial class CefBrowser
 {
     private CefBrowserHost? _host;
 
-    public CefBrowserHost GetHost() => _host ??= new CefBrowserHost(this);
+    public CefBrowserHost GetHost() => _host ??= new CefBrowserHost();
 }

@@ -1,25 +1,20 @@
-// Stand-in for CEF's CefBrowserHost and CefRequestContext (browser side): audio mute, zoom,
-// preferences and content settings kept in memory; a change of mute or of a preference is printed.
+// Stand-in for CEF's CefBrowserHost and CefRequestContext (browser side): audio mute, zoom and
+// preferences kept in memory; a change of mute or of a preference is printed.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text.Json;
 
 namespace Xilium.CefGlue;
 
-public enum CefContentSettingType { Cookies = 0, MediaStreamMic = 14, MediaStreamCamera = 15 }
+public enum CefContentSettingType { MediaStreamMic = 14, MediaStreamCamera = 15 }
 
-public enum CefContentSettingValue { Default = 0, Allow, Block, Ask }
+public enum CefContentSettingValue { Allow = 1 }
 
 public sealed class CefBrowserHost
 {
-    private readonly CefBrowser _browser;
     private double _zoomLevel;
 
-    internal CefBrowserHost(CefBrowser browser) { _browser = browser; }
-
     public bool IsAudioMuted { get; private set; }
-
-    public CefBrowser GetBrowser() => _browser;
 
     public CefRequestContext GetRequestContext() => CefRequestContext.GetGlobalContext();
 
@@ -38,13 +33,8 @@ public sealed class CefRequestContext
 {
     private static readonly CefRequestContext Global = new();
     private readonly ConcurrentDictionary<string, CefValue> _preferences = new();
-    private readonly ConcurrentDictionary<(string, string, CefContentSettingType), CefContentSettingValue> _content = new();
 
     public static CefRequestContext GetGlobalContext() => Global;
-
-    public bool HasPreference(string name) => _preferences.ContainsKey(name);
-
-    public CefValue GetPreference(string name) => _preferences.TryGetValue(name, out var v) ? v : null;
 
     // A null value resets the preference to its default (absent here).
     public bool SetPreference(string name, CefValue value, out string error)
@@ -74,12 +64,9 @@ public sealed class CefRequestContext
         _ => Convert.ToString(data, CultureInfo.InvariantCulture),
     };
 
-    public CefContentSettingValue GetContentSetting(string requestingUrl, string topLevelUrl,
-        CefContentSettingType contentType)
-        => _content.TryGetValue((requestingUrl ?? "", topLevelUrl ?? "", contentType), out var v)
-            ? v : CefContentSettingValue.Default;
-
+    // The stand-in's browser grants media through the permission handlers only; no content setting is read.
     public void SetContentSetting(string requestingUrl, string topLevelUrl, CefContentSettingType contentType,
         CefContentSettingValue value)
-        => _content[(requestingUrl ?? "", topLevelUrl ?? "", contentType)] = value;
+    {
+    }
 }
