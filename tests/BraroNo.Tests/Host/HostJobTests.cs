@@ -1,8 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
-using BraroNo.Avalonia;
-using Xilium.CefGlue;
 
 namespace BraroNo.Tests.Host;
 
@@ -56,22 +54,11 @@ public class HostJobTests
 		Assert.Equal("KioskUpdate", Reason(run));
 		Assert.Equal("v2", run.BootRecord().GetProperty("ShutdownDetail").GetString());
 
-		using var listener = new HttpListener();
-		var port = 18000 + Environment.ProcessId % 1000;
-		listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-		listener.Start();
-		_ = Task.Run(() =>
-		{
-			var context = listener.GetContext();
-			var body = System.Text.Encoding.UTF8.GetBytes("<html><head><title>Http page</title></head><body><script>" +
-				"console.log('over http ' + braroNoNative.host.GetStartUrl()); braroNoNative.host.Exit('http');</script></body></html>");
-			context.Response.ContentType = "text/html";
-			context.Response.OutputStream.Write(body);
-			context.Response.Close();
-		});
-		program = run.Start("--skip-healthcheck", $"--starturl=http://127.0.0.1:{port}/");
+		using var server = new Renderer.LocalServer(_ => (200, "text/html", System.Text.Encoding.UTF8.GetBytes("<html><head><title>Http page</title></head><body><script>" +
+			"console.log('over http ' + braroNoNative.host.GetStartUrl()); braroNoNative.host.Exit('http');</script></body></html>"), null));
+		program = run.Start("--skip-healthcheck", "--starturl=" + server.Url);
 		Assert.True(program.WaitForExit(60_000), run.Output);
-		Assert.Contains($"over http http://127.0.0.1:{port}/", run.Output);
+		Assert.Contains("over http " + server.Url, run.Output);
 		Assert.Equal("JsRequestedExit", Reason(run));
 	}
 
@@ -185,8 +172,7 @@ public class HostJobTests
 		Assert.True(program.WaitForExit(60_000), run.Output);
 		var lines = run.Output.Split('\n');
 		// Only the app that may embed third-party sites shows the site, and asks for it as a desktop Chrome.
-		var userAgent = EmbeddedSiteUserAgent.Build(EmbeddedSiteUserAgent.MajorOf(CefRuntime.ChromeVersion), EmbeddedSiteUserAgent.CurrentPlatform());
-		Assert.Contains($"shop site {JsonSerializer.Serialize(userAgent)}", run.Output);
+		Assert.Matches(@"shop site ""Mozilla/5\.0 \(X11; Linux (x86_64|aarch64)\) AppleWebKit/537\.36 \(KHTML, like Gecko\) Chrome/126\.0\.0\.0 Safari/537\.36""", run.Output);
 		Assert.Single(lines, l => l.Contains("site ran"));
 		Assert.Contains("other Error: not authorized: injectScriptIntoFrame", run.Output);
 		// Only the app with a storage grant gets io, kept in its own folder.

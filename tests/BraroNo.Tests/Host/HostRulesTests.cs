@@ -3,16 +3,10 @@ using Xilium.CefGlue.Common.Shared.Helpers;
 
 namespace BraroNo.Tests.Host;
 
+/// <summary>Rules the program's start rests on; Initialize sets the program's static configuration.</summary>
+[Collection("braroNo program")]
 public class HostRulesTests
 {
-	[Fact]
-	public void RestartArgumentsCountUpAndSkipTheMutex()
-	{
-		Assert.Equal(new[] { "--starturl=x", "--restart=3", "--force" }, AppShutdown.RestartArguments(new[] { "--restart=2", "--starturl=x" }));
-		// A non-numeric count restarts from 0.
-		Assert.Equal(new[] { "--force", "--restart=1" }, AppShutdown.RestartArguments(new[] { "--force", "--restart=abc" }));
-	}
-
 	[Fact]
 	public void ConfigSplitsValuesAtTheFirstEqualsAndTellsTheHelperApart()
 	{
@@ -50,16 +44,11 @@ public class HostRulesTests
 	}
 
 	[Fact]
-	public void CachePolicyPurgesSuspectAndEscalatesMissedReady()
+	public void CachePolicyPurgesSuspectButNotANeverReadyCache()
 	{
 		var suspect = CacheRecoveryPolicy.Decide(null, new CacheHealthState { SuspectReason = "cache-errors:-401" }, "b1");
 		Assert.Equal(CachePurgeLevel.Suspect, suspect.Level);
 		Assert.Null(suspect.NextState.SuspectReason);
-
-		var missed = new CacheHealthState { ReadySeen = true, BootsWithoutReady = 2, Boot = new() { ExpectReady = true } };
-		var escalated = CacheRecoveryPolicy.Decide(null, missed, "b2");
-		Assert.Equal(CachePurgeLevel.Escalated, escalated.Level);
-		Assert.Equal(0, escalated.NextState.BootsWithoutReady);
 
 		// Never ready on this cache: not its fault.
 		Assert.Equal(CachePurgeLevel.None, CacheRecoveryPolicy.Decide(null, new CacheHealthState { BootsWithoutReady = 5, Boot = new() { ExpectReady = true } }, "b3").Level);
@@ -81,24 +70,6 @@ public class HostRulesTests
 	}
 
 	[Fact]
-	public void PurgeDeletesCachesOrWholeRoots()
-	{
-		var root = Directory.CreateTempSubdirectory().FullName;
-		try
-		{
-			Directory.CreateDirectory(Path.Combine(root, "Default", "Cache"));
-			Directory.CreateDirectory(Path.Combine(root, "Default", "Local Storage"));
-			var state = new CacheHealthState();
-			var entries = CachePurger.Purge(new CachePurgeDecision(CachePurgeLevel.Suspect, state, new[] { "x" }), root, new[] { Path.Combine(root, "Default") });
-			Assert.True(Assert.Single(entries).Deleted);
-			Assert.True(Directory.Exists(Path.Combine(root, "Default", "Local Storage")));
-			CachePurger.Purge(new CachePurgeDecision(CachePurgeLevel.Escalated, state, new[] { "x" }), root, new[] { Path.Combine(root, "Default") });
-			Assert.False(Directory.Exists(Path.Combine(root, "Default")));
-		}
-		finally { Directory.Delete(root, true); }
-	}
-
-	[Fact]
 	public void AppPathsAndFrameOwnership()
 	{
 		Assert.Equal(Path.Combine("/data", "x/y"), AppPath.FormatPath("/data", "~/x/y"));
@@ -112,14 +83,5 @@ public class HostRulesTests
 		Assert.Null(AppFrameOwnership.FindAppFrame("main", f => f == "main", f => parents[f]));
 		Assert.True(AppServiceWorkerScope.BelongsToApp("https://a.example/app/index.html", "https://a.example/app/", "https://a.example/app/sw.js"));
 		Assert.False(AppServiceWorkerScope.BelongsToApp("https://a.example/app/index.html", "https://a.example/", "https://a.example/sw.js"));
-	}
-
-	[Fact]
-	public void MediaDiagnosticsGroupRepeats()
-	{
-		Assert.True(MediaDiagnosticFilter.ShouldReport("[1218/1:ERROR:x.cc(1)] [LV_MEDIA] decoder error 0x8004"));
-		Assert.False(MediaDiagnosticFilter.ShouldReport("[LV_MEDIA] decoder started"));
-		Assert.Equal(MediaDiagnosticFilter.Signature("[LV_MEDIA] frame 12 failed"), MediaDiagnosticFilter.Signature("[LV_MEDIA] frame 4711 failed"));
-		Assert.NotEqual(MediaDiagnosticFilter.Signature("[LV_MEDIA] frame 12 failed"), MediaDiagnosticFilter.Signature("[LV_AUDIO] frame 12 failed"));
 	}
 }

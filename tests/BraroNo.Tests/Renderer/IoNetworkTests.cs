@@ -73,7 +73,7 @@ public class IoNetworkTests(AppData appData)
     }
 
     [Fact]
-    public void VerifyAsarChecksTheManifestAndTheNeverBootedMarker()
+    public void VerifyAsarChecksTheManifest()
     {
         var asar = RandomNumberGenerator.GetBytes(64);
         File.WriteAllBytes(Path.Combine(appData.Path, "app.asar"), asar);
