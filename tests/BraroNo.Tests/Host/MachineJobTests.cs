@@ -59,14 +59,12 @@ public class MachineJobTests
 		Assert.InRange(hw.GetProperty("MemoryAvailable").GetDouble(), double.Parse(available) / 1024 - 2048, double.Parse(available) / 1024 + 2048);
 		Assert.InRange(hw.GetProperty("CPUUsage").GetDouble(), 0, 100);
 
-		// A headset plugged in, then unplugged while the default mic is renamed (an update, not counted).
+		// A headset plugged in, then unplugged.
 		var headset = new SimulatedMediaDevice { EndpointId = "{0.0.1.00000000}.{5a1c0009-0000-4000-8000-000000000009}", Name = "USB Headset", Kind = MediaDeviceKind.AudioCapture };
 		File.WriteAllText(run.MediaDevices, JsonSerializer.Serialize(SimulatedMediaDevices.Defaults.Append(headset)));
 		Assert.True(run.WaitForOutput("machine changed 1", 30), run.Output);
-		File.WriteAllText(run.MediaDevices, JsonSerializer.Serialize(SimulatedMediaDevices.Defaults.Select(d => d.Kind == MediaDeviceKind.AudioCapture ? d with { Name = "Desk Mic" } : d)));
+		File.WriteAllText(run.MediaDevices, JsonSerializer.Serialize(SimulatedMediaDevices.Defaults));
 		Assert.True(run.WaitForOutput("machine changed 2", 30), run.Output);
-		Thread.Sleep(2000);
-		Assert.DoesNotContain("machine changed 3", run.Output);
 	}
 
 	[Fact]

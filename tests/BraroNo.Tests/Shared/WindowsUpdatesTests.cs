@@ -60,7 +60,6 @@ public class WindowsUpdatesTests
 
         var first = await search.Run(() => ++attempt == 1 ? throw new WindowsUpdateSearchResultException(4, 0) : "second",
             TimeSpan.FromSeconds(10), _ => null, WindowsUpdatesReports.ErrorCodeOf);
-        await Task.Delay(50);
         var second = await search.Run(() => ++attempt == 1 ? "unexpected" : "second", TimeSpan.FromSeconds(10), _ => null, _ => null);
 
         Assert.Equal("wua-result-4", first);
