@@ -10,7 +10,6 @@ namespace Xilium.CefGlue
     public enum CefThreadId
     {
         UI,
-        IO,
         Renderer,
     }
 

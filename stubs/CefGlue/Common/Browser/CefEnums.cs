@@ -1,11 +1,11 @@
 // Stand-in for CefGlue's browser-side enums and small value types (the members the program uses).
 namespace Xilium.CefGlue;
 
-public enum CefRuntimeStyle { Default, Chrome, Alloy }
+public enum CefRuntimeStyle { Alloy }
 
 public enum CefReturnValue { Cancel = 0, Continue = 1, ContinueAsync = 2 }
 
-public enum CefUrlRequestStatus { Unknown = 0, Success, Canceled, Failed }
+public enum CefUrlRequestStatus { Success, Canceled, Failed }
 
 public enum CefTerminationStatus { AbnormalTermination, ProcessWasKilled, ProcessCrashed, OutOfMemory }
 
@@ -14,15 +14,15 @@ public enum CefKeyEventType { RawKeyDown = 0, KeyDown, KeyUp }
 [Flags]
 public enum CefEventFlags
 {
-    None = 0, ShiftDown = 1 << 1, ControlDown = 1 << 2, AltDown = 1 << 3, CommandDown = 1 << 7,
+    ShiftDown = 1 << 1, ControlDown = 1 << 2, AltDown = 1 << 3, CommandDown = 1 << 7,
 }
 
 public enum CefWindowOpenDisposition
 {
-    Unknown, NewPopup,
+    NewPopup,
 }
 
-public enum CefLogSeverity { Default, Info, Warning, Error, Disable = 99 }
+public enum CefLogSeverity { Info, Warning }
 
 // Chromium's net error codes, those the stand-in's loader gives.
 public enum CefErrorCode
@@ -34,17 +34,10 @@ public enum CefErrorCode
     InvalidResponse = -320,
 }
 
+// Nothing of the page is drawn here, so no colour is read back.
 public readonly struct CefColor
 {
-    public CefColor(byte alpha, byte red, byte green, byte blue)
-    {
-        A = alpha; R = red; G = green; B = blue;
-    }
-
-    public byte A { get; }
-    public byte R { get; }
-    public byte G { get; }
-    public byte B { get; }
+    public CefColor(byte alpha, byte red, byte green, byte blue) { }
 }
 
 public sealed class CefBrowserSettings
@@ -52,19 +45,9 @@ public sealed class CefBrowserSettings
     public CefColor BackgroundColor { get; set; }
 }
 
-public sealed class CefWindowInfo
-{
-    public CefRuntimeStyle RuntimeStyle { get; set; }
-}
+public sealed class CefWindowInfo { }
 
-public sealed class CefPopupFeatures
-{
-    public int? X { get; init; }
-    public int? Y { get; init; }
-    public int? Width { get; init; }
-    public int? Height { get; init; }
-    public bool IsPopup { get; init; }
-}
+public sealed class CefPopupFeatures { }
 
 // What CEF asks a client for; the stand-in's browser serves every callback from its own handlers.
 public abstract class CefClient { }

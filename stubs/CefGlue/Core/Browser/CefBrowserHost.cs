@@ -13,15 +13,14 @@ public enum CefContentSettingValue { Allow = 1 }
 public sealed class CefBrowserHost
 {
     private double _zoomLevel;
-
-    public bool IsAudioMuted { get; private set; }
+    private bool _audioMuted;
 
     public CefRequestContext GetRequestContext() => CefRequestContext.GetGlobalContext();
 
     public void SetAudioMuted(bool mute)
     {
-        if (mute != IsAudioMuted) Console.WriteLine("[cef] audio " + (mute ? "muted" : "unmuted"));
-        IsAudioMuted = mute;
+        if (mute != _audioMuted) Console.WriteLine("[cef] audio " + (mute ? "muted" : "unmuted"));
+        _audioMuted = mute;
     }
 
     public double GetZoomLevel() => Volatile.Read(ref _zoomLevel);
