@@ -335,8 +335,8 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
                 var origin = message.Arguments.GetString(1) ?? string.Empty;
                 var portsJson = message.Arguments.GetString(2) ?? "[]";
                 // The serial chooser request is forwarded with defaults for missing strings, and
-                // the port list defaults to an empty JSON array. With no page handler to answer it,
-                // the chooser is cancelled rather than left open.
+                // the port list defaults to an empty JSON array.
+                // With no page handler to answer it, the chooser is cancelled rather than left open.
                 if (!SerialPortBridge.DispatchChooserRequest(requestId, origin, portsJson))
                 {
                     var cancel = CefProcessMessage.Create("SerialChooserResponse");
