@@ -2,7 +2,6 @@
  * Pairs a Direct3D surface with a time stamp. Disposing releases the surface and clears it, so a
  * second Dispose does nothing.
  */
-using SharpDX.Direct3D11;
 using System;
 using Windows.Graphics.DirectX.Direct3D11;
 
