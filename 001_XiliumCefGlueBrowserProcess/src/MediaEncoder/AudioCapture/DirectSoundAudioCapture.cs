@@ -132,7 +132,7 @@ public class DirectSoundAudioCapture : IAudioCapture
         // with 2 channels and 7 floats, 3 mono samples are produced.
         var monoShorts = new short[floatSamples / _captureChannels];
         int monoIdx = 0;
-        for (int i = 0; i < floatSamples; i += _captureChannels)
+        for (int i = 0; i + _captureChannels <= floatSamples; i += _captureChannels)
         {
             float sum = 0f;
             for (int ch = 0; ch < _captureChannels; ch++)

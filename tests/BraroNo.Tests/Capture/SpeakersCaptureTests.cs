@@ -1,0 +1,44 @@
+using System.Collections.Concurrent;
+using NAudio.Wave;
+using Windows.Simulation;
+using Xilium.CefGlue.BrowserProcess.MediaEncoder.AudioCapture;
+
+namespace BraroNo.Tests.Capture;
+
+/// <summary>
+/// The speakers' sound that echo cancellation takes out of the microphone's, as the loopback
+/// capture hands it on: mono frames of the asked size.
+/// </summary>
+[Collection("simulated media devices")]
+public class SpeakersCaptureTests
+{
+	[Fact]
+	public void TrailingPartialSampleFrameIsDroppedAndCaptureGoesOn()
+	{
+		using var dir = new Shared.TempDir();
+		// The speakers play a cut-off stereo float file: 7 floats, three whole frames and a half.
+		var sound = dir.File("cut.wav");
+		using (var writer = new WaveFileWriter(sound, WaveFormat.CreateIeeeFloatWaveFormat(48000, 2)))
+			writer.Write(new byte[28], 0, 28);
+		var devices = dir.File("devices.json");
+		var old = Environment.GetEnvironmentVariable("BRARONO_MEDIA_DEVICES");
+		Environment.SetEnvironmentVariable("BRARONO_MEDIA_DEVICES", devices);
+		try
+		{
+			SimulatedMediaDevices.Update(_ => [.. SimulatedMediaDevices.Defaults.Select(d => d.Kind == MediaDeviceKind.AudioRender ? d with { Sound = sound } : d)]);
+			var frames = new BlockingCollection<short[]>();
+			using var capture = new DirectSoundAudioCapture();
+			capture.Initialize(48000, 480);
+			capture.FrameAvailable += frames.Add;
+			Assert.True(capture.StartCapture());
+			// The three whole frames and then the silence that follows come through.
+			Assert.True(frames.TryTake(out var frame, 10_000), "no frame after the cut-off file");
+			Assert.Equal(480, frame!.Length);
+			Assert.True(frames.TryTake(out _, 10_000));
+		}
+		finally
+		{
+			Environment.SetEnvironmentVariable("BRARONO_MEDIA_DEVICES", old);
+		}
+	}
+}
