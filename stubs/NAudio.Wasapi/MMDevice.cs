@@ -45,7 +45,11 @@ public class MMDevice : IDisposable
 
     public DeviceState State => DeviceState.Active;
 
-    public void Dispose() { }
+    private AudioEndpointVolume? volume;
+
+    public AudioEndpointVolume AudioEndpointVolume => volume ??= new AudioEndpointVolume(ID);
+
+    public void Dispose() => volume?.Dispose();
 }
 
 public class MMDeviceEnumerator : IDisposable
@@ -71,6 +75,12 @@ public class MMDeviceEnumerator : IDisposable
             })
             .Select(d => new MMDevice(d))
             .ToList();
+
+    private readonly EndpointNotifications notifications = new();
+
+    public int RegisterEndpointNotificationCallback(Interfaces.IMMNotificationClient client) => notifications.Register(client);
+
+    public int UnregisterEndpointNotificationCallback(Interfaces.IMMNotificationClient client) => notifications.Unregister(client);
 
     public void Dispose() { }
 }

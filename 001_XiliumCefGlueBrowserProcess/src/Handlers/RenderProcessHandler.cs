@@ -79,6 +79,7 @@ public class RenderProcessHandler : CefRenderProcessHandler
             base.InitializeBridges(frame);
 
             var global = Frame.V8Context.GetGlobal().GetValue("braroNoNative");
+            RegisterDisposable(new AudioBridge(frame, PathFormatter, global));
             RegisterDisposable(new SerialPortBridge(frame, global, frame.IsMain, false));
         }
     }
