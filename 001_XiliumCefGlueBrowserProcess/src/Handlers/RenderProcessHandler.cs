@@ -79,8 +79,10 @@ public class RenderProcessHandler : CefRenderProcessHandler
             base.InitializeBridges(frame);
 
             var global = Frame.V8Context.GetGlobal().GetValue("braroNoNative");
+            var mainWindowHandle = SubprocessConfig.MainWindowHandle;
             RegisterDisposable(new AudioBridge(frame, PathFormatter, global));
             RegisterDisposable(new SerialPortBridge(frame, global, frame.IsMain, false));
+            RegisterDisposable(new CaptureBridge(frame, PathFormatter, mainWindowHandle, global));
         }
     }
 
@@ -96,6 +98,9 @@ public class RenderProcessHandler : CefRenderProcessHandler
             base.InitializeBridges(frame);
 
             CefV8Value v8Bridge = V8Handler.Bridge;
+            nint windowHandle = SubprocessConfig.MainWindowHandle;
+
+            RegisterDisposable(new CaptureBridge(frame, PathFormatter, windowHandle, v8Bridge));
         }
     }
 }
