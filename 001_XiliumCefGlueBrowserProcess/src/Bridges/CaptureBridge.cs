@@ -245,7 +245,7 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
                     stream?.Dispose();
                     stream = null;
                 }
-            }, captureCancelTokenSource.Token);
+            });
         }
 
         /// <summary>
@@ -279,6 +279,7 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
         protected override void Dispose(bool disposing)
         {
             base.Dispose(disposing);
+            captureCancelTokenSource.Cancel();
             captureCancelTokenSource.Dispose();
         }
     }
