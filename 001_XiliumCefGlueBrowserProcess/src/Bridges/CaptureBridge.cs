@@ -162,6 +162,10 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
             isCapturing = true;
             handler.Bridge.SetValue("isCapturing", CefV8Value.CreateBool(isCapturing), CefV8PropertyAttribute.None);
 
+            // This capture keeps its own token, and its marker goes as soon as it is cancelled,
+            // even when a quick restart cancels it before its task has run.
+            var captureToken = captureCancelTokenSource.Token;
+            captureToken.Register(() => { stream?.Dispose(); stream = null; });
             _ = Task.Run(async () =>
             {
                 List<CefV8Value>? promises = null;
@@ -170,7 +174,7 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
                     // Snapshots the pending promises at the moment of cancellation. The marker
                     // file is also released right away instead of waiting for the encoder to
                     // unwind.
-                    captureCancelTokenSource.Token.Register(() =>
+                    captureToken.Register(() =>
                     {
                         lock (_lock)
                         {
@@ -227,7 +231,7 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
                     }
                     using (var processor = new Encoder(device, item, outputFile, fullAudioInputName, width, height, bitrateInBps, frameRate, filter, enableAec, progressCallback))
                     {
-                        await processor.EncodeAsync(captureCancelTokenSource.Token);
+                        await processor.EncodeAsync(captureToken);
                     }
 
                     // Uses the snapshot taken at cancellation if there is one. Otherwise it reads

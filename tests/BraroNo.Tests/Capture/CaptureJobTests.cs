@@ -10,7 +10,7 @@ namespace BraroNo.Tests.Capture;
 [Collection("braroNo program")]
 public class CaptureJobTests
 {
-	// First load: the rules, a 3 s recording with the microphone, a zero-time recording, then a
+	// First load: the rules, a recording that the next start ends at once, a 3 s recording with the microphone, a zero-time recording, then a
 	// recording left running while the page reloads. After the reload: its file gets finished.
 	private const string Page = "<html><head><title>Capture</title></head><body><script>" +
 		"var c = braroNoNative.capture, io = braroNoNative.io;" +
@@ -20,6 +20,7 @@ public class CaptureJobTests
 		"  c.StartCapture({}).catch(function (e) { log('empty ' + String(e).split('\\n')[0]); });" +
 		"  log('size ' + JSON.stringify(c.GetWindowSize()));" +
 		"  var last = '';" +
+		"  c.StartCapture({ outputFile: '~/rec/a0.mp4', width: 160, height: 120 });" +
 		"  c.StartCapture({ outputFile: '~/rec/a.mp4', width: 320, height: 240, frameRate: 10, audioInput: 'Simulated Microphone'," +
 		"    onProgress: function (p) { last = p.phase + ' ' + p.percent; } }).then(function () {" +
 		"    log('a done, progress ' + last);" +
@@ -53,6 +54,7 @@ public class CaptureJobTests
 		Assert.Contains("codec_type=video|width=320|height=240", a);
 		Assert.Contains("codec_type=audio", a);
 		Assert.InRange(Duration(a), 2.5, 4.5);
+		Assert.InRange(Duration(Probe(Path.Combine(run.AppData, "rec/a0.mp4"))), 0, 1.5);
 		var c = Probe(Path.Combine(run.AppData, "rec/c.mp4"));
 		Assert.Contains("codec_type=video|width=160|height=120", c);
 		Assert.DoesNotContain("codec_type=audio", c);
