@@ -2,6 +2,7 @@
  * menu) and of the select-popup topmost hook (WinEvent hooks), kept in a table of windows. */
 #include <stdint.h>
 #include <pthread.h>
+#include <dlfcn.h>
 
 #define MAX_WINDOWS 64
 #define MAX_ITEMS 8
@@ -137,4 +138,55 @@ int GetClassNameW(intptr_t hwnd, uint16_t* buffer, int max)
     for (; name[n] && n < max - 1; n++) buffer[n] = (uint16_t)name[n];
     buffer[n] = 0;
     return n;
+}
+
+/* The window's rectangle on the screen. The handle is an X11 window id (the program's window
+ * here): its place and size come from the X display through libX11, loaded when first needed;
+ * X errors (no such window) are answered as a failure instead of ending the process. */
+typedef struct { int32_t left, top, right, bottom; } RECT;
+static int x_errors;
+static int ignore_x_error(void* display, void* event) { (void)display; (void)event; x_errors++; return 0; }
+
+int GetWindowRect(intptr_t hwnd, RECT* rect)
+{
+    static void* display;
+    static int (*get_attributes)(void*, intptr_t, void*);
+    static int (*translate)(void*, intptr_t, intptr_t, int, int, int*, int*, intptr_t*);
+    static int (*sync)(void*, int);
+    if (hwnd == 0 || rect == 0) return 0;
+    pthread_mutex_lock(&lock);
+    if (display == 0)
+    {
+        void* x11 = dlopen("libX11.so.6", RTLD_NOW);
+        void* (*open_display)(const char*) = x11 ? (void* (*)(const char*))dlsym(x11, "XOpenDisplay") : 0;
+        void* (*set_handler)(void*) = x11 ? (void* (*)(void*))dlsym(x11, "XSetErrorHandler") : 0;
+        get_attributes = x11 ? (int (*)(void*, intptr_t, void*))dlsym(x11, "XGetWindowAttributes") : 0;
+        translate = x11 ? (int (*)(void*, intptr_t, intptr_t, int, int, int*, int*, intptr_t*))dlsym(x11, "XTranslateCoordinates") : 0;
+        sync = x11 ? (int (*)(void*, int))dlsym(x11, "XSync") : 0;
+        if (open_display && set_handler && get_attributes && translate && sync)
+        {
+            set_handler((void*)ignore_x_error);
+            display = open_display(0);
+        }
+    }
+    /* XWindowAttributes begins x, y, width, height, border_width; then the root window at 32. */
+    union { char bytes[256]; struct { int32_t x, y, width, height, border, depth; void* visual; intptr_t root; } a; } attributes;
+    int x = 0, y = 0, ok = 0;
+    intptr_t child;
+    if (display)
+    {
+        x_errors = 0;
+        ok = get_attributes(display, hwnd, &attributes) && translate(display, hwnd, attributes.a.root, 0, 0, &x, &y, &child);
+        sync(display, 0);
+        ok = ok && x_errors == 0;
+    }
+    if (ok)
+    {
+        rect->left = x;
+        rect->top = y;
+        rect->right = x + attributes.a.width;
+        rect->bottom = y + attributes.a.height;
+    }
+    pthread_mutex_unlock(&lock);
+    return ok;
 }
