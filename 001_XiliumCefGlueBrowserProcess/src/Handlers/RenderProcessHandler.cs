@@ -80,11 +80,13 @@ public class RenderProcessHandler : CefRenderProcessHandler
             base.InitializeBridges(frame);
 
             var global = Frame.V8Context.GetGlobal().GetValue("braroNoNative");
+            var mainWindowHandle = SubprocessConfig.MainWindowHandle;
             RegisterDisposable(new MachineBridge(frame, global, PathFormatter));
             RegisterDisposable(new AudioBridge(frame, PathFormatter, global));
             RegisterDisposable(new BluetoothBridge(frame, global));
             RegisterDisposable(new BluetoothDiscoveryBridge(frame, global));
             RegisterDisposable(new SerialPortBridge(frame, global, frame.IsMain, false));
+            RegisterDisposable(new CaptureBridge(frame, PathFormatter, mainWindowHandle, global));
             RegisterDisposable(new SpeechBridge(frame, global));
             RegisterDisposable(new SpeechToTextBridge(frame, global));
             RegisterDisposable(new TextToSpeechBridge(frame, global));
@@ -107,7 +109,10 @@ public class RenderProcessHandler : CefRenderProcessHandler
             base.InitializeBridges(frame);
 
             CefV8Value v8Bridge = V8Handler.Bridge;
+            nint windowHandle = SubprocessConfig.MainWindowHandle;
+
             RegisterDisposable(new BluetoothBridge(frame, v8Bridge));
+            RegisterDisposable(new CaptureBridge(frame, PathFormatter, windowHandle, v8Bridge));
         }
 
         /// <summary>
