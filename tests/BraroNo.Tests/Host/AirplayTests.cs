@@ -36,10 +36,11 @@ public class AirplayTests
 		ip link add v0 type veth peer name v1
 		ip addr add 10.77.0.1/24 dev v0
 		ip link set v0 up
-		unshare -n sleep 120 & echo $! > "$PEER_PID"
+		unshare -n sleep 120 & peer=$!
 		sleep 0.3
-		ip link set v1 netns $(cat "$PEER_PID")
-		nsenter -t $(cat "$PEER_PID") -n sh -c 'ip link set lo up; ip addr add 10.77.0.2/24 dev v1; ip link set v1 up'
+		ip link set v1 netns $peer
+		nsenter -t $peer -n sh -c 'ip link set lo up; ip addr add 10.77.0.2/24 dev v1; ip link set v1 up'
+		echo $peer > "$PEER_PID"
 		exec "$@"
 		""";
 
@@ -95,13 +96,14 @@ public class AirplayTests
 
 	private static string Exec(string file, params string[] args)
 	{
-		var psi = new ProcessStartInfo(file) { RedirectStandardOutput = true, UseShellExecute = false };
+		var psi = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
 		foreach (var arg in args)
 			psi.ArgumentList.Add(arg);
 		using var process = Process.Start(psi)!;
+		var error = process.StandardError.ReadToEndAsync();
 		var output = process.StandardOutput.ReadToEnd();
 		process.WaitForExit();
-		Assert.True(process.ExitCode == 0, $"{file} failed: {output}");
+		Assert.True(process.ExitCode == 0, $"{file} failed: {output}{error.Result}");
 		return output;
 	}
 }
