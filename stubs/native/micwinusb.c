@@ -7,7 +7,10 @@
  * The mic keeps its state in a small text file, read and written on every transfer, so that what
  * one run sets the next run reads: BRARONO_MIC_STUB_STATE names it (default
  * $TMPDIR/brarono-mic-stub.state); the upgrade image's bytes go to the same name plus ".img".
- * BRARONO_MIC_STUB_ABSENT=1 makes the device absent.
+ * BRARONO_MIC_STUB_ABSENT=1 makes the device absent. The mic-control interface is bound to WinUSB
+ * (listed by SetupDiGetClassDevs) only while the firmware is 26.5.3 or newer; older firmware is
+ * reached through the vendor tools only (stubs/native/brarono-mic). A reboot after a complete
+ * upgrade boots the image: one that starts with "braroNo mic firmware X.Y.Z" gives that version.
  *
  * Vendor requests (bRequest 0): wIndex 0x10 carries device commands in wValue (IN 0x84 version;
  * OUT 1 attach, 2 detach, 3 reboot, 14 factory revert, 9 prepare upgrade with its 4-byte LE size,
@@ -161,7 +164,17 @@ static int command(MIC_STATE *s, const SETUP_PACKET *p, uint8_t *buf, uint32_t *
     {
     case 1: s->attached = 1; break;
     case 2: s->attached = 0; break;
-    case 3: s->attached = 0; s->reboots++; break;
+    case 3:
+    {
+        s->attached = 0;
+        s->reboots++;
+        unsigned v[3];
+        FILE *f = s->upgradeSize > 0 && s->upgradeReceived == s->upgradeSize ? fopen(img, "rb") : NULL;
+        if (f != NULL && fscanf(f, "braroNo mic firmware %u.%u.%u", &v[0], &v[1], &v[2]) == 3)
+            for (int i = 0; i < 3; i++) s->version[i] = v[i];
+        if (f != NULL) fclose(f);
+        break;
+    }
     case 14:
         if (!s->attached) return 0;
         for (int i = 0; i < 3; i++) s->version[i] = FACTORY_VERSION[i];
@@ -239,7 +252,13 @@ EXPORT void *SetupDiGetClassDevs(const GUID *classGuid, void *enumerator, void *
     DEVICE_SET *set = calloc(1, sizeof *set);
     if (set == NULL) { errno = ERROR_GEN_FAILURE; return INVALID_HANDLE; }
     set->magic = MAGIC_SET;
-    set->present = (flags & 0x10) && classGuid != NULL && memcmp(classGuid, &MIC_GUID, sizeof MIC_GUID) == 0 && !device_absent();
+    MIC_STATE *s = malloc(sizeof *s);
+    if (s == NULL) { free(set); errno = ERROR_GEN_FAILURE; return INVALID_HANDLE; }
+    load_state(s);
+    unsigned version = s->version[0] << 16 | s->version[1] << 8 | s->version[2];
+    free(s);
+    set->present = (flags & 0x10) && classGuid != NULL && memcmp(classGuid, &MIC_GUID, sizeof MIC_GUID) == 0 && !device_absent()
+                   && version >= (26u << 16 | 5u << 8 | 3u);
     return set;
 }
 

@@ -1,6 +1,6 @@
 /*
  * Gives each frame its native bridges and routes browser messages to them. The main frame gets
- * the host bridge (with the serial port bridge). A direct child of the main frame named
+ * the host bridge (with the mic and serial port bridges). A direct child of the main frame named
  * "appId|..." is an app frame: it gets the apps host bridge and reports itself with
  * "AppFrameReady", and the browser answers with the app's authorizations. Other frames get no
  * bridge. A frame's bridge is disposed with its context.
@@ -79,6 +79,7 @@ public class RenderProcessHandler : CefRenderProcessHandler
             base.InitializeBridges(frame);
 
             var global = Frame.V8Context.GetGlobal().GetValue("braroNoNative");
+            RegisterDisposable(new MicBridge(frame, global));
             RegisterDisposable(new SerialPortBridge(frame, global, frame.IsMain, false));
         }
     }

@@ -35,6 +35,9 @@ sealed class HostRun : IDisposable
 	/// <summary>The file the libcef stand-in reads a serial chooser request from.</summary>
 	public string SerialChooserRequest => Path.Combine(Root, "serial-chooser-request");
 
+	/// <summary>More environment for the program, e.g. a stand-in's state file.</summary>
+	public readonly Dictionary<string, string> Env = new();
+
 	/// <summary>Start the program with no X display to open.</summary>
 	public bool NoDisplay;
 
@@ -46,6 +49,8 @@ sealed class HostRun : IDisposable
 			psi.ArgumentList.Add(arg);
 		psi.Environment["XDG_DATA_HOME"] = Root;
 		psi.Environment["BRARONO_SERIAL_CHOOSER_REQUEST"] = SerialChooserRequest;
+		foreach (var (name, value) in Env)
+			psi.Environment[name] = value;
 		if (NoDisplay)
 			psi.Environment.Remove("DISPLAY");
 		var process = new Process { StartInfo = psi };
