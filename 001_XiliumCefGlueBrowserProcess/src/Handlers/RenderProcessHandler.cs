@@ -1,6 +1,6 @@
 /*
  * Gives each frame its native bridges and routes browser messages to them. The main frame gets
- * the host bridge (with the mic and serial port bridges). A direct child of the main frame named
+ * the host bridge (with the mic, serial port and NDI bridges). A direct child of the main frame named
  * "appId|..." is an app frame: it gets the apps host bridge and reports itself with
  * "AppFrameReady", and the browser answers with the app's authorizations. Other frames get no
  * bridge. A frame's bridge is disposed with its context.
@@ -81,6 +81,10 @@ public class RenderProcessHandler : CefRenderProcessHandler
             var global = Frame.V8Context.GetGlobal().GetValue("braroNoNative");
             RegisterDisposable(new MicBridge(frame, global));
             RegisterDisposable(new SerialPortBridge(frame, global, frame.IsMain, false));
+
+            // Only the main frame gets an NdiBridge, so subframes never expose it.
+            if (frame.IsMain)
+                RegisterDisposable(new NdiBridge(frame, global));
         }
     }
 

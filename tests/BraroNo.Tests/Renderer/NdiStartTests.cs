@@ -1,0 +1,47 @@
+namespace BraroNo.Tests.Renderer;
+
+/// <summary>
+/// braroNoNative.ndi in the renderer where no NDI runtime lies beside the program (this test
+/// program's folder): Start reports it missing, and the dry run counts what the page sends.
+/// </summary>
+[Collection("Renderer")]
+public class NdiStartTests
+{
+    const string Script = """
+        var ndi = braroNoNative.ndi, video = new Uint8Array(32), audio = new Float32Array(960);
+        ndi.Start().then(function (status) {
+          console.log(status, ndi.IsRunning(), ndi.Open(3, 'tile-3'));
+          console.log(ndi.SendVideo(3, video.buffer, 4, 2, 'BGRA', 16), ndi.SendVideo(3, video.buffer, 4, 2, 'UYVY', 8), ndi.SendAudio(3, audio.buffer, 48000, 2, 480));
+        });
+        """;
+
+    [Fact]
+    public void StartFindsNoRuntimeAndTheDryRunCountsFramesOfTheMainFrameOnly()
+    {
+        using (var page = new Page())
+        {
+            page.Load(Script);
+            Assert.Equal("runtimeMissing false false", page.Line());
+            Assert.Equal("false false false", page.Line());
+        }
+
+        var counts = Path.Combine(Path.GetTempPath(), "brarono-ndi-dryrun.txt");
+        File.Delete(counts);
+        Environment.SetEnvironmentVariable("BRARONO_NDI_DRYRUN", "1");
+        try
+        {
+            using var page = new Page();
+            page.Documents["https://start.test/app.html"] = "<script>console.log('app ndi', typeof braroNoNative.ndi)</script>";
+            page.Load(Script, """<iframe name="shop|v1" src="app.html"></iframe>""");
+            Assert.Equal(new[] { "app ndi undefined", "dryRun true true", "true true true" }, page.Lines(3).Order());
+            var until = DateTime.UtcNow.AddSeconds(30);
+            while (DateTime.UtcNow < until && !(File.Exists(counts) && File.ReadAllText(counts).Contains("tile-3 video=2 audio=1")))
+                Thread.Sleep(200);
+            Assert.Matches(@"^\S+ dropped=0\ntile-3 video=2 audio=1\n$", File.ReadAllText(counts));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("BRARONO_NDI_DRYRUN", null);
+        }
+    }
+}
