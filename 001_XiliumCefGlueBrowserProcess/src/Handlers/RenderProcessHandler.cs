@@ -1,6 +1,6 @@
 /*
  * Gives each frame its native bridges and routes browser messages to them. The main frame gets
- * the host bridge (with the machine and serial port bridges). A direct child of the main frame named
+ * the host bridge (with the Windows bridges that are in the build). A direct child of the main frame named
  * "appId|..." is an app frame: it gets the apps host bridge and reports itself with
  * "AppFrameReady", and the browser answers with the app's authorizations (which add the serial
  * port bridge on "webSerial" and the NFC bridge on "nfc"). Other frames get no
@@ -83,6 +83,7 @@ public class RenderProcessHandler : CefRenderProcessHandler
             var mainWindowHandle = SubprocessConfig.MainWindowHandle;
             RegisterDisposable(new MachineBridge(frame, global, PathFormatter));
             RegisterDisposable(new AudioBridge(frame, PathFormatter, global));
+            RegisterDisposable(new MicBridge(frame, global));
             RegisterDisposable(new BluetoothBridge(frame, global));
             RegisterDisposable(new BluetoothDiscoveryBridge(frame, global));
             RegisterDisposable(new SerialPortBridge(frame, global, frame.IsMain, false));
@@ -91,6 +92,10 @@ public class RenderProcessHandler : CefRenderProcessHandler
             RegisterDisposable(new SpeechToTextBridge(frame, global));
             RegisterDisposable(new TextToSpeechBridge(frame, global));
             RegisterDisposable(new AirplayBridge(frame, global));
+
+            // Only the main frame gets an NdiBridge, so subframes never expose it.
+            if (frame.IsMain)
+                RegisterDisposable(new NdiBridge(frame, global));
         }
     }
 
