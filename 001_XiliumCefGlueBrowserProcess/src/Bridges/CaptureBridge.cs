@@ -166,6 +166,8 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
             // even when a quick restart cancels it before its task has run.
             var captureToken = captureCancelTokenSource.Token;
             captureToken.Register(() => { stream?.Dispose(); stream = null; });
+            // Its promises are those of the list it started with: a restart replaces the list.
+            var endPromises = captureEndPromises;
             _ = Task.Run(async () =>
             {
                 List<CefV8Value>? promises = null;
@@ -178,7 +180,7 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
                     {
                         lock (_lock)
                         {
-                            promises = [.. captureEndPromises];
+                            promises = [.. endPromises];
                         }
                         stream?.Dispose();
                         stream = null;
@@ -236,12 +238,12 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
 
                     // Uses the snapshot taken at cancellation if there is one. Otherwise it reads
                     // the current list.
-                    lock (_lock) { promises = promises?.ToList() ?? [.. captureEndPromises]; }
+                    lock (_lock) { promises = promises?.ToList() ?? [.. endPromises]; }
                     ResolveCapturePromises(null, promises);
                 }
                 catch (Exception e)
                 {
-                    lock (_lock) { promises = promises?.ToList() ?? [.. captureEndPromises]; }
+                    lock (_lock) { promises = promises?.ToList() ?? [.. endPromises]; }
                     ResolveCapturePromises(e, promises);
                 }
                 finally
