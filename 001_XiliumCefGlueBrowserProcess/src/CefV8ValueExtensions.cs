@@ -192,6 +192,16 @@ namespace Xilium.CefGlue.BrowserProcess
         }
 
         /// <summary>
+        /// Reads an array property of integers; elements that are not integers are left out. Null
+        /// when the property is missing or not an array.
+        /// </summary>
+        public static int[]? GetIntArrayProperty(this CefV8Value obj, string name)
+        {
+            return obj.GetArrayProperty(name, value => value.IsInt ? (int?)value.GetIntValue() : null)?
+                .Where(value => value.HasValue).Select(value => value!.Value).ToArray();
+        }
+
+        /// <summary>
         /// Retrieves the boolean value of a specified property from a given V8 object.
         /// </summary>
         /// <param name="obj">The V8 object from which to retrieve the property. Can be null, in which case the method returns null.</param>

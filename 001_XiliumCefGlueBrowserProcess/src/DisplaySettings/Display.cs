@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using Xilium.CefGlue.BrowserProcess.Interop;
 
 namespace Xilium.CefGlue.BrowserProcess.DisplaySettings
 {

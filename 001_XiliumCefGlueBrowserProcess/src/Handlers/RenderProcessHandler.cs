@@ -79,6 +79,11 @@ public class RenderProcessHandler : CefRenderProcessHandler
             base.InitializeBridges(frame);
 
             var global = Frame.V8Context.GetGlobal().GetValue("braroNoNative");
+            var mainWindowHandle = SubprocessConfig.MainWindowHandle;
+
+            RegisterDisposable(new DisplayBridge(frame, global));
+            RegisterDisposable(new WindowBridge(frame, mainWindowHandle, Browser, global));
+            RegisterDisposable(new ProcessBridge(frame, PathFormatter, SubprocessConfig.CustomArgs, global, Browser));
             RegisterDisposable(new SerialPortBridge(frame, global, frame.IsMain, false));
         }
     }
@@ -95,6 +100,15 @@ public class RenderProcessHandler : CefRenderProcessHandler
             base.InitializeBridges(frame);
 
             CefV8Value v8Bridge = V8Handler.Bridge;
+            nint windowHandle = SubprocessConfig.MainWindowHandle;
+
+            RegisterDisposable(new WindowBridge(frame, windowHandle, Browser, v8Bridge));
+            RegisterDisposable(new ProcessBridge(
+                frame,
+                PathFormatter,
+                new Dictionary<string, string>(),
+                v8Bridge,
+                Browser));
         }
     }
 }

@@ -70,7 +70,7 @@ public sealed class DeviceInformationCollection(IReadOnlyList<DeviceInformation>
     public DeviceInformation this[int index] => devices[index];
     public int Count => devices.Count;
     public IEnumerator<DeviceInformation> GetEnumerator() => devices.GetEnumerator();
-    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    global::System.Collections.IEnumerator global::System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
 public sealed class DeviceInformationUpdate
