@@ -81,6 +81,9 @@ public class RenderProcessHandler : CefRenderProcessHandler
 
             var global = Frame.V8Context.GetGlobal().GetValue("braroNoNative");
             var mainWindowHandle = SubprocessConfig.MainWindowHandle;
+            RegisterDisposable(new DisplayBridge(frame, global));
+            RegisterDisposable(new WindowBridge(frame, mainWindowHandle, Browser, global));
+            RegisterDisposable(new ProcessBridge(frame, PathFormatter, SubprocessConfig.CustomArgs, global, Browser));
             RegisterDisposable(new MachineBridge(frame, global, PathFormatter));
             RegisterDisposable(new AudioBridge(frame, PathFormatter, global));
             RegisterDisposable(new MicBridge(frame, global));
@@ -117,6 +120,13 @@ public class RenderProcessHandler : CefRenderProcessHandler
             nint windowHandle = SubprocessConfig.MainWindowHandle;
 
             RegisterDisposable(new BluetoothBridge(frame, v8Bridge));
+            RegisterDisposable(new WindowBridge(frame, windowHandle, Browser, v8Bridge));
+            RegisterDisposable(new ProcessBridge(
+                frame,
+                PathFormatter,
+                new Dictionary<string, string>(),
+                v8Bridge,
+                Browser));
             RegisterDisposable(new CaptureBridge(frame, PathFormatter, windowHandle, v8Bridge));
         }
 
