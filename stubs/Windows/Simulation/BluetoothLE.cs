@@ -85,7 +85,7 @@ internal static class BluetoothLERadio
             return devices;
         foreach (var path in Directory.GetFiles(Folder, "*.json"))
         {
-            if (ulong.TryParse(Path.GetFileNameWithoutExtension(path), System.Globalization.NumberStyles.HexNumber, null, out var address)
+            if (ulong.TryParse(Path.GetFileNameWithoutExtension(path), global::System.Globalization.NumberStyles.HexNumber, null, out var address)
                 && Read(path) is { } device)
                 devices.Add((address, device));
         }

@@ -109,7 +109,7 @@ public sealed class SpeechSynthesizer : IDisposable
                 list.Add(new VoiceInformation(f[4], f[1], int.Parse(f[0])));
             }
         }
-        catch (System.ComponentModel.Win32Exception)
+        catch (global::System.ComponentModel.Win32Exception)
         {
             // espeak-ng is not installed: no voices
         }
