@@ -1,10 +1,9 @@
 /*
  * Gives each frame its native bridges and routes browser messages to them. The main frame gets
- * the host bridge (with the Windows bridges that are in the build). A direct child of the main frame named
- * "appId|..." is an app frame: it gets the apps host bridge and reports itself with
- * "AppFrameReady", and the browser answers with the app's authorizations (which add the serial
- * port bridge on "webSerial" and the NFC bridge on "nfc"). Other frames get no
- * bridge. A frame's bridge is disposed with its context.
+ * the Windows host bridge. A direct child of the main frame named "appId|..." is an app frame: it
+ * gets the Windows apps host bridge and reports itself with "AppFrameReady", and the browser
+ * answers with the app's authorizations (which add the serial port bridge on "webSerial" and the
+ * NFC bridge on "nfc"). Other frames get no bridge. A frame's bridge is disposed with its context.
  */
 using System.Collections.Concurrent;
 using Xilium.CefGlue.BrowserProcess.Bridges;
@@ -24,15 +23,13 @@ public class RenderProcessHandler : CefRenderProcessHandler
         context.Enter();
         try
         {
-            // HostBridge and AppsHostBridge stand in for WinHostBridge and WinAppsHostBridge until
-            // every bridge those create is in the build.
             if (frame.IsMain)
             {
-                bridges[frame.Identifier] = new InterimHostBridge(frame, browser, Bridges.PathFormatter.Instance);
+                bridges[frame.Identifier] = new WinHostBridge(frame, browser, Bridges.PathFormatter.Instance);
             }
             else if (frame.Parent is { IsMain: true } && (frame.Name ?? "").Contains('|'))
             {
-                bridges[frame.Identifier] = new InterimAppsHostBridge(frame, context, Bridges.PathFormatter.Instance);
+                bridges[frame.Identifier] = new WinAppsHostBridge(frame, context, Bridges.PathFormatter.Instance);
 
                 var ready = CefProcessMessage.Create("AppFrameReady");
                 ready.Arguments.SetString(0, frame.Name);
@@ -66,97 +63,5 @@ public class RenderProcessHandler : CefRenderProcessHandler
         // Host messages come to the main frame, whose bridge also holds the pending
         // ExecuteInFrame calls their results answer.
         return bridge is HostBridge host && host.OnProcessMessageReceived(browser, frame, sourceProcess, message);
-    }
-
-    /// <summary>
-    /// The host bridge plus those bridges of WinHostBridge that are in the build, built as
-    /// WinHostBridge builds them; it goes when WinHostBridge comes in.
-    /// </summary>
-    private sealed class InterimHostBridge(CefFrame frame, CefBrowser browser, IPathFormatter pathFormatter)
-        : HostBridge(frame, browser, pathFormatter)
-    {
-        protected override void InitializeBridges(CefFrame frame)
-        {
-            base.InitializeBridges(frame);
-
-            var global = Frame.V8Context.GetGlobal().GetValue("braroNoNative");
-            var mainWindowHandle = SubprocessConfig.MainWindowHandle;
-            RegisterDisposable(new DisplayBridge(frame, global));
-            RegisterDisposable(new WindowBridge(frame, mainWindowHandle, Browser, global));
-            RegisterDisposable(new ProcessBridge(frame, PathFormatter, SubprocessConfig.CustomArgs, global, Browser));
-            RegisterDisposable(new MachineBridge(frame, global, PathFormatter));
-            RegisterDisposable(new AudioBridge(frame, PathFormatter, global));
-            RegisterDisposable(new MicBridge(frame, global));
-            RegisterDisposable(new BluetoothBridge(frame, global));
-            RegisterDisposable(new BluetoothDiscoveryBridge(frame, global));
-            RegisterDisposable(new SerialPortBridge(frame, global, frame.IsMain, false));
-            RegisterDisposable(new CaptureBridge(frame, PathFormatter, mainWindowHandle, global));
-            RegisterDisposable(new SpeechBridge(frame, global));
-            RegisterDisposable(new SpeechToTextBridge(frame, global));
-            RegisterDisposable(new TextToSpeechBridge(frame, global));
-            RegisterDisposable(new AirplayBridge(frame, global));
-
-            // Only the main frame gets an NdiBridge, so subframes never expose it.
-            if (frame.IsMain)
-                RegisterDisposable(new NdiBridge(frame, global));
-        }
-    }
-
-    /// <summary>
-    /// The apps host bridge plus those bridges of WinAppsHostBridge that are in the build, built as
-    /// WinAppsHostBridge builds them; it goes when WinAppsHostBridge comes in.
-    /// </summary>
-    private sealed class InterimAppsHostBridge(CefFrame frame, CefV8Context context, IPathFormatter parentPathFormatter)
-        : AppsHostBridge(frame, context, parentPathFormatter)
-    {
-        private SerialPortBridge? _serialBridge;
-        private NfcBridge? _nfcBridge;
-
-        protected override void InitializeBridges(CefFrame frame)
-        {
-            base.InitializeBridges(frame);
-
-            CefV8Value v8Bridge = V8Handler.Bridge;
-            nint windowHandle = SubprocessConfig.MainWindowHandle;
-
-            RegisterDisposable(new BluetoothBridge(frame, v8Bridge));
-            RegisterDisposable(new WindowBridge(frame, windowHandle, Browser, v8Bridge));
-            RegisterDisposable(new ProcessBridge(
-                frame,
-                PathFormatter,
-                new Dictionary<string, string>(),
-                v8Bridge,
-                Browser));
-            RegisterDisposable(new CaptureBridge(frame, PathFormatter, windowHandle, v8Bridge));
-        }
-
-        /// <summary>
-        /// The serial and NFC bridges on their grants, each created once.
-        /// </summary>
-        public override void ApplyAuthorizations(string[] authorizations)
-        {
-            base.ApplyAuthorizations(authorizations);
-
-            bool Has(string name) => Array.Exists(authorizations, a => string.Equals(a, name, StringComparison.OrdinalIgnoreCase));
-            bool wantSerial = _serialBridge == null && Has("webSerial");
-            bool wantNfc = _nfcBridge == null && Has("nfc");
-            CefV8Context context = Frame.V8Context;
-            if ((!wantSerial && !wantNfc) || context == null)
-                return;
-
-            context.Enter();
-            try
-            {
-                CefV8Value v8Bridge = V8Handler.Bridge;
-                if (wantSerial)
-                    _serialBridge = RegisterDisposable(new SerialPortBridge(Frame, v8Bridge, false, false));
-                if (wantNfc)
-                    _nfcBridge = RegisterDisposable(new NfcBridge(Frame, v8Bridge));
-            }
-            finally
-            {
-                context.Exit();
-            }
-        }
     }
 }
