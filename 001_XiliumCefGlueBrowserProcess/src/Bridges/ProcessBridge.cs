@@ -242,7 +242,7 @@ public class ProcessBridge : BaseBridge
             }
             else if (processId.HasValue)
             {
-                var process = Process.GetProcessById(processId.Value);
+                var process = Process.GetProcesses().FirstOrDefault(p => p.Id == processId.Value);
                 if (process == null)
                 {
                     return null;

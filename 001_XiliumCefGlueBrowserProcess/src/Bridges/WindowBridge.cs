@@ -99,7 +99,7 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
                 }
                 else if (processId != null)
                 {
-                    var process = Process.GetProcessById(processId.Value);
+                    var process = Process.GetProcesses().FirstOrDefault(p => p.Id == processId.Value);
                     if (process == null) return null;
                     targetWindowHandle = process.MainWindowHandle;
                 }

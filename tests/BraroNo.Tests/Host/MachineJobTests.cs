@@ -73,8 +73,8 @@ public class MachineJobTests
 		using var run = new HostRun { DeviceIds = [] };
 		run.Start("--skip-healthcheck", "--starturl=file://" + run.WritePage("ids.html", "<html><head><title>Ids</title></head><body><script>" +
 			"console.log('bridges ' + Object.keys(braroNoNative).join() + ' machine ' + Object.keys(braroNoNative.machine).join() + '.');</script></body></html>"));
-		// The machine object is made before the constructor fails; the bridges after it never are.
-		Assert.True(run.WaitForOutput("[renderer] bridges host,io,logs,webRTC,machine machine .", 60), run.Output);
+		// The machine object is made before the constructor fails; the bridges WinHostBridge builds after it never are.
+		Assert.True(run.WaitForOutput("[renderer] bridges host,io,logs,webRTC,display,window,machine machine .", 60), run.Output);
 		Assert.Contains("OnContextCreated failed: System.PlatformNotSupportedException: Registry is not supported on this platform.", run.Output);
 	}
 }
