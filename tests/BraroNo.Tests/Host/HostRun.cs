@@ -68,6 +68,7 @@ sealed class HostRun : IDisposable
 		psi.Environment["BRARONO_MEDIA_DEVICES"] = MediaDevices;
 		psi.Environment["BRARONO_SERIAL_CHOOSER_REQUEST"] = SerialChooserRequest;
 		psi.Environment["BRARONO_NFC_TAG"] = NfcTag;
+		psi.Environment["BRARONO_DISPLAY_STATE"] = Path.Combine(Root, "display");
 		if (NoDisplay)
 			psi.Environment.Remove("DISPLAY");
 		foreach (var (name, value) in Env)
