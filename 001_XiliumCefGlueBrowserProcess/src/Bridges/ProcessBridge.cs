@@ -179,12 +179,8 @@ public class ProcessBridge : BaseBridge
                         onExit.ExecuteFunctionWithContext(context, null, new[] { CefV8Value.CreateInt(process.ExitCode) });
                     });
 
-                    process.EnableRaisingEvents = true;
                     process.Exited += (_, _) => onExitCallback();
-                    if (process.HasExited)
-                    {
-                        onExitCallback();
-                    }
+                    process.EnableRaisingEvents = true;
                 }
 
                 if (process != null)

@@ -130,7 +130,7 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
                 }
             }
 
-            User32.SendMessageW(this.browserHwnd, WM.APP_MAINWIN_SETFULLSCREEN, nint.Zero, nint.Zero);
+            User32.SendMessageW(handle, WM.APP_MAINWIN_SETFULLSCREEN, nint.Zero, nint.Zero);
 
             User32.ShowWindow(handle, SW.Restore);
             User32.SetForegroundWindow(handle);

@@ -234,7 +234,7 @@ namespace Xilium.CefGlue.BrowserProcess.DisplaySettings
                             Id = s.DeviceName,
                             DevicePath = Display.GetStableMonitorId(friendlyName) ?? "",
 
-                            Number = int.TryParse(s.DeviceName.Split('/').Last(), out int numba) ? numba : i,
+                            Number = int.TryParse(s.DeviceName.Split("DISPLAY").Last(), out int numba) ? numba : i,
 
                             IsPrimary = s.Primary,
 

@@ -1,12 +1,11 @@
 /* Stand-in for user32.dll: the window calls of the main window (position, DPI awareness, system
- * menu), of the select-popup topmost hook (WinEvent hooks) and of the window, process and display
- * bridges. A window handle is an X11 window id: position, size, show state, stacking, style and
- * messages act on the real window on the X display ($DISPLAY, through libX11). Monitors are the X
- * screens of the display (the default screen is the primary, \\.\DISPLAY<screen + 1>, enumerated
- * first; the others lie to its right). What X has no notion of, the DPI scale step and the refresh
- * rate a program sets, is kept in a state file shared by every process of a run:
- * $BRARONO_DISPLAY_STATE, default $TMPDIR/brarono-display, a line per monitor
- * "DISPLAY<n> <scale step offset from the recommended one> <refresh rate Hz>". */
+ * menu) and of the window, process and display bridges. A window handle is an X11 window id:
+ * position, size, show state, stacking, style and messages act on the real window on the X display
+ * ($DISPLAY, through libX11). Monitors are the X screens of the display (the default screen is the
+ * primary, \\.\DISPLAY<screen + 1>, enumerated first; the others lie to its right). What X has no
+ * notion of, the DPI scale step and the refresh rate a program sets, is kept in a state file shared
+ * by every process of a run: $BRARONO_DISPLAY_STATE, default $TMPDIR/brarono-display, a line per
+ * monitor "DISPLAY<n> <scale step offset from the recommended one> <refresh rate Hz>". */
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -19,7 +18,6 @@
 
 #define MAX_WINDOWS 64
 #define MAX_ITEMS 8
-#define MAX_HOOKS 8
 #define MAX_MONITORS 16
 #define HWND_TOP ((intptr_t)0)
 #define HWND_TOPMOST ((intptr_t)-1)
@@ -28,7 +26,6 @@
 #define SWP_NOMOVE 0x0002
 #define SWP_NOZORDER 0x0004
 #define SWP_SHOWWINDOW 0x0040
-#define SWP_HIDEWINDOW 0x0080
 #define SW_MINIMIZE 6
 #define SW_RESTORE 9
 #define WM_SYSCOMMAND 0x0112
@@ -62,9 +59,6 @@
 #define ENUM_CURRENT_SETTINGS 0xFFFFFFFFu
 #define ENUM_REGISTRY_SETTINGS 0xFFFFFFFEu
 #define HMONITOR_BASE 0x10000
-
-typedef void (*WINEVENTPROC)(intptr_t hook, uint32_t event, intptr_t hwnd, int32_t id_object,
-                             int32_t id_child, uint32_t thread, uint32_t time);
 
 typedef struct { int32_t left, top, right, bottom; } RECT;
 typedef struct { uint32_t low; int32_t high; } LUID;
@@ -107,7 +101,6 @@ typedef struct { int screen, x, y, w, h, mmw, mmh, depth, rel, hz; } MONITOR;
 
 /* One window's system menu (the commands it still holds). */
 static struct { intptr_t hwnd; uint32_t menu[MAX_ITEMS]; int items; } windows[MAX_WINDOWS];
-static struct { uint32_t min, max; WINEVENTPROC proc; int used; } hooks[MAX_HOOKS];
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static __thread intptr_t dpi_context = -4; /* per monitor aware v2, the process default */
 
@@ -278,7 +271,8 @@ static void to_utf8(char* out, size_t size, const uint16_t* text)
 
 /* ---- windows ---- */
 
-/* The window's rectangle on the desktop: its place on its screen's root plus the monitor's place. */
+/* The window's rectangle on the desktop: its place (border included) on its screen's root plus the
+ * monitor's place. */
 static int window_rect(intptr_t hwnd, RECT* r, int* screen)
 {
     XWindowAttributes wa;
@@ -286,7 +280,7 @@ static int window_rect(intptr_t hwnd, RECT* r, int* screen)
     if (!window_attributes(hwnd, &wa)) return 0;
     int x = 0, y = 0, s = XScreenNumberOfScreen(wa.screen), n = load_monitors(ms), i = monitor_of_screen(ms, n, s);
     Window child;
-    XTranslateCoordinates(dpy, (Window)hwnd, wa.root, 0, 0, &x, &y, &child);
+    XTranslateCoordinates(dpy, (Window)hwnd, wa.root, -wa.border_width, -wa.border_width, &x, &y, &child);
     if (i >= 0) { x += ms[i].x; y += ms[i].y; }
     r->left = x; r->top = y; r->right = x + wa.width; r->bottom = y + wa.height;
     if (screen) *screen = s;
@@ -371,7 +365,6 @@ int SetWindowPos(intptr_t hwnd, intptr_t insert_after, int x, int y, int cx, int
             if (insert_after == HWND_TOPMOST || insert_after == HWND_TOP) XRaiseWindow(dpy, (Window)hwnd);
         }
         if (flags & SWP_SHOWWINDOW) XMapWindow(dpy, (Window)hwnd);
-        if (flags & SWP_HIDEWINDOW) XUnmapWindow(dpy, (Window)hwnd);
         x_failed = 0;
         XSync(dpy, False);
         ok = !x_failed;
@@ -422,7 +415,6 @@ static int deliver(intptr_t hwnd, uint32_t msg, intptr_t wparam, intptr_t lparam
 {
     XWindowAttributes wa;
     if (msg == WM_SYSCOMMAND && (wparam & 0xFFF0) == SC_RESTORE) { restore(hwnd); return 1; }
-    if (msg == WM_SYSCOMMAND && (wparam & 0xFFF0) == SC_MINIMIZE) { minimize(hwnd); return 1; }
     if (!window_attributes(hwnd, &wa)) return 0;
     XEvent e = { 0 };
     e.xclient.type = ClientMessage; e.xclient.window = (Window)hwnd; e.xclient.message_type = atom("USER32_MESSAGE");
@@ -801,7 +793,7 @@ int32_t ChangeDisplaySettingsExW(const uint16_t* device, DEVMODEW* dm, intptr_t 
     return result;
 }
 
-/* ---- main window: DPI awareness, system menu, WinEvent hooks ---- */
+/* ---- main window: DPI awareness, system menu ---- */
 
 static int window_slot(intptr_t hwnd)
 {
@@ -857,41 +849,4 @@ int DeleteMenu(intptr_t menu, uint32_t position, uint32_t flags)
     }
     pthread_mutex_unlock(&lock);
     return found;
-}
-
-intptr_t SetWinEventHook(uint32_t event_min, uint32_t event_max, intptr_t module, WINEVENTPROC proc,
-                         uint32_t pid, uint32_t tid, uint32_t flags)
-{
-    (void)module; (void)pid; (void)tid; (void)flags;
-    intptr_t handle = 0;
-    pthread_mutex_lock(&lock);
-    for (int i = 0; i < MAX_HOOKS && proc; i++)
-    {
-        if (hooks[i].used) continue;
-        hooks[i].used = 1; hooks[i].min = event_min; hooks[i].max = event_max; hooks[i].proc = proc;
-        handle = i + 1;
-        break;
-    }
-    pthread_mutex_unlock(&lock);
-    return handle;
-}
-
-int UnhookWinEvent(intptr_t hook)
-{
-    int ok = 0;
-    pthread_mutex_lock(&lock);
-    if (hook > 0 && hook <= MAX_HOOKS && hooks[hook - 1].used) { hooks[hook - 1].used = 0; ok = 1; }
-    pthread_mutex_unlock(&lock);
-    return ok;
-}
-
-/* Every window here is one of the browser's. */
-int GetClassNameW(intptr_t hwnd, uint16_t* buffer, int max)
-{
-    static const char name[] = "Chrome_WidgetWin_1";
-    int n = 0;
-    if (hwnd == 0 || buffer == 0 || max <= 0) return 0;
-    for (; name[n] && n < max - 1; n++) buffer[n] = (uint16_t)name[n];
-    buffer[n] = 0;
-    return n;
 }
