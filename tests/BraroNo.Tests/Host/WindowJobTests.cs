@@ -20,14 +20,19 @@ public class WindowJobTests
 		const t = w.GetBounds({handle: h});
 		log(`target ${t.x} ${t.y} ${t.width} ${t.height} ${w.Minimize({handle: h})} ${w.Restore({handle: h})}`);
 		log(attempt(() => p.StartProcess({})));
-		const pid = p.StartProcess({path: "/bin/sleep", args: ["1"], ignoreFormatPath: true, onExit: c => log("exit " + c)});
+		const pid = p.StartProcess({path: "/bin/sleep", args: ["0.2"], ignoreFormatPath: true, onExit: c => log("exit " + c)});
 		log(`running ${p.IsProcessRunning(pid)} ${p.IsProcessRunning(999999)}`);
 		p.StartProcess({path: "/bin/true", ignoreFormatPath: true, onExit: () => log("true exited")});
 		log("front " + attempt(() => p.BringProcessToFront({processId: 999999})));
 		p.LaunchUri({url: "https://example.invalid/kiosk"}, (e, r) => log("launched " + r));
-		log("screens " + d.screens.map(s => `${s.id}=${s.number} ${s.isPrimary}`).join(" "));
+		log("path " + p.FormatPath("~/x"));
+		p.RegisterProcessOnExit({key: "a", path: "/bin/touch", args: ["ROOT/exited"], ignoreFormatPath: true});
+		p.RegisterProcessOnExit({key: "b", path: "/bin/false", ignoreFormatPath: true});
+		p.UnregisterProcessOnExit({key: "b"});
+		d.GetAllScreens().then(all => log("screens " + all.map(s => `${s.id}=${s.number} ${s.isPrimary}`).join(" ")));
 		d.ondisplaychanged = s => {
 			log("display changed " + s.map(m => `${m.number}:${m.dpis.current}@${m.screenRefreshRate}`).join(" "));
+			if (s[0].screenRefreshRate == 75) braroNoNative.host.Exit();
 			d.SetRefreshRate({number: 2, frequency: 75});
 		};
 		d.SetDPIScaling({number: 2, dpi: 130});
@@ -61,9 +66,9 @@ public class WindowJobTests
 		File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 		run.Env["DISPLAY"] = display;
 		run.Env["PATH"] = run.Root + ":" + Environment.GetEnvironmentVariable("PATH");
-		run.Start("--skip-healthcheck", "--starturl=file://" + run.WritePage("window.html", Page));
+		var program = run.Start("--skip-healthcheck", "--starturl=file://" + run.WritePage("window.html", Page.Replace("ROOT", run.Root)));
 		Assert.True(run.WaitForOutput("win: display changed 2:125@75 1:100@60", 90), run.Output);
-		Assert.True(run.WaitForOutput("win: exit 0", 30), run.Output);
+		Assert.True(run.WaitForOutput("win: exit 0", 30) && program.WaitForExit(30000), run.Output);
 		var output = run.Output;
 		Assert.Contains("win: resizable undefined", output);
 		Assert.Contains("win: bounds 50 60 400 300", output);
@@ -76,6 +81,10 @@ public class WindowJobTests
 		Assert.Single(output.Split("win: true exited").Skip(1));
 		Assert.Contains("win: front undefined", output);
 		Assert.Contains("win: launched true", output);
+		Assert.Contains($"win: path {run.AppData}/x", output);
+		// Only the program still registered starts when the page ends the program.
+		Assert.True(run.WaitFor(() => File.Exists(Path.Combine(run.Root, "exited")), 10), output);
+		Assert.DoesNotContain("exit process b", output);
 		Assert.Equal("https://example.invalid/kiosk\n", File.ReadAllText(Path.Combine(run.Root, "opened")));
 		Assert.Contains(@"win: screens \\.\DISPLAY2=2 true \\.\DISPLAY1=1 false", output);
 		// A DPI that is not a scale step changes nothing: the first change is the step to 125.
