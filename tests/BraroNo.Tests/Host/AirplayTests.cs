@@ -24,9 +24,9 @@ public class AirplayTests
 			if (m.type == "sessionInfo") console.log(`session ${m.session.name} ${m.session.remote}`);
 			if (m.type == "framePlay" && m.remote.endsWith("-2")) a.CloseRemote(m.remote);
 			if (m.type == "mirrorStop") { console.log(`stop ${m.remote} after ${frames} frames`); frames = 0; }
+			if (m.type == "mirrorStop" && m.remote.endsWith("-2")) { a.Stop(); console.log("stopped"); }
 			if (m.type == "serverStart") { a.BroadcastMdns({hostname: "kiosk", mac: "aa:bb:cc:dd:ee:ff", name: "Kiosk", pk: m.pk}); console.log("started"); }
 		});
-		setTimeout(() => { a.Stop(); console.log("stopped"); }, 20000);
 		</script></body></html>
 		""";
 
@@ -37,7 +37,7 @@ public class AirplayTests
 		ip addr add 10.77.0.1/24 dev v0
 		ip link set v0 up
 		unshare -n sleep 120 & peer=$!
-		sleep 0.3
+		until [ "$(readlink /proc/$peer/ns/net)" != "$(readlink /proc/$$/ns/net)" ]; do sleep 0.1; done
 		ip link set v1 netns $peer
 		nsenter -t $peer -n sh -c 'ip link set lo up; ip addr add 10.77.0.2/24 dev v1; ip link set v1 up'
 		echo $peer > "$PEER_PID"
@@ -81,7 +81,7 @@ public class AirplayTests
 		Assert.Contains("[renderer] session Phone simulated-sender-1", run.Output);
 		Assert.Contains("[renderer] frame 320x240 307200 0", run.Output);
 
-		// The second sender's session is closed by the page as soon as it plays.
+		// The second sender's session is closed by the page as soon as it plays; then the page stops the receiver.
 		File.WriteAllText(sender, stream + "\n");
 		Assert.True(run.WaitForOutput("stop simulated-sender-2", 60), run.Output);
 		var second = run.Output.Split('\n').Single(l => l.Contains("stop simulated-sender-2"));
@@ -90,8 +90,7 @@ public class AirplayTests
 		// Once stopped, no receiver takes a sender's request any more.
 		Assert.True(run.WaitForOutput("[renderer] stopped", 60), run.Output);
 		File.WriteAllText(sender, stream + "\n");
-		await Task.Delay(1000);
-		Assert.True(File.Exists(sender));
+		Assert.False(run.WaitFor(() => !File.Exists(sender), 2));
 	}
 
 	private static string Exec(string file, params string[] args)

@@ -23,7 +23,7 @@ public class AudioTests
 	public void PageSetsVolumeDefaultAndMicLevelsFollowsChangesPairsAndSendsAudioPreferences()
 	{
 		using var run = new HostRun { InProgramFolder = true };
-		var devices = Path.Combine(run.Root, "media-devices.json");
+		var devices = run.MediaDevices;
 		Write(devices, [
 			Device(Speakers, "Speakers", "AudioRender", true, 0.5),
 			Device(Headset, "Headset", "AudioRender", false, 0.75),
@@ -31,7 +31,6 @@ public class AudioTests
 			Device("{0.0.1.00000000}.{aaaa0004-0000-4000-8000-000000000004}", "Headset Mic", "AudioCapture", false, 0.5)]);
 		var radio = Directory.CreateDirectory(Path.Combine(run.Root, "bt")).FullName;
 		File.WriteAllText(Path.Combine(radio, "paired"), "a1b2c3d4e5f6 0 My Headset\n0102030405ff 1 Watch\n");
-		run.Env["BRARONO_MEDIA_DEVICES"] = devices;
 		run.Env["BRARONO_BT_STATE"] = radio;
 		var page = run.WritePage("audio.html", "<html><head><title>Audio</title></head><body><script>" + """
 			var a = braroNoNative.audio, headset;

@@ -17,15 +17,6 @@ public class BluetoothJobTests
 
 	private static string Page(string script) => $"<html><head><title>BT</title></head><body><script>{script}</script></body></html>";
 
-	/// <summary>Waits for the program's end and for the last of its output.</summary>
-	private static bool Ends(System.Diagnostics.Process program, int seconds)
-	{
-		if (!program.WaitForExit(seconds * 1000))
-			return false;
-		program.WaitForExit();
-		return true;
-	}
-
 	private static string[] Console(HostRun run) => run.Output.Split('\n').Where(l => l.StartsWith("[renderer] ")).Select(l => l[11..]).ToArray();
 
 	[Fact]
@@ -68,8 +59,8 @@ public class BluetoothJobTests
 			  });
 			});
 			""")));
-		Assert.True(Ends(reader, 60), b.Output);
-		Assert.True(Ends(advertiser, 30), a.Output);
+		Assert.True(reader.WaitForExit(60_000), b.Output);
+		Assert.True(advertiser.WaitForExit(30_000), a.Output);
 
 		Assert.Equal([
 			"serviceId must be an UUID",
@@ -100,7 +91,7 @@ public class BluetoothJobTests
 			 "Services": [{"Uuid": "0000181a-0000-1000-8000-00805f9b34fb", "Characteristics": [
 			   {"Uuid": "00002a6e-0000-1000-8000-00805f9b34fb", "Properties": "Read, Write, Notify", "Value": "aGk="}]}]}
 			""");
-		var program = run.Start("--skip-healthcheck", "--starturl=file://" + run.WritePage("c.html", Page(Helpers + """
+		run.Start("--skip-healthcheck", "--starturl=file://" + run.WritePage("c.html", Page(Helpers + """
 			const uuid = "00002a6e-0000-1000-8000-00805f9b34fb";
 			b.OpenBTService({serviceId: "0000181a-0000-1000-8000-00805f9b34fb"}, (err, s) => {
 			  const requestId = s.requestId;
@@ -109,14 +100,13 @@ public class BluetoothJobTests
 			    try { b.StopReadEventsFromCharacteristic({requestId, handlerId: requestId}); } catch (e) { console.log(e.message); }
 			    b.StopReadEventsFromCharacteristic({requestId, handlerId: sub.handlerId});
 			    b.CloseBTService(requestId);
-			    setTimeout(() => braroNoNative.host.Exit("done"), 500);
 			  }});
 			  console.log("handler " + typeof sub.handlerId);
 			  setTimeout(() => b.WriteToCharacteristic({requestId, uuid, bufferLength: 2, bufferCallback: fill([79, 75])},
 			    (e, r) => console.log("write " + JSON.stringify(r))), 1000);
 			});
 			""")));
-		Assert.True(Ends(program, 60), run.Output);
+		Assert.True(run.WaitFor(() => Console(run).Length == 4, 60), run.Output);
 
 		// The write's answer and the notification of the value it set may come in either order.
 		Assert.Equal(["event OK", "handler string", "No event handler found with this handlerId", "write {\"isSuccess\":true}"], Console(run).Order());

@@ -15,7 +15,7 @@ public class MachineJobTests
 		m.GetPendingSecurityUpdates().then(r => log('updates ' + JSON.stringify(r)));
 		m.GetSecurityPosture().then(r => log('posture ' + JSON.stringify(r)));
 		m.onMediaDevicesChanged = () => log('changed ' + m.mediaDevicesChangedCounter);
-		setTimeout(() => log('hw ' + JSON.stringify(m.GetHardwareInfo())), 2500);
+		(function hw(h) { h.MemoryAvailable ? log('hw ' + JSON.stringify(h)) : setTimeout(() => hw(m.GetHardwareInfo()), 200); })({});
 		""" + "</script></body></html>";
 
 	private static JsonElement Json(HostRun run, string name)
@@ -36,7 +36,8 @@ public class MachineJobTests
 		run.Start("--skip-healthcheck", "--starturl=file://" + run.WritePage("machine.html", Page));
 
 		// The ids come from --lv-deviceid(2); no Program Files folder here: every path is under "".
-		var macs = NetworkInterface.GetAllNetworkInterfaces().Select(n => n.GetPhysicalAddress().ToString()).Where(m => m != "");
+		var macs = Directory.GetDirectories("/sys/class/net").OrderBy(n => int.Parse(File.ReadAllText(n + "/ifindex")))
+			.Select(n => File.ReadAllText(n + "/address").Trim().Replace(":", "").ToUpperInvariant()).Where(m => m != "");
 		Assert.True(run.WaitForOutput($"machine ids kiosk-1 kiosk-2 macs {string.Join(",", macs)} mode AllUsers AllUsers counter 0", 60), run.Output);
 
 		// Registry, COM and the Windows Update Agent are not here: each fails the way the code handles it.

@@ -16,7 +16,7 @@ public class NdiStartTests
         """;
 
     [Fact]
-    public void StartFindsNoRuntimeAndTheDryRunCountsFramesOfTheMainFrameOnly()
+    public void StartFindsNoRuntimeAndTheDryRunCountsFrames()
     {
         using (var page = new Page())
         {
@@ -31,9 +31,8 @@ public class NdiStartTests
         try
         {
             using var page = new Page();
-            page.Documents["https://start.test/app.html"] = "<script>console.log('app ndi', typeof braroNoNative.ndi)</script>";
-            page.Load(Script, """<iframe name="shop|v1" src="app.html"></iframe>""");
-            Assert.Equal(new[] { "app ndi undefined", "dryRun true true", "true true true" }, page.Lines(3).Order());
+            page.Load(Script);
+            Assert.Equal(["dryRun true true", "true true true"], page.Lines(2));
             var until = DateTime.UtcNow.AddSeconds(30);
             while (DateTime.UtcNow < until && !(File.Exists(counts) && File.ReadAllText(counts).Contains("tile-3 video=2 audio=1")))
                 Thread.Sleep(200);

@@ -8,32 +8,31 @@ using Xilium.CefGlue.Common.Shared.Helpers;
 namespace BraroNo.Tests.Renderer;
 
 [Collection("Renderer")]
-public class SpeechTests(AppData appData)
+public class SpeechTests(AppData appData) : IDisposable
 {
-    /// <summary>The default microphone hears these lines until disposed.</summary>
-    private sealed class Microphone : IDisposable
+    private readonly Page page = new();
+    private readonly List<SimulatedMediaDevice> before = SimulatedMediaDevices.Load();
+    private readonly string transcript = Path.GetTempFileName();
+
+    /// <summary>Loads the script while the default microphone hears these lines.</summary>
+    private void Load(string script, params string[] heard)
     {
-        private readonly List<SimulatedMediaDevice> before = SimulatedMediaDevices.Load();
-        private readonly string transcript = Path.GetTempFileName();
+        File.WriteAllLines(transcript, heard);
+        SimulatedMediaDevices.Update(list => list.Select(d => d.Kind == MediaDeviceKind.AudioCapture && d.IsDefault ? d with { Transcript = transcript } : d).ToList());
+        page.Load(script);
+    }
 
-        public Microphone(params string[] lines)
-        {
-            File.WriteAllLines(transcript, lines);
-            SimulatedMediaDevices.Update(list => list.Select(d => d.Kind == MediaDeviceKind.AudioCapture && d.IsDefault ? d with { Transcript = transcript } : d).ToList());
-        }
-
-        public void Dispose()
-        {
-            SimulatedMediaDevices.Update(_ => before);
-            File.Delete(transcript);
-        }
+    public void Dispose()
+    {
+        page.Dispose();
+        SimulatedMediaDevices.Update(_ => before);
+        File.Delete(transcript);
     }
 
     [Fact]
     public void SayGivesTheWavOfEachText()
     {
-        using var page = new Page();
-        page.Load("""
+        Load("""
             const tts = braroNoNative.textToSpeech;
             tts.Say({ language: "en-us" }, () => console.log("called without text"));
             const say = (text, next) => tts.Say({ text, language: "EN-US" }, (e, wav) => {
@@ -53,9 +52,7 @@ public class SpeechTests(AppData appData)
     [Fact]
     public void SpeechToTextHearsTheMicrophoneLineByLine()
     {
-        using var microphone = new Microphone("lights on", "what time is it");
-        using var page = new Page();
-        page.Load("""
+        Load("""
             const stt = braroNoNative.speechToText;
             console.log(stt.StartListening({ language: "en-us" }), stt.GetSupportedLanguages().includes("en-us"));
             const show = (e, r) => console.log(e, r.tag, r.confidence, r.status, r.text);
@@ -67,7 +64,7 @@ public class SpeechTests(AppData appData)
                     stt.StopListening();
                 });
             });
-            """);
+            """, "lights on", "what time is it");
 
         Assert.Equal("undefined true", page.Line());
         Assert.Equal("null lights High Success lights on", page.Line());
@@ -79,9 +76,7 @@ public class SpeechTests(AppData appData)
     public void SpeechTranslatesWhatTheMicrophoneHears()
     {
         // The second line is spoken 430.5 s into the recording: past what 32 bits of ticks hold.
-        using var microphone = new Microphone("good morning", "[430.5] hello again");
-        using var page = new Page();
-        page.Load("""
+        Load("""
             const sp = braroNoNative.speech;
             console.log(sp.StartTranslateFromMic("x"), sp.CheckRecognizerActive());
             sp.StartTranslateFromMic({ key: "k", region: "westeurope", targetLanguages: ["de", "fr"],
@@ -96,7 +91,7 @@ public class SpeechTests(AppData appData)
                     }
                 },
                 onSessionStopped: e => console.log(e.eventType) }, (e, id) => console.log("started", e, id.length));
-            """);
+            """, "good morning", "[430.5] hello again");
 
         var lines = page.Lines(13).ToList();
         // The start call's answer and the first events come from two threads.
@@ -118,8 +113,7 @@ public class SpeechTests(AppData appData)
         Proxy.Reload();
         try
         {
-            using var page = new Page();
-            page.Load("""
+            Load("""
                 braroNoNative.speech.StartTranslateFromMic({ key: "k", region: "westeurope",
                     onCanceled: e => console.log(e.reason, e.errorCode, e.offset, e.errorDetails.includes("407")),
                     onSessionStopped: e => console.log(e.eventType) });

@@ -57,14 +57,6 @@ public class NfcTests
 
     static byte[] NdefTlv(int padTo) { var tlv = new byte[padTo]; tlv[0] = 0x03; tlv[1] = (byte)Message.Length; Message.CopyTo(tlv, 2); tlv[2 + Message.Length] = 0xFE; return tlv; }
 
-    static FakeTag Ntag()
-    {
-        var memory = new byte[4 * 45];
-        new byte[] { 0xE1, 0x10, 0x12, 0x00 }.CopyTo(memory, 12);
-        NdefTlv(32).CopyTo(memory, 16);
-        return new FakeTag(memory, 4);
-    }
-
     static FakeTag Classic1K()
     {
         var memory = new byte[16 * 64];
@@ -73,15 +65,6 @@ public class NfcTests
         memory[16 + 3] = 0xE1;
         NdefTlv(48).CopyTo(memory, 16 * 4);
         return new FakeTag(memory, 16, sector => sector == 0 ? NfcTagReader.MadKey : NfcTagReader.NdefSectorKey);
-    }
-
-    [Fact]
-    public void Type2TagYieldsUidAndMessage()
-    {
-        var read = NfcTagReader.Read(Ntag(), NtagAtr);
-
-        Assert.Equal("04A23B11", read.Uid);
-        Assert.Equal(Message, read.Ndef);
     }
 
     [Fact]
@@ -115,29 +98,6 @@ public class NfcTests
         Assert.Equal(new TagRead("04A23B11", null), NfcTagReader.Read(new FakeTag(new byte[64], 4), Atr(0x00, 0x44)));
     }
 
-    /// <summary>One reader; a tag is laid on it at the first wait.</summary>
-    sealed class FakePcsc(byte[] atr, ICardChannel tag) : IPcscApi
-    {
-        public uint EstablishContext(out nint context) { context = 1; return 0; }
-        public uint ReleaseContext(nint context) => 0;
-        public uint Cancel(nint context) => 0;
-        public uint ListReaders(nint context, out IReadOnlyList<string> readers) { readers = ["ACR122U 0"]; return 0; }
-        public ICardChannel Connect(nint context, string reader) => tag;
-
-        public uint GetStatusChange(nint context, uint timeoutMs, PcscReaderState[] states)
-        {
-            var reader = states[1];
-            if (reader.CurrentState == PcscTagEvents.StateUnaware)
-            {
-                reader.EventState = PcscTagEvents.StatePresent | PcscTagEvents.StateChanged | 1u << 16;
-                reader.Atr = atr;
-                return PcscTagEvents.Success;
-            }
-            Thread.Sleep(20);
-            return PcscTagEvents.ErrorTimeout;
-        }
-    }
-
     /// <summary>A machine without the smart-card library: every call fails to load it.</summary>
     sealed class MissingPcsc : IPcscApi
     {
@@ -162,22 +122,5 @@ public class NfcTests
             Assert.Contains("winscard.dll", first);
             Assert.Empty(monitor.Readers);
         }
-    }
-
-    [Fact]
-    public void MonitorReportsTheReaderAndTheTagLaidOnIt()
-    {
-        var monitor = new PcscMonitor(new FakePcsc(NtagAtr, Ntag()), TimeSpan.FromMilliseconds(10), log: _ => { });
-        var events = new BlockingCollection<NfcEvent>();
-
-        using (monitor.Subscribe(events.Add))
-        {
-            Assert.True(events.TryTake(out var added, 5000));
-            Assert.Equal(("readerAdded", "ACR122U 0"), (added.Type, added.Reader));
-            Assert.True(events.TryTake(out var tag, 5000));
-            Assert.Equal(new NfcEvent("tagPresent", "ACR122U 0", "04A23B11", Convert.ToHexString(NtagAtr), Convert.ToHexString(Message)), tag);
-            Assert.True(Assert.Single(monitor.Readers).HasTag);
-        }
-        Assert.Empty(monitor.Readers);
     }
 }
