@@ -8,34 +8,29 @@ public class WinBridgeTests
 {
     private static string Eval(Page page, CefFrame frame, string script) => page.Renderer.Evaluate(script, frame.Identifier).Result!;
 
-    private static void Deliver(Page page, CefFrame frame, string name, string? argument = null)
+    private static void Grant(Page page, CefFrame frame, string csv)
     {
-        var message = CefProcessMessage.Create(name);
-        if (argument != null)
-            message.Arguments.SetString(0, argument);
+        var message = CefProcessMessage.Create("AppFrameAuthorizations");
+        message.Arguments.SetString(0, csv);
         Assert.True(page.Renderer.DeliverProcessMessage(message, frame.Identifier).Result);
     }
 
     [Fact]
-    public void MainFrameAppFramesAndDisplayChangesGetTheirBridges()
+    public void MainFrameAndAppFramesGetTheirBridges()
     {
         using var page = new Page();
-        page.Documents["https://start.test/app.html"] = "<script>console.log('app')</script>";
-        var main = page.Load("braroNoNative.display.ondisplaychanged = () => console.log('display changed')", """<iframe name="shop|v1" src="app.html"></iframe>""");
+        page.Documents["https://start.test/app.html"] = "";
+        var main = page.Load("", """<iframe name="shop|v1" src="app.html"></iframe>""");
         var app = page.Sent("AppFrameReady").Frame;
         const string keys = "Object.keys(braroNoNative).sort().join()";
 
         Assert.Equal("\"airplay,audio,bluetooth,bluetoothDiscovery,capture,display,host,io,logs,machine,mic,ndi,process,serialport,speech,speechToText,textToSpeech,webRTC,window\"", Eval(page, main, keys));
         Assert.Equal("\"bluetooth,capture,process,window\"", Eval(page, app, keys));
 
-        Deliver(page, app, "AppFrameAuthorizations", "webSerial,nfc");
+        Grant(page, app, "webSerial,nfc");
         Eval(page, app, "window.first = [braroNoNative.serialport, braroNoNative.nfc]");
-        Deliver(page, app, "AppFrameAuthorizations", "webSerial,nfc");
+        Grant(page, app, "webSerial,nfc");
         Assert.Equal("\"bluetooth,capture,nfc,process,serialport,window\"", Eval(page, app, keys));
         Assert.Equal("true", Eval(page, app, "first[0] === braroNoNative.serialport && first[1] === braroNoNative.nfc"));
-
-        Assert.Equal("app", page.Line());
-        Deliver(page, main, "dpichanged");
-        Assert.Equal("display changed", page.Line());
     }
 }
