@@ -23,8 +23,10 @@ public class AirplayTests
 			}
 			if (m.type == "sessionInfo") console.log(`session ${m.session.name} ${m.session.remote}`);
 			if (m.type == "framePlay" && m.remote.endsWith("-2")) a.CloseRemote(m.remote);
-			if (m.type == "mirrorStop") { console.log(`stop ${m.remote} after ${frames} frames`); frames = 0; }
-			if (m.type == "mirrorStop" && m.remote.endsWith("-2")) { a.Stop(); console.log("stopped"); }
+			if (m.type == "mirrorStop") {
+				console.log(`stop ${m.remote} after ${frames} frames`); frames = 0;
+				if (m.remote.endsWith("-2")) { a.Stop(); console.log("stopped"); }
+			}
 			if (m.type == "serverStart") { a.BroadcastMdns({hostname: "kiosk", mac: "aa:bb:cc:dd:ee:ff", name: "Kiosk", pk: m.pk}); console.log("started"); }
 		});
 		</script></body></html>
@@ -81,7 +83,7 @@ public class AirplayTests
 		Assert.Contains("[renderer] session Phone simulated-sender-1", run.Output);
 		Assert.Contains("[renderer] frame 320x240 307200 0", run.Output);
 
-		// The second sender's session is closed by the page as soon as it plays; then the page stops the receiver.
+		// The second sender's session is closed by the page as soon as it plays; its end stops the receiver.
 		File.WriteAllText(sender, stream + "\n");
 		Assert.True(run.WaitForOutput("stop simulated-sender-2", 60), run.Output);
 		var second = run.Output.Split('\n').Single(l => l.Contains("stop simulated-sender-2"));

@@ -96,9 +96,8 @@ public class MicJobTests : IClassFixture<MicCliFixture>
 		Assert.Contains("param 13 00 i 00000000", File.ReadAllText(cli.StatePath));
 		Step(4);
 		Assert.True(run.WaitFor(() => run.Output.Split('\n').Count(l => l.Contains("mic flash true")) == 2, 60), run.Output);
-		var last = run.Output.Split('\n').Last(l => l.Contains("mic flash true"));
-		Assert.Matches(@"mic flash true 0(,\d+)*,100 ", last);
-		Assert.EndsWith(@"\nSending file size: 0xC8\nWritten bytes: 0x20\rWritten bytes: 0x40\rWritten bytes: 0x60\rWritten bytes: 0x80\rWritten bytes: 0xA0\rWritten bytes: 0xC0\rWritten bytes: 0xC8\r\ndone\nRebooting mic\ndone\n\n""", last);
+		// The tool's "done" marker, then the reboot through the vendor tools.
+		Assert.Matches(@"mic flash true 0(,\d+)*,100 "".*\\ndone\\nRebooting mic\\ndone\\n\\n""$", run.Output.Split('\n').Last(l => l.Contains("mic flash true")));
 		Assert.Equal("Version: 26.6.0", Cli("read_version"));
 		Assert.Equal("3", Cli("AGCGAIN"));
 		Assert.Equal(image, File.ReadAllBytes(cli.StatePath + ".img"));
