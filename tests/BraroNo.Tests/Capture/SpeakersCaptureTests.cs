@@ -9,7 +9,7 @@ namespace BraroNo.Tests.Capture;
 /// The speakers' sound that echo cancellation takes out of the microphone's, as the loopback
 /// capture hands it on: mono frames of the asked size.
 /// </summary>
-[Collection("simulated media devices")]
+[Collection("Renderer")]
 public class SpeakersCaptureTests
 {
 	[Fact]
