@@ -51,26 +51,23 @@ public class SpeechTranslationConfig
 {
     private readonly List<string> targetLanguages = new();
 
-    private SpeechTranslationConfig(string serviceHost, int servicePort, string? key)
+    private SpeechTranslationConfig(string serviceHost, int servicePort)
     {
         ServiceHost = serviceHost;
         ServicePort = servicePort;
-        SubscriptionKey = key;
     }
 
-    /// <summary>The service's endpoint, e.g. wss://westeurope.stt.speech.microsoft.com/speech/universal/v2.</summary>
+    /// <summary>The service's endpoint, e.g. wss://westeurope.stt.speech.microsoft.com/speech/universal/v2; no key is checked here.</summary>
     public static SpeechTranslationConfig FromEndpoint(Uri endpoint, string? subscriptionKey)
-        => new(endpoint.Host, endpoint.Port > 0 ? endpoint.Port : 443, subscriptionKey);
+        => new(endpoint.Host, endpoint.Port > 0 ? endpoint.Port : 443);
 
-    /// <summary>The service of the region, at {region}.stt.speech.microsoft.com.</summary>
+    /// <summary>The service of the region, at {region}.stt.speech.microsoft.com; no key is checked here.</summary>
     public static SpeechTranslationConfig FromSubscription(string? subscriptionKey, string? region)
-        => new($"{region}.stt.speech.microsoft.com", 443, subscriptionKey);
+        => new($"{region}.stt.speech.microsoft.com", 443);
 
     internal string ServiceHost { get; }
     internal int ServicePort { get; }
-    internal string? SubscriptionKey { get; }
     internal (string Host, int Port, string? User, string? Password)? Proxy { get; private set; }
-    internal PropertyCollection Properties { get; } = new();
     internal IReadOnlyList<string> TargetLanguages => targetLanguages;
 
     public string? EndpointId { get; set; }
@@ -84,7 +81,10 @@ public class SpeechTranslationConfig
     public void SetProxy(string proxyHostName, int proxyPort, string proxyUserName, string proxyPassword)
         => Proxy = (proxyHostName, proxyPort, proxyUserName, proxyPassword);
 
-    public void SetProperty(PropertyId id, string value) => Properties.SetProperty(id, value);
+    /// <summary>Taken and not kept: an utterance here ends with its transcript line, not after a silence.</summary>
+    public void SetProperty(PropertyId id, string value)
+    {
+    }
 }
 
 public sealed class AutoDetectSourceLanguageConfig

@@ -13,15 +13,7 @@ public delegate void AudioEndpointVolumeNotificationDelegate(AudioVolumeNotifica
 
 public class AudioVolumeNotificationData
 {
-    internal AudioVolumeNotificationData(float masterVolume, bool muted)
-    {
-        MasterVolume = masterVolume;
-        Muted = muted;
-    }
-
-    public float MasterVolume { get; }
-
-    public bool Muted { get; }
+    internal AudioVolumeNotificationData() { }
 }
 
 public class AudioEndpointVolume : IDisposable
@@ -92,15 +84,14 @@ public class AudioEndpointVolume : IDisposable
     private void Poll()
     {
         AudioEndpointVolumeNotificationDelegate? handlers;
-        (double Volume, bool Muted) now;
         lock (gate)
         {
             if (State() is not { } state || state == last)
                 return;
-            last = now = state;
+            last = state;
             handlers = notification;
         }
-        handlers?.Invoke(new AudioVolumeNotificationData((float)now.Volume, now.Muted));
+        handlers?.Invoke(new AudioVolumeNotificationData());
     }
 
     public void Dispose()

@@ -21,14 +21,9 @@ public enum Role
     Communications,
 }
 
-[Flags]
 public enum DeviceState
 {
     Active = 1,
-    Disabled = 2,
-    NotPresent = 4,
-    Unplugged = 8,
-    All = 15,
 }
 
 public class MMDevice : IDisposable
@@ -39,11 +34,7 @@ public class MMDevice : IDisposable
 
     public string ID => Device.EndpointId;
 
-    public string FriendlyName => Device.Name;
-
     public DataFlow DataFlow => Device.Kind == MediaDeviceKind.AudioRender ? DataFlow.Render : DataFlow.Capture;
-
-    public DeviceState State => DeviceState.Active;
 
     private AudioEndpointVolume? volume;
 
@@ -58,12 +49,8 @@ public class MMDeviceEnumerator : IDisposable
         => Endpoints(dataFlow).FirstOrDefault(d => d.Device.IsDefault)
            ?? throw new System.Runtime.InteropServices.COMException("Element not found.", unchecked((int)0x80070490));
 
-    public MMDevice GetDevice(string id)
-        => Endpoints(DataFlow.All).FirstOrDefault(d => d.ID == id)
-           ?? throw new System.Runtime.InteropServices.COMException("Element not found.", unchecked((int)0x80070490));
-
-    public IEnumerable<MMDevice> EnumerateAudioEndPoints(DataFlow dataFlow, DeviceState stateMask)
-        => stateMask.HasFlag(DeviceState.Active) ? Endpoints(dataFlow) : [];
+    /// <summary>Every endpoint of the flow; a simulated endpoint is always active.</summary>
+    public IEnumerable<MMDevice> EnumerateAudioEndPoints(DataFlow dataFlow, DeviceState stateMask) => Endpoints(dataFlow);
 
     private static List<MMDevice> Endpoints(DataFlow dataFlow)
         => SimulatedMediaDevices.Load()
@@ -79,8 +66,6 @@ public class MMDeviceEnumerator : IDisposable
     private readonly EndpointNotifications notifications = new();
 
     public int RegisterEndpointNotificationCallback(Interfaces.IMMNotificationClient client) => notifications.Register(client);
-
-    public int UnregisterEndpointNotificationCallback(Interfaces.IMMNotificationClient client) => notifications.Unregister(client);
 
     public void Dispose() { }
 }

@@ -10,8 +10,6 @@ namespace NAudio.CoreAudioApi
 {
     public struct PropertyKey
     {
-        public Guid formatId;
-        public int propertyId;
     }
 
     internal sealed class EndpointNotifications
@@ -31,17 +29,6 @@ namespace NAudio.CoreAudioApi
                     SimulatedMediaDevices.Changed += Poll;
                 }
                 clients.Add(client);
-            }
-            return 0;
-        }
-
-        public int Unregister(Interfaces.IMMNotificationClient client)
-        {
-            lock (gate)
-            {
-                clients.Remove(client);
-                if (clients.Count == 0)
-                    SimulatedMediaDevices.Changed -= Poll;
             }
             return 0;
         }

@@ -70,17 +70,14 @@ public class ManagementObject : ManagementBaseObject
     internal ManagementObject(Dictionary<string, object?> values) : base(values) { }
 }
 
-public class ManagementObjectCollection : IEnumerable<ManagementBaseObject>, IDisposable
+public class ManagementObjectCollection : IEnumerable<ManagementBaseObject>
 {
     private readonly List<ManagementObject> objects;
 
     internal ManagementObjectCollection(List<ManagementObject> objects) => this.objects = objects;
 
-    public int Count => objects.Count;
-
     public IEnumerator<ManagementBaseObject> GetEnumerator() => objects.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    public void Dispose() { }
 }
 
 public class ManagementObjectSearcher : IDisposable

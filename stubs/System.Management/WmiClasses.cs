@@ -1,7 +1,7 @@
 /*
  * Stand-in for the WMI providers of root\cimv2 that the project queries, answered from this
- * machine: Win32_Processor and Win32_OperatingSystem from /proc (cpuinfo, stat, meminfo) and
- * /etc/os-release; Win32_BIOS, Win32_BaseBoard and Win32_ComputerSystemProduct from
+ * machine, each with the properties the project reads: Win32_Processor and Win32_OperatingSystem
+ * from /proc (cpuinfo, stat, meminfo); Win32_BIOS, Win32_BaseBoard and Win32_ComputerSystemProduct from
  * /sys/class/dmi/id, Win32_PhysicalMemory(Array) from the SMBIOS table in /sys/firmware/dmi, each
  * value null where the file is missing or unreadable; Win32_NetworkAdapter(Configuration) from the
  * network interfaces; Win32_Process from /proc; Win32_PnPEntity lists the serial ports of
@@ -28,25 +28,20 @@ internal static class WmiClasses
 {
     private static readonly Dictionary<string, WmiClass> Classes = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["Win32_Processor"] = new(["DeviceID", "Name", "Manufacturer", "ProcessorId", "UniqueId", "NumberOfCores", "NumberOfLogicalProcessors", "MaxClockSpeed", "LoadPercentage"], Processors),
-        ["Win32_OperatingSystem"] = new(["Caption", "Version", "CSName", "TotalVisibleMemorySize", "FreePhysicalMemory"], OperatingSystems),
-        ["Win32_BIOS"] = new(["Manufacturer", "SerialNumber", "SMBIOSBIOSVersion"],
-            () => [[Dmi("bios_vendor"), Dmi("product_serial"), Dmi("bios_version")]]),
-        ["Win32_BaseBoard"] = new(["Manufacturer", "Product", "Version", "SerialNumber", "Model", "Name"],
-            () => [[Dmi("board_vendor"), Dmi("board_name"), Dmi("board_version"), Dmi("board_serial"), null, null]]),
-        ["Win32_ComputerSystemProduct"] = new(["UUID", "Name", "Vendor", "Version", "IdentifyingNumber"],
-            () => [[Dmi("product_uuid")?.ToUpperInvariant(), Dmi("product_name"), Dmi("sys_vendor"), Dmi("product_version"), Dmi("product_serial")]]),
+        ["Win32_Processor"] = new(["Name", "Manufacturer", "ProcessorId", "UniqueId", "LoadPercentage"], Processors),
+        ["Win32_OperatingSystem"] = new(["FreePhysicalMemory"], OperatingSystems),
+        ["Win32_BIOS"] = new(["Manufacturer", "SerialNumber"], () => [[Dmi("bios_vendor"), Dmi("product_serial")]]),
+        ["Win32_BaseBoard"] = new(["Manufacturer", "SerialNumber", "Model", "Name"], () => [[Dmi("board_vendor"), Dmi("board_serial"), null, null]]),
+        ["Win32_ComputerSystemProduct"] = new(["UUID"], () => [[Dmi("product_uuid")?.ToUpperInvariant()]]),
         ["Win32_PhysicalMemoryArray"] = new(["MemoryDevices"],
             () => Smbios(16).Select(s => new object?[] { (uint)s.Word(0x0D) })),
-        ["Win32_PhysicalMemory"] = new(["BankLabel", "DeviceLocator", "Capacity", "Manufacturer", "SerialNumber", "PartNumber", "SMBIOSMemoryType", "Speed", "ConfiguredClockSpeed"],
-            PhysicalMemory),
-        ["Win32_NetworkAdapter"] = new(["DeviceID", "Index", "Name", "NetConnectionID", "MACAddress", "NetEnabled", "PhysicalAdapter"],
-            () => Interfaces().Select(n => new object?[] { n.Index.ToString(), n.Index, n.Nic.Description, n.Nic.Name, n.Mac, n.Nic.OperationalStatus == OperationalStatus.Up, Directory.Exists($"/sys/class/net/{n.Nic.Name}/device") })),
-        ["Win32_NetworkAdapterConfiguration"] = new(["Index", "InterfaceIndex", "Caption", "Description", "MACAddress", "IPEnabled", "IPAddress"],
-            () => Interfaces().Select(n => new object?[] { n.Index, n.Index, $"[{n.Index:D8}] {n.Nic.Description}", n.Nic.Description, n.Mac,
+        ["Win32_PhysicalMemory"] = new(["BankLabel", "Capacity", "Manufacturer", "SerialNumber", "SMBIOSMemoryType", "ConfiguredClockSpeed"], PhysicalMemory),
+        ["Win32_NetworkAdapter"] = new(["NetConnectionID", "MACAddress"], () => Interfaces().Select(n => new object?[] { n.Nic.Name, n.Mac })),
+        ["Win32_NetworkAdapterConfiguration"] = new(["Caption", "MACAddress", "IPEnabled", "IPAddress"],
+            () => Interfaces().Select(n => new object?[] { $"[{n.Index:D8}] {n.Nic.Description}", n.Mac,
                 n.Nic.OperationalStatus == OperationalStatus.Up && n.Addresses != null, n.Addresses })),
-        ["Win32_Process"] = new(["ProcessId", "ParentProcessId", "Name", "CommandLine", "ExecutablePath"], Processes),
-        ["Win32_PnPEntity"] = new(["DeviceID", "PNPDeviceID", "PNPClass", "Caption", "Name", "Description", "Manufacturer"], SerialPorts),
+        ["Win32_Process"] = new(["ProcessId", "ParentProcessId"], Processes),
+        ["Win32_PnPEntity"] = new(["DeviceID", "PNPClass", "Caption"], SerialPorts),
     };
 
     public static void CheckNamespace(string scope)
@@ -82,12 +77,10 @@ internal static class WmiClasses
     {
         var load = LoadPercentage();
         var cpus = (Read("/proc/cpuinfo") ?? "").Split("\n\n").Select(Fields).Where(f => f.ContainsKey("processor")).ToList();
-        return cpus.GroupBy(c => c.GetValueOrDefault("physical id", "0")).Select((package, i) =>
+        return cpus.GroupBy(c => c.GetValueOrDefault("physical id", "0")).Select(package =>
         {
             var first = package.First();
-            return new object?[] { "CPU" + i, first.GetValueOrDefault("model name"), first.GetValueOrDefault("vendor_id"), null, null,
-                uint.TryParse(first.GetValueOrDefault("cpu cores"), out var cores) ? cores : (uint)package.Count(), (uint)package.Count(),
-                double.TryParse(first.GetValueOrDefault("cpu MHz"), CultureInfo.InvariantCulture, out var mhz) ? (uint)mhz : null, load };
+            return new object?[] { first.GetValueOrDefault("model name"), first.GetValueOrDefault("vendor_id"), null, null, load };
         });
     }
 
@@ -128,9 +121,7 @@ internal static class WmiClasses
     {
         var memory = Fields(Read("/proc/meminfo") ?? "");
         ulong? kilobytes(string key) => ulong.TryParse(memory.GetValueOrDefault(key, "").Replace("kB", "").Trim(), out var kb) ? kb : null;
-        var release = Fields((Read("/etc/os-release") ?? "").Replace('=', ':'));
-        return [[release.GetValueOrDefault("PRETTY_NAME")?.Trim('"'), Read("/proc/sys/kernel/osrelease"), Environment.MachineName,
-            kilobytes("MemTotal"), kilobytes("MemAvailable") ?? kilobytes("MemFree")]];
+        return [[kilobytes("MemAvailable") ?? kilobytes("MemFree")]];
     }
 
     private sealed record SmbiosStructure(byte[] Data, string[] Strings)
@@ -173,8 +164,8 @@ internal static class WmiClasses
                 continue;
             ulong bytes = size == 0x7FFF && device.Data.Length >= 0x20 ? (ulong)BitConverter.ToUInt32(device.Data, 0x1C) << 20
                 : (size & 0x8000) != 0 ? (ulong)(size & 0x7FFF) << 10 : (ulong)size << 20;
-            yield return [device.String(0x11), device.String(0x10), bytes, device.String(0x17), device.String(0x18), device.String(0x1A),
-                device.Data.Length > 0x12 ? (uint)device.Data[0x12] : null, (uint)device.Word(0x15), (uint)device.Word(0x20)];
+            yield return [device.String(0x11), bytes, device.String(0x17), device.String(0x18),
+                device.Data.Length > 0x12 ? (uint)device.Data[0x12] : null, (uint)device.Word(0x20)];
         }
     }
 
@@ -197,18 +188,8 @@ internal static class WmiClasses
             if (!uint.TryParse(Path.GetFileName(dir), out var pid) || Read(dir + "/stat") is not { } stat)
                 continue;
             // "pid (name) state ppid ...": the name may hold spaces and parentheses.
-            var close = stat.LastIndexOf(')');
-            var after = stat[(close + 1)..].Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            string? executable = null;
-            try
-            {
-                executable = new FileInfo(dir + "/exe").LinkTarget;
-            }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
-            {
-            }
-            yield return [pid, uint.Parse(after[1]), stat[(stat.IndexOf('(') + 1)..close],
-                Read(dir + "/cmdline")?.TrimEnd('\0').Replace('\0', ' '), executable];
+            var after = stat[(stat.LastIndexOf(')') + 1)..].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            yield return [pid, uint.Parse(after[1])];
         }
     }
 
@@ -227,8 +208,7 @@ internal static class WmiClasses
                     usb = dir;
             var description = usb != null ? Read(usb + "/product") ?? "USB Serial Device" : "Communications Port";
             var id = usb != null ? $@"USB\VID_{Read(usb + "/idVendor")?.ToUpperInvariant()}&PID_{Read(usb + "/idProduct")?.ToUpperInvariant()}\{name}" : $@"TTY\{name}";
-            var caption = $"{description} (/dev/{name})";
-            yield return [id, id, "Ports", caption, caption, description, usb != null ? Read(usb + "/manufacturer") : null];
+            yield return [id, "Ports", $"{description} (/dev/{name})"];
         }
     }
 }

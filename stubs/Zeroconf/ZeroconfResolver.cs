@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Zeroconf package's resolver: ResolveAsync asks for the instances of a service
- * type with a multicast DNS PTR query on every IPv4 adapter and gathers, for the scan time, the
+ * type with a multicast DNS PTR query on every IPv4 adapter and gathers, for two seconds, the
  * hosts that answer (name, address and the services they announce).
  */
 using System.Net;
@@ -23,7 +23,7 @@ public static class ZeroconfResolver
 {
     private static readonly IPEndPoint Group = new(System.Net.IPAddress.Parse("224.0.0.251"), 5353);
 
-    public static async Task<IReadOnlyList<IZeroconfHost>> ResolveAsync(string protocol, TimeSpan scanTime = default, CancellationToken cancellationToken = default)
+    public static async Task<IReadOnlyList<IZeroconfHost>> ResolveAsync(string protocol)
     {
         var query = new Message();
         query.Questions.Add(new Question { Name = protocol, Class = DnsClass.IN, Type = DnsType.PTR });
@@ -40,12 +40,11 @@ public static class ZeroconfResolver
         {
             socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(Group.Address, address));
             socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, address.GetAddressBytes());
-            await socket.SendToAsync(bytes, Group, cancellationToken);
+            await socket.SendToAsync(bytes, Group);
         }
 
         var records = new List<ResourceRecord>();
-        using var scan = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        scan.CancelAfter(scanTime == default ? TimeSpan.FromSeconds(2) : scanTime);
+        using var scan = new CancellationTokenSource(TimeSpan.FromSeconds(2));
         var buffer = new byte[9000];
         try
         {
@@ -65,7 +64,7 @@ public static class ZeroconfResolver
                     records.AddRange(message.Answers.Concat(message.AdditionalRecords));
             }
         }
-        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        catch (OperationCanceledException)
         {
         }
 

@@ -29,8 +29,6 @@ namespace Windows.Foundation
 
     public static class AsyncInfo
     {
-        public static IAsyncAction Run(Func<Task> action) => new AsyncAction(Task.Run(action));
-
         public static IAsyncOperation<TResult> Run<TResult>(Func<Task<TResult>> operation) => new AsyncOperation<TResult>(Task.Run(operation));
 
         public static IAsyncOperation<TResult> FromResult<TResult>(TResult result) => new AsyncOperation<TResult>(Task.FromResult(result));

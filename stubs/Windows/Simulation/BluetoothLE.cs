@@ -199,7 +199,7 @@ internal static class BluetoothLERadio
         });
     }
 
-    private sealed record Request(string Op, ulong Client, Guid Service, Guid Characteristic, byte[]? Value);
+    private sealed record Request(string Op, ulong Client, Guid Service, Guid Characteristic);
 
     internal sealed record Response(GattCommunicationStatus Status, byte[]? Value);
 
@@ -235,13 +235,13 @@ internal static class BluetoothLERadio
         if (device == null || record == null)
             return (GattCommunicationStatus.Unreachable, null);
         if (device.Pid != 0)
-            return await Remote(device.Port, new Request(op, LocalAddress, service, characteristic, value));
+            return await Remote(device.Port, new Request(op, LocalAddress, service, characteristic));
 
         if (op == "read")
             return record.Properties.HasFlag(GattCharacteristicProperties.Read)
                 ? (GattCommunicationStatus.Success, record.Value ?? [])
                 : (GattCommunicationStatus.ProtocolError, null);
-        if (!record.Properties.HasFlag(GattCharacteristicProperties.Write) && !record.Properties.HasFlag(GattCharacteristicProperties.WriteWithoutResponse))
+        if (!record.Properties.HasFlag(GattCharacteristicProperties.Write))
             return (GattCommunicationStatus.ProtocolError, null);
         lock (Gate)
         {

@@ -32,17 +32,4 @@ public static class BluetoothRadio
         }
         return devices;
     }
-
-    /// <summary>Marks the paired device of this name connected or not; false when none has it.</summary>
-    public static bool SetConnected(string name, bool connected)
-    {
-        var devices = PairedDevices();
-        var index = devices.FindIndex(d => d.Name == name);
-        if (index < 0)
-            return false;
-        devices[index] = devices[index] with { Connected = connected };
-        Directory.CreateDirectory(StateFolder);
-        File.WriteAllLines(PairedPath, devices.Select(d => $"{d.Address:x12} {(d.Connected ? 1 : 0)} {d.Name}"));
-        return true;
-    }
 }

@@ -14,7 +14,7 @@ public enum BluetoothConnectionStatus
     Connected,
 }
 
-public sealed class BluetoothDevice : IDisposable
+public sealed class BluetoothDevice
 {
     internal const string PairedSelector = "System.Devices.Aep.ProtocolId:=\"{e0cbf06c-cd8b-4647-bb8a-263b43f0f974}\" AND System.Devices.Aep.IsPaired:=System.StructuredQueryType.Boolean#True";
 
@@ -23,8 +23,6 @@ public sealed class BluetoothDevice : IDisposable
     private PairedBluetoothDevice Device { get; }
 
     public string Name => Device.Name;
-
-    public ulong BluetoothAddress => Device.Address;
 
     public BluetoothConnectionStatus ConnectionStatus
         => BluetoothRadio.PairedDevices().FirstOrDefault(d => d.Address == Device.Address)?.Connected == true
@@ -38,6 +36,4 @@ public sealed class BluetoothDevice : IDisposable
     /// <summary>The paired device with this id, or null as the real API answers for an unknown one.</summary>
     public static IAsyncOperation<BluetoothDevice?> FromIdAsync(string deviceId)
         => AsyncInfo.FromResult(BluetoothRadio.PairedDevices().FirstOrDefault(d => IdOf(d.Address) == deviceId) is { } device ? new BluetoothDevice(device) : null);
-
-    public void Dispose() { }
 }

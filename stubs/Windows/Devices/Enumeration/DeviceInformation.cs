@@ -3,7 +3,7 @@
  * selector names. The media selectors (Windows.Media.Devices.MediaDevice) and device classes list
  * the simulated media devices (Windows.Simulation.SimulatedMediaDevices), BluetoothDevice's selector
  * the paired devices of the simulated radio; a watcher raises Added for
- * each device, then EnumerationCompleted, then Added, Removed and Updated as the list changes.
+ * each device, then EnumerationCompleted, then Added and Removed as the list changes.
  */
 using Windows.Foundation;
 using Windows.Simulation;
@@ -12,7 +12,6 @@ namespace Windows.Devices.Enumeration;
 
 public enum DeviceClass
 {
-    All,
     AudioCapture,
     AudioRender,
     VideoCapture,
@@ -20,35 +19,32 @@ public enum DeviceClass
 
 public sealed class DeviceInformation
 {
-    internal DeviceInformation(string id, string name, bool isDefault)
+    internal DeviceInformation(string id, string name)
     {
         Id = id;
         Name = name;
-        IsDefault = isDefault;
     }
 
     public string Id { get; }
     public string Name { get; }
-    public bool IsDefault { get; }
 
     public static IAsyncOperation<DeviceInformationCollection> FindAllAsync(string aqsFilter)
         => AsyncInfo.Run(() => Task.FromResult(new DeviceInformationCollection(List(aqsFilter))));
 
     public static DeviceWatcher CreateWatcher(DeviceClass deviceClass) => new(Selector(deviceClass));
 
-    internal static string Selector(DeviceClass deviceClass) => deviceClass switch
+    private static string Selector(DeviceClass deviceClass) => deviceClass switch
     {
-        DeviceClass.AudioCapture => Media.Devices.MediaDevice.GetAudioCaptureSelector(),
-        DeviceClass.AudioRender => Media.Devices.MediaDevice.GetAudioRenderSelector(),
-        DeviceClass.VideoCapture => Media.Devices.MediaDevice.GetVideoCaptureSelector(),
-        _ => "",
+        DeviceClass.AudioCapture => Media.Devices.MediaDevice.AudioCaptureSelector,
+        DeviceClass.AudioRender => Media.Devices.MediaDevice.AudioRenderSelector,
+        _ => Media.Devices.MediaDevice.VideoCaptureSelector,
     };
 
     /// <summary>The devices a selector names now.</summary>
     internal static List<DeviceInformation> List(string selector)
     {
         if (selector == Bluetooth.BluetoothDevice.PairedSelector)
-            return BluetoothRadio.PairedDevices().Select(d => new DeviceInformation(Bluetooth.BluetoothDevice.IdOf(d.Address), d.Name, false)).ToList();
+            return BluetoothRadio.PairedDevices().Select(d => new DeviceInformation(Bluetooth.BluetoothDevice.IdOf(d.Address), d.Name)).ToList();
         MediaDeviceKind? kind = selector switch
         {
             Media.Devices.MediaDevice.AudioCaptureSelector => MediaDeviceKind.AudioCapture,
@@ -60,7 +56,7 @@ public sealed class DeviceInformation
             return [];
         return SimulatedMediaDevices.Load()
             .Where(d => d.Kind == kind)
-            .Select(d => new DeviceInformation(d.Id, d.Name, d.IsDefault))
+            .Select(d => new DeviceInformation(d.Id, d.Name))
             .ToList();
     }
 }
@@ -75,9 +71,7 @@ public sealed class DeviceInformationCollection(IReadOnlyList<DeviceInformation>
 
 public sealed class DeviceInformationUpdate
 {
-    internal DeviceInformationUpdate(string id) => Id = id;
-
-    public string Id { get; }
+    internal DeviceInformationUpdate() { }
 }
 
 public sealed class DeviceWatcher
@@ -92,7 +86,6 @@ public sealed class DeviceWatcher
 
     public event TypedEventHandler<DeviceWatcher, DeviceInformation>? Added;
     public event TypedEventHandler<DeviceWatcher, DeviceInformationUpdate>? Removed;
-    public event TypedEventHandler<DeviceWatcher, DeviceInformationUpdate>? Updated;
     public event TypedEventHandler<DeviceWatcher, object>? EnumerationCompleted;
 
     public void Start()
@@ -140,9 +133,7 @@ public sealed class DeviceWatcher
             foreach (var device in devices.Where(d => !known.ContainsKey(d.Id)))
                 Added?.Invoke(this, device);
             foreach (var id in known.Keys.Where(id => !now.ContainsKey(id)))
-                Removed?.Invoke(this, new DeviceInformationUpdate(id));
-            foreach (var device in devices.Where(d => known.TryGetValue(d.Id, out var old) && (old.Name != d.Name || old.IsDefault != d.IsDefault)))
-                Updated?.Invoke(this, new DeviceInformationUpdate(device.Id));
+                Removed?.Invoke(this, new DeviceInformationUpdate());
             known = now;
         }
     }

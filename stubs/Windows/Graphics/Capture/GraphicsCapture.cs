@@ -22,8 +22,6 @@ namespace Windows.Graphics.Capture
 
         public SizeInt32 Size { get; }
 
-        public string DisplayName => "0x" + Window.ToString("x");
-
         /// <summary>An item for the window, or null when there is no such window.</summary>
         public static GraphicsCaptureItem? TryCreateFromWindowId(WindowId windowId)
         {
@@ -34,15 +32,13 @@ namespace Windows.Graphics.Capture
 
     public sealed class Direct3D11CaptureFrame : IDisposable
     {
-        internal Direct3D11CaptureFrame(IDirect3DSurface surface, SizeInt32 contentSize, TimeSpan time)
+        internal Direct3D11CaptureFrame(IDirect3DSurface surface, TimeSpan time)
         {
             Surface = surface;
-            ContentSize = contentSize;
             SystemRelativeTime = time;
         }
 
         public IDirect3DSurface Surface { get; }
-        public SizeInt32 ContentSize { get; }
         public TimeSpan SystemRelativeTime { get; }
 
         public void Dispose() => Surface.Dispose();
@@ -51,35 +47,29 @@ namespace Windows.Graphics.Capture
     public sealed class Direct3D11CaptureFramePool : IDisposable
     {
         private GraphicsCaptureSession? session;
-        private bool closed;
 
         private Direct3D11CaptureFramePool(SizeInt32 size) => Size = size;
 
         internal SizeInt32 Size { get; }
 
         public static Direct3D11CaptureFramePool CreateFreeThreaded(IDirect3DDevice device, DirectXPixelFormat pixelFormat, int numberOfBuffers, SizeInt32 size)
-        {
-            ArgumentNullException.ThrowIfNull(device);
-            if (pixelFormat != DirectXPixelFormat.B8G8R8A8UIntNormalized || numberOfBuffers < 1 || size.Width < 1 || size.Height < 1)
-                throw new ArgumentException("The value does not fall within the expected range.");
-            return new Direct3D11CaptureFramePool(size);
-        }
+            => new(size);
 
         public GraphicsCaptureSession CreateCaptureSession(GraphicsCaptureItem item) => session = new GraphicsCaptureSession(item);
 
-        /// <summary>The window as it is now, or null before the session started, after closing or when the window can't be read.</summary>
+        /// <summary>The window as it is now, or null before the session started or when the window can't be read.</summary>
         public Direct3D11CaptureFrame? TryGetNextFrame()
         {
-            if (closed || session is not { Started: true } running)
+            if (session is not { Started: true } running)
                 return null;
             var pixels = XWindowPixels.Read(running.Item.Window, Size.Width, Size.Height);
             if (pixels is null)
                 return null;
             var time = TimeSpan.FromTicks(Environment.TickCount64 * TimeSpan.TicksPerMillisecond);
-            return new Direct3D11CaptureFrame(new Direct3DSurface(Size.Width, Size.Height, pixels), Size, time);
+            return new Direct3D11CaptureFrame(new Direct3DSurface(pixels), time);
         }
 
-        public void Dispose() => closed = true;
+        public void Dispose() { }
     }
 
     public sealed class GraphicsCaptureSession : IDisposable
@@ -91,6 +81,6 @@ namespace Windows.Graphics.Capture
 
         public void StartCapture() => Started = true;
 
-        public void Dispose() => Started = false;
+        public void Dispose() { }
     }
 }

@@ -6,6 +6,5 @@ namespace Windows.Graphics.DirectX;
 
 public enum DirectXPixelFormat
 {
-    Unknown = 0,
     B8G8R8A8UIntNormalized = 87,
 }

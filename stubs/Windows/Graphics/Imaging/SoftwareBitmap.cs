@@ -8,45 +8,23 @@ using Windows.Storage.Streams;
 
 namespace Windows.Graphics.Imaging
 {
-    public enum BitmapPixelFormat
-    {
-        Unknown = 0,
-        Bgra8 = 87,
-    }
-
     public sealed class SoftwareBitmap : IDisposable
     {
-        private byte[] pixels;
+        private readonly byte[] pixels;
 
-        private SoftwareBitmap(int width, int height, byte[] pixels)
-        {
-            PixelWidth = width;
-            PixelHeight = height;
-            this.pixels = pixels;
-        }
-
-        public int PixelWidth { get; }
-        public int PixelHeight { get; }
-        public BitmapPixelFormat BitmapPixelFormat => BitmapPixelFormat.Bgra8;
+        private SoftwareBitmap(byte[] pixels) => this.pixels = pixels;
 
         public static IAsyncOperation<SoftwareBitmap> CreateCopyFromSurfaceAsync(IDirect3DSurface surface)
-        {
-            var source = (Direct3DSurface)surface;
-            var description = surface.Description;
-            var copy = (source.Pixels ?? throw new ObjectDisposedException(nameof(surface))).ToArray();
-            return AsyncInfo.FromResult(new SoftwareBitmap(description.Width, description.Height, copy));
-        }
+            => AsyncInfo.FromResult(new SoftwareBitmap(((Direct3DSurface)surface).Pixels.ToArray()));
 
-        /// <summary>Copies the pixels into the buffer, which must hold 4 bytes a pixel.</summary>
+        /// <summary>Copies the pixels into the buffer, which holds 4 bytes a pixel of the same size.</summary>
         public void CopyToBuffer(IBuffer buffer)
         {
             var target = (Storage.Streams.Buffer)buffer;
-            if (target.Capacity < pixels.Length)
-                throw new ArgumentException("The buffer is too small.", nameof(buffer));
             pixels.CopyTo(target.Bytes, 0);
             target.Length = (uint)pixels.Length;
         }
 
-        public void Dispose() => pixels = [];
+        public void Dispose() { }
     }
 }

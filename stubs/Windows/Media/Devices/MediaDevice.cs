@@ -13,6 +13,4 @@ public static class MediaDevice
     public static string GetAudioCaptureSelector() => AudioCaptureSelector;
 
     public static string GetAudioRenderSelector() => AudioRenderSelector;
-
-    public static string GetVideoCaptureSelector() => VideoCaptureSelector;
 }

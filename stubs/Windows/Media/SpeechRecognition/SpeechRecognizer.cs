@@ -29,7 +29,7 @@ public enum SpeechRecognitionResultStatus
 
 public interface ISpeechRecognitionConstraint
 {
-    string Tag { get; set; }
+    string Tag { get; }
 }
 
 public sealed class SpeechRecognitionListConstraint : ISpeechRecognitionConstraint
@@ -41,14 +41,12 @@ public sealed class SpeechRecognitionListConstraint : ISpeechRecognitionConstrai
     }
 
     public IList<string> Commands { get; }
-    public string Tag { get; set; }
+    public string Tag { get; }
 }
 
 public sealed class SpeechRecognitionCompilationResult
 {
-    internal SpeechRecognitionCompilationResult(SpeechRecognitionResultStatus status) => Status = status;
-
-    public SpeechRecognitionResultStatus Status { get; }
+    internal SpeechRecognitionCompilationResult() { }
 }
 
 public sealed class SpeechRecognitionResult
@@ -84,7 +82,7 @@ public sealed class SpeechRecognizer : IDisposable
     public IList<ISpeechRecognitionConstraint> Constraints { get; } = new List<ISpeechRecognitionConstraint>();
 
     public IAsyncOperation<SpeechRecognitionCompilationResult> CompileConstraintsAsync()
-        => AsyncInfo.FromResult(new SpeechRecognitionCompilationResult(SpeechRecognitionResultStatus.Success));
+        => AsyncInfo.FromResult(new SpeechRecognitionCompilationResult());
 
     public IAsyncOperation<SpeechRecognitionResult> RecognizeAsync()
     {

@@ -12,7 +12,6 @@ namespace Windows.Media.SpeechSynthesis;
 
 public enum SpeechAppendedSilence
 {
-    Default,
     Min,
 }
 
@@ -118,7 +117,7 @@ public sealed class SpeechSynthesizer : IDisposable
 }
 
 /// <summary>The synthesized audio, a WAV held in memory, read from its start.</summary>
-public sealed class SpeechSynthesisStream : IInputStream
+public sealed class SpeechSynthesisStream
 {
     private readonly byte[] data;
     private ulong position;
@@ -127,6 +126,7 @@ public sealed class SpeechSynthesisStream : IInputStream
 
     public ulong Size => (ulong)data.Length;
 
+    /// <summary>Reads up to count bytes into buffer; the buffer's Length is set to the bytes read.</summary>
     public IAsyncOperation<IBuffer> ReadAsync(IBuffer buffer, uint count, InputStreamOptions options)
     {
         var target = (Storage.Streams.Buffer)buffer;

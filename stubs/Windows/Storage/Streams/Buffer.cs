@@ -1,36 +1,21 @@
 /*
- * Stand-in for Windows.Storage.Streams.IBuffer and Buffer, and for the byte-array extensions of
+ * Stand-in for Windows.Storage.Streams.IBuffer, and for the byte-array extensions of
  * System.Runtime.InteropServices.WindowsRuntime (AsBuffer, ToArray). A buffer holds its bytes in
- * memory.
+ * memory, the first Length of them filled.
  */
 namespace Windows.Storage.Streams
 {
     public interface IBuffer
     {
-        uint Capacity { get; }
-        uint Length { get; set; }
     }
 
-    public sealed class Buffer : IBuffer
+    internal sealed class Buffer(byte[] bytes, uint length) : IBuffer
     {
-        internal byte[] Bytes;
-        private uint length;
-
-        public Buffer(uint capacity) => Bytes = new byte[capacity];
-
-        internal Buffer(byte[] bytes, uint length)
-        {
-            Bytes = bytes;
-            this.length = length;
-        }
+        public byte[] Bytes { get; } = bytes;
 
         public uint Capacity => (uint)Bytes.Length;
 
-        public uint Length
-        {
-            get => length;
-            set => length = value <= Capacity ? value : throw new ArgumentOutOfRangeException(nameof(value));
-        }
+        public uint Length { get; set; } = length;
     }
 }
 
@@ -43,6 +28,10 @@ namespace System.Runtime.InteropServices.WindowsRuntime
         /// <summary>A buffer over the array itself, as the real extension gives: writes to it land in the array.</summary>
         public static IBuffer AsBuffer(this byte[] source) => new global::Windows.Storage.Streams.Buffer(source, (uint)source.Length);
 
-        public static byte[] ToArray(this IBuffer source) => ((global::Windows.Storage.Streams.Buffer)source).Bytes.AsSpan(0, (int)source.Length).ToArray();
+        public static byte[] ToArray(this IBuffer source)
+        {
+            var buffer = (global::Windows.Storage.Streams.Buffer)source;
+            return buffer.Bytes.AsSpan(0, (int)buffer.Length).ToArray();
+        }
     }
 }

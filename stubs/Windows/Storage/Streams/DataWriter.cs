@@ -9,14 +9,14 @@ namespace Windows.Storage.Streams;
 public enum ByteOrder
 {
     LittleEndian,
-    BigEndian,
 }
 
 public sealed class DataWriter
 {
     private readonly MemoryStream bytes = new();
 
-    public ByteOrder ByteOrder { get; set; } = ByteOrder.BigEndian;
+    /// <summary>Kept as set: only bytes and strings are written, which have no byte order.</summary>
+    public ByteOrder ByteOrder { get; set; }
 
     public void WriteBytes(byte[] value) => bytes.Write(value);
 

@@ -37,7 +37,6 @@ public sealed class BluetoothLEAdvertisementFilter
 
 public enum BluetoothLEScanningMode
 {
-    Passive,
     Active,
 }
 

@@ -2,7 +2,7 @@
  * Stand-in for the client side of Windows.Devices.Bluetooth.GenericAttributeProfile: a remote
  * device's services and characteristics on the simulated radio (Windows.Simulation.BluetoothLERadio),
  * read and written through it. The client characteristic configuration (CCCD) is kept per opened
- * characteristic; while it is Notify or Indicate and ValueChanged has handlers, a change of the
+ * characteristic; while it is Notify and ValueChanged has handlers, a change of the
  * served value raises ValueChanged.
  */
 using System.Runtime.InteropServices.WindowsRuntime;
@@ -16,10 +16,8 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile;
 public enum GattCharacteristicProperties : uint
 {
     Read = 2,
-    WriteWithoutResponse = 4,
     Write = 8,
     Notify = 16,
-    Indicate = 32,
 }
 
 public enum GattCommunicationStatus
@@ -31,15 +29,11 @@ public enum GattCommunicationStatus
 
 public enum GattSharingMode
 {
-    Unspecified,
-    Exclusive,
-    SharedReadOnly,
     SharedReadAndWrite,
 }
 
 public enum GattOpenStatus
 {
-    Unspecified,
     Success,
     NotFound,
 }
@@ -48,7 +42,6 @@ public enum GattClientCharacteristicConfigurationDescriptorValue
 {
     None,
     Notify,
-    Indicate,
 }
 
 /// <summary>A connection between a central and a peripheral; DeviceId names the other end.</summary>
@@ -173,13 +166,12 @@ public sealed class GattCharacteristic
     public IAsyncOperation<GattReadClientCharacteristicConfigurationDescriptorResult> ReadClientCharacteristicConfigurationDescriptorAsync()
         => AsyncInfo.FromResult(new GattReadClientCharacteristicConfigurationDescriptorResult(configuration));
 
-    /// <summary>Refused with a protocol error for a characteristic that neither notifies nor indicates.</summary>
+    /// <summary>Refused with a protocol error for a characteristic that does not notify.</summary>
     public IAsyncOperation<GattCommunicationStatus> WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue value)
     {
         if (BluetoothLERadio.Find(service.Device.BluetoothAddress) == null)
             return AsyncInfo.FromResult(GattCommunicationStatus.Unreachable);
-        if (value != GattClientCharacteristicConfigurationDescriptorValue.None
-            && !CharacteristicProperties.HasFlag(value == GattClientCharacteristicConfigurationDescriptorValue.Notify ? GattCharacteristicProperties.Notify : GattCharacteristicProperties.Indicate))
+        if (value != GattClientCharacteristicConfigurationDescriptorValue.None && !CharacteristicProperties.HasFlag(GattCharacteristicProperties.Notify))
             return AsyncInfo.FromResult(GattCommunicationStatus.ProtocolError);
         lock (gate)
         {

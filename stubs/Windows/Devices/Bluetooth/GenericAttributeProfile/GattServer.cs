@@ -60,9 +60,7 @@ public sealed class GattLocalCharacteristicResult
 
 public sealed class GattServiceProviderAdvertisementStatusChangedEventArgs
 {
-    internal GattServiceProviderAdvertisementStatusChangedEventArgs(GattServiceProviderAdvertisementStatus status) => Status = status;
-
-    public GattServiceProviderAdvertisementStatus Status { get; }
+    internal GattServiceProviderAdvertisementStatusChangedEventArgs() { }
 }
 
 public sealed class GattServiceProvider
@@ -95,7 +93,7 @@ public sealed class GattServiceProvider
     private void SetStatus(GattServiceProviderAdvertisementStatus status)
     {
         AdvertisementStatus = status;
-        AdvertisementStatusChanged?.Invoke(this, new GattServiceProviderAdvertisementStatusChangedEventArgs(status));
+        AdvertisementStatusChanged?.Invoke(this, new GattServiceProviderAdvertisementStatusChangedEventArgs());
     }
 }
 

@@ -6,20 +6,12 @@
  */
 namespace Windows.Graphics.DirectX.Direct3D11
 {
-    public interface IDirect3DDevice : IDisposable
+    public interface IDirect3DDevice
     {
     }
 
     public interface IDirect3DSurface : IDisposable
     {
-        Direct3DSurfaceDescription Description { get; }
-    }
-
-    public struct Direct3DSurfaceDescription
-    {
-        public int Width;
-        public int Height;
-        public DirectXPixelFormat Format;
     }
 
     public static class Direct3D11Interop
@@ -30,15 +22,12 @@ namespace Windows.Graphics.DirectX.Direct3D11
 
     internal sealed class Direct3DDevice : IDirect3DDevice
     {
-        public void Dispose() { }
     }
 
-    internal sealed class Direct3DSurface(int width, int height, byte[] pixels) : IDirect3DSurface
+    internal sealed class Direct3DSurface(byte[] pixels) : IDirect3DSurface
     {
-        public byte[]? Pixels { get; private set; } = pixels;
+        public byte[] Pixels { get; } = pixels;
 
-        public Direct3DSurfaceDescription Description => new() { Width = width, Height = height, Format = DirectXPixelFormat.B8G8R8A8UIntNormalized };
-
-        public void Dispose() => Pixels = null;
+        public void Dispose() { }
     }
 }
