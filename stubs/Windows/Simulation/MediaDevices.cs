@@ -53,7 +53,7 @@ public static class SimulatedMediaDevices
     private static string? lastText;
     private static Action? changed;
 
-    public static string StatePath =>
+    private static string StatePath =>
         Environment.GetEnvironmentVariable("BRARONO_MEDIA_DEVICES") is { Length: > 0 } path
             ? path
             : Path.Combine(Path.GetTempPath(), "brarono-media-devices.json");

@@ -45,15 +45,12 @@ public sealed class DeviceInformation
     {
         if (selector == Bluetooth.BluetoothDevice.PairedSelector)
             return BluetoothRadio.PairedDevices().Select(d => new DeviceInformation(Bluetooth.BluetoothDevice.IdOf(d.Address), d.Name)).ToList();
-        MediaDeviceKind? kind = selector switch
+        var kind = selector switch
         {
             Media.Devices.MediaDevice.AudioCaptureSelector => MediaDeviceKind.AudioCapture,
             Media.Devices.MediaDevice.AudioRenderSelector => MediaDeviceKind.AudioRender,
-            Media.Devices.MediaDevice.VideoCaptureSelector => MediaDeviceKind.VideoCapture,
-            _ => null,
+            _ => MediaDeviceKind.VideoCapture,
         };
-        if (kind == null)
-            return [];
         return SimulatedMediaDevices.Load()
             .Where(d => d.Kind == kind)
             .Select(d => new DeviceInformation(d.Id, d.Name))
