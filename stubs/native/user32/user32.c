@@ -1,11 +1,11 @@
-/* Stand-in for user32.dll: the window calls of the main window (position, DPI awareness, system
- * menu) and of the window, process and display bridges. A window handle is an X11 window id:
- * position, size, show state, stacking, style and messages act on the real window on the X display
- * ($DISPLAY, through libX11). Monitors are the X screens of the display (the default screen is the
- * primary, \\.\DISPLAY<screen + 1>, enumerated first; the others lie to its right). What X has no
- * notion of, the DPI scale step and the refresh rate a program sets, is kept in a state file shared
- * by every process of a run: $BRARONO_DISPLAY_STATE, default $TMPDIR/brarono-display, a line per
- * monitor "DISPLAY<n> <scale step offset from the recommended one> <refresh rate Hz>". */
+/* Stand-in for user32.dll: the calls of the window, process and display bridges (the main window
+ * makes its own only on Windows). A window handle is an X11 window id: position, size, show state,
+ * stacking, style and messages act on the real window on the X display ($DISPLAY, through libX11).
+ * Monitors are the X screens of the display (the default screen is the primary,
+ * \\.\DISPLAY<screen + 1>, enumerated first; the others lie to its right). What X has no notion of,
+ * the DPI scale step and the refresh rate a program sets, is kept in a state file shared by every
+ * process of a run: $BRARONO_DISPLAY_STATE, default $TMPDIR/brarono-display, a line per monitor
+ * "DISPLAY<n> <scale step offset from the recommended one> <refresh rate Hz>". */
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -16,8 +16,6 @@
 #include <X11/Xutil.h>
 #include <X11/Xatom.h>
 
-#define MAX_WINDOWS 64
-#define MAX_ITEMS 8
 #define MAX_MONITORS 16
 #define HWND_TOP ((intptr_t)0)
 #define HWND_TOPMOST ((intptr_t)-1)
@@ -29,11 +27,6 @@
 #define SW_MINIMIZE 6
 #define SW_RESTORE 9
 #define WM_SYSCOMMAND 0x0112
-#define SC_CLOSE 0xF060
-#define SC_MOVE 0xF010
-#define SC_SIZE 0xF000
-#define SC_MINIMIZE 0xF020
-#define SC_MAXIMIZE 0xF030
 #define SC_RESTORE 0xF120
 #define GWL_STYLE (-16)
 #define WS_SIZEFRAME 0x00040000L
@@ -99,8 +92,6 @@ typedef struct
 /* One monitor: an X screen, where it lies on the desktop, and its kept settings. */
 typedef struct { int screen, x, y, w, h, mmw, mmh, depth, rel, hz; } MONITOR;
 
-/* One window's system menu (the commands it still holds). */
-static struct { intptr_t hwnd; uint32_t menu[MAX_ITEMS]; int items; } windows[MAX_WINDOWS];
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static __thread intptr_t dpi_context = -4; /* per monitor aware v2, the process default */
 
@@ -793,60 +784,11 @@ int32_t ChangeDisplaySettingsExW(const uint16_t* device, DEVMODEW* dm, intptr_t 
     return result;
 }
 
-/* ---- main window: DPI awareness, system menu ---- */
-
-static int window_slot(intptr_t hwnd)
-{
-    int free_slot = -1;
-    for (int i = 0; i < MAX_WINDOWS; i++)
-    {
-        if (windows[i].hwnd == hwnd) return i;
-        if (windows[i].hwnd == 0 && free_slot < 0) free_slot = i;
-    }
-    if (free_slot >= 0)
-    {
-        static const uint32_t defaults[] = { SC_RESTORE, SC_MOVE, SC_SIZE, SC_MINIMIZE, SC_MAXIMIZE, SC_CLOSE };
-        windows[free_slot].hwnd = hwnd;
-        windows[free_slot].items = 6;
-        for (int k = 0; k < 6; k++) windows[free_slot].menu[k] = defaults[k];
-    }
-    return free_slot;
-}
+/* ---- DPI awareness ---- */
 
 intptr_t SetThreadDpiAwarenessContext(intptr_t context)
 {
     intptr_t previous = dpi_context;
     dpi_context = context;
     return previous;
-}
-
-/* The menu handle is the window's; bRevert restores the default commands and returns 0. */
-intptr_t GetSystemMenu(intptr_t hwnd, int revert)
-{
-    if (hwnd == 0) return 0;
-    pthread_mutex_lock(&lock);
-    int i = window_slot(hwnd);
-    if (i >= 0 && revert) { windows[i].hwnd = 0; window_slot(hwnd); }
-    pthread_mutex_unlock(&lock);
-    return i < 0 || revert ? 0 : hwnd;
-}
-
-int DeleteMenu(intptr_t menu, uint32_t position, uint32_t flags)
-{
-    int found = 0;
-    (void)flags; /* MF_BYCOMMAND only */
-    pthread_mutex_lock(&lock);
-    for (int i = 0; i < MAX_WINDOWS && !found; i++)
-    {
-        if (windows[i].hwnd != menu || menu == 0) continue;
-        for (int k = 0; k < windows[i].items; k++)
-        {
-            if (windows[i].menu[k] != position) continue;
-            windows[i].menu[k] = windows[i].menu[--windows[i].items];
-            found = 1;
-            break;
-        }
-    }
-    pthread_mutex_unlock(&lock);
-    return found;
 }
