@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace BraroNo.Tests.Renderer;
 
 /// <summary>
@@ -33,10 +35,10 @@ public class NdiStartTests
             using var page = new Page();
             page.Load(Script);
             Assert.Equal(["dryRun true true", "true true true"], page.Lines(2));
-            var until = DateTime.UtcNow.AddSeconds(30);
-            while (DateTime.UtcNow < until && !(File.Exists(counts) && File.ReadAllText(counts).Contains("tile-3 video=2 audio=1")))
-                Thread.Sleep(200);
-            Assert.Matches(@"^\S+ dropped=0\ntile-3 video=2 audio=1\n$", File.ReadAllText(counts));
+            // Each video frame is sent or, when the sender wakes after both are due, the stale one is dropped.
+            var text = "";
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(counts) && Regex.Match(text = File.ReadAllText(counts),
+                @"^\S+ dropped=(0\ntile-3 video=2|1\ntile-3 video=1) audio=1\n$").Success, 30000), text);
         }
         finally
         {
