@@ -56,9 +56,7 @@ namespace Xilium.CefGlue.BrowserProcess.DisplaySettings
 
     public enum QUERY_DEVICE_CONFIG_FLAGS : uint
     {
-        QDC_ALL_PATHS = 0x00000001,
         QDC_ONLY_ACTIVE_PATHS = 0x00000002,
-        QDC_DATABASE_CURRENT = 0x00000004,
     }
 
     public enum DISPLAYCONFIG_DEVICE_INFO_TYPE : int
@@ -155,19 +153,11 @@ namespace Xilium.CefGlue.BrowserProcess.DisplaySettings
     }
 
     /// <summary>
-    /// A source or target mode; only the source mode's size, format and place are read here.
+    /// A source or target mode; nothing here reads one, the query only needs room for each.
     /// </summary>
-    [StructLayout(LayoutKind.Explicit, Size = 64)]
+    [StructLayout(LayoutKind.Sequential, Size = 64)]
     public struct DISPLAYCONFIG_MODE_INFO
     {
-        [FieldOffset(0)] public uint infoType;
-        [FieldOffset(4)] public uint id;
-        [FieldOffset(8)] public LUID adapterId;
-        [FieldOffset(16)] public uint sourceWidth;
-        [FieldOffset(20)] public uint sourceHeight;
-        [FieldOffset(24)] public uint sourcePixelFormat;
-        [FieldOffset(28)] public int sourcePositionX;
-        [FieldOffset(32)] public int sourcePositionY;
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

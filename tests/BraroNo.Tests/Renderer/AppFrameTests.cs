@@ -18,9 +18,9 @@ public class AppFrameTests(AppData appData)
         return page;
     }
 
-    private static string Eval(Page page, CefFrame frame, string script) => page.Renderer.Evaluate(script, frame.Identifier).Result!;
+    internal static string Eval(Page page, CefFrame frame, string script) => page.Renderer.Evaluate(script, frame.Identifier).Result!;
 
-    private static void Grant(Page page, CefFrame frame, string csv)
+    internal static void Grant(Page page, CefFrame frame, string csv)
     {
         var message = CefProcessMessage.Create("AppFrameAuthorizations");
         message.Arguments.SetString(0, csv);
