@@ -29,7 +29,10 @@ public class NdiStartTests
 
         var counts = Path.Combine(Path.GetTempPath(), "brarono-ndi-dryrun.txt");
         File.Delete(counts);
-        Environment.SetEnvironmentVariable("BRARONO_NDI_DRYRUN", "1");
+        // The marker beside the program turns the dry run on; the environment switch would also
+        // reach the programs that host tests start meanwhile.
+        var marker = Path.Combine(AppContext.BaseDirectory, "ndi-dryrun");
+        File.WriteAllText(marker, "");
         try
         {
             using var page = new Page();
@@ -42,7 +45,7 @@ public class NdiStartTests
         }
         finally
         {
-            Environment.SetEnvironmentVariable("BRARONO_NDI_DRYRUN", null);
+            File.Delete(marker);
         }
     }
 }
