@@ -233,9 +233,10 @@ public class AirplayMDns
             //A
             (nic, question, m, addAsAdditional) => {
                 // One A record is built for each DNS-eligible IPv4 address of the interface the
-                // query came in on, so each network sees the addresses it can reach.
+                // query came in on, so each network sees the addresses it can reach. Only Windows
+                // tells which addresses are DNS-eligible; elsewhere every address is.
                 foreach(var ip in nic.GetIPProperties().UnicastAddresses) {
-                    if(ip.IsDnsEligible && ip.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) {
+                    if((!OperatingSystem.IsWindows() || ip.IsDnsEligible) && ip.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) {
                         ARecord a = new ARecord {
                             Name = hostname + ".local",
                             Address = ip.Address
@@ -257,7 +258,7 @@ public class AirplayMDns
                 if(question.Name != hostname + ".local")
                     return;
                 foreach(var ip in nic.GetIPProperties().UnicastAddresses) {
-                    if(ip.IsDnsEligible && ip.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6) {
+                    if((!OperatingSystem.IsWindows() || ip.IsDnsEligible) && ip.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6) {
                         AAAARecord aaaa = new AAAARecord {
                             Name = hostname + ".local",
                             Address = ip.Address

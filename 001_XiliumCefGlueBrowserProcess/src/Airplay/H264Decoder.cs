@@ -77,8 +77,9 @@ public unsafe class H264Decoder : IDisposable
         {
             ObjectDisposedException.ThrowIf(disposed, this);
 
+            // FFmpeg reads past the end of a packet; the zeroed padding it asks for follows the data.
             var offset = config?.Length ?? 0;
-            var bytes = new byte[offset + length];
+            var bytes = new byte[offset + length + ffmpeg.AV_INPUT_BUFFER_PADDING_SIZE];
             config?.CopyTo(bytes, 0);
             config = null;
             Marshal.Copy(buffer, bytes, offset, length);
@@ -86,7 +87,7 @@ public unsafe class H264Decoder : IDisposable
             fixed (byte* data = bytes)
             {
                 packet->data = data;
-                packet->size = bytes.Length;
+                packet->size = offset + length;
                 var sent = ffmpeg.avcodec_send_packet(context, packet);
                 packet->data = null;
                 packet->size = 0;
@@ -108,7 +109,9 @@ public unsafe class H264Decoder : IDisposable
         int width = frame->width, height = frame->height, size = width * height * 4;
         scaler = ffmpeg.sws_getCachedContext(scaler, width, height, (AVPixelFormat)frame->format,
             width, height, AVPixelFormat.AV_PIX_FMT_RGBA, ffmpeg.SWS_BILINEAR, null, null, null);
-        var memory = Marshal.AllocHGlobal(size);
+        // The scaler's vector code converts whole blocks of pixels, so for a width that is not a
+        // multiple of the block it writes past the end of the last row (up to 32 bytes seen).
+        var memory = Marshal.AllocHGlobal(size + 64);
         ffmpeg.sws_scale(scaler, frame->data.ToArray(), frame->linesize.ToArray(), 0, height,
             new[] { (byte*)memory }, new[] { width * 4 });
 

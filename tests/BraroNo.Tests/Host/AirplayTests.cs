@@ -46,7 +46,7 @@ public class AirplayTests
 		exec "$@"
 		""";
 
-	/// <summary>Listens on the peer for mDNS queries naming both AirPlay service types.</summary>
+	/// <summary>Listens on the peer for the program's mDNS query naming both AirPlay service types, then asks for the receiver.</summary>
 	private const string Listener = """
 		import socket
 		s = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
@@ -58,6 +58,12 @@ public class AirplayTests
 			data = s.recv(9000)
 			if not data[2] & 0x80 and b"\x08_airplay" in data and b"\x05_raop" in data:
 				print("query for _airplay._tcp.local and _raop._tcp.local"); break
+		s.setsockopt(socket.IPPROTO_IP, socket.IP_MULTICAST_IF, socket.inet_aton("10.77.0.2"))
+		s.sendto(bytes(5) + b"\x01" + bytes(6) + b"\x08_airplay\x04_tcp\x05local\x00\x00\x0c\x00\x01", ("224.0.0.251", 5353))
+		while True:
+			data = s.recv(9000)
+			if data[2] & 0x80 and b"\x05Kiosk" in data:
+				print("answer naming Kiosk"); break
 		""";
 
 	[Fact]
@@ -65,7 +71,7 @@ public class AirplayTests
 	{
 		using var run = new HostRun();
 		var stream = Path.Combine(run.Root, "sender.h264");
-		Exec("ffmpeg", "-loglevel", "error", "-f", "lavfi", "-i", "testsrc=size=320x240:rate=30", "-frames:v", "20",
+		Exec("ffmpeg", "-loglevel", "error", "-f", "lavfi", "-i", "testsrc=size=344x136:rate=30", "-frames:v", "20",
 			"-c:v", "libx264", "-pix_fmt", "yuv420p", "-f", "h264", stream);
 		var peer = Path.Combine(run.Root, "peer.pid");
 		var sender = Path.Combine(run.Root, "airplay-sender");
@@ -76,12 +82,12 @@ public class AirplayTests
 
 		Assert.True(run.WaitForOutput("[renderer] started", 90), run.Output);
 		Assert.Contains("[renderer] ignored undefined", run.Output);
-		Assert.Contains("query for _airplay._tcp.local and _raop._tcp.local", await listener);
+		Assert.Contains("query for _airplay._tcp.local and _raop._tcp.local\nanswer naming Kiosk", await listener);
 
 		File.WriteAllText(sender, stream + " Phone\n");
 		Assert.True(run.WaitForOutput("stop simulated-sender-1", 60), run.Output);
 		Assert.Contains("[renderer] session Phone simulated-sender-1", run.Output);
-		Assert.Contains("[renderer] frame 320x240 307200 0", run.Output);
+		Assert.Contains("[renderer] frame 344x136 187136 0", run.Output);
 
 		// The second sender's session is closed by the page as soon as it plays; its end stops the receiver.
 		File.WriteAllText(sender, stream + "\n");
