@@ -237,14 +237,14 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
                     }
 
                     // Uses the snapshot taken at cancellation if there is one. Otherwise it reads
-                    // the current list.
+                    // the list this capture started with.
                     lock (_lock) { promises = promises?.ToList() ?? [.. endPromises]; }
-                    ResolveCapturePromises(null, promises);
+                    ResolveCapturePromises(null, promises, endPromises);
                 }
                 catch (Exception e)
                 {
                     lock (_lock) { promises = promises?.ToList() ?? [.. endPromises]; }
-                    ResolveCapturePromises(e, promises);
+                    ResolveCapturePromises(e, promises, endPromises);
                 }
                 finally
                 {
@@ -256,9 +256,10 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
 
         /// <summary>
         /// Settles the promises and clears isCapturing on the renderer thread, since V8 values may
-        /// only be touched there. Nothing happens after disposal.
+        /// only be touched there. Nothing happens after disposal. A capture that a restart
+        /// replaced (its list is no longer the current one) leaves isCapturing to the new one.
         /// </summary>
-        void ResolveCapturePromises(Exception? ex, List<CefV8Value> cefV8Values)
+        void ResolveCapturePromises(Exception? ex, List<CefV8Value> cefV8Values, List<CefV8Value> capturePromises)
         {
             if (IsDisposed)
                 return;
@@ -277,6 +278,8 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
                             promise.ResolvePromise(CefV8Value.CreateUndefined());
                     }
                 }
+                if (capturePromises != captureEndPromises)
+                    return;
                 isCapturing = false;
                 handler.Bridge.SetValue("isCapturing", CefV8Value.CreateBool(isCapturing), CefV8PropertyAttribute.None);
             });

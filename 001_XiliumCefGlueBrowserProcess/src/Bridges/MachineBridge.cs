@@ -1404,9 +1404,9 @@ public class MachineBridge : BaseBridge
 
     public static string[] GetMacs()
     {
-        // Interfaces without a physical address give an empty string and are dropped, so the array
-        // can be shorter than the interface list or empty.
-        return System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces().Select(x => x.GetPhysicalAddress().ToString()).Where(x => !string.IsNullOrEmpty(x)).ToArray();
+        // Interfaces without a physical address give an empty string (all zeros on Linux, e.g. the
+        // loopback) and are dropped, so the array can be shorter than the interface list or empty.
+        return System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces().Select(x => x.GetPhysicalAddress().ToString()).Where(x => x.Trim('0') != "").ToArray();
     }
 
     public CefV8Value GetUserMode(CefV8Value obj, CefV8Value[] arguments)
@@ -1416,7 +1416,8 @@ public class MachineBridge : BaseBridge
 
     /// <summary>
     /// ProgramData is tested before Program Files; the first matching prefix wins, and anything
-    /// else counts as a per-user install.
+    /// else counts as a per-user install. A system without Program Files (an empty path) has no
+    /// all-users install.
     /// </summary>
     private static string DetectUserMode()
     {
@@ -1426,7 +1427,7 @@ public class MachineBridge : BaseBridge
 
         if (appDir.StartsWith(progData, StringComparison.OrdinalIgnoreCase))
             return "ProgramData";
-        if (appDir.StartsWith(progFiles, StringComparison.OrdinalIgnoreCase))
+        if (progFiles != "" && appDir.StartsWith(progFiles, StringComparison.OrdinalIgnoreCase))
             return "AllUsers";
 
         return "SingleUser";

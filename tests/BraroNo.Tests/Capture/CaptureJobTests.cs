@@ -10,7 +10,7 @@ namespace BraroNo.Tests.Capture;
 [Collection("braroNo program")]
 public class CaptureJobTests
 {
-	// First load: the rules, a recording that the next start ends at once, a 3 s recording with the microphone, a zero-time recording, then a
+	// First load: the rules, a recording that the next start ends at once (isCapturing stays true), a 3 s recording with the microphone, a zero-time recording, then a
 	// recording left running while the page reloads. After the reload: its file gets finished.
 	private const string Page = "<html><head><title>Capture</title></head><body><script>" +
 		"var c = braroNoNative.capture, io = braroNoNative.io;" +
@@ -30,7 +30,7 @@ public class CaptureJobTests
 		"    c.StartCapture({ outputFile: '~/rec/c.mp4', width: 160, height: 120, frameRate: 5 });" +
 		"    setTimeout(function () { braroNoNative.host.Reload(); }, 1500);" +
 		"  }, function (e) { log('failed ' + e); });" +
-		"  setTimeout(function () { c.StopCurrentCapture(); }, 3000);" +
+		"  setTimeout(function () { log('restarted, capturing ' + c.isCapturing); c.StopCurrentCapture(); }, 3000);" +
 		"} else {" +
 		"  log('reloaded, capturing ' + c.isCapturing);" +
 		"  (function wait() { if (io.FileExists('~/rec/c.mp4')) braroNoNative.host.Exit('done'); else setTimeout(wait, 200); })();" +
@@ -46,6 +46,7 @@ public class CaptureJobTests
 		var output = run.Output;
 		Assert.Contains("capture: empty Error: System.ArgumentException: outputFile property is required", output);
 		Assert.Matches("capture: size \\{\"width\":[1-9][0-9]*,\"height\":[1-9][0-9]*\\}", output);
+		Assert.Contains("capture: restarted, capturing true", output);
 		Assert.Contains("capture: a done, progress encoding 100", output);
 		Assert.Contains("capture: b done", output);
 		Assert.Contains("capture: reloaded, capturing false", output);

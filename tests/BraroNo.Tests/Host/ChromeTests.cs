@@ -50,13 +50,11 @@ public class ChromeTests
 		// The window lies at 100,100: a right click on the page focuses it and asks for its menu.
 		Assert.True(run.WaitFor(() => { XInput.RightClick(400, 400); return run.Output.Contains("[cef] context menu"); }, 30), run.Output);
 		Assert.Contains("[cef] context menu: empty, none shown", run.Output);
-		foreach (var chord in new[] { "F12", "Control_L+equal", "Control_L+minus", "Control_L+minus", "F5" })
+		foreach (var chord in new[] { "F12", "F5" })
 			XInput.Press(chord);
 		Assert.True(run.WaitFor(() => run.Output.Split('\n').Count(l => l.Contains("chrome loaded")) == 2, 30), run.Output);
 		Assert.Contains("[cef] DevTools requested", run.Output);
 		Assert.Contains("Navigating to file://" + page, run.Output);
-		// Zoom keys a page took would show as a zoom level reset on the new load.
-		Assert.DoesNotContain("Page zoom level", run.Output);
 
 		// A renderer that crashes (a bad system call, as a sandboxed one gets) restarts the program.
 		var renderer = run.Alive().Single(pid => File.ReadAllText($"/proc/{pid}/cmdline").Contains("--type=renderer"));

@@ -35,10 +35,10 @@ public class MachineJobTests
 		using var run = new HostRun();
 		run.Start("--skip-healthcheck", "--starturl=file://" + run.WritePage("machine.html", Page));
 
-		// The ids come from --lv-deviceid(2); no Program Files folder here: every path is under "".
-		var macs = Directory.GetDirectories("/sys/class/net").OrderBy(n => int.Parse(File.ReadAllText(n + "/ifindex")))
+		// The ids come from --lv-deviceid(2); the program's folder, in the checkout, is neither ProgramData nor Program Files.
+		var macs = Directory.GetDirectories("/sys/class/net").Where(n => Path.GetFileName(n) != "lo").OrderBy(n => int.Parse(File.ReadAllText(n + "/ifindex")))
 			.Select(n => File.ReadAllText(n + "/address").Trim().Replace(":", "").ToUpperInvariant()).Where(m => m != "");
-		Assert.True(run.WaitForOutput($"machine ids kiosk-1 kiosk-2 macs {string.Join(",", macs)} mode AllUsers AllUsers counter 0", 60), run.Output);
+		Assert.True(run.WaitForOutput($"machine ids kiosk-1 kiosk-2 macs {string.Join(",", macs)} mode SingleUser SingleUser counter 0", 60), run.Output);
 
 		// Registry, COM and the Windows Update Agent are not here: each fails the way the code handles it.
 		Assert.True(run.WaitForOutput("machine reboot Object reference not set to an instance of an object.", 30), run.Output);
