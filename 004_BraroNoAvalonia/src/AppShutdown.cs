@@ -26,13 +26,10 @@ public class AppShutdown
 
 	public bool PendingRestart { get; private set; }
 
-	public string? Reason { get; private set; }
-
 	public void Restart(string reason, string? detail = null)
 	{
 		if (Interlocked.Exchange(ref _requested, 1) != 0)
 			return;
-		Reason = reason;
 		PendingRestart = true;
 		Log($"restart requested: {reason}{(detail == null ? "" : " (" + detail + ")")}");
 		BootInfo.RecordShutdown(reason, detail);
@@ -43,7 +40,6 @@ public class AppShutdown
 	{
 		if (Interlocked.Exchange(ref _requested, 1) != 0)
 			return;
-		Reason = reason;
 		Log($"shutdown requested: {reason}{(detail == null ? "" : " (" + detail + ")")}");
 		BootInfo.RecordShutdown(reason, detail);
 		StartExitProcesses();

@@ -1,9 +1,9 @@
 namespace BraroNo.Avalonia;
 
 /// <summary>
-/// The network layer's questions about CORS: may this frame, or this Service Worker, skip the CORS
-/// check? They are answered by the registered request handler from the apps' declared
-/// authorizations; with none registered, nothing may.
+/// Holds the request handler that answers the network layer's questions about CORS (may this frame,
+/// or this Service Worker, skip the CORS check?) from the apps' declared authorizations. The
+/// patched network layer that asks them is not here.
 /// </summary>
 public static class BraroNoCorsBypassIpc
 {
@@ -14,10 +14,4 @@ public static class BraroNoCorsBypassIpc
 	{
 		_handler = handler;
 	}
-
-	public static bool AllowsFrame(string frameIdentifier, string frameName, bool parentIsMainFrame) =>
-		_handler?.AllowsFrameCorsBypass(frameIdentifier, frameName, parentIsMainFrame) ?? false;
-
-	public static bool AllowsServiceWorker(string scope, string scriptUrl) =>
-		_handler?.AllowsServiceWorkerCorsBypass(scope, scriptUrl) ?? false;
 }

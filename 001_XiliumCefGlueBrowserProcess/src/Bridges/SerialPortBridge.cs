@@ -24,8 +24,7 @@ public class SerialPortBridge : BaseBridge
     private readonly object _lock = new();
 
     // Set only when this instance was created with exposeChooserResponder=true
-    // (i.e. the main-frame instance that can respond to requestDevice); the latest
-    // such instance, so that a reloaded page takes over the chooser.
+    // (i.e. the main-frame instance that can respond to requestDevice).
     private static SerialPortBridge? _mainFrameInstance;
     private CefV8Value? _chooserRequestHandler;
 

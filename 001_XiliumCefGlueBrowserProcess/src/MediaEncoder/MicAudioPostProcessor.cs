@@ -9,8 +9,6 @@ public enum MicAudioFilterKind
 {
     /// <summary>The microphone as it is.</summary>
     None,
-    /// <summary>Rumble below the voice band taken out.</summary>
-    HighPass,
     /// <summary>The high-pass, then the steady background noise taken out by the encoder's denoiser.</summary>
     NoiseSuppression,
 }
@@ -28,15 +26,12 @@ public sealed class MicAudioPostProcessor : IDisposable
 
     public MicAudioPostProcessor(MicAudioFilterKind kind, int sampleRate)
     {
-        Kind = kind;
         if (kind != MicAudioFilterKind.None)
             filters.Add(AudioFilterFactory.CreateHighPassFilter(sampleRate, HighPassCutoffHz));
     }
 
-    public MicAudioFilterKind Kind { get; }
-
     /// <summary>
-    /// The filter name the pages use ("rnnoise", "highpass", "none"), in any case; an unknown or
+    /// The filter name the pages use ("rnnoise", "none"), in any case; an unknown or
     /// missing name records the microphone unfiltered.
     /// </summary>
     public static MicAudioFilterKind ParseFilterKind(string? name)
@@ -44,7 +39,6 @@ public sealed class MicAudioPostProcessor : IDisposable
         return name?.Trim().ToLowerInvariant() switch
         {
             "rnnoise" => MicAudioFilterKind.NoiseSuppression,
-            "highpass" => MicAudioFilterKind.HighPass,
             _ => MicAudioFilterKind.None,
         };
     }

@@ -13,7 +13,7 @@ public static class Telemetry
     private static readonly object Gate = new();
     private static IPathFormatter? pathFormatter;
 
-    /// <summary>The data folder the app runs on; its path is shown as "~" in reports.</summary>
+    /// <summary>The data folder the app runs on.</summary>
     public static void SetPathFormatter(IPathFormatter? formatter) => pathFormatter = formatter;
 
     public static void TrackException(Exception? exception)
@@ -35,9 +35,6 @@ public static class Telemetry
 
     private static void Write(string line)
     {
-        var basePath = pathFormatter?.BasePath;
-        if (!string.IsNullOrEmpty(basePath))
-            line = line.Replace(basePath, "~");
         lock (Gate)
             Console.WriteLine("[Telemetry] " + line);
     }
