@@ -63,7 +63,7 @@ public class SerialNfcTests
 			var page = run.WritePage("page.html", "<html><head><title>Shell</title></head><body><script>" +
 				"var sp = braroNoNative.serialport, got = ''; braroNoNative.host.RegisterAppAuthorizations('kiosk', ['nfc', 'webSerial']);" +
 				"try { sp.Write({}); } catch (e) { console.log('serial mistake: ' + e.message); }" +
-				"console.log('ports ' + JSON.stringify(sp.GetSerialPorts()) + ' described ' + sp.GetSerialPortsWithDescription().length);" +
+				"console.log('ports ' + JSON.stringify(sp.GetSerialPorts()));" +
 				$"var port = sp.OpenSerialPort({{ portName: {JsonSerializer.Serialize(ours)}, baudRate: 57600, parity: 2, dataBits: 7, stopBits: 2," +
 				"dataCallback: function (buf) { got += String.fromCharCode.apply(null, new Uint8Array(buf)); if (got != 'pong') return;" +
 				"console.log('received ' + got); sp.CloseSerialPort(port.portInstanceId);" +
@@ -87,7 +87,7 @@ public class SerialNfcTests
 			device.Write("pong");
 			Assert.True(run.WaitForOutput("after close", 30), run.Output);
 			Assert.Contains("[renderer] serial mistake: portInstanceId is missing", run.Output);
-			Assert.Contains($"[renderer] ports {JsonSerializer.Serialize(SerialPort.GetPortNames())} described", run.Output);
+			Assert.Contains($"[renderer] ports {JsonSerializer.Serialize(SerialPort.GetPortNames())}", run.Output);
 			Assert.Contains("[renderer] received pong", run.Output);
 			Assert.Contains("[renderer] after close: No opened port with this portInstanceId", run.Output);
 

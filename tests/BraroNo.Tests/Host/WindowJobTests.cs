@@ -15,6 +15,9 @@ public class WindowJobTests
 		w.SetBounds({x: 50, y: 60, width: 400, height: 300});
 		const b = w.GetBounds();
 		log(`bounds ${b.x} ${b.y} ${b.width} ${b.height}`);
+		w.SetWindowed();
+		const m = w.GetBounds();
+		log(`windowed ${m.x} ${m.y} ${m.width} ${m.height}`);
 		const h = w.GetWindowHandle({title: "Target"});
 		w.SetFullscreen({handle: h, start: 2});
 		const t = w.GetBounds({handle: h});
@@ -72,6 +75,7 @@ public class WindowJobTests
 		var output = run.Output;
 		Assert.Contains("win: resizable undefined", output);
 		Assert.Contains("win: bounds 50 60 400 300", output);
+		Assert.Contains("win: windowed 100 100 640 1138", output);
 		// The window found by title covers the monitor numbered 2 and gets the fullscreen message.
 		Assert.Contains("win: target 0 0 1920 1080 true true", output);
 		target.Kill();

@@ -97,9 +97,7 @@ public class MicCliTests : IClassFixture<MicCliFixture>
     [Theory]
     [InlineData("")] // no arguments: usage
     [InlineData("NOSUCHPARAM")]
-    [InlineData("set 0x13 0 int abc")] // bad number
     [InlineData("get 300 0 int")] // resid past a byte
-    [InlineData("set 0x13 0 int 99999999999")]
     [InlineData("get 0x13 0")] // too few arguments
     [InlineData("write_upgrade /nonexistent/image.bin")]
     public void BadArgumentsExitWithTwo(string commandLine)

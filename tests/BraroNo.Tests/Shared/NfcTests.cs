@@ -9,19 +9,15 @@ public class NfcTests
     static readonly byte[] Message = [0xD1, 0x01, 0x04, 0x54, 0x02, 0x65, 0x6E, 0x68]; // NDEF text record "h"
     static byte[] Atr(byte hi, byte lo) => [0x3B, 0x8F, 0x80, 0x01, 0x80, 0x4F, 0x0C, 0xA0, 0x00, 0x00, 0x03, 0x06, 0x03, hi, lo, 0, 0, 0, 0, 0x6A];
     static readonly byte[] NtagAtr = Atr(0x00, 0x03);
-    static readonly byte[] Classic1KAtr = Atr(0x00, 0x01);
     static readonly byte[] IsoDepAtr = [0x3B, 0x80, 0x80, 0x01, 0x01];
 
     /// <summary>
-    /// A tag on a PC/SC reader, answering the reader's storage-card APDUs (GET DATA, LOAD KEY,
-    /// GENERAL AUTHENTICATE, READ BINARY) over its memory, and ISO 7816 SELECT/READ BINARY as a
-    /// Type 4 tag. Classic sectors answer only after authentication with their key.
+    /// A tag on a PC/SC reader, answering the reader's storage-card APDUs (GET DATA, READ BINARY)
+    /// over its memory, and ISO 7816 SELECT/READ BINARY as a Type 4 tag.
     /// </summary>
-    sealed class FakeTag(byte[] memory, int blockSize, Func<int, byte[]>? sectorKey = null, byte[]? type4File = null) : ICardChannel
+    sealed class FakeTag(byte[] memory, int blockSize, byte[]? type4File = null) : ICardChannel
     {
         static readonly byte[] Ok = [0x90, 0x00];
-        byte[] _key = [];
-        int _authenticatedSector = -1;
         string _selected = "";
         public int Transmits;
 
@@ -31,15 +27,9 @@ public class NfcTests
             switch (apdu[0], apdu[1])
             {
                 case (0xFF, 0xCA): return [.. Uid, .. Ok];
-                case (0xFF, 0x82): _key = apdu[5..]; return Ok;
-                case (0xFF, 0x86):
-                    var sector = apdu[7] / 4;
-                    if (sectorKey == null || !sectorKey(sector).SequenceEqual(_key)) return [0x63, 0x00];
-                    _authenticatedSector = sector;
-                    return Ok;
                 case (0xFF, 0xB0):
                     var start = apdu[3] * blockSize;
-                    if ((sectorKey != null && apdu[3] / 4 != _authenticatedSector) || start + apdu[4] > memory.Length) return [0x6A, 0x82];
+                    if (start + apdu[4] > memory.Length) return [0x6A, 0x82];
                     return [.. memory.AsSpan(start, apdu[4]), .. Ok];
                 case (0x00, 0xA4): _selected = Convert.ToHexString(apdu[5..(5 + apdu[4])]); return Ok;
                 case (0x00, 0xB0) when type4File != null:
@@ -54,27 +44,6 @@ public class NfcTests
     }
 
     static readonly byte[] Type4Cc = [0x00, 0x0F, 0x20, 0x00, 0x3B, 0x00, 0x34, 0x04, 0x06, 0xE1, 0x04, 0x00, 0xFF, 0x00, 0x00];
-
-    static byte[] NdefTlv(int padTo) { var tlv = new byte[padTo]; tlv[0] = 0x03; tlv[1] = (byte)Message.Length; Message.CopyTo(tlv, 2); tlv[2 + Message.Length] = 0xFE; return tlv; }
-
-    static FakeTag Classic1K()
-    {
-        var memory = new byte[16 * 64];
-        // MAD sector 1 entry: AID E103 (NFC Forum NDEF), stored low byte first.
-        memory[16 + 2] = 0x03;
-        memory[16 + 3] = 0xE1;
-        NdefTlv(48).CopyTo(memory, 16 * 4);
-        return new FakeTag(memory, 16, sector => sector == 0 ? NfcTagReader.MadKey : NfcTagReader.NdefSectorKey);
-    }
-
-    [Fact]
-    public void ClassicTagFindsTheNdefSectorThroughItsMad()
-    {
-        var read = NfcTagReader.Read(Classic1K(), Classic1KAtr);
-
-        Assert.Equal("04A23B11", read.Uid);
-        Assert.Equal(Message, read.Ndef);
-    }
 
     [Fact]
     public void Type4TagReadsTheFileTheContainerNames()

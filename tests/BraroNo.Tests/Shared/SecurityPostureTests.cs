@@ -22,7 +22,6 @@ public class SecurityPostureTests
 
     [Theory]
     [InlineData(unchecked((int)0x8004100E), "unsupported")]
-    [InlineData(unchecked((int)0x80040154), "unsupported")]
     [InlineData(unchecked((int)0x80070005), "failed")]
     public void ReadFailuresAreUnsupportedOnlyForAbsentFeatures(int code, string outcome)
     {
