@@ -10,7 +10,7 @@ public class AudioRulesTests
     [Fact]
     public async Task OnlyBooleansAndOptionObjectsReachTheBrowserAndTheNewestMicChoiceWins()
     {
-        var mic = (await DeviceInformation.FindAllAsync(MediaDevice.GetAudioCaptureSelector()))[0];
+        var mic = (await DeviceInformation.FindAllAsync(MediaDevice.GetAudioCaptureSelector())).First();
         using var page = new Page();
         page.Load($$"""
             const a = braroNoNative.audio;

@@ -58,10 +58,8 @@ public sealed class DeviceInformation
     }
 }
 
-public sealed class DeviceInformationCollection(IReadOnlyList<DeviceInformation> devices) : IReadOnlyList<DeviceInformation>
+public sealed class DeviceInformationCollection(IReadOnlyList<DeviceInformation> devices) : IEnumerable<DeviceInformation>
 {
-    public DeviceInformation this[int index] => devices[index];
-    public int Count => devices.Count;
     public IEnumerator<DeviceInformation> GetEnumerator() => devices.GetEnumerator();
     global::System.Collections.IEnumerator global::System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }
