@@ -70,9 +70,11 @@ public class SpeechTranslationConfig
     internal (string Host, int Port, string? User, string? Password)? Proxy { get; private set; }
     internal IReadOnlyList<string> TargetLanguages => targetLanguages;
 
-    public string? EndpointId { get; set; }
+    /// <summary>Taken and not kept: there is no service here to run a custom model.</summary>
+    public string? EndpointId { set { } }
 
-    public string? SpeechRecognitionLanguage { get; set; }
+    /// <summary>Taken and not kept: the transcript's lines are heard whatever the language.</summary>
+    public string? SpeechRecognitionLanguage { set { } }
 
     public void AddTargetLanguage(string language) => targetLanguages.Add(language);
 
