@@ -84,7 +84,7 @@ public class ManagementObjectSearcher : IDisposable
 {
     private static readonly Regex Select = new(@"^\s*select\s+(?<props>.+?)\s+from\s+(?<class>\w+)(\s+where\s+(?<where>.+?))?\s*$",
         RegexOptions.IgnoreCase | RegexOptions.Singleline);
-    private static readonly Regex Term = new(@"^\s*(?<prop>\w+)\s*(((?<op>=|<>|!=)\s*(?<value>'[^']*'|""[^""]*""|[^\s'""]+))|(\s+is\s+(?<not>not\s+)?null))\s*$",
+    private static readonly Regex Term = new(@"^\s*(?<prop>\w+)\s*(((?<op>=)\s*(?<value>'[^']*'|""[^""]*""))|(\s+is\s+(?<not>not\s+)?null))\s*$",
         RegexOptions.IgnoreCase);
 
     private readonly string scope;
@@ -134,12 +134,8 @@ public class ManagementObjectSearcher : IDisposable
             return (value is null) != term.Groups["not"].Success;
         var wanted = term.Groups["value"].Value.Trim('\'', '"');
         var text = Convert.ToString(value, CultureInfo.InvariantCulture);
-        // Numbers compare by value (ParentProcessId = 42), the rest as text ignoring case (PNPClass = 'ports').
-        var equal = value is not null && (value is not string
-            && decimal.TryParse(wanted, CultureInfo.InvariantCulture, out var number) && decimal.TryParse(text, CultureInfo.InvariantCulture, out var own)
-                ? own == number
-                : string.Equals(text, wanted, StringComparison.OrdinalIgnoreCase));
-        return term.Groups["op"].Value == "=" ? equal : value is not null && !equal;
+        // Values compare as text ignoring case (PNPClass = 'ports').
+        return value is not null && string.Equals(text, wanted, StringComparison.OrdinalIgnoreCase);
     }
 }
 

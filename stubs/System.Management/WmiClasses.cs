@@ -4,7 +4,7 @@
  * from /proc (cpuinfo, stat, meminfo); Win32_BIOS, Win32_BaseBoard and Win32_ComputerSystemProduct from
  * /sys/class/dmi/id, Win32_PhysicalMemory(Array) from the SMBIOS table in /sys/firmware/dmi, each
  * value null where the file is missing or unreadable; Win32_NetworkAdapter(Configuration) from the
- * network interfaces; Win32_Process from /proc; Win32_PnPEntity lists the serial ports of
+ * network interfaces; Win32_PnPEntity lists the serial ports of
  * /sys/class/tty (class "Ports", the caption naming the port's device file, USB ports with their
  * VID_xxxx&PID_xxxx). Other namespaces (root\SecurityCenter2, root\Microsoft\Windows\Defender)
  * have no counterpart here.
@@ -40,7 +40,6 @@ internal static class WmiClasses
         ["Win32_NetworkAdapterConfiguration"] = new(["Caption", "MACAddress", "IPEnabled", "IPAddress"],
             () => Interfaces().Select(n => new object?[] { $"[{n.Index:D8}] {n.Nic.Description}", n.Mac,
                 n.Nic.OperationalStatus == OperationalStatus.Up && n.Addresses != null, n.Addresses })),
-        ["Win32_Process"] = new(["ProcessId", "ParentProcessId"], Processes),
         ["Win32_PnPEntity"] = new(["DeviceID", "PNPClass", "Caption"], SerialPorts),
     };
 
@@ -180,18 +179,6 @@ internal static class WmiClasses
                 mac.Any(b => b != 0) ? string.Join(":", mac.Select(b => b.ToString("X2"))) : null,
                 addresses.Length > 0 ? addresses : null);
         });
-
-    private static IEnumerable<object?[]> Processes()
-    {
-        foreach (var dir in Directory.EnumerateDirectories("/proc"))
-        {
-            if (!uint.TryParse(Path.GetFileName(dir), out var pid) || Read(dir + "/stat") is not { } stat)
-                continue;
-            // "pid (name) state ppid ...": the name may hold spaces and parentheses.
-            var after = stat[(stat.LastIndexOf(')') + 1)..].Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            yield return [pid, uint.Parse(after[1])];
-        }
-    }
 
     private static IEnumerable<object?[]> SerialPorts()
     {
