@@ -33,7 +33,6 @@
 #define WS_OVERLAPPEDWINDOW 0x00CF0000L
 #define WS_VISIBLE 0x10000000L
 #define WS_MINIMIZE 0x20000000L
-#define MONITOR_DEFAULTTONULL 0
 #define MONITORINFOF_PRIMARY 1
 #define ERROR_SUCCESS 0
 #define ERROR_NOT_SUPPORTED 50
@@ -42,15 +41,12 @@
 #define DISP_CHANGE_SUCCESSFUL 0
 #define DISP_CHANGE_BADMODE (-2)
 #define DISP_CHANGE_BADPARAM (-5)
-#define CDS_TEST 0x02
 #define DM_POSITION 0x00000020
-#define DM_BITSPERPEL 0x00040000
 #define DM_PELSWIDTH 0x00080000
 #define DM_PELSHEIGHT 0x00100000
 #define DM_DISPLAYFLAGS 0x00200000
 #define DM_DISPLAYFREQUENCY 0x00400000
 #define ENUM_CURRENT_SETTINGS 0xFFFFFFFFu
-#define ENUM_REGISTRY_SETTINGS 0xFFFFFFFEu
 #define HMONITOR_BASE 0x10000
 
 typedef struct { int32_t left, top, right, bottom; } RECT;
@@ -561,10 +557,11 @@ intptr_t MonitorFromWindow(intptr_t hwnd, uint32_t flags)
     XWindowAttributes wa;
     MONITOR ms[MAX_MONITORS];
     intptr_t monitor = 0;
+    (void)flags;
     pthread_mutex_lock(&lock);
     int n = load_monitors(ms);
     if (window_attributes(hwnd, &wa)) monitor = HMONITOR_BASE + XScreenNumberOfScreen(wa.screen);
-    else if (flags != MONITOR_DEFAULTTONULL && n > 0) monitor = HMONITOR_BASE + ms[0].screen;
+    else if (n > 0) monitor = HMONITOR_BASE + ms[0].screen;
     pthread_mutex_unlock(&lock);
     return monitor;
 }
@@ -573,7 +570,7 @@ int GetMonitorInfoW(intptr_t hmon, MONITORINFOEXW* info)
 {
     MONITOR ms[MAX_MONITORS];
     int ok = 0;
-    if (!info || (info->cbSize != 40 && info->cbSize != (int)sizeof(MONITORINFOEXW))) return 0;
+    if (!info || info->cbSize != (int)sizeof(MONITORINFOEXW)) return 0;
     pthread_mutex_lock(&lock);
     int n = load_monitors(ms), i = monitor_of_handle(ms, n, hmon);
     if (i >= 0)
@@ -582,12 +579,9 @@ int GetMonitorInfoW(intptr_t hmon, MONITORINFOEXW* info)
         info->rcMonitor = r;
         info->rcWork = r;
         info->dwFlags = i == 0 ? MONITORINFOF_PRIMARY : 0;
-        if (info->cbSize == (int)sizeof(MONITORINFOEXW))
-        {
-            char name[32];
-            device_name(name, sizeof name, ms[i].screen);
-            to_wide(info->szDevice, 32, name);
-        }
+        char name[32];
+        device_name(name, sizeof name, ms[i].screen);
+        to_wide(info->szDevice, 32, name);
         ok = 1;
     }
     pthread_mutex_unlock(&lock);
@@ -737,7 +731,7 @@ int EnumDisplaySettingsW(const uint16_t* device, uint32_t mode, DEVMODEW* dm)
 {
     MONITOR ms[MAX_MONITORS];
     int n, ok = 0;
-    if (!dm || (mode != ENUM_CURRENT_SETTINGS && mode != ENUM_REGISTRY_SETTINGS && mode != 0)) return 0;
+    if (!dm || mode != ENUM_CURRENT_SETTINGS) return 0;
     pthread_mutex_lock(&lock);
     int i = named_monitor(device, ms, &n);
     if (i >= 0)
@@ -748,9 +742,8 @@ int EnumDisplaySettingsW(const uint16_t* device, uint32_t mode, DEVMODEW* dm)
         device_name(name, sizeof name, ms[i].screen);
         to_wide(dm->dmDeviceName, 32, name);
         dm->dmSize = size ? size : (uint16_t)sizeof *dm;
-        dm->dmFields = DM_POSITION | DM_BITSPERPEL | DM_PELSWIDTH | DM_PELSHEIGHT | DM_DISPLAYFLAGS | DM_DISPLAYFREQUENCY;
+        dm->dmFields = DM_POSITION | DM_PELSWIDTH | DM_PELSHEIGHT | DM_DISPLAYFLAGS | DM_DISPLAYFREQUENCY;
         dm->dmPositionX = ms[i].x; dm->dmPositionY = ms[i].y;
-        dm->dmBitsPerPel = (uint32_t)(ms[i].depth == 24 ? 32 : ms[i].depth);
         dm->dmPelsWidth = (uint32_t)ms[i].w; dm->dmPelsHeight = (uint32_t)ms[i].h;
         dm->dmDisplayFrequency = (uint32_t)ms[i].hz;
         ok = 1;
@@ -764,17 +757,15 @@ int32_t ChangeDisplaySettingsExW(const uint16_t* device, DEVMODEW* dm, intptr_t 
 {
     MONITOR ms[MAX_MONITORS];
     int n, result = DISP_CHANGE_SUCCESSFUL;
-    (void)hwnd; (void)param;
+    (void)hwnd; (void)flags; (void)param;
     if (!dm) return DISP_CHANGE_SUCCESSFUL;
     pthread_mutex_lock(&lock);
     int i = named_monitor(device, ms, &n);
     if (i < 0) result = DISP_CHANGE_BADPARAM;
     else if (((dm->dmFields & DM_PELSWIDTH) && dm->dmPelsWidth != (uint32_t)ms[i].w)
-             || ((dm->dmFields & DM_PELSHEIGHT) && dm->dmPelsHeight != (uint32_t)ms[i].h)
-             || ((dm->dmFields & DM_BITSPERPEL) && dm->dmBitsPerPel != (uint32_t)(ms[i].depth == 24 ? 32 : ms[i].depth))
-             || ((dm->dmFields & DM_POSITION) && (dm->dmPositionX != ms[i].x || dm->dmPositionY != ms[i].y)))
+             || ((dm->dmFields & DM_PELSHEIGHT) && dm->dmPelsHeight != (uint32_t)ms[i].h))
         result = DISP_CHANGE_BADMODE;
-    else if ((dm->dmFields & DM_DISPLAYFREQUENCY) && dm->dmDisplayFrequency > 1 && !(flags & CDS_TEST)
+    else if ((dm->dmFields & DM_DISPLAYFREQUENCY) && dm->dmDisplayFrequency > 1
              && (int)dm->dmDisplayFrequency != ms[i].hz)
     {
         ms[i].hz = (int)dm->dmDisplayFrequency;
