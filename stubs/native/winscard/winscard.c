@@ -13,7 +13,7 @@
  *
  * The reader builds the tag's ATR as PC/SC part 3 does for storage cards, and answers the storage
  * card APDUs: GET DATA (FF CA 00 00) for the UID, LOAD KEY (FF 82), GENERAL AUTHENTICATE (FF 86)
- * with key A or B against the sector trailer, READ BINARY (FF B0) of up to 16 bytes from a page or
+ * with key A against the sector trailer, READ BINARY (FF B0) of up to 16 bytes from a page or
  * an authenticated block (a trailer reads with key A as zeros).
  */
 #include <pthread.h>
@@ -397,13 +397,13 @@ static size_t answer(CARD* c, const uint8_t* apdu, uint32_t length, uint8_t* out
         memcpy(c->key, apdu + 5, 6);
         c->key_loaded = 1;
         return SW(0x90, 0x00);
-    case 0x86: { /* GENERAL AUTHENTICATE: 01 00 <block> <60 key A | 61 key B> <slot> */
+    case 0x86: { /* GENERAL AUTHENTICATE: 01 00 <block> <60 key A> <slot> */
         if (length != 10 || apdu[4] != 5 || apdu[5] != 0x01) return SW(0x67, 0x00);
         size_t trailer = (size_t)(apdu[7] / 4 * 4 + 3) * 16;
         c->sector = -1;
-        if (!t->classic || !c->key_loaded || trailer + 16 > t->memory_length || (apdu[8] != 0x60 && apdu[8] != 0x61))
+        if (!t->classic || !c->key_loaded || trailer + 16 > t->memory_length || apdu[8] != 0x60)
             return SW(0x63, 0x00);
-        if (memcmp(c->key, t->memory + trailer + (apdu[8] == 0x60 ? 0 : 10), 6) != 0)
+        if (memcmp(c->key, t->memory + trailer, 6) != 0)
             return SW(0x63, 0x00);
         c->sector = apdu[7] / 4;
         return SW(0x90, 0x00);
