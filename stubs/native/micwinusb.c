@@ -48,7 +48,7 @@ static const uint8_t FACTORY_VERSION[3] = { 26, 5, 3 };
 
 typedef struct { uint32_t magic; int present; } DEVICE_SET;
 typedef struct { uint32_t magic; } MIC_FILE;
-typedef struct { uint32_t magic; uint32_t timeout; } MIC_USB;
+typedef struct { uint32_t magic; } MIC_USB;
 
 typedef struct { uint8_t resid, offset, isFloat; uint32_t raw; } PARAM;
 typedef struct
@@ -355,7 +355,6 @@ EXPORT int WinUsb_SetPipePolicy(MIC_USB *u, uint8_t pipe, uint32_t policy, uint3
 {
     if (u == NULL || u->magic != MAGIC_USB) return fail(ERROR_INVALID_HANDLE);
     if (pipe != 0 || policy != 3 || length != 4 || value == NULL) return fail(ERROR_INVALID_PARAMETER);
-    u->timeout = *value;
     return 1;
 }
 
