@@ -19,8 +19,6 @@ public enum CefV8PropertyAttribute
 {
     None = 0,
     ReadOnly = 1,
-    DontEnum = 2,
-    DontDelete = 4,
 }
 
 /// <summary>A frame's script context: one Jint engine. Enter/Exit keep a per-thread stack.</summary>
@@ -169,9 +167,7 @@ public sealed partial class CefV8Value : IDisposable
     {
         if (Value is not ObjectInstance o) return false;
         return o.DefineOwnProperty(key, new PropertyDescriptor(value.Value,
-            writable: !attribute.HasFlag(CefV8PropertyAttribute.ReadOnly),
-            enumerable: !attribute.HasFlag(CefV8PropertyAttribute.DontEnum),
-            configurable: !attribute.HasFlag(CefV8PropertyAttribute.DontDelete)));
+            writable: !attribute.HasFlag(CefV8PropertyAttribute.ReadOnly), enumerable: true, configurable: true));
     }
 
     public bool SetValue(int index, CefV8Value value)
