@@ -2,35 +2,20 @@
 // once.
 namespace Xilium.CefGlue;
 
+// The program's request handlers answer at once (no ContinueAsync, no deferred open or read), so these two
+// hand nothing on.
 public sealed class CefCallback
 {
-    private Action<bool> _done;
-
-    internal CefCallback(Action<bool> done) { _done = done; }
-
-    public void Continue() => Interlocked.Exchange(ref _done, null)?.Invoke(true);
-
-    public void Cancel() => Interlocked.Exchange(ref _done, null)?.Invoke(false);
+    internal CefCallback() { }
 }
 
 public sealed class CefResourceReadCallback
 {
-    private Action<int> _done;
-
-    internal CefResourceReadCallback(Action<int> done) { _done = done; }
-
-    // bytesRead > 0: more data is ready; 0: the response is complete; < 0: it failed.
-    public void Continue(int bytesRead) => Interlocked.Exchange(ref _done, null)?.Invoke(bytesRead);
+    internal CefResourceReadCallback() { }
 }
 
-public sealed class CefResourceSkipCallback
-{
-    private Action<long> _done;
-
-    internal CefResourceSkipCallback(Action<long> done) { _done = done; }
-
-    public void Continue(long bytesSkipped) => Interlocked.Exchange(ref _done, null)?.Invoke(bytesSkipped);
-}
+// The stand-in's loader reads each response whole: it never asks a handler to skip.
+public sealed class CefResourceSkipCallback { }
 
 public sealed class CefAuthCallback
 {

@@ -3,9 +3,9 @@ namespace Xilium.CefGlue;
 
 public enum CefRuntimeStyle { Alloy }
 
-public enum CefReturnValue { Cancel = 0, Continue = 1, ContinueAsync = 2 }
+public enum CefReturnValue { Continue = 1 }
 
-public enum CefUrlRequestStatus { Success, Canceled, Failed }
+public enum CefUrlRequestStatus { Success, Failed }
 
 public enum CefTerminationStatus { AbnormalTermination, ProcessWasKilled, ProcessCrashed, OutOfMemory }
 

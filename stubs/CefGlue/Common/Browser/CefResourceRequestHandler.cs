@@ -53,8 +53,7 @@ public abstract class CefResponseFilter { }
 /// </summary>
 public abstract class CefResourceHandler
 {
-    // Return true with handleRequest set to handle now, or true with it unset and call
-    // callback.Continue() later; false cancels the request.
+    // Return true with handleRequest set to handle the request; anything else cancels it.
     protected virtual bool Open(CefRequest request, out bool handleRequest, CefCallback callback)
     {
         handleRequest = false;
@@ -69,8 +68,7 @@ public abstract class CefResourceHandler
         return false;
     }
 
-    // Return true with bytesRead > 0 for data now, true with bytesRead 0 and call
-    // callback.Continue(n) later; false with bytesRead 0 ends the response (< 0 fails it).
+    // Return true with bytesRead > 0 for data; false with bytesRead 0 ends the response (< 0 fails it).
     protected virtual bool Read(IntPtr dataOut, int bytesToRead, out int bytesRead, CefResourceReadCallback callback)
     {
         bytesRead = 0;

@@ -56,16 +56,7 @@ internal static class ResourceLoader
         var resourceHandler = handler?.CallGetResourceRequestHandler(browser, frame, request, isNavigation, initiator,
             ref disableDefault);
         var status = CefUrlRequestStatus.Success;
-        if (resourceHandler != null)
-        {
-            var decision = Pending<bool>(out var done);
-            var value = resourceHandler.CallOnBeforeResourceLoad(browser, frame, request, new CefCallback(done));
-            if (value == CefReturnValue.Cancel
-                || value == CefReturnValue.ContinueAsync && !(decision.Wait(CallbackTimeout) && decision.Result))
-            {
-                return Fail(result, CefErrorCode.Aborted, resourceHandler, browser, frame, CefUrlRequestStatus.Canceled);
-            }
-        }
+        resourceHandler?.CallOnBeforeResourceLoad(browser, frame, request, new CefCallback());
         request.IsReadOnly = true;
 
         var resource = resourceHandler?.CallGetResourceHandler(browser, frame, request);
@@ -75,7 +66,7 @@ internal static class ResourceLoader
 
         if (result.Failed)
         {
-            return Fail(result, result.Error, resourceHandler, browser, frame, CefUrlRequestStatus.Failed);
+            return Fail(result, resourceHandler, browser, frame);
         }
         result.Response.IsReadOnly = true;
         if (redirectUrl is null)
@@ -87,14 +78,14 @@ internal static class ResourceLoader
         return result;
     }
 
-    private static LoadResult Fail(LoadResult result, CefErrorCode error, CefResourceRequestHandler resourceHandler,
-        CefBrowser browser, CefFrame frame, CefUrlRequestStatus status)
+    private static LoadResult Fail(LoadResult result, CefResourceRequestHandler resourceHandler, CefBrowser browser,
+        CefFrame frame)
     {
-        result.Error = error;
-        if (result.ErrorText.Length == 0) result.ErrorText = "net::ERR_" + error;
-        result.Response.Error = error;
+        if (result.ErrorText.Length == 0) result.ErrorText = "net::ERR_" + result.Error;
+        result.Response.Error = result.Error;
         result.Body = [];
-        resourceHandler?.CallOnResourceLoadComplete(browser, frame, result.Request, result.Response, status, 0);
+        resourceHandler?.CallOnResourceLoadComplete(browser, frame, result.Request, result.Response,
+            CefUrlRequestStatus.Failed, 0);
         return result;
     }
 
@@ -109,9 +100,7 @@ internal static class ResourceLoader
     private static unsafe void RunResourceHandler(CefResourceHandler resource, LoadResult result, out string redirectUrl)
     {
         redirectUrl = null;
-        var opened = Pending<bool>(out var openDone);
-        if (!resource.CallOpen(result.Request, out var handleNow, new CefCallback(openDone))
-            || !handleNow && !(opened.Wait(CallbackTimeout) && opened.Result))
+        if (!resource.CallOpen(result.Request, out var handleNow, new CefCallback()) || !handleNow)
         {
             result.Error = CefErrorCode.Aborted;
             return;
@@ -136,9 +125,7 @@ internal static class ResourceLoader
             var body = new MemoryStream();
             while (length < 0 || body.Length < length)
             {
-                var later = Pending<int>(out var readDone);
-                var more = resource.CallRead((IntPtr)buffer, chunk, out var read, new CefResourceReadCallback(readDone));
-                if (more && read == 0) read = later.Wait(CallbackTimeout) ? later.Result : -1;
+                var more = resource.CallRead((IntPtr)buffer, chunk, out var read, new CefResourceReadCallback());
                 if (read < 0)
                 {
                     resource.CallCancel();
