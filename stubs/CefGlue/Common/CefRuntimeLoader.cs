@@ -1,5 +1,5 @@
-// Stand-in for CefGlue Common's CefRuntimeLoader: records the settings, flags and arguments the
-// browser hands to its renderer helper.
+// Stand-in for CefGlue Common's CefRuntimeLoader: records the flags and arguments the browser hands to
+// its renderer helper (no setting is read here).
 using Xilium.CefGlue.Common.Shared;
 
 namespace Xilium.CefGlue.Common;
@@ -12,7 +12,6 @@ public static class CefRuntimeLoader
     // Passed to the renderer helper as --key=value (a bare --key when the value is empty).
     public static Dictionary<string, string> CustomArgs { get; } = new(StringComparer.OrdinalIgnoreCase);
 
-    public static CefSettings Settings { get; private set; }
     public static KeyValuePair<string, string>[] Flags { get; private set; } = [];
     public static CustomScheme[] CustomSchemes { get; private set; } = [];
     public static bool IsInitialized { get; private set; }
@@ -20,7 +19,6 @@ public static class CefRuntimeLoader
     public static void Initialize(CefSettings settings = null, KeyValuePair<string, string>[] flags = null,
         CustomScheme[] customSchemes = null)
     {
-        Settings = settings ?? new CefSettings();
         Flags = flags ?? [];
         CustomSchemes = customSchemes ?? [];
         IsInitialized = true;

@@ -227,12 +227,8 @@ internal sealed class BrowserSession : IDisposable
             _documentOf.Clear();
             AddFrame("0", "", null, "");
 
-            // The helper is this program, unless the settings name another (a .dll runs under dotnet).
-            var helper = CefRuntimeLoader.Settings?.BrowserSubprocessPath;
-            var renderer = String.IsNullOrEmpty(helper) ? CefRenderHost.Start(CefRuntimeLoader.RendererSwitches())
-                : helper.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)
-                    ? CefRenderHost.Start(CefRuntimeLoader.RendererSwitches(), "dotnet", [helper])
-                    : CefRenderHost.Start(CefRuntimeLoader.RendererSwitches(), helper);
+            // The helper is this program.
+            var renderer = CefRenderHost.Start(CefRuntimeLoader.RendererSwitches());
             renderer.Loader = LoadScript;
             renderer.FrameCreated += OnFrameCreated;
             renderer.FrameReleased += OnFrameReleased;

@@ -52,15 +52,12 @@ public sealed class CefPopupFeatures { }
 // What CEF asks a client for; the stand-in's browser serves every callback from its own handlers.
 public abstract class CefClient { }
 
-// Process-wide settings given to CefRuntimeLoader.Initialize.
+// Process-wide settings given to CefRuntimeLoader.Initialize (the stand-in has no cache or log of its own).
 public sealed class CefSettings
 {
     public string RootCachePath { get; set; }
     public string CachePath { get; set; }
-    public string UserAgent { get; set; }
     public string LogFile { get; set; }
     public CefLogSeverity LogSeverity { get; set; }
     public bool PersistSessionCookies { get; set; }
-    public string BrowserSubprocessPath { get; set; }
-    public CefColor BackgroundColor { get; set; }
 }

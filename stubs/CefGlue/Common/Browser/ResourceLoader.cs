@@ -47,10 +47,6 @@ internal static class ResourceLoader
         var result = new LoadResult { Request = CefRequest.Create() };
         var request = result.Request;
         request.Url = url;
-        if (CefRuntimeLoader.Settings?.UserAgent is { Length: > 0 } userAgent)
-        {
-            request.SetHeaderByName("User-Agent", userAgent, true);
-        }
 
         var disableDefault = false;
         var resourceHandler = handler?.CallGetResourceRequestHandler(browser, frame, request, isNavigation, initiator,
