@@ -12,11 +12,8 @@ public sealed class CefRequest
 
     public string Url { get; set; } = "";
     public string Method { get; set; } = "GET";
-    public byte[] PostData { get; set; }
     // Set once the request has been sent, as CEF does after OnBeforeResourceLoad.
     public bool IsReadOnly { get; internal set; }
-
-    public string GetHeaderByName(string name) => _headers[name];
 
     public void SetHeaderByName(string name, string value, bool overwrite)
     {
@@ -37,7 +34,6 @@ public sealed class CefResponse
     public string StatusText { get; set; } = "";
     public string MimeType { get; set; } = "";
     public CefErrorCode Error { get; set; }
-    public bool IsReadOnly { get; internal set; }
 
     public string GetHeaderByName(string name) => _headers[name];
 
@@ -45,6 +41,4 @@ public sealed class CefResponse
     {
         if (overwrite || _headers[name] is null) _headers[name] = value;
     }
-
-    public NameValueCollection GetHeaderMap() => new(_headers);
 }

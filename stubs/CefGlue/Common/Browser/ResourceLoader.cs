@@ -64,7 +64,6 @@ internal static class ResourceLoader
         {
             return Fail(result, resourceHandler, browser, frame);
         }
-        result.Response.IsReadOnly = true;
         if (redirectUrl is null)
         {
             resourceHandler?.CallOnResourceResponse(browser, frame, request, result.Response);
@@ -243,7 +242,6 @@ internal static class ResourceLoader
         {
             message.Headers.TryAddWithoutValidation(name, headers[name]);
         }
-        if (request.PostData != null) message.Content = new ByteArrayContent(request.PostData);
         if (serverCredentials != null)
         {
             var pair = Convert.ToBase64String(
