@@ -78,18 +78,17 @@ internal sealed class BrowserSession : IDisposable
         }
         catch (Exception e) when (e is UriFormatException or ArgumentException)
         {
-            result = new LoadResult { Error = CefErrorCode.InvalidUrl, ErrorText = e.Message };
+            result = new LoadResult { Error = CefErrorCode.InvalidUrl };
         }
         if (!Current()) return;
         if (!result.Failed && !frame.IsMain && ForbidsFraming(result.Response, url, frame.Parent!.Url)
             && _owner.RequestHandler?.CallOnBypassFrameAncestorsCheck(Browser, frame, url) != true)
         {
             result.Error = CefErrorCode.BlockedByResponse;
-            result.ErrorText = "Refused to display '" + url + "' in a frame (frame-ancestors)";
         }
         if (result.Failed)
         {
-            CefUiThread.Post(() => _owner.OnLoadError(new LoadErrorEventArgs(frame, result.Error, result.ErrorText, url)));
+            CefUiThread.Post(() => _owner.OnLoadError(new LoadErrorEventArgs(frame, result.Error, url)));
             return;
         }
 
@@ -112,7 +111,7 @@ internal sealed class BrowserSession : IDisposable
         try { await renderer.EvaluateJavaScript("0"); } catch (Exception) { }
         var loaded = document.Frame.Task.IsCompletedSuccessfully ? document.Frame.Task.Result : frame;
         if (frame.IsMain) CefUiThread.Post(() => _owner.OnTitleChanged(TitleOf(html, url)));
-        CefUiThread.Post(() => _owner.OnLoadEnd(new LoadEndEventArgs(loaded, result.Response.Status)));
+        CefUiThread.Post(() => _owner.OnLoadEnd(new LoadEndEventArgs(loaded)));
     }
 
     private sealed class Document

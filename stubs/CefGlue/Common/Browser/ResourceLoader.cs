@@ -15,7 +15,6 @@ internal sealed class LoadResult
     public CefResponse Response = CefResponse.Create();
     public byte[] Body = [];
     public CefErrorCode Error;
-    public string ErrorText = "";
 
     public bool Failed => Error != CefErrorCode.None;
 
@@ -76,7 +75,6 @@ internal static class ResourceLoader
     private static LoadResult Fail(LoadResult result, CefResourceRequestHandler resourceHandler, CefBrowser browser,
         CefFrame frame)
     {
-        if (result.ErrorText.Length == 0) result.ErrorText = "net::ERR_" + result.Error;
         result.Response.Error = result.Error;
         result.Body = [];
         resourceHandler?.CallOnResourceLoadComplete(browser, frame, result.Request, result.Response,
@@ -173,7 +171,6 @@ internal static class ResourceLoader
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException)
         {
             result.Error = ErrorOf(e);
-            result.ErrorText = e.Message;
         }
     }
 

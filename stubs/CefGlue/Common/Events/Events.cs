@@ -13,16 +13,14 @@ public class LoadStartEventArgs(CefFrame frame) : EventArgs
     public CefFrame Frame { get; } = frame;
 }
 
-public class LoadEndEventArgs(CefFrame frame, int httpStatusCode) : EventArgs
+public class LoadEndEventArgs(CefFrame frame) : EventArgs
 {
     public CefFrame Frame { get; } = frame;
-    public int HttpStatusCode { get; } = httpStatusCode;
 }
 
-public class LoadErrorEventArgs(CefFrame frame, CefErrorCode errorCode, string errorText, string failedUrl) : EventArgs
+public class LoadErrorEventArgs(CefFrame frame, CefErrorCode errorCode, string failedUrl) : EventArgs
 {
     public CefFrame Frame { get; } = frame;
     public CefErrorCode ErrorCode { get; } = errorCode;
-    public string ErrorText { get; } = errorText;
     public string FailedUrl { get; } = failedUrl;
 }
