@@ -13,15 +13,13 @@ public static class CefRuntimeLoader
     public static Dictionary<string, string> CustomArgs { get; } = new(StringComparer.OrdinalIgnoreCase);
 
     public static KeyValuePair<string, string>[] Flags { get; private set; } = [];
-    public static CustomScheme[] CustomSchemes { get; private set; } = [];
-    public static bool IsInitialized { get; private set; }
 
+    // The settings and custom schemes are taken, not kept: no setting is read here and the program
+    // registers no scheme.
     public static void Initialize(CefSettings settings = null, KeyValuePair<string, string>[] flags = null,
         CustomScheme[] customSchemes = null)
     {
         Flags = flags ?? [];
-        CustomSchemes = customSchemes ?? [];
-        IsInitialized = true;
     }
 
     // The value of a Chromium switch given in the flags, with or without its leading dashes.
@@ -42,7 +40,6 @@ public static class CefRuntimeLoader
         if (!String.IsNullOrEmpty(StartUrl)) switches.Add("--starturl=" + StartUrl);
         switches.Add("--mpid=" + Environment.ProcessId);
         switches.Add("--parent-hwnd=" + MainWindowHandle.ToInt64());
-        if (CustomSchemes.Length > 0) switches.Add("--custom-scheme=" + CustomScheme.ToCommandLineValue(CustomSchemes));
         foreach (var (key, value) in CustomArgs)
         {
             switches.Add(String.IsNullOrEmpty(value) ? key : key + "=" + value);

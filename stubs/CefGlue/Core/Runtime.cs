@@ -90,26 +90,17 @@ namespace Xilium.CefGlue
 
 namespace Xilium.CefGlue.Common.Shared
 {
-    /// <summary>A scheme the app serves itself; crosses to the helper as --custom-scheme=name|domain;...</summary>
+    /// <summary>
+    /// A scheme the app serves itself. The program registers none, so the browser end passes no
+    /// --custom-scheme and the helper reads none.
+    /// </summary>
     public sealed partial class CustomScheme
     {
-        public string SchemeName { get; set; } = "";
-        public string DomainName { get; set; } = "";
-
-        public static CustomScheme[] FromCommandLineValue(string value)
-            => (value ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries)
-                .Select(s => s.Split('|'))
-                .Select(p => new CustomScheme { SchemeName = p[0], DomainName = p.Length > 1 ? p[1] : "" })
-                .ToArray();
-
-        public static string ToCommandLineValue(IEnumerable<CustomScheme> schemes)
-            => string.Join(";", schemes.Select(s => s.SchemeName + "|" + s.DomainName));
+        public static CustomScheme[] FromCommandLineValue(string value) => [];
     }
 
     public partial class CommonCefApp : CefApp
     {
-        public CommonCefApp(CustomScheme[]? customSchemes = null) => CustomSchemes = customSchemes ?? [];
-
-        public CustomScheme[] CustomSchemes { get; }
+        public CommonCefApp(CustomScheme[]? customSchemes = null) { }
     }
 }
