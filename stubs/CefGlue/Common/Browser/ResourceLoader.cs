@@ -259,7 +259,6 @@ internal static class ResourceLoader
             {
                 var handler = new HttpClientHandler { UseCookies = true, AllowAutoRedirect = true };
                 if (proxy != null) handler.Proxy = new WebProxy(proxy) { Credentials = credentials };
-                else if (CefRuntimeLoader.GetFlag("no-proxy-server") != null) handler.UseProxy = false;
                 Clients[key] = client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(60) };
             }
             return client;
