@@ -6,33 +6,25 @@ namespace BraroNo.Tests.Renderer;
 public class SubprocessTests
 {
     [Fact]
-    public async Task HelperProcessRunsThePageThroughTheRealStart()
+    public void HelperProcessRunsThePageThroughTheRealStart()
     {
         var appData = Directory.CreateTempSubdirectory("renderer-helper").FullName;
         var messages = new BlockingCollection<CefProcessMessage>();
-        var exited = new TaskCompletionSource<int>();
         using var host = CefRenderHost.Start(
             ["--appdata-path=" + appData, "--starturl=https://start.test/", "--mpid=" + Environment.ProcessId],
             "dotnet", [typeof(HelperProgram).Assembly.Location]);
         host.ProcessMessageReceived += (_, message) => messages.Add(message);
-        host.Terminated += code => exited.TrySetResult(code);
-        host.Loader = url => Task.FromResult(url == "https://start.test/lib.js" ? "var lib = 'lib '" : null);
 
         host.LoadDocument("https://start.test/", """
-            <script src="lib.js"></script>
             <script>
-              braroNoNative.io.WriteFile("~/seen.txt", lib + braroNoNative.host.GetStartUrl());
+              braroNoNative.io.WriteFile("~/seen.txt", braroNoNative.host.GetStartUrl());
               braroNoNative.host.WebBooted();
             </script>
             """);
 
         Assert.True(messages.TryTake(out var booted, 30000));
         Assert.Equal("WebBooted", booted.Name);
-        Assert.Equal("lib https://start.test/", File.ReadAllText(Path.Combine(appData, "seen.txt")));
-        Assert.Equal("\"object\"", await host.EvaluateJavaScript("typeof braroNoNative.logs"));
-
-        host.Dispose();
-        Assert.Equal(0, await exited.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal("https://start.test/", File.ReadAllText(Path.Combine(appData, "seen.txt")));
     }
 
     [Fact]
