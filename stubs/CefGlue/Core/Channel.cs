@@ -170,11 +170,10 @@ public sealed partial class CefRenderHost : IDisposable
     /// <summary>The helper ended; its exit code.</summary>
     public event Action<int>? Terminated;
 
-    /// <summary>Loads what the renderer fetches (script src, iframe documents): text or null.</summary>
-    public Func<string, Task<string?>> Loader { get; set; } = LoadDefault;
+    /// <summary>Loads what the renderer fetches (script src, iframe documents): text or null (no loader: null).</summary>
+    public Func<string, Task<string?>>? Loader { get; set; }
 
     public Task Connected => _connected.Task;
-    public int ProcessId => _process?.Id ?? 0;
 
     private CefRenderHost()
     {
@@ -259,7 +258,7 @@ public sealed partial class CefRenderHost : IDisposable
                     _ = Task.Run(async () =>
                     {
                         string? text = null;
-                        try { text = await Loader(url); } catch { }
+                        try { if (Loader is { } load) text = await load(url); } catch { }
                         Send(new() { ["kind"] = "fetchResult", ["id"] = id, ["text"] = text });
                     });
                     break;
@@ -295,16 +294,6 @@ public sealed partial class CefRenderHost : IDisposable
         var tcs = _evals[id] = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
         Send(new() { ["kind"] = "eval", ["id"] = id, ["frame"] = frameId, ["script"] = script });
         return tcs.Task;
-    }
-
-    /// <summary>http(s) through HttpClient, file: from disk.</summary>
-    private static async Task<string?> LoadDefault(string url)
-    {
-        var uri = new Uri(url);
-        if (uri.IsFile) return File.Exists(uri.LocalPath) ? await File.ReadAllTextAsync(uri.LocalPath) : null;
-        using var http = new HttpClient();
-        using var response = await http.GetAsync(uri);
-        return response.IsSuccessStatusCode ? await response.Content.ReadAsStringAsync() : null;
     }
 
     /// <summary>Asks the helper to end, then kills it if it has not after 2 s.</summary>
