@@ -38,8 +38,6 @@ public sealed class CefMediaAccessCallback
 
     public void Continue(CefMediaAccessPermissionTypes allowedPermissions)
         => Interlocked.Exchange(ref _done, null)?.Invoke(allowedPermissions);
-
-    public void Cancel() => Continue(CefMediaAccessPermissionTypes.None);
 }
 
 public sealed class CefPermissionPromptCallback
@@ -54,7 +52,7 @@ public sealed class CefPermissionPromptCallback
 [Flags]
 public enum CefMediaAccessPermissionTypes
 {
-    None = 0, DeviceAudioCapture = 1, DeviceVideoCapture = 2,
+    DeviceAudioCapture = 1, DeviceVideoCapture = 2,
 }
 
 [Flags]
