@@ -1,5 +1,5 @@
-// Stand-in for CefGlue Common's CefRuntimeLoader: records the settings, flags and arguments the
-// browser hands to its renderer helper.
+// Stand-in for CefGlue Common's CefRuntimeLoader: records the flags and arguments the browser hands to
+// its renderer helper (no setting is read here).
 using Xilium.CefGlue.Common.Shared;
 
 namespace Xilium.CefGlue.Common;
@@ -12,18 +12,14 @@ public static class CefRuntimeLoader
     // Passed to the renderer helper as --key=value (a bare --key when the value is empty).
     public static Dictionary<string, string> CustomArgs { get; } = new(StringComparer.OrdinalIgnoreCase);
 
-    public static CefSettings Settings { get; private set; }
     public static KeyValuePair<string, string>[] Flags { get; private set; } = [];
-    public static CustomScheme[] CustomSchemes { get; private set; } = [];
-    public static bool IsInitialized { get; private set; }
 
+    // The settings and custom schemes are taken, not kept: no setting is read here and the program
+    // registers no scheme.
     public static void Initialize(CefSettings settings = null, KeyValuePair<string, string>[] flags = null,
         CustomScheme[] customSchemes = null)
     {
-        Settings = settings ?? new CefSettings();
         Flags = flags ?? [];
-        CustomSchemes = customSchemes ?? [];
-        IsInitialized = true;
     }
 
     // The value of a Chromium switch given in the flags, with or without its leading dashes.
@@ -44,7 +40,6 @@ public static class CefRuntimeLoader
         if (!String.IsNullOrEmpty(StartUrl)) switches.Add("--starturl=" + StartUrl);
         switches.Add("--mpid=" + Environment.ProcessId);
         switches.Add("--parent-hwnd=" + MainWindowHandle.ToInt64());
-        if (CustomSchemes.Length > 0) switches.Add("--custom-scheme=" + CustomScheme.ToCommandLineValue(CustomSchemes));
         foreach (var (key, value) in CustomArgs)
         {
             switches.Add(String.IsNullOrEmpty(value) ? key : key + "=" + value);

@@ -15,7 +15,6 @@ internal sealed class LoadResult
     public CefResponse Response = CefResponse.Create();
     public byte[] Body = [];
     public CefErrorCode Error;
-    public string ErrorText = "";
 
     public bool Failed => Error != CefErrorCode.None;
 
@@ -47,25 +46,12 @@ internal static class ResourceLoader
         var result = new LoadResult { Request = CefRequest.Create() };
         var request = result.Request;
         request.Url = url;
-        if (CefRuntimeLoader.Settings?.UserAgent is { Length: > 0 } userAgent)
-        {
-            request.SetHeaderByName("User-Agent", userAgent, true);
-        }
 
         var disableDefault = false;
         var resourceHandler = handler?.CallGetResourceRequestHandler(browser, frame, request, isNavigation, initiator,
             ref disableDefault);
         var status = CefUrlRequestStatus.Success;
-        if (resourceHandler != null)
-        {
-            var decision = Pending<bool>(out var done);
-            var value = resourceHandler.CallOnBeforeResourceLoad(browser, frame, request, new CefCallback(done));
-            if (value == CefReturnValue.Cancel
-                || value == CefReturnValue.ContinueAsync && !(decision.Wait(CallbackTimeout) && decision.Result))
-            {
-                return Fail(result, CefErrorCode.Aborted, resourceHandler, browser, frame, CefUrlRequestStatus.Canceled);
-            }
-        }
+        resourceHandler?.CallOnBeforeResourceLoad(browser, frame, request, new CefCallback());
         request.IsReadOnly = true;
 
         var resource = resourceHandler?.CallGetResourceHandler(browser, frame, request);
@@ -75,9 +61,8 @@ internal static class ResourceLoader
 
         if (result.Failed)
         {
-            return Fail(result, result.Error, resourceHandler, browser, frame, CefUrlRequestStatus.Failed);
+            return Fail(result, resourceHandler, browser, frame);
         }
-        result.Response.IsReadOnly = true;
         if (redirectUrl is null)
         {
             resourceHandler?.CallOnResourceResponse(browser, frame, request, result.Response);
@@ -87,14 +72,13 @@ internal static class ResourceLoader
         return result;
     }
 
-    private static LoadResult Fail(LoadResult result, CefErrorCode error, CefResourceRequestHandler resourceHandler,
-        CefBrowser browser, CefFrame frame, CefUrlRequestStatus status)
+    private static LoadResult Fail(LoadResult result, CefResourceRequestHandler resourceHandler, CefBrowser browser,
+        CefFrame frame)
     {
-        result.Error = error;
-        if (result.ErrorText.Length == 0) result.ErrorText = "net::ERR_" + error;
-        result.Response.Error = error;
+        result.Response.Error = result.Error;
         result.Body = [];
-        resourceHandler?.CallOnResourceLoadComplete(browser, frame, result.Request, result.Response, status, 0);
+        resourceHandler?.CallOnResourceLoadComplete(browser, frame, result.Request, result.Response,
+            CefUrlRequestStatus.Failed, 0);
         return result;
     }
 
@@ -109,9 +93,7 @@ internal static class ResourceLoader
     private static unsafe void RunResourceHandler(CefResourceHandler resource, LoadResult result, out string redirectUrl)
     {
         redirectUrl = null;
-        var opened = Pending<bool>(out var openDone);
-        if (!resource.CallOpen(result.Request, out var handleNow, new CefCallback(openDone))
-            || !handleNow && !(opened.Wait(CallbackTimeout) && opened.Result))
+        if (!resource.CallOpen(result.Request, out var handleNow, new CefCallback()) || !handleNow)
         {
             result.Error = CefErrorCode.Aborted;
             return;
@@ -136,9 +118,7 @@ internal static class ResourceLoader
             var body = new MemoryStream();
             while (length < 0 || body.Length < length)
             {
-                var later = Pending<int>(out var readDone);
-                var more = resource.CallRead((IntPtr)buffer, chunk, out var read, new CefResourceReadCallback(readDone));
-                if (more && read == 0) read = later.Wait(CallbackTimeout) ? later.Result : -1;
+                var more = resource.CallRead((IntPtr)buffer, chunk, out var read, new CefResourceReadCallback());
                 if (read < 0)
                 {
                     resource.CallCancel();
@@ -191,7 +171,6 @@ internal static class ResourceLoader
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException)
         {
             result.Error = ErrorOf(e);
-            result.ErrorText = e.Message;
         }
     }
 
@@ -260,7 +239,6 @@ internal static class ResourceLoader
         {
             message.Headers.TryAddWithoutValidation(name, headers[name]);
         }
-        if (request.PostData != null) message.Content = new ByteArrayContent(request.PostData);
         if (serverCredentials != null)
         {
             var pair = Convert.ToBase64String(
@@ -281,7 +259,6 @@ internal static class ResourceLoader
             {
                 var handler = new HttpClientHandler { UseCookies = true, AllowAutoRedirect = true };
                 if (proxy != null) handler.Proxy = new WebProxy(proxy) { Credentials = credentials };
-                else if (CefRuntimeLoader.GetFlag("no-proxy-server") != null) handler.UseProxy = false;
                 Clients[key] = client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(60) };
             }
             return client;
