@@ -225,7 +225,8 @@ public sealed partial class CefRenderHost : IDisposable
             {
                 foreach (var o in _outbound.GetConsumingEnumerable()) CefChannel.Write(stream, o);
             }
-            catch (Exception ex) when (ex is IOException or ObjectDisposedException) { }
+            // A stream that Dispose closes during a write says so in any of these three ways.
+            catch (Exception ex) when (ex is IOException or ObjectDisposedException or InvalidOperationException) { }
         }) { IsBackground = true, Name = "CefRenderHost writer" }.Start();
         _connected.TrySetResult();
 
