@@ -91,12 +91,19 @@ namespace Xilium.CefGlue
 namespace Xilium.CefGlue.Common.Shared
 {
     /// <summary>
-    /// A scheme the app serves itself. The program registers none, so the browser end passes no
-    /// --custom-scheme and the helper reads none.
+    /// A scheme the app serves itself; crosses to the helper as --custom-scheme=name|domain;...
+    /// (the program registers none, so the browser end passes no such switch).
     /// </summary>
     public sealed partial class CustomScheme
     {
-        public static CustomScheme[] FromCommandLineValue(string value) => [];
+        public string SchemeName { get; set; } = "";
+        public string DomainName { get; set; } = "";
+
+        public static CustomScheme[] FromCommandLineValue(string value)
+            => (value ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries)
+                .Select(s => s.Split('|'))
+                .Select(p => new CustomScheme { SchemeName = p[0], DomainName = p.Length > 1 ? p[1] : "" })
+                .ToArray();
     }
 
     public partial class CommonCefApp : CefApp

@@ -50,7 +50,6 @@ internal static class ResourceLoader
         var disableDefault = false;
         var resourceHandler = handler?.CallGetResourceRequestHandler(browser, frame, request, isNavigation, initiator,
             ref disableDefault);
-        var status = CefUrlRequestStatus.Success;
         resourceHandler?.CallOnBeforeResourceLoad(browser, frame, request, new CefCallback());
         request.IsReadOnly = true;
 
@@ -68,7 +67,7 @@ internal static class ResourceLoader
             resourceHandler?.CallOnResourceResponse(browser, frame, request, result.Response);
             resourceHandler?.CallGetResourceResponseFilter(browser, frame, request, result.Response);
         }
-        resourceHandler?.CallOnResourceLoadComplete(browser, frame, request, result.Response, status, result.Body.Length);
+        resourceHandler?.CallOnResourceLoadComplete(browser, frame, request, result.Response, CefUrlRequestStatus.Success, result.Body.Length);
         return result;
     }
 
