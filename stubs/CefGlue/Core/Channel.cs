@@ -7,12 +7,14 @@
  *     msg         {frame?, name, args}         process message (no frame: the main frame)
  *     eval        {id, frame?, script}         evaluate script; answered by evalResult
  *     fetchResult {id, text?}                  answer to fetch (text null: not available)
+ *     mediaResult {id, granted}                answer to media
  *     close       {}                           the renderer ends
  *   renderer -> browser
  *     msg          {frame, name, args}         process message sent from a frame
  *     evalResult   {id, ok, result?, error?}   result as JSON text
  *     console      {frame, text}               console.log and uncaught errors
  *     fetch        {id, url}                   a script src or iframe document is needed
+ *     media        {id, frame, origin, kinds}  getUserMedia asks for kinds ["audio", "video"]
  *     navigate     {frame, url}                frame.LoadUrl
  *     popup        {frame, url, name}          window.open
  *     frameCreated {frame, name, parent?, url} / frameReleased {frame}
@@ -96,6 +98,8 @@ internal static class CefRendererClient
         var stream = client.GetStream();
         var fetches = new ConcurrentDictionary<int, TaskCompletionSource<string?>>();
         var lastFetch = 0;
+        var mediaRequests = new ConcurrentDictionary<int, Action<bool>>();
+        var lastMedia = 0;
         void Send(JsonObject o) => CefChannel.Write(stream, o);
 
         using var renderer = new CefRenderer(handler);
@@ -105,6 +109,12 @@ internal static class CefRendererClient
         renderer.PopupRequested += (f, url, name) => Send(new() { ["kind"] = "popup", ["frame"] = f.Identifier, ["url"] = url, ["name"] = name });
         renderer.FrameCreated += f => Send(new() { ["kind"] = "frameCreated", ["frame"] = f.Identifier, ["name"] = f.Name, ["parent"] = f.Parent?.Identifier, ["url"] = f.Url });
         renderer.FrameReleased += f => Send(new() { ["kind"] = "frameReleased", ["frame"] = f.Identifier });
+        renderer.MediaAccessRequested += (f, origin, kinds, answer) =>
+        {
+            var id = Interlocked.Increment(ref lastMedia);
+            mediaRequests[id] = answer;
+            Send(new() { ["kind"] = "media", ["id"] = id, ["frame"] = f.Identifier, ["origin"] = origin, ["kinds"] = new JsonArray(kinds.Select(k => (JsonNode)k).ToArray()) });
+        };
         renderer.Fetch = url =>
         {
             var id = Interlocked.Increment(ref lastFetch);
@@ -132,6 +142,9 @@ internal static class CefRendererClient
                     break;
                 case "fetchResult":
                     if (fetches.TryRemove((int)m["id"]!, out var pending)) pending.SetResult((string?)m["text"]);
+                    break;
+                case "mediaResult":
+                    if (mediaRequests.TryRemove((int)m["id"]!, out var answer)) answer((bool)m["granted"]!);
                     break;
                 case "close":
                     return 0;
@@ -167,6 +180,8 @@ public sealed partial class CefRenderHost : IDisposable
     public event Action<string, string, string>? PopupRequested;
     public event Action<CefRenderFrameInfo>? FrameCreated;
     public event Action<string>? FrameReleased;
+    /// <summary>getUserMedia in a frame: frame, origin, kinds asked for, and the answer to send (true: granted).</summary>
+    public event Action<string, string, string[], Action<bool>>? MediaAccessRequested;
     /// <summary>The helper ended; its exit code.</summary>
     public event Action<int>? Terminated;
 
@@ -262,6 +277,11 @@ public sealed partial class CefRenderHost : IDisposable
                         try { if (Loader is { } load) text = await load(url); } catch { }
                         Send(new() { ["kind"] = "fetchResult", ["id"] = id, ["text"] = text });
                     });
+                    break;
+                case "media":
+                    var mediaId = (int)m["id"]!;
+                    MediaAccessRequested?.Invoke(frame, (string?)m["origin"] ?? "", m["kinds"]!.AsArray().Select(k => (string)k!).ToArray(),
+                        granted => Send(new() { ["kind"] = "mediaResult", ["id"] = mediaId, ["granted"] = granted }));
                     break;
                 case "evalResult":
                     if (_evals.TryRemove((int)m["id"]!, out var pending))

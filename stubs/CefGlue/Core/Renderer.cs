@@ -3,7 +3,8 @@
  * engine per frame. A document makes a frame: the render process handler's OnContextCreated runs
  * first, then the page's <script> blocks (inline, or src through Fetch), then each
  * <iframe name src> becomes a child frame the same way. Replacing or closing a frame releases it
- * (and its children) through OnContextReleased. Pages get console and setTimeout. The channel's
+ * (and its children) through OnContextReleased. Pages get console, setTimeout and
+ * navigator.mediaDevices.getUserMedia (asked of the browser, no media flows). The channel's
  * renderer end drives this class over a socket; tests may drive it in-process.
  */
 using System.Collections.Concurrent;
@@ -36,6 +37,8 @@ public sealed partial class CefRenderer : IDisposable
     /// <summary>window.open(url, name) in a frame: the URL resolved against the frame's.</summary>
     public event Action<CefFrame, string, string>? PopupRequested;
     public event Action<CefFrame>? FrameCreated;
+    /// <summary>getUserMedia in a frame: its origin, the kinds asked for ("audio", "video") and the answer (true: granted).</summary>
+    public event Action<CefFrame, string, string[], Action<bool>>? MediaAccessRequested;
     public event Action<CefFrame>? FrameReleased;
 
     public CefBrowser Browser { get; }
@@ -235,6 +238,39 @@ public sealed partial class CefRenderer : IDisposable
             PopupRequested?.Invoke(frame, Resolve(frame.Url, Arg(0)), Arg(1));
             return JsValue.Null;
         }));
+        // getUserMedia asks the browser for the kinds its constraints name: granted, it resolves with a
+        // stream of one track per kind (no media flows); else it rejects with NotAllowedError.
+        var mediaDevices = new JsObject(engine);
+        mediaDevices.Set("getUserMedia", new ClrFunction(engine, "getUserMedia", (_, args) =>
+        {
+            var constraints = args.Length > 0 && args[0].IsObject() ? args[0].AsObject() : null;
+            var kinds = new[] { "audio", "video" }.Where(k => constraints is not null && TypeConverter.ToBoolean(constraints.Get(k))).ToArray();
+            var origin = Uri.TryCreate(frame.Url, UriKind.Absolute, out var uri) ? uri.GetLeftPart(UriPartial.Authority) : "";
+            var promise = engine.Advanced.RegisterPromise();
+            MediaAccessRequested?.Invoke(frame, origin, kinds, granted => Post(() =>
+            {
+                if (frame.V8Context is not { } ctx || !ctx.Enter()) return;
+                try
+                {
+                    if (granted)
+                    {
+                        var stream = new JsObject(engine);
+                        stream.Set("getTracks", new ClrFunction(engine, "getTracks", (_, _) => new JsArray(engine,
+                            kinds.Select(k => { var track = new JsObject(engine); track.Set("kind", k); return (JsValue)track; }).ToArray())));
+                        promise.Resolve(stream);
+                        return;
+                    }
+                    var error = engine.Construct("Error", new JsString("Permission denied"));
+                    error.Set("name", "NotAllowedError");
+                    promise.Reject(error);
+                }
+                finally { ctx.Exit(); }
+            }, 0));
+            return promise.Promise;
+        }));
+        var navigator = new JsObject(engine);
+        navigator.Set("mediaDevices", mediaDevices);
+        engine.SetValue("navigator", navigator);
     }
 
     private static string Resolve(string baseUrl, string src)

@@ -1,4 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace BraroNo.Tests.Host;
 
@@ -37,15 +40,33 @@ public class ChromeTests
 	[Fact]
 	public void ChromePolicyAndARendererCrashRestartingTheProgram()
 	{
+		// The page (the start URL's origin) and a frame of another origin ask for media.
+		using var server = new TcpListener(IPAddress.Loopback, 0);
+		server.Start();
+		_ = Task.Run(async () =>
+		{
+			while (true)
+			{
+				using var client = await server.AcceptTcpClientAsync();
+				await client.GetStream().ReadAsync(new byte[4096]);
+				await client.GetStream().WriteAsync(Encoding.UTF8.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/html\r\nConnection: close\r\n\r\n<script>" +
+					"navigator.mediaDevices.getUserMedia({ video: true }).catch(function (e) { console.log('frame media ' + e.name); });</script>"));
+			}
+		});
+		const string media = "navigator.mediaDevices.getUserMedia({ audio: true, video: true }).then(function (s) {" +
+			"console.log('media ' + s.getTracks().map(function (t) { return t.kind; }).join(' ')); });";
 		using var run = new HostRun();
 		var page = run.WritePage("chrome.html", "<html><head><title>Chrome</title></head><body><script>" +
 			"console.log('popup gave ' + window.open('popup.html', 'side'));" +
-			"braroNoNative.webRTC.SetUDPPortRange('10000-10100'); console.log('chrome loaded');</script></body></html>");
+			"braroNoNative.webRTC.SetUDPPortRange('10000-10100'); console.log('chrome loaded');" + media + "</script>" +
+			$"<iframe src='http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}/'></iframe></body></html>");
 		run.Start("--skip-healthcheck", "--force", "--starturl=file://" + page);
 		Assert.True(run.WaitForOutput("Expanding browser to 100%", 60), run.Output);
 		Assert.Contains($"[cef] popup file://{run.Root}/popup.html refused", run.Output);
 		Assert.Contains("popup gave null", run.Output);
 		Assert.Contains("[cef] preference webrtc.udp_port_range = \"10000-10100\"", run.Output);
+		Assert.True(run.WaitForOutput("frame media NotAllowedError", 30), run.Output);
+		Assert.Contains("media audio video", run.Output);
 
 		// The window lies at 100,100: a right click on the page focuses it and asks for its menu.
 		Assert.True(run.WaitFor(() => { XInput.RightClick(400, 400); return run.Output.Contains("[cef] context menu"); }, 30), run.Output);

@@ -105,4 +105,8 @@ public abstract class PermissionHandler
     protected virtual bool OnShowPermissionPrompt(CefBrowser browser, ulong promptId, string requestingOrigin,
         CefPermissionRequestTypes requestedPermissions, CefPermissionPromptCallback callback)
         => false;
+
+    internal bool CallOnRequestMediaAccessPermission(CefBrowser b, CefFrame f, string origin,
+        CefMediaAccessPermissionTypes kinds, CefMediaAccessCallback c)
+        => OnRequestMediaAccessPermission(b, f, origin, kinds, c);
 }
