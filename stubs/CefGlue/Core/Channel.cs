@@ -14,7 +14,7 @@
  *     evalResult   {id, ok, result?, error?}   result as JSON text
  *     console      {frame, text}               console.log and uncaught errors
  *     fetch        {id, url}                   a script src or iframe document is needed
- *     media        {id, frame, origin, kinds}  getUserMedia asks for kinds ["audio", "video"]
+ *     media        {id, frame, kinds}          getUserMedia asks for kinds ["audio", "video"]
  *     navigate     {frame, url}                frame.LoadUrl
  *     popup        {frame, url, name}          window.open
  *     frameCreated {frame, name, parent?, url} / frameReleased {frame}
@@ -109,11 +109,11 @@ internal static class CefRendererClient
         renderer.PopupRequested += (f, url, name) => Send(new() { ["kind"] = "popup", ["frame"] = f.Identifier, ["url"] = url, ["name"] = name });
         renderer.FrameCreated += f => Send(new() { ["kind"] = "frameCreated", ["frame"] = f.Identifier, ["name"] = f.Name, ["parent"] = f.Parent?.Identifier, ["url"] = f.Url });
         renderer.FrameReleased += f => Send(new() { ["kind"] = "frameReleased", ["frame"] = f.Identifier });
-        renderer.MediaAccessRequested += (f, origin, kinds, answer) =>
+        renderer.MediaAccessRequested += (f, kinds, answer) =>
         {
             var id = Interlocked.Increment(ref lastMedia);
             mediaRequests[id] = answer;
-            Send(new() { ["kind"] = "media", ["id"] = id, ["frame"] = f.Identifier, ["origin"] = origin, ["kinds"] = new JsonArray(kinds.Select(k => (JsonNode)k).ToArray()) });
+            Send(new() { ["kind"] = "media", ["id"] = id, ["frame"] = f.Identifier, ["kinds"] = new JsonArray(kinds.Select(k => (JsonNode)k).ToArray()) });
         };
         renderer.Fetch = url =>
         {
@@ -180,8 +180,8 @@ public sealed partial class CefRenderHost : IDisposable
     public event Action<string, string, string>? PopupRequested;
     public event Action<CefRenderFrameInfo>? FrameCreated;
     public event Action<string>? FrameReleased;
-    /// <summary>getUserMedia in a frame: frame, origin, kinds asked for, and the answer to send (true: granted).</summary>
-    public event Action<string, string, string[], Action<bool>>? MediaAccessRequested;
+    /// <summary>getUserMedia in a frame: frame, kinds asked for, and the answer to send (true: granted).</summary>
+    public event Action<string, string[], Action<bool>>? MediaAccessRequested;
     /// <summary>The helper ended; its exit code.</summary>
     public event Action<int>? Terminated;
 
@@ -280,7 +280,7 @@ public sealed partial class CefRenderHost : IDisposable
                     break;
                 case "media":
                     var mediaId = (int)m["id"]!;
-                    MediaAccessRequested?.Invoke(frame, (string?)m["origin"] ?? "", m["kinds"]!.AsArray().Select(k => (string)k!).ToArray(),
+                    MediaAccessRequested?.Invoke(frame, m["kinds"]!.AsArray().Select(k => (string)k!).ToArray(),
                         granted => Send(new() { ["kind"] = "mediaResult", ["id"] = mediaId, ["granted"] = granted }));
                     break;
                 case "evalResult":

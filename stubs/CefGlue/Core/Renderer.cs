@@ -37,8 +37,8 @@ public sealed partial class CefRenderer : IDisposable
     /// <summary>window.open(url, name) in a frame: the URL resolved against the frame's.</summary>
     public event Action<CefFrame, string, string>? PopupRequested;
     public event Action<CefFrame>? FrameCreated;
-    /// <summary>getUserMedia in a frame: its origin, the kinds asked for ("audio", "video") and the answer (true: granted).</summary>
-    public event Action<CefFrame, string, string[], Action<bool>>? MediaAccessRequested;
+    /// <summary>getUserMedia in a frame: the kinds asked for ("audio", "video") and the answer (true: granted).</summary>
+    public event Action<CefFrame, string[], Action<bool>>? MediaAccessRequested;
     public event Action<CefFrame>? FrameReleased;
 
     public CefBrowser Browser { get; }
@@ -245,9 +245,8 @@ public sealed partial class CefRenderer : IDisposable
         {
             var constraints = args.Length > 0 && args[0].IsObject() ? args[0].AsObject() : null;
             var kinds = new[] { "audio", "video" }.Where(k => constraints is not null && TypeConverter.ToBoolean(constraints.Get(k))).ToArray();
-            var origin = Uri.TryCreate(frame.Url, UriKind.Absolute, out var uri) ? uri.GetLeftPart(UriPartial.Authority) : "";
             var promise = engine.Advanced.RegisterPromise();
-            MediaAccessRequested?.Invoke(frame, origin, kinds, granted => Post(() =>
+            MediaAccessRequested?.Invoke(frame, kinds, granted => Post(() =>
             {
                 if (frame.V8Context is not { } ctx || !ctx.Enter()) return;
                 try

@@ -251,13 +251,13 @@ internal sealed class BrowserSession : IDisposable
                         + (_owner.OnBeforePopup(frame, url, name) ? " refused" : " allowed (no window opens in this stand-in)")));
             };
             // getUserMedia goes to the PermissionHandler; without one, or when it declines, CEF's default denies.
-            renderer.MediaAccessRequested += (id, origin, kinds, answer) => CefUiThread.Post(() =>
+            renderer.MediaAccessRequested += (id, kinds, answer) => CefUiThread.Post(() =>
             {
                 var asked = kinds.Aggregate(default(CefMediaAccessPermissionTypes), (all, kind) => all | (kind == "audio"
                     ? CefMediaAccessPermissionTypes.DeviceAudioCapture : CefMediaAccessPermissionTypes.DeviceVideoCapture));
                 var callback = new CefMediaAccessCallback(allowed => answer(asked != default && allowed == asked));
                 if (Browser.GetFrameByIdentifier(id) is not { } frame
-                    || _owner.PermissionHandler?.CallOnRequestMediaAccessPermission(Browser, frame, origin, asked, callback) != true)
+                    || _owner.PermissionHandler?.CallOnRequestMediaAccessPermission(Browser, frame, OriginOf(frame.Url), asked, callback) != true)
                     callback.Continue(default);
             });
             renderer.Terminated += code => OnTerminated(renderer, code);
