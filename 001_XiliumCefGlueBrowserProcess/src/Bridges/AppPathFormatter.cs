@@ -75,10 +75,10 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
             // GetFullPath collapses (..) segments before the prefix test, so (../other) under
             // apps/abc resolves to apps/other and is refused.
             string full = Path.GetFullPath(Path.Combine(fullBase, filepath));
-            // An input that resolves to the app folder itself is accepted. The comparison ignores
-            // case, so paths differing only in case count as inside.
-            if (!string.Equals(full, fullBase, StringComparison.OrdinalIgnoreCase)
-                && !(full + sep).StartsWith(basePrefix, StringComparison.OrdinalIgnoreCase))
+            // An input that resolves to the app folder itself is accepted. The comparison keeps
+            // case, so a sibling whose id differs only in case (apps/Abc) is not inside.
+            if (!string.Equals(full, fullBase, StringComparison.Ordinal)
+                && !(full + sep).StartsWith(basePrefix, StringComparison.Ordinal))
             {
                 throw new UnauthorizedAccessException("App storage is sandboxed; path escapes the app folder: " + filepath);
             }

@@ -30,8 +30,9 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
             // The app id is the part of the frame name before '|'; fall back to a random id if it is not filesystem-safe.
             string candidate = (frame.Name ?? "").Split('|').FirstOrDefault() ?? "";
             // The empty check comes after Contains, which is fine because an empty candidate
-            // contains no invalid characters; either case falls back to a random id.
-            if (Path.GetInvalidFileNameChars().Any(candidate.Contains) || String.IsNullOrEmpty(candidate))
+            // contains no invalid characters; either case falls back to a random id. A candidate of
+            // dots only ("." or "..") counts as empty, as it would name the apps folder or its parent.
+            if (Path.GetInvalidFileNameChars().Any(candidate.Contains) || String.IsNullOrEmpty(candidate.Trim('.')))
             {
                 candidate = Guid.NewGuid().ToString("N");
             }

@@ -129,13 +129,12 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
 
                 var jsUnawareBounds = CefV8Value.CreateObject(null, null);
                 item.SetValue("unawareBounds", jsUnawareBounds, CefV8PropertyAttribute.None);
-                // Size comes from the unaware rectangle, but x and y reuse the monitor position,
-                // for example a rectangle of 0,0 to 1920,1080 gives a width of 1920 and a height
-                // of 1080.
+                // Position and size come from the unaware rectangle, for example a rectangle of
+                // 0,0 to 1920,1080 gives x 0, y 0, a width of 1920 and a height of 1080.
                 jsUnawareBounds.SetValue("height", CefV8Value.CreateInt(mi.UnawareBounds.Bottom - mi.UnawareBounds.Top), CefV8PropertyAttribute.None);
                 jsUnawareBounds.SetValue("width", CefV8Value.CreateInt(mi.UnawareBounds.Right - mi.UnawareBounds.Left), CefV8PropertyAttribute.None);
-                jsUnawareBounds.SetValue("x", CefV8Value.CreateInt(mi.X), CefV8PropertyAttribute.None);
-                jsUnawareBounds.SetValue("y", CefV8Value.CreateInt(mi.Y), CefV8PropertyAttribute.None);
+                jsUnawareBounds.SetValue("x", CefV8Value.CreateInt(mi.UnawareBounds.Left), CefV8PropertyAttribute.None);
+                jsUnawareBounds.SetValue("y", CefV8Value.CreateInt(mi.UnawareBounds.Top), CefV8PropertyAttribute.None);
 
                 result.SetValue(i, item);
             }

@@ -574,7 +574,7 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
                 ExecuteTask(callback, async () =>
                 {
                     var uri = new Uri(req.GetValue("url").GetStringValue());
-                    var httpClient = new HttpClient(Proxy.CreateHttpClientHandler(uri));
+                    using var httpClient = new HttpClient(Proxy.CreateHttpClientHandler(uri));
 
                     httpClient.DefaultRequestHeaders.CacheControl = new CacheControlHeaderValue
                     {
@@ -591,7 +591,7 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
                         }
                     }
 
-                    var message = new HttpRequestMessage(HttpMethod.Get, uri);
+                    using var message = new HttpRequestMessage(HttpMethod.Get, uri);
 
                     HttpResponseMessage response = null;
                     HttpRequestException httpException = null;
@@ -606,6 +606,7 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
                     {
                         httpException = httprequestException;
                     }
+                    response?.Dispose();
 
                     return () =>
                     {
@@ -801,7 +802,8 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
 
         /// <summary>
         /// Verifies the file's Authenticode signature with WinVerifyTrust and then checks
-        /// that the signing certificate's Subject matches the expected pattern.
+        /// that the signing certificate's Subject matches the expected pattern as whole
+        /// relative names (from the start or a ", " up to a "," or the end).
         ///
         /// Returns true iff both checks pass.
         /// </summary>
@@ -815,7 +817,7 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
 
                 using (var cert = X509Certificate.CreateFromSignedFile(filePath))
                 {
-                    return Regex.IsMatch(cert.Subject, expectedSubjectPattern);
+                    return Regex.IsMatch(cert.Subject, "(?:^|, )(?:" + expectedSubjectPattern + ")(?:,|$)");
                 }
             }
             catch
@@ -872,6 +874,7 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
             }
             finally
             {
+                Marshal.DestroyStructure<WINTRUST_FILE_INFO>(fileInfoPtr);
                 Marshal.FreeHGlobal(fileInfoPtr);
             }
         }

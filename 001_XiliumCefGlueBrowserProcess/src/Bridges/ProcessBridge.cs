@@ -137,7 +137,7 @@ public class ProcessBridge : BaseBridge
         {
             if (arguments[0].IsString)
             {
-                var p = Process.Start(pathFormatter.FormatPath(arguments[0].GetStringValue()));
+                using var p = Process.Start(pathFormatter.FormatPath(arguments[0].GetStringValue()));
                 if (p != null)
                 {
                     return CefV8Value.CreateInt(p.Id);
@@ -199,7 +199,7 @@ public class ProcessBridge : BaseBridge
         {
             try
             {
-                var p = Process.GetProcessById(arguments[0].GetIntValue());
+                using var p = Process.GetProcessById(arguments[0].GetIntValue());
                 if (p == null)
                 {
                     return CefV8Value.CreateBool(false);

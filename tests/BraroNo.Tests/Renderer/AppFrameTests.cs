@@ -14,7 +14,7 @@ public class AppFrameTests(AppData appData)
             """;
         page.Documents["https://start.test/deep.html"] = "<script>console.log('deep', typeof braroNoNative)</script>";
         page.Documents["https://start.test/plain.html"] = "<script>console.log('plain', typeof braroNoNative)</script>";
-        page.Load("console.log('main')", """<iframe name="shop|v1" src="app.html"></iframe><iframe name="plain" src="plain.html">""");
+        page.Load("console.log('main')", """<iframe name="shop|v1" src="app.html"></iframe><iframe name="plain" src="plain.html"></iframe><iframe name="..|v1" src="plain.html">""");
         return page;
     }
 
@@ -51,6 +51,11 @@ public class AppFrameTests(AppData appData)
         Assert.Equal("[\"function\",\"undefined\"]", Eval(page, app, "[typeof braroNoNative.io.ReadFile, typeof braroNoNative.io.HttpRequest]"));
         Assert.Equal($"\"{Path.Combine(appData.Path, "apps", "shop", "a.txt")}\"", Eval(page, app, "braroNoNative.io.FormatPath('~/a.txt')"));
         Assert.Contains("sandboxed", Eval(page, app, "(() => { try { braroNoNative.io.FormatPath('~~/auth') } catch (e) { return e.message } })()"));
+        Assert.Contains("sandboxed", Eval(page, app, "(() => { try { braroNoNative.io.FormatPath('../Shop/a.txt') } catch (e) { return e.message } })()"));
+        // An app id of dots only gets a folder of its own under apps.
+        var dots = page.Sent("AppFrameReady").Frame;
+        Grant(page, dots, "appsStorage");
+        Assert.StartsWith($"\"{Path.Combine(appData.Path, "apps")}/", Eval(page, dots, "braroNoNative.io.FormatPath('~/a.txt')"));
 
         // The first grant that made a bridge stays: a later fullStorage does not widen it.
         Grant(page, app, "fullStorage");
