@@ -95,7 +95,9 @@ public sealed class AutoDetectSourceLanguageConfig
 
     internal string[] Languages { get; }
 
-    public static AutoDetectSourceLanguageConfig FromLanguages(string[] languages) => new(languages);
+    /// <summary>As in the SDK, an empty or missing list is refused.</summary>
+    public static AutoDetectSourceLanguageConfig FromLanguages(string[] languages)
+        => languages is { Length: > 0 } ? new(languages) : throw new ArgumentNullException(nameof(languages));
 }
 
 public class SessionEventArgs : EventArgs

@@ -398,7 +398,7 @@ public class AudioBridge : BaseBridge
 							var startInfo = new ProcessStartInfo(exePath) { CreateNoWindow = true, UseShellExecute = false };
 							startInfo.ArgumentList.Add("connect");
 							startInfo.ArgumentList.Add(bluetoothDevice.Name ?? string.Empty);
-							Process.Start(startInfo);
+							Process.Start(startInfo)?.Dispose();
 						}
 					}
 				}

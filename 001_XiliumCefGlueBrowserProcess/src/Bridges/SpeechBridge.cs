@@ -203,9 +203,9 @@ public class SpeechBridge : BaseBridge
                     }
                 }
 
-                // This is built on every call but passed to the recognizer only when detection is
-                // enabled.
-                var autoDetectSourceLanguageConfig = AutoDetectSourceLanguageConfig.FromLanguages(dicSpokenLangs.Values.ToArray());
+                // This is built, and passed to the recognizer, only when detection is enabled: the
+                // SDK refuses an empty language list.
+                var autoDetectSourceLanguageConfig = enableLanguageDetection ? AutoDetectSourceLanguageConfig.FromLanguages(dicSpokenLangs.Values.ToArray()) : null;
 
                 TranslationRecognizer recognizer;
 

@@ -143,8 +143,9 @@ public class SpeechToTextBridge : BaseBridge
         {
             try
             {
-                // The stop is started without awaiting, so this returns before recognition ends.
-                oldRecognizer.StopRecognitionAsync();
+                // The stop is started without awaiting, so this returns before recognition ends;
+                // the recognizer is disposed once it has stopped.
+                oldRecognizer.StopRecognitionAsync().AsTask().ContinueWith(_ => oldRecognizer.Dispose());
             }
             catch
             {

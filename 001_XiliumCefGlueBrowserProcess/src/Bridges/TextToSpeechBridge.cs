@@ -53,7 +53,7 @@ public class TextToSpeechBridge : BaseBridge
                         {
                         }
 
-                        SpeechSynthesisStream audio = await speechSynthesizer.SynthesizeTextToStreamAsync(text);
+                        using SpeechSynthesisStream audio = await speechSynthesizer.SynthesizeTextToStreamAsync(text);
 
                         byte[] bytes = new byte[audio.Size];
                         await audio.ReadAsync(bytes.AsBuffer(), (uint)audio.Size, InputStreamOptions.None);
@@ -71,8 +71,9 @@ public class TextToSpeechBridge : BaseBridge
                     });
                 }
             }
-            catch
+            catch (Exception e)
             {
+                ExecuteTask(arguments[1], () => throw e);
             }
         }
         return null;

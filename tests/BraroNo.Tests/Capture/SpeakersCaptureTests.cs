@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using NAudio.Wave;
 using Windows.Simulation;
 using Xilium.CefGlue.BrowserProcess.MediaEncoder.AudioCapture;
+using Xilium.CefGlue.BrowserProcess.MediaEncoder.AudioFilters;
 
 namespace BraroNo.Tests.Capture;
 
@@ -16,10 +17,10 @@ public class SpeakersCaptureTests
 	public void TrailingPartialSampleFrameIsDroppedAndCaptureGoesOn()
 	{
 		using var dir = new Shared.TempDir();
-		// The speakers play a cut-off stereo float file: 7 floats, three whole frames and a half.
+		// The speakers play a cut-off stereo float file: a loud square edge, 240 whole frames and a half.
 		var sound = dir.File("cut.wav");
 		using (var writer = new WaveFileWriter(sound, WaveFormat.CreateIeeeFloatWaveFormat(48000, 2)))
-			writer.Write(new byte[28], 0, 28);
+			writer.WriteSamples([.. Enumerable.Range(0, 481).Select(i => i < 240 ? 0.9f : -0.9f)], 0, 481);
 		var devices = dir.File("devices.json");
 		var old = Environment.GetEnvironmentVariable("BRARONO_MEDIA_DEVICES");
 		Environment.SetEnvironmentVariable("BRARONO_MEDIA_DEVICES", devices);
@@ -28,12 +29,15 @@ public class SpeakersCaptureTests
 			SimulatedMediaDevices.Update(_ => [.. SimulatedMediaDevices.Defaults.Select(d => d.Kind == MediaDeviceKind.AudioRender ? d with { Sound = sound } : d)]);
 			var frames = new BlockingCollection<short[]>();
 			using var capture = new DirectSoundAudioCapture();
-			capture.Initialize(48000, 480);
+			capture.Initialize(16000, 480);
+			// A high-pass for the device's rate runs; its overshoot at the edge clips, not wraps.
+			capture.SetFilters([AudioFilterFactory.CreateHighPassFilter(48000, 80)]);
 			capture.FrameAvailable += frames.Add;
 			Assert.True(capture.StartCapture());
-			// The three whole frames and then the silence that follows come through.
+			// The whole frames and then the silence that follows come through.
 			Assert.True(frames.TryTake(out var frame, 10_000), "no frame after the cut-off file");
 			Assert.Equal(480, frame!.Length);
+			Assert.Contains(short.MinValue, frame);
 			Assert.True(frames.TryTake(out _, 10_000));
 		}
 		finally

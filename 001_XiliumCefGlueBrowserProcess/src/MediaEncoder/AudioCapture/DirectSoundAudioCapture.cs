@@ -66,7 +66,7 @@ public class DirectSoundAudioCapture : IAudioCapture
 
         try
         {
-            var enumerator = new MMDeviceEnumerator();
+            using var enumerator = new MMDeviceEnumerator();
             var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Console);
 
             _capture = new WasapiLoopbackCapture(device);
@@ -90,6 +90,8 @@ public class DirectSoundAudioCapture : IAudioCapture
         catch (Exception ex)
         {
             _logger?.Error(ex, "Failed to start WasapiLoopbackCapture");
+            _capture?.Dispose();
+            _capture = null;
             return false;
         }
     }
@@ -176,8 +178,8 @@ public class DirectSoundAudioCapture : IAudioCapture
                     foreach (var filter in _filters)
                     {
                         // Filters built for another rate are skipped, not resampled; the check
-                        // uses the configured rate, not the device rate.
-                        if (filter.SampleRate == _configuredSampleRate)
+                        // uses the device rate the samples come at, not the configured rate.
+                        if (filter.SampleRate == _captureSampleRate)
                             filter.ProcessFrame(frameArray);
                     }
                     // Subscribers run on the capture thread while the frame lock is held, so a

@@ -39,9 +39,9 @@ public class BiQuadFilter : IAudioFilter
     {
         for (int i = 0; i < samples.Length; i++)
         {
-            // Samples are scaled to roughly -1..1 for the filter and back; the cast does not
-            // saturate, so output that overshoots wraps around.
-            samples[i] = (short)(filter.Transform(samples[i] / (float)short.MaxValue) * short.MaxValue);
+            // Samples are scaled to roughly -1..1 for the filter and back; output that overshoots
+            // is clamped to the short range, since the cast alone would wrap it around.
+            samples[i] = (short)Math.Clamp(filter.Transform(samples[i] / (float)short.MaxValue) * short.MaxValue, short.MinValue, short.MaxValue);
         }
     }
     

@@ -117,7 +117,7 @@ public sealed class SpeechSynthesizer : IDisposable
 }
 
 /// <summary>The synthesized audio, a WAV held in memory, read from its start.</summary>
-public sealed class SpeechSynthesisStream
+public sealed class SpeechSynthesisStream : IDisposable
 {
     private readonly byte[] data;
     private ulong position;
@@ -135,5 +135,10 @@ public sealed class SpeechSynthesisStream
         position += (ulong)read;
         target.Length = (uint)read;
         return AsyncInfo.FromResult(buffer);
+    }
+
+    /// <summary>Nothing to release: the WAV is managed memory.</summary>
+    public void Dispose()
+    {
     }
 }
