@@ -381,6 +381,7 @@ namespace Xilium.CefGlue.BrowserProcess
             }
             else
             {
+                handler.UseProxy = false;
                 Log($"ApplyProxy {createHandlerCounter} - {url} NoProxy {proxyUri}");
             }
 

@@ -50,6 +50,8 @@ public sealed class NdiOutput : IDisposable {
   /// <summary>Fresh creations are serialized among themselves while past ones still drain.</summary>
   private Task creations = Task.CompletedTask;
 
+  private readonly object opening = new();
+
   public NdiOutput(INdiBackend backend, Func<double>? clock = null) {
     this.backend = backend;
     // The default clock is Stopwatch time in seconds, so it is monotonic and every due time, wait
@@ -84,17 +86,19 @@ public sealed class NdiOutput : IDisposable {
   public bool Open(uint id, string name, string? groups, double? delay = null, bool fixedDelay = false) {
     if (disposed || string.IsNullOrWhiteSpace(name))
       return false;
-    if (sources.TryRemove(id, out var previous))
-      Retire(previous);
-    Task[] wait;
-    lock (retiring)
-      wait = retiring.Where(task => !task.IsCompleted).Append(creations).ToArray();
-    var source = new Source(backend, name, string.IsNullOrWhiteSpace(groups) ? null : groups,
-                            this, Task.WhenAll(wait), delay, fixedDelay);
-    // This write is not locked, so two Opens racing on different threads could both chain on the
-    // same predecessor.
-    creations = source.Created;
-    sources[id] = source;
+    // Opens are serialized, so two racing on different threads each chain on the one before and
+    // a replaced source is always retired.
+    lock (opening) {
+      if (sources.TryRemove(id, out var previous))
+        Retire(previous);
+      Task[] wait;
+      lock (retiring)
+        wait = retiring.Where(task => !task.IsCompleted).Append(creations).ToArray();
+      var source = new Source(backend, name, string.IsNullOrWhiteSpace(groups) ? null : groups,
+                              this, Task.WhenAll(wait), delay, fixedDelay);
+      creations = source.Created;
+      sources[id] = source;
+    }
     // Dispose could have walked the map already, so sweep again rather than race it.
     if (disposed && sources.TryRemove(id, out var orphan))
       Retire(orphan);

@@ -68,7 +68,7 @@ namespace Xilium.CefGlue.Common.Shared.Helpers
             RegexOptions.Compiled);
 
         private static readonly Regex KeyValuePattern = new Regex(
-            @"(?<key>[A-Za-z0-9_.\-\[\]]+)=(?<value>[^&\s""']*)", RegexOptions.Compiled);
+            @"(?<key>[A-Za-z0-9_.\-\[\]]+)=(?<value>""[^""]*""|'[^']*'|[^&\s""']*)", RegexOptions.Compiled);
 
         /// <summary>Redact a single log line. Idempotent and cheap enough to run once per line at
         /// the forwarding boundary, before a line reaches UI history or an export buffer.</summary>

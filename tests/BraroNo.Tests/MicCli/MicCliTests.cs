@@ -60,6 +60,7 @@ public class MicCliTests : IClassFixture<MicCliFixture>
         Assert.Equal((0, "-7\n"), Pick(cli.Run("get", "33", "0x01", "int")));
         Assert.Equal("done\n", cli.Run("set", "0x21", "2", "float", "1.5").Out);
         Assert.Equal((0, "1.5\n"), Pick(cli.Run("get", "0x21", "2", "float")));
+        Assert.Equal((0, "1\n"), Pick(cli.Run("get", "0x21", "2", "int")));
     }
 
     [Fact]

@@ -160,6 +160,10 @@ public class AsarTests : IDisposable
 
         Assert.Equal("invalid:archive", selected.Verdict!.Wire);
         Assert.Throws<InvalidDataException>(() => new AsarArchive("x", broken));
+        // The installer's archive in the same state serves the refusal page.
+        File.WriteAllBytes(_bundled, broken);
+        File.WriteAllText(Path.Combine(Path.GetDirectoryName(_bundled)!, "app.asar.yml"), Manifest(broken));
+        Assert.Equal(AsarSelector.SourceBundledRefused, new AsarSelector(_data, _bundled).Select(null!).Source);
     }
 
     [Fact]

@@ -82,6 +82,10 @@ public class ProxyFileTests : IDisposable
     }
 
     [Fact]
+    public void HandlerWithoutAProxyGoesDirect() =>
+        Assert.False(Xilium.CefGlue.BrowserProcess.Proxy.CreateHttpClientHandler(new Uri("http://127.0.0.1/")).UseProxy);
+
+    [Fact]
     public void ByteOrderMarkBeforeSpacedJsonIsRead()
     {
         var bytes = Encoding.UTF8.GetBytes("\uFEFF  {\"mode\":\"Default\"}\r\n");

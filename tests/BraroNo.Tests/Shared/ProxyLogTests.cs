@@ -19,9 +19,9 @@ public class ProxyLogTests : IDisposable
 
         var line = ProxyLogRedaction.Redact(
             "login alice.k via http://alice:pw@proxy.local/ Authorization: Bearer abcdefghijklmnop " +
-            "key=lvk_0123456789ab ?Pass_Word=hunter2&page=3 jwt eyJhbGciOiJI.eyJzdWIiOiIx.sig");
+            "key=lvk_0123456789ab ?Pass_Word=hunter2&page=3 jwt eyJhbGciOiJI.eyJzdWIiOiIx.sig token=\"qu0ted x\"");
 
-        foreach (var secret in new[] { "alice.k", "alice:pw", "abcdefghijklmnop", "lvk_0123456789ab", "hunter2", "eyJhbGciOiJI" })
+        foreach (var secret in new[] { "alice.k", "alice:pw", "abcdefghijklmnop", "lvk_0123456789ab", "hunter2", "eyJhbGciOiJI", "qu0ted" })
             Assert.DoesNotContain(secret, line);
         Assert.Contains("page=3", line);
         Assert.Contains("proxy.local", line);

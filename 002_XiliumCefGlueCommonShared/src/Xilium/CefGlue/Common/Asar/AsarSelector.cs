@@ -255,8 +255,8 @@ public sealed class AsarSelector
         }
 
         var picked = source == SourceBundledRefused ? judgement.RefusalPage : judgement.Served;
-        // Served is null when the archive bytes could not be read, even with the switch set, and
-        // then Select returns null.
+        // Served is null when the archive bytes could not be read or parsed, even with the switch
+        // set, and then Select returns null.
         if (picked == null)
             return null;
 
@@ -310,10 +310,19 @@ public sealed class AsarSelector
         // parsed.
         if (bytes != null && (verdict.Accepted || _allowUnsignedBundled))
         {
-            var archive = new AsarArchive(_bundledPath, bytes);
-            var files   = archive.Header.ListAllFiles();
-            served = new AsarSelection(archive, files, _bundledPath, lastWrite, SourceBundled, verdict,
-                files.Exists(f => f.Filename == BootSignalMarker));
+            try
+            {
+                var archive = new AsarArchive(_bundledPath, bytes);
+                var files   = archive.Header.ListAllFiles();
+                served = new AsarSelection(archive, files, _bundledPath, lastWrite, SourceBundled, verdict,
+                    files.Exists(f => f.Filename == BootSignalMarker));
+            }
+            catch (Exception)
+            {
+                // An archive that fails to parse is refused as "archive", as the data-store
+                // archive is, keeping the version the verifier reported.
+                verdict = new AsarVerdict(AsarVerdictKind.Invalid, "archive", verdict.Version);
+            }
         }
 
         // Built on every judgement and stamped with the installer's path and write time; its
