@@ -21,14 +21,20 @@ public class BufferHolder : IDisposable
 
     public PointerLock GetPointer()
     {
-        Interlocked.Increment(ref useCounter);
         // The event is reset after the increment and is set again only by the release that brings
-        // the count back to zero.
-        disposeWaitEvent.Reset();
+        // the count back to zero; the lock keeps a release's Set from landing after a new Reset.
+        lock(disposeWaitEvent)
+        {
+            Interlocked.Increment(ref useCounter);
+            disposeWaitEvent.Reset();
+        }
         return new PointerLock(pointer, () => {
-            if(Interlocked.Decrement(ref useCounter) == 0)
+            lock(disposeWaitEvent)
             {
-                disposeWaitEvent.Set();
+                if(Interlocked.Decrement(ref useCounter) == 0)
+                {
+                    disposeWaitEvent.Set();
+                }
             }
         });
     }

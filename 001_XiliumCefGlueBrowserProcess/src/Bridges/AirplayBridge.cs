@@ -248,6 +248,10 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
                 var arg3 = arguments[3];
                 var arg4 = arguments[4];
 
+                // A server started by an earlier call is stopped, and its callback released, first.
+                if (currentOptions.HasValue)
+                    Stop(obj, arguments);
+                onMessage?.Dispose();
                 onMessage = arg4;
                 // onMessage is untracked so it outlives the current V8 context scope. Dispose
                 // releases it.
@@ -330,7 +334,8 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
         }
 
         /// <summary>
-        /// Base cleanup runs first, then the decoder and the retained JS callback are released.
+        /// Base cleanup runs first, then a running server is stopped, and the decoder and the
+        /// retained JS callback are released.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
@@ -338,6 +343,8 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
 
             if (disposing)
             {
+                if (currentOptions.HasValue)
+                    Stop(null, null);
                 DisposeDecoder();
                 onMessage?.Dispose();
                 onMessage = null;

@@ -15,11 +15,12 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
 
         public bool IsDisposed { get; private set; }
         public CefFrame Frame { get; private set; }
-        protected CancellationToken CancellationToken => cts.Token;
+        protected CancellationToken CancellationToken { get; }
 
         public BaseBridge(CefFrame frame)
         {
             cts = new CancellationTokenSource();
+            CancellationToken = cts.Token;
             Frame = frame;
             IsDisposed = false;
         }
@@ -83,7 +84,7 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
                 return;
             Exception funcException = null;
             Func<CefV8Value> valueBuilder = null;
-            var localCts = new CancellationTokenSource();
+            using var localCts = CancellationTokenSource.CreateLinkedTokenSource(CancellationToken);
             try
             {
                 valueBuilder = await func(localCts.Token);
@@ -150,7 +151,7 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
             {
                 Exception funcException = null;
                 Func<CefV8Value> valueBuilder = null;
-                var localCts = new CancellationTokenSource();
+                using var localCts = CancellationTokenSource.CreateLinkedTokenSource(CancellationToken);
                 try
                 {
                     valueBuilder = await func(localCts.Token);
@@ -336,7 +337,10 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
             if (!IsDisposed)
             {
                 if (disposing)
+                {
+                    cts.Cancel();
                     cts.Dispose();
+                }
                 IsDisposed = true;
             }
         }

@@ -286,10 +286,11 @@ public class BluetoothBridge : BaseBridge
                 {
                     throw new Exception("No characteristic found with this id");
                 }
-                // res is checked for null inside the returned delegate; for a non-null res the
-                // read bytes are copied into a new ArrayBuffer that is released when ct is
-                // cancelled.
+                // A failed read throws with its status; res is checked for null inside the
+                // returned delegate; for a non-null res the read bytes are copied into a new
+                // ArrayBuffer that is released when ct is cancelled.
                 var res = await gc.ReadValueAsync();
+                res.Status.EnsureSuccess();
                 return () =>
                 {
                     if (res != null)
@@ -380,8 +381,15 @@ public class BluetoothBridge : BaseBridge
             result.SetValue("handlerId", CefV8Value.CreateString(handler.Id.ToString()));
 
             // Start is not awaited; handlerId is returned immediately while the descriptor write
-            // runs in the background.
-            handler.Start();
+            // runs in the background. A start that fails takes its registration away again.
+            handler.Start().ContinueWith(_ =>
+            {
+                lock (_lock)
+                {
+                    btState.EventHandlers.Remove(handler.Id);
+                }
+                handler.Dispose();
+            }, TaskContinuationOptions.OnlyOnFaulted);
             return result;
         }
         return null;
@@ -584,6 +592,10 @@ public class BluetoothBridge : BaseBridge
         }
 
         var remoteDevice = await BluetoothLEDevice.FromBluetoothAddressAsync(bluetoothAddress.Value);
+        if (remoteDevice == null)
+        {
+            return null;
+        }
 
         var gattServicesResult = await remoteDevice.GetGattServicesForUuidAsync(serviceId);
         var service = gattServicesResult.Services.FirstOrDefault(svc => svc.Uuid == serviceId);
@@ -593,10 +605,14 @@ public class BluetoothBridge : BaseBridge
             // than Success is reported to the page as null, the same as "not found".
             var accessStatus = await service.OpenAsync(GattSharingMode.SharedReadAndWrite);
             if (accessStatus != GattOpenStatus.Success)
+            {
+                remoteDevice.Dispose();
                 return null;
+            }
 
             return service;
         }
+        remoteDevice.Dispose();
         return null;
     }
 

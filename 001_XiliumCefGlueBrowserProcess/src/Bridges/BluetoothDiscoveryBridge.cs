@@ -27,6 +27,11 @@ public class BluetoothDiscoveryBridge : BaseBridge
     private static GattServiceProvider serviceProvider;
     private static GattLocalCharacteristic codeCharacteristic;
     /// <summary>
+    /// Lets one EnsureGattServiceAsync run at a time, so two bridges starting together do not both
+    /// create the provider and the characteristic.
+    /// </summary>
+    private static readonly SemaphoreSlim gattServiceSetup = new SemaphoreSlim(1, 1);
+    /// <summary>
     /// These UUIDs identify the service and characteristic that scanners look for. Changing them
     /// breaks pairing with existing peers.
     /// </summary>
@@ -285,7 +290,9 @@ public class BluetoothDiscoveryBridge : BaseBridge
                 Log("WARNING: Could not check Bluetooth adapter: " + adapterEx.Message);
             }
 
-            await EnsureGattServiceAsync();
+            await gattServiceSetup.WaitAsync();
+            try { await EnsureGattServiceAsync(); }
+            finally { gattServiceSetup.Release(); }
             Log($"InitialiseDiscovery completed (manufacturer-data advertising + GATT service)");
         }
         catch (Exception ex)
@@ -301,7 +308,7 @@ public class BluetoothDiscoveryBridge : BaseBridge
     private static async Task EnsureGattServiceAsync() {
         bool created;
         // The lock is never held across an await. The check and the creation that follows it are
-        // therefore two separate steps.
+        // therefore two separate steps, kept together by the caller holding gattServiceSetup.
         lock (_staticLock) { created = serviceProvider != null; }
         if (!created) {
             Log($"Creating GattServiceProvider with UUID: {galtaroBluetoothService}");

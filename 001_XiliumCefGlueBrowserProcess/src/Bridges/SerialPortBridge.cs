@@ -249,8 +249,20 @@ public class SerialPortBridge : BaseBridge
             result.SetValue("dataBits", CefV8Value.CreateInt(dataBits), CefV8PropertyAttribute.None);
             result.SetValue("stopBits", CefV8Value.CreateInt((int)stopBits), CefV8PropertyAttribute.None);
 
-            // Open the serial port
-            serialPort.Open();
+            // Open the serial port; a port that cannot be opened is forgotten again
+            try
+            {
+                serialPort.Open();
+            }
+            catch
+            {
+                lock (_lock)
+                {
+                    portStates.Remove(requestId);
+                }
+                ClosePortState(state);
+                throw;
+            }
 
             return result;
         }

@@ -12,7 +12,7 @@ public class AirplayTests
 {
 	private const string Page = """
 		<html><head><title>AirPlay</title></head><body><script>
-		const a = braroNoNative.airplay;
+		const a = braroNoNative.airplay, io = braroNoNative.io;
 		console.log("ignored " + a.Start("tv", 640, 480, "aa:bb:cc:dd:ee:ff"));
 		let frames = 0;
 		a.Start("Kiosk", 640, 480, "aa:bb:cc:dd:ee:ff", m => {
@@ -27,6 +27,8 @@ public class AirplayTests
 				console.log(`stop ${m.remote} after ${frames} frames`); frames = 0;
 				if (m.remote.endsWith("-2")) { a.Stop(); console.log("stopped"); }
 			}
+			// A reload while the receiver runs: the reloaded page's own start must be answered.
+			if (m.type == "serverStart" && !io.FileExists("~/r")) { io.WriteFile("~/r", "1"); return braroNoNative.host.Reload(); }
 			if (m.type == "serverStart") { a.BroadcastMdns({hostname: "kiosk", mac: "aa:bb:cc:dd:ee:ff", name: "Kiosk", pk: m.pk}); console.log("started"); }
 		});
 		</script></body></html>

@@ -89,7 +89,8 @@ public class BluetoothJobTests
 		File.WriteAllText(peripheral, """
 			{"Advertisements": [{"ServiceUuids": ["0000181a-0000-1000-8000-00805f9b34fb"]}],
 			 "Services": [{"Uuid": "0000181a-0000-1000-8000-00805f9b34fb", "Characteristics": [
-			   {"Uuid": "00002a6e-0000-1000-8000-00805f9b34fb", "Properties": "Read, Write, Notify", "Value": "aGk="}]}]}
+			   {"Uuid": "00002a6e-0000-1000-8000-00805f9b34fb", "Properties": "Read, Write, Notify", "Value": "aGk="},
+			   {"Uuid": "00002a6f-0000-1000-8000-00805f9b34fb", "Properties": "Write"}]}]}
 			""");
 		run.Start("--skip-healthcheck", "--starturl=file://" + run.WritePage("c.html", Page(Helpers + """
 			const uuid = "00002a6e-0000-1000-8000-00805f9b34fb";
@@ -102,14 +103,16 @@ public class BluetoothJobTests
 			    b.CloseBTService(requestId);
 			  }});
 			  console.log("handler " + typeof sub.handlerId);
+			  b.ReadFromCharacteristic({requestId, uuid: "00002a6f-0000-1000-8000-00805f9b34fb"}, e => console.log("read " + e.split("\n")[0]));
 			  setTimeout(() => b.WriteToCharacteristic({requestId, uuid, bufferLength: 2, bufferCallback: fill([79, 75])},
 			    (e, r) => console.log("write " + JSON.stringify(r))), 1000);
 			});
 			""")));
-		Assert.True(run.WaitFor(() => Console(run).Length == 4, 60), run.Output);
+		Assert.True(run.WaitFor(() => Console(run).Length == 5, 60), run.Output);
 
 		// The write's answer and the notification of the value it set may come in either order.
-		Assert.Equal(["event OK", "handler string", "No event handler found with this handlerId", "write {\"isSuccess\":true}"], Console(run).Order());
+		Assert.Equal(["event OK", "handler string", "No event handler found with this handlerId",
+			"read System.Exception: Bluetooth communication failed: ProtocolError", "write {\"isSuccess\":true}"], Console(run).Order());
 		var value = JsonNode.Parse(File.ReadAllText(peripheral))!["Services"]![0]!["Characteristics"]![0]!["Value"]!.GetValue<string>();
 		Assert.Equal("OK", Encoding.ASCII.GetString(Convert.FromBase64String(value)));
 	}

@@ -68,11 +68,13 @@ namespace Makaretu.Dns
 
         private void FindNetworkInterfaces()
         {
+            List<Tuple<NetworkInterface, MulticastServiceNet>> known;
+            lock (socketLock) { known = knownNics.ToList(); }
             var nics = NetworkInterface.GetAllNetworkInterfaces()
                 .Where(nic => nic.OperationalStatus == OperationalStatus.Up)
                 .Where(nic => nic.NetworkInterfaceType != NetworkInterfaceType.Loopback)
                 .Where(nic => nic.SupportsMulticast)
-                .Where(nic => !knownNics.Any(k => k.Item1.Id == nic.Id))
+                .Where(nic => !known.Any(k => k.Item1.Id == nic.Id))
                 .ToArray();
 
             for (int i = 0; i < nics.Length; i++)
@@ -81,12 +83,24 @@ namespace Makaretu.Dns
 
                 lock (socketLock)
                 {
+                    // After Stop no more listeners are started.
+                    if (listenerCancellation.IsCancellationRequested)
+                        return;
                     var mc = new MulticastServiceNet(nic);
                     // The wrappers capture this iteration's adapter, so handlers learn which
                     // adapter the message arrived on.
                     mc.AnswerReceived += (_, args) => this.AnswerReceived?.Invoke(args.Message, nic);
                     mc.QueryReceived += (_, args) => this.QueryReceived?.Invoke(args.Message, nic);
-                    mc.Start();
+                    try
+                    {
+                        mc.Start();
+                    }
+                    catch (Exception e)
+                    {
+                        // This adapter stays unknown, so the next scan tries it again.
+                        Console.Error.WriteLine($"[mdns] {nic.Name}: start failed: {e.GetType().Name}: {e.Message}");
+                        continue;
+                    }
 
                     knownNics.Add(Tuple.Create(nic, mc));
                 }

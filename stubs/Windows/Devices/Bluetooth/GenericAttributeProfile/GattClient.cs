@@ -70,7 +70,13 @@ public sealed class GattCharacteristicsResult
 
 public sealed class GattReadResult
 {
-    internal GattReadResult(IBuffer? value) => Value = value;
+    internal GattReadResult(GattCommunicationStatus status, IBuffer? value)
+    {
+        Status = status;
+        Value = value;
+    }
+
+    public GattCommunicationStatus Status { get; }
 
     /// <summary>The value read, null when the read failed.</summary>
     public IBuffer? Value { get; }
@@ -157,7 +163,7 @@ public sealed class GattCharacteristic
         => AsyncInfo.Run(async () =>
         {
             var (status, value) = await BluetoothLERadio.Exchange(service.Device.BluetoothAddress, "read", service.Uuid, Uuid);
-            return new GattReadResult(status == GattCommunicationStatus.Success ? (value ?? []).AsBuffer() : null);
+            return new GattReadResult(status, status == GattCommunicationStatus.Success ? (value ?? []).AsBuffer() : null);
         });
 
     public IAsyncOperation<GattCommunicationStatus> WriteValueAsync(IBuffer value)
