@@ -303,7 +303,8 @@ public class BraroNoRequestHandler : RequestHandler
         string errorString)
     {
         // Only abnormal exits count; a normal termination does not trigger the crash callback.
-        if (status == CefTerminationStatus.OutOfMemory || status == CefTerminationStatus.ProcessCrashed)
+        if (status == CefTerminationStatus.OutOfMemory || status == CefTerminationStatus.ProcessCrashed
+            || status == CefTerminationStatus.AbnormalTermination)
         {
             if (NdiCrashGuard.Shared.RecordRendererCrash())
             {

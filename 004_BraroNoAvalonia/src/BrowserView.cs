@@ -278,12 +278,13 @@ public partial class BrowserView : UserControl
                     var range = message.Arguments.GetValue(0)?.GetString();
                     var pref = CefValue.Create();
                     pref.SetString(range ?? "");
-                    context.SetPreference("webrtc.udp_port_range", pref, out var _);
+                    if (!context.SetPreference("webrtc.udp_port_range", pref, out var error))
+                        Log($"SetWebRTCUDPPortRange: {error}");
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                // ignored
+                Log($"SetWebRTCUDPPortRange failed: {ex.Message}");
             }
         });
 
@@ -345,7 +346,7 @@ public partial class BrowserView : UserControl
             }
         });
 
-        Proxy.OnProxyChanged += () => _browser?.SendProcessMessage("ReloadProxy");
+        Proxy.OnProxyChanged += OnProxyChanged;
 
         var skipHealthcheck = BraroNoCefConfig.ArgsFlags.Contains("--skip-healthcheck")
             || BootInfo.PreviousShutdownReason == "BootHealthcheckTimeout";
@@ -359,6 +360,8 @@ public partial class BrowserView : UserControl
 
         browserPanel!.Children.Add(_browser);
     }
+
+    private void OnProxyChanged() => _browser?.SendProcessMessage("ReloadProxy");
 
     public event Action<string>? TitleChanged;
     public event Action? LoadFailed;
@@ -471,7 +474,7 @@ public partial class BrowserView : UserControl
 
         Dispatcher.UIThread.Post(() =>
         {
-            CancelReloadWatchdog();
+            _reloadWatchdog?.Stop();
             Log($"Reload watchdog started ({ReloadWatchdogSeconds}s)");
             _reloadWatchdog = new DispatcherTimer { Interval = TimeSpan.FromSeconds(ReloadWatchdogSeconds) };
             _reloadWatchdog.Tick += (s, ev) =>
@@ -782,6 +785,7 @@ public partial class BrowserView : UserControl
     public void Dispose()
     {
         AsarStatus.StartUrlServed -= OnStartUrlServed;
+        Proxy.OnProxyChanged -= OnProxyChanged;
         CancelReloadWatchdog();
         CancelBootWatchdog();
         CancelHealthcheckRedirectPoll();

@@ -166,6 +166,7 @@ public static class CacheHealth
 		var total = Interlocked.Increment(ref _cacheErrors);
 		string? armedBy;
 		int threshold;
+		string codes;
 		lock (_lock)
 		{
 			// Keeps only the first four error codes as samples, so the telemetry "codes" field
@@ -190,6 +191,7 @@ public static class CacheHealth
 			armedBy = _state?.ArmedBy;
 			// With no state, 2 is the threshold shown in the log.
 			threshold = _state is null ? 2 : CacheRecoveryPolicy.CacheErrorThresholdFor(_state);
+			codes = string.Join("/", _cacheErrorSamples);
 		}
 
 		Log($"cache marked suspect: {total} cache error(s), threshold {threshold}" +
@@ -201,7 +203,7 @@ public static class CacheHealth
 			{
 				["reason"] = "cache-errors",
 				["armedBy"] = _state?.ArmedBy ?? "",
-				["codes"] = string.Join("/", _cacheErrorSamples),
+				["codes"] = codes,
 			});
 		}
 		catch

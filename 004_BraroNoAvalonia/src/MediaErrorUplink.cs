@@ -48,6 +48,7 @@ public static class MediaErrorUplink
 		public long Count;
 		public long CountAtLastReport;
 		public DateTimeOffset? LastReportedAt;
+		public DateTimeOffset? PreviousReportedAt;
 		public DateTimeOffset LastSeenAt;
 	}
 
@@ -89,6 +90,7 @@ public static class MediaErrorUplink
 			{
 				entries.Add(new Entry(signature, tracked.Message, tracked.Count,
 					tracked.Count - tracked.CountAtLastReport));
+				tracked.PreviousReportedAt = tracked.LastReportedAt;
 				tracked.LastReportedAt = now;
 				// Marking as reported here means an unsent report must be undone with Rollback.
 				tracked.CountAtLastReport = tracked.Count;
@@ -117,9 +119,8 @@ public static class MediaErrorUplink
 					// Restores the pre-Collect baseline: Count minus the reported growth, e.g. 12
 					// - 5 = 7.
 					tracked.CountAtLastReport = entry.Count - entry.NewSinceLastReport;
-					// Clearing the timestamp makes the signature skip its cooldown on the next
-					// Collect.
-					tracked.LastReportedAt = null;
+					// Restores the pre-Collect report time, so the signature keeps its cooldown.
+					tracked.LastReportedAt = tracked.PreviousReportedAt;
 				}
 			}
 
@@ -210,9 +211,9 @@ public static class MediaErrorUplink
 				}
 			}
 
-			// Offset is set to the length measured before reading, so bytes appended during the
-			// scan are read again next pass.
-			_offset = info.Length;
+			// Offset is set to where the reader stopped, so bytes appended during the scan and
+			// read in this pass are not read again next pass.
+			_offset = stream.Position;
 		}
 		catch
 		{

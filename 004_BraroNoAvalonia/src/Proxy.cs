@@ -363,8 +363,15 @@ namespace BraroNo.Avalonia
             int id = Interlocked.Increment(ref counter);
             // The proxy file is read again on every request, so changes saved by another instance
             // or on disk apply without a restart. This also resets CurrentServer, CurrentLogin,
-            // CurrentPassword and CurrentMode.
-            ApplyProxy(pathFormatter);
+            // CurrentPassword and CurrentMode, so the credentials are taken under the same lock as the
+            // reread: another request's reread cannot hand this one the reset values.
+            string login, password;
+            lock (proxyFileLock)
+            {
+                ApplyProxy(pathFormatter);
+                login = CurrentLogin;
+                password = CurrentPassword;
+            }
 
             Uri resolvedProxy = null;
             try
@@ -418,11 +425,11 @@ namespace BraroNo.Avalonia
 
                 // Both the login and the password must be non-blank; otherwise the credentials of
                 // the current Windows session are sent to the proxy.
-                if (!string.IsNullOrWhiteSpace(CurrentLogin) && !string.IsNullOrWhiteSpace(CurrentPassword))
+                if (!string.IsNullOrWhiteSpace(login) && !string.IsNullOrWhiteSpace(password))
                 {
-                    proxy.Credentials = new NetworkCredential(CurrentLogin, CurrentPassword);
-                    Log($"ApplyProxy {id} - {url}  use NetworkCredential {CurrentLogin}");
-                    sb.AppendLine($"ApplyProxy {id} - {url}  use NetworkCredential {CurrentLogin}");
+                    proxy.Credentials = new NetworkCredential(login, password);
+                    Log($"ApplyProxy {id} - {url}  use NetworkCredential {login}");
+                    sb.AppendLine($"ApplyProxy {id} - {url}  use NetworkCredential {login}");
                 }
                 else
                 {
@@ -520,6 +527,7 @@ namespace BraroNo.Avalonia
 
         private static string proxyPath = null;
         private static int counter = 0;
+        private static readonly object proxyFileLock = new object();
 
         /// <summary>
         /// Compte les appels répétés à une même URL à moins d'une seconde d'intervalle ;
@@ -530,27 +538,30 @@ namespace BraroNo.Avalonia
             StringBuilder logBuilder = new StringBuilder();
             logBuilder.Append($"DetectProxyFail {originUrl} ");
             RequestEntry? requestEntry = null;
-            if (calledRequestCache.TryGetValue(originUrl, out RequestEntry entry))
+            lock (calledRequestCache)
             {
-                // A call more than one second after the last one resets the count to 1. Only an
-                // unbroken run of calls, each within a second of the previous one, counts up.
-                if (DateTimeOffset.Now - entry.LastCall < TimeSpan.FromSeconds(1))
+                if (calledRequestCache.TryGetValue(originUrl, out RequestEntry entry))
                 {
-                    logBuilder.Append($"- Already called in the last second, {entry.Count + 1} ");
-                    requestEntry = new RequestEntry() { Url = originUrl, Count = entry.Count + 1, LastCall = DateTimeOffset.Now };
+                    // A call more than one second after the last one resets the count to 1. Only an
+                    // unbroken run of calls, each within a second of the previous one, counts up.
+                    if (DateTimeOffset.Now - entry.LastCall < TimeSpan.FromSeconds(1))
+                    {
+                        logBuilder.Append($"- Already called in the last second, {entry.Count + 1} ");
+                        requestEntry = new RequestEntry() { Url = originUrl, Count = entry.Count + 1, LastCall = DateTimeOffset.Now };
+                    }
                 }
+
+                if (requestEntry is null)
+                {
+                    // On a new or expired entry, this logs the old count plus one (or 1 when the URL
+                    // is new), even though the stored count restarts at 1.
+                    logBuilder.Append($"- new Url, {(entry.Count) + 1} ");
+                    requestEntry = new RequestEntry() { Url = originUrl, Count = 1, LastCall = DateTimeOffset.Now };
+                }
+
+
+                calledRequestCache[originUrl] = requestEntry.Value;
             }
-
-            if (requestEntry is null)
-            {
-                // On a new or expired entry, this logs the old count plus one (or 1 when the URL
-                // is new), even though the stored count restarts at 1.
-                logBuilder.Append($"- new Url, {(entry.Count) + 1} ");
-                requestEntry = new RequestEntry() { Url = originUrl, Count = 1, LastCall = DateTimeOffset.Now };
-            }
-
-
-            calledRequestCache[originUrl] = requestEntry.Value;
             // The eleventh rapid call is the first to report failure, and every later call in the
             // same run reports it too.
             bool hasFailed = requestEntry.Value.Count > 10;
@@ -562,8 +573,8 @@ namespace BraroNo.Avalonia
 
 
         /// <summary>
-        /// Entries are never removed and the dictionary has no lock, so concurrent calls to
-        /// DetectProxyFail share it without synchronisation.
+        /// Entries are never removed; concurrent calls to DetectProxyFail read and write it under
+        /// a lock on the dictionary itself.
         /// </summary>
         private static readonly Dictionary<string, RequestEntry> calledRequestCache = new Dictionary<string, RequestEntry> ();
         private static string _lastProxyFileRead = "absent";

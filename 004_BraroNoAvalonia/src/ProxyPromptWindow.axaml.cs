@@ -106,11 +106,12 @@ public partial class ProxyPromptWindow : Window
         };
         _retryTimer.Start();
 
-        // Any key press in a text field stops the automatic retry for good; the timer is never
-        // restarted.
+        // Any key press in a text field, or a mouse press anywhere in the dialog, stops the
+        // automatic retry for good; the timer is never restarted.
         TextBoxServer.KeyDown += delegate { _retryTimer.Stop(); };
         TextBoxLogin.KeyDown += delegate { _retryTimer.Stop(); };
         TextBoxPassword.KeyDown += delegate { _retryTimer.Stop(); };
+        AddHandler(PointerPressedEvent, delegate { _retryTimer.Stop(); }, RoutingStrategies.Tunnel);
 
         // The log setting is written as soon as the box is toggled, even if the dialog is later
         // cancelled.

@@ -58,7 +58,7 @@ public class ChromeTests
 		using var run = new HostRun();
 		var page = run.WritePage("chrome.html", "<html><head><title>Chrome</title></head><body><script>" +
 			"console.log('popup gave ' + window.open('popup.html', 'side'));" +
-			"braroNoNative.webRTC.SetUDPPortRange('10000-10100'); console.log('chrome loaded');" + media + "</script>" +
+			"braroNoNative.webRTC.SetUDPPortRange('10000-10100'); for (var t = Date.now(); Date.now() - t < 1000;); console.log('chrome loaded');" + media + "</script>" +
 			$"<iframe src='http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}/'></iframe></body></html>");
 		run.Start("--skip-healthcheck", "--force", "--starturl=file://" + page);
 		Assert.True(run.WaitForOutput("Expanding browser to 100%", 60), run.Output);
@@ -71,16 +71,22 @@ public class ChromeTests
 		// The window lies at 100,100: a right click on the page focuses it and asks for its menu.
 		Assert.True(run.WaitFor(() => { XInput.RightClick(400, 400); return run.Output.Contains("[cef] context menu"); }, 30), run.Output);
 		Assert.Contains("[cef] context menu: empty, none shown", run.Output);
-		foreach (var chord in new[] { "F12", "F5" })
+		// F5 twice while the page loads (it takes a second): the reload watchdog, 30 s, sees the load.
+		foreach (var chord in new[] { "F12", "F5", "F5" })
 			XInput.Press(chord);
-		Assert.True(run.WaitFor(() => run.Output.Split('\n').Count(l => l.Contains("chrome loaded")) == 2, 30), run.Output);
+		Assert.True(run.WaitFor(() => run.Output.Split('\n').Count(l => l.Contains("chrome loaded")) == 3, 30), run.Output);
 		Assert.Contains("[cef] DevTools requested", run.Output);
 		Assert.Contains("Navigating to file://" + page, run.Output);
+		Assert.False(run.WaitForOutput("WatchdogTimeout", 33), run.Output);
 
-		// A renderer that crashes (a bad system call, as a sandboxed one gets) restarts the program.
-		var renderer = run.Alive().Single(pid => File.ReadAllText($"/proc/{pid}/cmdline").Contains("--type=renderer"));
+		// A renderer that crashes (a bad system call, as a sandboxed one gets) restarts the program,
+		// and so does one that ends otherwise abnormally (a hang-up).
+		int Renderer() => run.Alive().SingleOrDefault(pid => File.ReadAllText($"/proc/{pid}/cmdline").Contains("--type=renderer"));
+		var renderer = Renderer();
 		Assert.Equal(0, kill(renderer, 31));
 		Assert.True(run.WaitForOutput("restart=1 previous=RenderProcessCrashed", 60), run.Output);
 		Assert.Contains("shutdown reason=RenderProcessCrashed", run.Output);
+		Assert.True(run.WaitFor(() => Renderer() is var next && next != 0 && next != renderer && kill(next, 1) == 0, 60), run.Output);
+		Assert.True(run.WaitForOutput("restart=2 previous=RenderProcessCrashed", 60), run.Output);
 	}
 }

@@ -24,8 +24,13 @@ public class ProxyJobTests
 	{
 		using var run = new HostRun();
 		var page = run.WritePage("page.html", "<html><head><title>Proxy</title></head><body><script>braroNoNative.io.ShowProxy();</script></body></html>");
-		run.Start("--skip-healthcheck", "--force", "--starturl=file://" + page);
+		run.Start("--skip-healthcheck", "--force", "--proxy-retry-interval=8", "--starturl=file://" + page);
 		Assert.True(run.WaitFor(() => Windows().Contains("\"Proxy Settings\""), 60), run.Output);
+		// A mouse press in the dialog (centred on the screen) stops its OK after the retry interval.
+		Thread.Sleep(2000);
+		XInput.RightClick(640, 512);
+		Thread.Sleep(7000);
+		Assert.Contains("\"Proxy Settings\"", Windows());
 	}
 
 	[Fact]
