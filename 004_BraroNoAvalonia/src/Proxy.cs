@@ -451,6 +451,7 @@ namespace BraroNo.Avalonia
             }
             else
             {
+                handler.UseProxy = false;
                 Log($"ApplyProxy {id} - {url} NoProxy {resolvedProxy} ");
                 sb.AppendLine($"ApplyProxy {id} - {url} NoProxy {resolvedProxy} ");
             }
