@@ -26,7 +26,7 @@ sealed class HostRun : IDisposable
 			var bin = AppContext.BaseDirectory.TrimEnd('/');
 			var config = Path.GetFileName(Path.GetDirectoryName(bin)!);
 			var root = Path.GetFullPath(Path.Combine(bin, "../../../../.."));
-			return Path.Combine(root, "004_BraroNoAvalonia", "bin", config, "net10.0", "braroNo.dll");
+			return Path.Combine(root, "BraroNo.Avalonia", "bin", config, "net10.0", "braroNo.dll");
 		}
 	}
 

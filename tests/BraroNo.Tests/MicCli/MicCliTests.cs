@@ -30,10 +30,10 @@ public sealed class MicCliFixture : IDisposable
 
     private static string CliPath()
     {
-        // tests/BraroNo.Tests/bin/<Configuration>/<tfm>/ -> 003_BraroNo/bin/<Configuration>/<tfm>/
+        // tests/BraroNo.Tests/bin/<Configuration>/<tfm>/ -> BraroNo.MicCli/bin/<Configuration>/<tfm>/
         var tfm = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
         var root = tfm.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
-        return Path.Combine(root, "003_BraroNo", "bin", tfm.Parent.Name, tfm.Name, "BraroNo.MicCli.dll");
+        return Path.Combine(root, "BraroNo.MicCli", "bin", tfm.Parent.Name, tfm.Name, "BraroNo.MicCli.dll");
     }
 
     public void Dispose() => Directory.Delete(dir, true);
