@@ -194,10 +194,10 @@ public sealed class AsarSelector
 
         // Record the refusal and move the archive aside; when that fails,
         // remember this identity so the same file is not judged again.
-        var wrote = Reject(path, verdict);
+        var movedAside = Reject(path, verdict);
         // After a successful move File.Exists is false on the next call, so no identity needs
         // remembering.
-        if (!wrote)
+        if (!movedAside)
             _refusedIdentity = identity;
 
         // The installer's archive is served instead.
@@ -328,8 +328,8 @@ public sealed class AsarSelector
         // Built on every judgement and stamped with the installer's path and write time; its
         // boot-signal flag is always false.
         var refusal  = RefusalPageArchive();
-        var refusalF = new AsarSelection(refusal, refusal.Header.ListAllFiles(), _bundledPath, lastWrite, SourceBundledRefused, verdict, false);
-        return new BundledJudgement(identity, verdict, served, refusalF);
+        var refusalPage = new AsarSelection(refusal, refusal.Header.ListAllFiles(), _bundledPath, lastWrite, SourceBundledRefused, verdict, false);
+        return new BundledJudgement(identity, verdict, served, refusalPage);
     }
 
     /// <summary>
@@ -369,12 +369,12 @@ public sealed class AsarSelector
     static byte[] PackAsar(params (string Name, byte[] Bytes)[] files)
     {
         var body = new System.IO.MemoryStream();
-        var files2 = new Dictionary<string, object>();
+        var entries = new Dictionary<string, object>();
         foreach (var (name, b) in files)
         {
             // Each offset is the body length before that file's bytes, written as an
             // invariant-culture string.
-            files2[name] = new
+            entries[name] = new
             {
                 size   = b.Length,
                 offset = body.Length.ToString(System.Globalization.CultureInfo.InvariantCulture),
@@ -382,7 +382,7 @@ public sealed class AsarSelector
             body.Write(b);
         }
         var headerJson = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(
-            new { files = files2 });
+            new { files = entries });
         // Rounds the header length up to a multiple of four, e.g. 30 becomes 32 and 32 stays 32.
         var padded = (headerJson.Length + 3) / 4 * 4;
 
