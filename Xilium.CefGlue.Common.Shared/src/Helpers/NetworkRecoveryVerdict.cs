@@ -24,7 +24,7 @@ public static class NetworkRecoveryVerdict {
   /// </summary>
   public static bool ProvesServerReach(string url, int httpStatus) {
     // 1. the numeric side
-    if (httpStatus <= 0 || httpStatus == 407 || httpStatus >= (int)HttpStatusCode.InternalServerError)
+    if (httpStatus <= 0 || httpStatus == (int)HttpStatusCode.ProxyAuthenticationRequired || httpStatus >= (int)HttpStatusCode.InternalServerError)
       return false;
     // 2. the identity side
     if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)
