@@ -11,11 +11,6 @@ namespace Xilium.CefGlue.Common.Shared.Helpers
     /// pair whether they come from the v1 split fields or the v0 "auth" blob.</summary>
     public sealed record ProxyFileContent(string Mode, string Server, string Login, string Password)
     {
-        public string Mode { get; init; } = Mode;
-        public string Server { get; init; } = Server;
-        public string Login { get; init; } = Login;
-        public string Password { get; init; } = Password;
-
         /// <summary>True when the file came from an older writer and should be rewritten in the
         /// current format.</summary>
         public bool NeedsMigration { get; init; }
