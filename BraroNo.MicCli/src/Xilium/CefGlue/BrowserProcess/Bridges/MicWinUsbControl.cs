@@ -258,12 +258,12 @@ internal sealed class MicWinUsbControl : IDisposable
     public bool SetAgc(bool on, int gain, out string error)
         => SetParamInt(0x13, 0x00, on ? 1 : 0, out error) && SetParamInt(0x13, 0x03, gain, out error);
 
-    /// <summary>Reads a parameter. Returns the raw 4-byte value and spec id.</summary>
-    public bool GetParam(byte resid, byte offset, bool isFloat, out int value, out int specId, out string error)
+    /// <summary>Reads a parameter. Returns the raw 4-byte value and exponent.</summary>
+    public bool GetParam(byte resid, byte offset, bool isFloat, out int value, out int exponent, out string error)
     {
         // Both outputs are zeroed first, so they read 0 whenever false is returned.
         value = 0;
-        specId = 0;
+        exponent = 0;
         var wValue = SetRead(offset); // MSB = direction: read
         // Bit 0x40 of wValue carries the encoding and bit 0x80 the direction, so offsets must stay
         // below 0x40 to keep both flags distinct; the table's largest offset is 0x2d.
@@ -275,10 +275,10 @@ internal sealed class MicWinUsbControl : IDisposable
         {
             return false;
         }
-        // value comes from bytes 0 to 3 and specId from bytes 4 to 7, both read as signed
+        // value comes from bytes 0 to 3 and exponent from bytes 4 to 7, both read as signed
         // little-endian integers.
         value = BitConverter.ToInt32(buffer, 0);
-        specId = BitConverter.ToInt32(buffer, 4);
+        exponent = BitConverter.ToInt32(buffer, 4);
         return true;
     }
 
@@ -288,13 +288,13 @@ internal sealed class MicWinUsbControl : IDisposable
     public bool GetParamFloat(byte resid, byte offset, out float value, out string error)
     {
         value = 0;
-        // The float is returned as mantissa and exponent: value * 2^spec.
-        if (!GetParam(resid, offset, true, out var mantissa, out var spec, out error))
+        // The float is returned as mantissa and exponent: value * 2^exponent.
+        if (!GetParam(resid, offset, true, out var mantissa, out var exponent, out error))
         {
             return false;
         }
-        // For example, mantissa 3 with spec -1 gives 1.5, and mantissa 5 with spec 2 gives 20.
-        value = mantissa * (float)Math.Pow(2, spec);
+        // For example, mantissa 3 with exponent -1 gives 1.5, and mantissa 5 with exponent 2 gives 20.
+        value = mantissa * (float)Math.Pow(2, exponent);
         return true;
     }
 
@@ -508,7 +508,7 @@ internal sealed class MicWinUsbControl : IDisposable
         {
             // Only the vendor id is matched (here "vid_20b1"), so the first present interface from
             // that vendor whose path also contains "mi_03" is chosen.
-            var vidPid = $"vid_{VendorIdMain:x4}";
+            var vid = $"vid_{VendorIdMain:x4}";
             var mi = $"mi_{MicControlInterface:D2}";
             var interfaceData = new SP_DEVICE_INTERFACE_DATA { cbSize = (uint)Marshal.SizeOf<SP_DEVICE_INTERFACE_DATA>() };
 
@@ -526,14 +526,14 @@ internal sealed class MicWinUsbControl : IDisposable
                 var normalized = path.ToLowerInvariant();
                 // Both checks run on the lowercased copy, but the original path is returned for
                 // CreateFile.
-                if (normalized.Contains(vidPid) && normalized.Contains(mi))
+                if (normalized.Contains(vid) && normalized.Contains(mi))
                 {
                     return path;
                 }
             }
 
             // Also reached when no interface of the class is present at all.
-            error = $"no WinUSB mic interface found ({vidPid} {mi})";
+            error = $"no WinUSB mic interface found ({vid} {mi})";
             return null;
         }
         finally
