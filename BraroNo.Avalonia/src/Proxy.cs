@@ -141,7 +141,7 @@ namespace BraroNo.Avalonia
                 {
                     // Position counts the bytes written since the file was opened. After 2 MiB the
                     // writer is closed, and the block below opens a new file with a new timestamp.
-                    if (logStream != null && logStream.Position > 2 * 1024 * 1024)
+                    if (logStream != null && logStream.Position > ProxyLogRetention.MaxFileBytes)
                     {
                         logStreamWriter?.Dispose();
                         logStream.Dispose();
@@ -157,14 +157,14 @@ namespace BraroNo.Avalonia
                         var proxyDir = pathFormatter.FormatPath("~/");
                         // The old logs are pruned before the new file is created, so the new file
                         // is not among those counted for retention.
-                        ProxyLogRetention.Prune(proxyDir, LogFileSearchPattern, 5);
+                        ProxyLogRetention.Prune(proxyDir, LogFileSearchPattern, ProxyLogRetention.MaxFiles);
 
                         string proxyFilename = Path.Join(proxyDir,
                             $"proxy_{DateTime.Now:s}_host_{Environment.ProcessId}.log".Replace(':', '-'));
 
                         logStream = new FileStream(proxyFilename, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read);
                         logStreamWriter = new StreamWriter(logStream, Encoding.UTF8) { AutoFlush = true };
-                        logStreamWriter.WriteLine("# brarono-proxy-trace redacted=1");
+                        logStreamWriter.WriteLine(ProxyLogRetention.RedactedMarker);
                     }
 
                     // Every line passes through the redaction, which is why the file header
@@ -466,27 +466,27 @@ namespace BraroNo.Avalonia
             {
                 ReadProxyFile(pathFormatter);
 
-                var proxyHttpClient = new WebProxy();
+                var webProxy = new WebProxy();
                 // A fixed server is used only in FixedServer mode. Otherwise the WebProxy has no
                 // address, and the credentials below are still attached.
                 var fixedProxyUri = CurrentMode == ProxyMode.FixedServer
                     ? BuildFixedProxyUri(CurrentServer)
                     : null;
                 if (fixedProxyUri is not null)
-                    proxyHttpClient.Address = fixedProxyUri;
+                    webProxy.Address = fixedProxyUri;
 
                 if (!String.IsNullOrWhiteSpace(CurrentLogin) && !String.IsNullOrWhiteSpace(CurrentPassword))
                 {
-                    proxyHttpClient.Credentials = new NetworkCredential(CurrentLogin, CurrentPassword);
+                    webProxy.Credentials = new NetworkCredential(CurrentLogin, CurrentPassword);
                 }
                 else
                 {
-                    proxyHttpClient.Credentials = CredentialCache.DefaultCredentials;
+                    webProxy.Credentials = CredentialCache.DefaultCredentials;
                 }
 
                 // This replaces the process-wide default used by HttpClient instances that do not
                 // set their own proxy.
-                HttpClient.DefaultProxy = proxyHttpClient;
+                HttpClient.DefaultProxy = webProxy;
             }
             catch (Exception ex)
             {
@@ -556,7 +556,7 @@ namespace BraroNo.Avalonia
                 {
                     // On a new or expired entry, this logs the old count plus one (or 1 when the URL
                     // is new), even though the stored count restarts at 1.
-                    logBuilder.Append($"- new Url, {(entry.Count) + 1} ");
+                    logBuilder.Append($"- new Url, {entry.Count + 1} ");
                     requestEntry = new RequestEntry() { Url = originUrl, Count = 1, LastCall = DateTimeOffset.Now };
                 }
 
