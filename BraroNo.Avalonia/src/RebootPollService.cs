@@ -527,10 +527,10 @@ namespace BraroNo.Avalonia
 
         private static BeaconResult PostProxyTrace(string serverBaseUrl, string accessToken, ProxyTracePayload payload)
         {
-            var pingUri = new Uri(new Uri(serverBaseUrl), "/vitres/me/proxy-trace");
+            var traceUri = new Uri(new Uri(serverBaseUrl), "/vitres/me/proxy-trace");
 
             var handler = new HttpClientHandler();
-            Proxy.ApplyProxy(PathFormatter.Instance, pingUri, handler);
+            Proxy.ApplyProxy(PathFormatter.Instance, traceUri, handler);
 
             using var httpClient = new HttpClient(handler);
             httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
@@ -539,7 +539,7 @@ namespace BraroNo.Avalonia
 
             string json = JsonSerializer.Serialize(payload, BeaconJsonOptions);
             using var content = new StringContent(json, Encoding.UTF8, "application/json");
-            HttpResponseMessage response = httpClient.PostAsync(pingUri, content).GetAwaiter().GetResult();
+            HttpResponseMessage response = httpClient.PostAsync(traceUri, content).GetAwaiter().GetResult();
             if (response.IsSuccessStatusCode)
                 return BeaconResult.Sent;
             // The same status mapping as PostBeacon: 400, 404, 405 and 501 mean Unsupported, and
@@ -562,12 +562,12 @@ namespace BraroNo.Avalonia
 
         private static BeaconResult PostBeacon(string serverBaseUrl, string accessToken, BootBeacon beacon)
         {
-            var pingUri = new Uri(new Uri(serverBaseUrl), "/vitres/me/boot-beacon");
+            var beaconUri = new Uri(new Uri(serverBaseUrl), "/vitres/me/boot-beacon");
 
             // Each call makes a new handler and client so the current proxy settings are applied
             // to this URI every time.
             var handler = new HttpClientHandler();
-            Proxy.ApplyProxy(PathFormatter.Instance, pingUri, handler);
+            Proxy.ApplyProxy(PathFormatter.Instance, beaconUri, handler);
 
             using var httpClient = new HttpClient(handler);
             httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
@@ -575,7 +575,7 @@ namespace BraroNo.Avalonia
 
             string json = JsonSerializer.Serialize(beacon, BeaconJsonOptions);
             using var content = new StringContent(json, Encoding.UTF8, "application/json");
-            HttpResponseMessage response = httpClient.PostAsync(pingUri, content).GetAwaiter().GetResult();
+            HttpResponseMessage response = httpClient.PostAsync(beaconUri, content).GetAwaiter().GetResult();
             if (response.IsSuccessStatusCode)
                 return BeaconResult.Sent;
             // Old server builds: no such endpoint, or they reject the unknown fields — retry later.
