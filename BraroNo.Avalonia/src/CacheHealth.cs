@@ -69,7 +69,7 @@ public static class CacheHealth
 				var profilePath = Path.Combine(appDataPath, "Default");
 				// Trailing separator makes the prefix test match whole directory names only: with
 				// root "C:\App\", "C:\AppOld\cache" is rejected, while "C:\App\cache" passes.
-				var root = (Path.GetFullPath(appDataPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
+				var root = Path.GetFullPath(appDataPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 				// Paths outside the app data directory are dropped, so a cachePath pointing
 				// elsewhere is never deleted.
 				var purgeRoots = new[] { profilePath, cachePath }
@@ -190,7 +190,7 @@ public static class CacheHealth
 		{
 			armedBy = _state?.ArmedBy;
 			// With no state, 2 is the threshold shown in the log.
-			threshold = _state is null ? 2 : CacheRecoveryPolicy.CacheErrorThresholdFor(_state);
+			threshold = _state is null ? CacheRecoveryPolicy.CacheErrorThreshold : CacheRecoveryPolicy.CacheErrorThresholdFor(_state);
 			codes = string.Join("/", _cacheErrorSamples);
 		}
 
