@@ -9,22 +9,22 @@ public class PathFormatter: IPathFormatter
 	/// </summary>
 	public static PathFormatter Instance => _instance ?? (_instance = new PathFormatter(BraroNoCefConfig.AppDataPath));
 
-	private readonly string _appDataOverride;
-	public PathFormatter(string appDataOverride)
+	private readonly string _appDataPath;
+	public PathFormatter(string appDataPath)
 	{
-		_appDataOverride = appDataOverride;
+		_appDataPath = appDataPath;
 	}
 
-	public string BasePath => _appDataOverride;
+	public string BasePath => _appDataPath;
 
 	public string FormatPath(string filepath)
 	{
-		return AppPath.FormatPath(_appDataOverride, filepath);
+		return AppPath.FormatPath(_appDataPath, filepath);
 	}
 
 	public string ToRelativePath(string absolutePath)
 	{
-		return AppPath.ToRelativePath(_appDataOverride, absolutePath);
+		return AppPath.ToRelativePath(_appDataPath, absolutePath);
 	}
 }
 
