@@ -30,9 +30,9 @@ namespace Xilium.CefGlue.BrowserProcess.DisplaySettings
         {
             // Starts from the current mode so only the refresh rate changes and resolution and
             // position stay the same.
-            var dd = DisplayLogic.QueryCurrentDisplaySettings(id);
-            dd.ScreenRefreshRate = frequency;
-            return DisplayLogic.ChangeSettings(dd, out _, id);
+            var settings = DisplayLogic.QueryCurrentDisplaySettings(id);
+            settings.ScreenRefreshRate = frequency;
+            return DisplayLogic.ChangeSettings(settings, out _, id);
         }
 
         // https://stackoverflow.com/a/36704622
@@ -167,7 +167,7 @@ namespace Xilium.CefGlue.BrowserProcess.DisplaySettings
 
 
                 // List of screens
-                var returnThis = new List<Tuple<MonitorInfo, DISPLAYCONFIG_PATH_INFO>>();
+                var monitors = new List<Tuple<MonitorInfo, DISPLAYCONFIG_PATH_INFO>>();
 
 
                 // i is 1-based and is used in the fallback names and as the default number.
@@ -190,7 +190,7 @@ namespace Xilium.CefGlue.BrowserProcess.DisplaySettings
                     DPIScalingInfo? curDpis = null;
 
                     // get the dpis associated with this display / path
-                    string friendlyName = "";
+                    string devicePath = "";
 
                     if (cur != null)
                     {
@@ -200,12 +200,12 @@ namespace Xilium.CefGlue.BrowserProcess.DisplaySettings
                             // default to 100.
                             curDpis = Display.GetDPIScalingInfo(cur.Item1.sourceInfo.adapterId, cur.Item1.sourceInfo.id);
 
-                            var thingy = DisplayConfigInterop.DeviceTargetNameInfoFromLuid(cur.Item1.targetInfo.adapterId, cur.Item1.targetInfo.id);
-                            monitorName = thingy.monitorFriendlyDeviceName;
+                            var targetName = DisplayConfigInterop.DeviceTargetNameInfoFromLuid(cur.Item1.targetInfo.adapterId, cur.Item1.targetInfo.id);
+                            monitorName = targetName.monitorFriendlyDeviceName;
 
                             // The target device path is kept because GetStableMonitorId takes its
                             // '#'-separated parts and builds a registry key from them.
-                            friendlyName = thingy.monitorDevicePath;
+                            devicePath = targetName.monitorDevicePath;
                         }
                         catch (Exception e)
                         {
@@ -217,7 +217,7 @@ namespace Xilium.CefGlue.BrowserProcess.DisplaySettings
                     // GET SCREEN SETTINGS AND COMBINE EVERYTHING
                     try
                     {
-                        var ddrr = DisplayLogic.QueryCurrentDisplaySettings(s.DeviceName);
+                        var settings = DisplayLogic.QueryCurrentDisplaySettings(s.DeviceName);
 
                         var monitorInfo = new MonitorInfo()
                         {
@@ -232,25 +232,25 @@ namespace Xilium.CefGlue.BrowserProcess.DisplaySettings
                             Name = string.IsNullOrWhiteSpace(monitorName) ? $"Monitor {i}" : monitorName,
 
                             Id = s.DeviceName,
-                            DevicePath = Display.GetStableMonitorId(friendlyName) ?? "",
+                            DevicePath = Display.GetStableMonitorId(devicePath) ?? "",
 
-                            Number = int.TryParse(s.DeviceName.Split("DISPLAY").Last(), out int numba) ? numba : i,
+                            Number = int.TryParse(s.DeviceName.Split("DISPLAY").Last(), out int number) ? number : i,
 
                             IsPrimary = s.Primary,
 
                             // current settings
-                            ScreenRefreshRate = ddrr.ScreenRefreshRate,
-                            X = ddrr.Data.UnionA.dmPositionX,
-                            Y = ddrr.Data.UnionA.dmPositionY,
+                            ScreenRefreshRate = settings.ScreenRefreshRate,
+                            X = settings.Data.UnionA.dmPositionX,
+                            Y = settings.Data.UnionA.dmPositionY,
 
-                            Height = ddrr.Height,
-                            Width = ddrr.Width,
+                            Height = settings.Height,
+                            Width = settings.Width,
 
                             UnawareBounds = s.Bounds,
                         };
 
 
-                        returnThis.Add(Tuple.Create(monitorInfo, cur == null ? new DISPLAYCONFIG_PATH_INFO() : cur.Item1));
+                        monitors.Add(Tuple.Create(monitorInfo, cur == null ? new DISPLAYCONFIG_PATH_INFO() : cur.Item1));
                     }
                     catch (Exception ex)
                     {
@@ -258,7 +258,7 @@ namespace Xilium.CefGlue.BrowserProcess.DisplaySettings
                 }
 
 
-                return returnThis;
+                return monitors;
             }
             catch (Exception e)
             {
