@@ -45,7 +45,7 @@ namespace Xilium.CefGlue.BrowserProcess
             if (string.IsNullOrEmpty(_appDataPath))
                 return;
 
-            string path = Path.Combine(_appDataPath, "proxy");
+            string path = Path.Combine(_appDataPath, ProxyFile.FileName);
 
             // Resetting before the read means a missing, unreadable or partial file leaves the
             // defaults. It also means a Reload never carries over values from an earlier read.
@@ -170,7 +170,7 @@ namespace Xilium.CefGlue.BrowserProcess
                 try
                 {
                     // rotate once a file grows past 2 MB
-                    if (_logStream != null && _logStream.Position > 2 * 1024 * 1024)
+                    if (_logStream != null && _logStream.Position > ProxyLogRetention.MaxFileBytes)
                     {
                         // Both objects are closed and nulled so the block below opens a new
                         // timestamped file, but only if a marker still exists.
@@ -186,7 +186,7 @@ namespace Xilium.CefGlue.BrowserProcess
                             return;
 
                         string logDirectory = _appDataPath;
-                        ProxyLogRetention.Prune(logDirectory, LogFileSearchPattern, 5);
+                        ProxyLogRetention.Prune(logDirectory, LogFileSearchPattern, ProxyLogRetention.MaxFiles);
 
                         // The name combines a sortable local timestamp, with colons swapped for
                         // dashes because Windows file names forbid them, and the process id. This
@@ -196,7 +196,7 @@ namespace Xilium.CefGlue.BrowserProcess
                             Path.Combine(logDirectory, $"proxy_{DateTime.Now.ToString("s").Replace(':', '-')}_cef_{Environment.ProcessId}.log"),
                             FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read);
                         _logStreamWriter = new StreamWriter(_logStream, Encoding.UTF8) { AutoFlush = true };
-                        _logStreamWriter.WriteLine("# brarono-proxy-trace redacted=1");
+                        _logStreamWriter.WriteLine(ProxyLogRetention.RedactedMarker);
                     }
 
                     // Each line gets a sortable local-time prefix, and its text goes through
