@@ -68,7 +68,7 @@ public class AirplayMDns
     /// <summary>
     /// Empty until Serve runs, so queries received before then produce no answers and no reply.
     /// </summary>
-    static List<Action<NetworkInterface, Question, Message, bool>> setters = new List<Action<NetworkInterface, Question, Message, bool>>();
+    static List<Action<NetworkInterface, Question, Message, bool>> responders = new List<Action<NetworkInterface, Question, Message, bool>>();
     /// <summary>
     /// The parameters shadow the static fields with the same names, and the callbacks capture the
     /// parameters, so each call's values stay bound to the callbacks it builds.
@@ -122,7 +122,7 @@ public class AirplayMDns
 
         // Each callback receives the interface, one question, the response being built, and
         // whether non-matching records should be added as additional.
-        setters = new List<Action<NetworkInterface, Question, Message, bool>> {
+        responders = new List<Action<NetworkInterface, Question, Message, bool>> {
             //SRV raop
             (nic, question, m, addAsAdditional) => {
                 // Without a mac, none of the service records are published; only the address
@@ -293,14 +293,14 @@ public class AirplayMDns
     static void InitNetServices() {
         if(mdnsService == null) {
             mdnsService = new MulticastServiceNets();
-            // The handler reads the static setters list on every query, so callbacks installed by
+            // The handler reads the static responders list on every query, so callbacks installed by
             // a later Serve take effect without subscribing again.
             mdnsService.QueryReceived += (Message message, NetworkInterface nic) => {
                 if (message.IsQuery) {
                     var response = message.CreateResponse();
 
                     message.Questions.ForEach(q => {
-							setters.ForEach(item => {
+							responders.ForEach(item => {
 								// Passing true puts every record that does not match this question
 								// into the additional section.
 								item(nic, q, response, true);
