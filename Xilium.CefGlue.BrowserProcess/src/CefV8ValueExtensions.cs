@@ -78,9 +78,9 @@ namespace Xilium.CefGlue.BrowserProcess
             // Int and uint values widen to double without loss, so 7 becomes 7.0. This accepts the
             // same numeric kinds as GetIntProperty but keeps fractions.
             if (value.IsInt)
-                return (double)value.GetIntValue();
+                return value.GetIntValue();
             if (value.IsUInt)
-                return (double)value.GetUIntValue();
+                return value.GetUIntValue();
             if (value.IsDouble)
                 return value.GetDoubleValue();
 
@@ -182,8 +182,7 @@ namespace Xilium.CefGlue.BrowserProcess
                     // Each element goes to map unchecked, so map must handle undefined, null or
                     // wrong-typed elements. Whatever map returns, including null, is added. An
                     // exception from map leaves this method and the partial list is discarded.
-                    var mapped = map(item);
-                    result.Add(mapped);
+                    result.Add(map(item));
                 }
                 return result;
             }

@@ -97,8 +97,8 @@ public static class SubprocessConfig
 
                 // Same guard as the window handle: a bad or missing number is ignored and leaves
                 // ParentProcessId at 0, which SubprocessEntry treats as no parent to monitor.
-                case "--mpid" when value != null && int.TryParse(value, out var cltPid):
-                    ParentProcessId = cltPid;
+                case "--mpid" when value != null && int.TryParse(value, out var parentPid):
+                    ParentProcessId = parentPid;
                     break;
 
                 case "--dbg":

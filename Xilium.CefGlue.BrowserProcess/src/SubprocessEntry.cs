@@ -44,7 +44,7 @@ public static class SubprocessEntry
         var customSchemes = CustomScheme.FromCommandLineValue(GetArgumentValue(args, "--custom-scheme"));
         // Execute the secondary process.
         return CefRuntime.ExecuteProcess(
-            new CefMainArgs(["BrowserProcess", ..args.ToArray()]), 
+            new CefMainArgs(["BrowserProcess", ..args]), 
             new RendererCefApp(customSchemes), 
             nint.Zero);
     }

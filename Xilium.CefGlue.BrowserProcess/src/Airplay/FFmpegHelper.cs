@@ -16,8 +16,7 @@ internal static class FFmpegHelper
         var bufferSize = 1024;
         var buffer = stackalloc byte[bufferSize];
         ffmpeg.av_strerror(error, buffer, (ulong)bufferSize);
-        var message = Marshal.PtrToStringAnsi((IntPtr)buffer);
-        return message;
+        return Marshal.PtrToStringAnsi((IntPtr)buffer);
     }
 
     public static int ThrowExceptionIfError(this int error)

@@ -156,9 +156,7 @@ public class DirectSoundAudioCapture : IAudioCapture
                 // The pending frame never holds more than the configured frame size, so this is
                 // zero or more.
                 int outputNeeded = _configuredFrameSize - _frame.Count;
-                int sourceConsumed;
-
-                sourceConsumed = Math.Min(outputNeeded, monoShorts.Length - sourceIdx);
+                int sourceConsumed = Math.Min(outputNeeded, monoShorts.Length - sourceIdx);
                 // With a frame size of zero nothing can be added, and this break keeps the loop
                 // from spinning.
                 if (sourceConsumed == 0)
