@@ -162,10 +162,10 @@ class Program
 		Telemetry.SetPathFormatter(PathFormatter.Instance);
 
 		int restartCount = 0;
-		if (BraroNoCefConfig.ArgsDictionary.TryGetValue("--restart", out var restar))
+		if (BraroNoCefConfig.ArgsDictionary.TryGetValue("--restart", out var restartArg))
 		{
 			// A missing or non-numeric --restart value leaves the count at 0.
-			int.TryParse(restar, out restartCount);
+			int.TryParse(restartArg, out restartCount);
 		}
 
 		BootInfo.EmitProcessStarted(restartCount);
