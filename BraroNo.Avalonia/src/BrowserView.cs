@@ -67,8 +67,8 @@ public partial class BrowserView : UserControl
         _browser.ContextMenuHandler = new NoContextMenuHandler();
         _browser.KeyboardHandler = new DevToolsKeyboardHandler(() => _browser?.ShowDeveloperTools(), () => NavigateToStartUrl());
 
-        var disableWebSecurity = BraroNoCefConfig.ArgsFlags.Exists(f => f.Equals("--allow-unsigned-asar", StringComparison.OrdinalIgnoreCase));
-        if (disableWebSecurity)
+        var allowUnsignedBundledAsar = BraroNoCefConfig.ArgsFlags.Exists(f => f.Equals("--allow-unsigned-asar", StringComparison.OrdinalIgnoreCase));
+        if (allowUnsignedBundledAsar)
         {
             var msg = $"WARNING --allow-unsigned-asar: the installer's app.asar is served even when its signature does not verify";
             Log(msg);
@@ -90,17 +90,17 @@ public partial class BrowserView : UserControl
             () => Proxy.CurrentLogin,
             () => Proxy.CurrentPassword,
             Proxy.DetectProxyFail,
-            disableWebSecurity);
+            allowUnsignedBundledAsar);
         _browser.RequestHandler = _requestHandler;
 
         BraroNoSerialChooserIpc.Register(_browser);
 
         _browser.RegisterProcessMessageHandler("RegisterAppAuthorizations", (browser, frame, sourceProcess, message) =>
         {
-            var callId = message.Arguments.GetString(0)!;
-            var cmds = message.Arguments.GetString(1)?.Split(',', StringSplitOptions.RemoveEmptyEntries) ?? Array.Empty<string>();
-            var registeredFrame = message.Arguments.Count > 2 ? message.Arguments.GetString(2) : null;
-            _requestHandler.RegisterAppAuthorizations(callId, cmds, registeredFrame);
+            var appId = message.Arguments.GetString(0)!;
+            var authorizations = message.Arguments.GetString(1)?.Split(',', StringSplitOptions.RemoveEmptyEntries) ?? Array.Empty<string>();
+            var connectorUrl = message.Arguments.Count > 2 ? message.Arguments.GetString(2) : null;
+            _requestHandler.RegisterAppAuthorizations(appId, authorizations, connectorUrl);
         });
 
         BraroNoCorsBypassIpc.Register(_requestHandler);
@@ -117,7 +117,7 @@ public partial class BrowserView : UserControl
         {
             int callId = message.Arguments.GetInt(0);
             var frameName = message.Arguments.GetString(1) ?? "";
-            var authCmd = message.Arguments.GetString(2) ?? "";
+            var targetFrameName = message.Arguments.GetString(2) ?? "";
             var script = message.Arguments.GetString(3) ?? "";
 
             void Finish(bool success, string? resultJson, string? error)
@@ -153,7 +153,7 @@ public partial class BrowserView : UserControl
                 Finish(false, null, "not authorized: injectScriptIntoFrame");
                 return;
             }
-            if (string.IsNullOrEmpty(authCmd)) { Finish(false, null, "target frame not found"); return; }
+            if (string.IsNullOrEmpty(targetFrameName)) { Finish(false, null, "target frame not found"); return; }
 
             // Scope the target to the calling app's own subtree: the app's
             // root and its descendant frames, never another app or the shell.
@@ -163,7 +163,7 @@ public partial class BrowserView : UserControl
             foreach (var id in browser.GetFrameIdentifiers())
             {
                 var candidate = browser.GetFrameByIdentifier(id);
-                if (candidate == null || candidate.Name != authCmd) continue;
+                if (candidate == null || candidate.Name != targetFrameName) continue;
                 foundAnyWithName = true;
                 if (!_requestHandler.IsNestedInSameApp(candidate, callerFrame)) continue;
                 // A match below the calling frame settles it outright;
@@ -507,7 +507,7 @@ public partial class BrowserView : UserControl
 
     private void StartHealthcheckRedirectPoll()
     {
-        int intervalSeconds = 3;
+        int intervalSeconds = HealthcheckRedirectPollSeconds;
         if (BraroNoCefConfig.ArgsDictionary.TryGetValue("--healthcheck-redirect-interval", out var argInterval)
             && int.TryParse(argInterval, out var parsedInterval) && parsedInterval > 0)
             intervalSeconds = parsedInterval;
@@ -730,9 +730,9 @@ public partial class BrowserView : UserControl
 
         if (Proxy.CurrentMode == ProxyMode.FixedServer)
         {
-            var errorCode = (int)e.ErrorCode;
-            if (errorCode == -130 || errorCode == -104 || errorCode == -102
-                || errorCode == -118 || errorCode == -127)
+            var errorCode = e.ErrorCode;
+            if (errorCode == CefErrorCode.ProxyConnectionFailed || errorCode == CefErrorCode.ConnectionFailed || errorCode == CefErrorCode.ConnectionRefused
+                || errorCode == CefErrorCode.ConnectionTimedOut || errorCode == CefErrorCode.ProxyAuthRequested)
             {
                 Proxy.Log($"Load error with proxy: {e.ErrorCode} on {e.FailedUrl}, scheduling reload");
                 ScheduleReload();
