@@ -116,8 +116,8 @@ public class DevToolsKeyboardHandler : Xilium.CefGlue.Common.Handlers.KeyboardHa
     {
         var isZoomKey = (keyEvent.EventType == Xilium.CefGlue.CefKeyEventType.RawKeyDown
                          || keyEvent.EventType == Xilium.CefGlue.CefKeyEventType.KeyDown)
-                        && ((int)keyEvent.Modifiers & (int)Xilium.CefGlue.CefEventFlags.ControlDown) != 0
-                        && ((int)keyEvent.Modifiers & (int)Xilium.CefGlue.CefEventFlags.AltDown) == 0;
+                        && (keyEvent.Modifiers & Xilium.CefGlue.CefEventFlags.ControlDown) != 0
+                        && (keyEvent.Modifiers & Xilium.CefGlue.CefEventFlags.AltDown) == 0;
         if (isZoomKey)
         {
             var keyCode = keyEvent.WindowsKeyCode;

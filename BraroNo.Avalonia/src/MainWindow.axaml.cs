@@ -38,7 +38,7 @@ public partial class MainWindow : AvaloniaWindow
 	private const uint WM_APP_MAINWIN_SETWINDOWED = 0x899B;
 
 	// WM_DPICHANGED message  
-	private const uint WM_DPICHANGED = 0x0002E0;
+	private const uint WM_DPICHANGED = 0x02E0;
 
 	[DllImport("dwmapi.dll", CharSet = CharSet.Unicode, PreserveSig = false)]
 	private static extern void DwmSetWindowAttribute(nint hwnd, int attribute, ref int pvAttribute, int cbAttribute);
@@ -291,7 +291,7 @@ public partial class MainWindow : AvaloniaWindow
 				break;
 			// Decoration changes are posted to the UI thread, while the popup hook is toggled
 			// directly inside the hook.
-			case (uint)WM_APP_MAINWIN_SETFULLSCREEN:
+			case WM_APP_MAINWIN_SETFULLSCREEN:
 				// Set window to full screen
 				Dispatcher.UIThread.Post(() =>
 				{
@@ -300,7 +300,7 @@ public partial class MainWindow : AvaloniaWindow
 				CefSelectPopupTopmostHook.Enable(_windowHandle);
 				handled = true;
 				break;
-			case (uint)WM_APP_MAINWIN_SETWINDOWED:
+			case WM_APP_MAINWIN_SETWINDOWED:
 				// Revert window to windowed
 				Dispatcher.UIThread.Post(() =>
 				{
