@@ -7,7 +7,6 @@ using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Storage.Streams;
-using WinRTStorage = Windows.Storage.Streams.DataWriter;
 using Buffer = System.Buffer;
 
 namespace Xilium.CefGlue.BrowserProcess.Bridges;
@@ -151,7 +150,7 @@ public class BluetoothDiscoveryBridge : BaseBridge
 
         handler.RegisterJsFunction(SetLastData, @"SetLastData");
         handler.RegisterJsFunction(StartAdvertising, @"StartAdvertising");
-        handler.RegisterJsFunction(StopAdvertisingFunction, @"StopAdvertising");
+        handler.RegisterJsFunction(StopAdvertising, @"StopAdvertising");
 
         // Just for debugging
         handler.RegisterJsFunction(GetLogs, @"GetLogs");
@@ -200,7 +199,7 @@ public class BluetoothDiscoveryBridge : BaseBridge
         return null;
     }
 
-    public CefV8Value StopAdvertisingFunction(CefV8Value obj, CefV8Value[] arguments)
+    public CefV8Value StopAdvertising(CefV8Value obj, CefV8Value[] arguments)
     {
         Log("StopAdvertising called");
         bridge.SetValue("isAdvertising", CefV8Value.CreateBool(false), CefV8PropertyAttribute.None);
@@ -435,10 +434,9 @@ public class BluetoothDiscoveryBridge : BaseBridge
             }
 
             // Whatever is left after the fixed fields is used for the name.
-            int advLimit = ManufacturerDataMaxBytes;              // 24
             // This value is never negative because the check above returned when fixedFields
             // exceeded the budget. It can be zero, and then the name is simply left out.
-            int nameBudget = advLimit - fixedFields;              // what's left
+            int nameBudget = ManufacturerDataMaxBytes - fixedFields;  // what's left
             var nameBytes = EncodeNameUtf8(name, nameBudget);     // [] if empty/missing
 
             var payload = new byte[fixedFields + nameBytes.Length];
@@ -452,7 +450,7 @@ public class BluetoothDiscoveryBridge : BaseBridge
 
             // Byte order does not affect WriteBytes. The payload bytes go out exactly as laid out
             // above.
-            var writer = new WinRTStorage { ByteOrder = ByteOrder.LittleEndian };
+            var writer = new DataWriter { ByteOrder = ByteOrder.LittleEndian };
             writer.WriteBytes(payload);
 
             var mfg = new BluetoothLEManufacturerData(ManufacturerCompanyId, writer.DetachBuffer());
@@ -518,7 +516,7 @@ public class BluetoothDiscoveryBridge : BaseBridge
     // ----------------------------------------------------------------
     private static IBuffer GetStringBuffer(string value)
     {
-        var writer = new WinRTStorage { ByteOrder = ByteOrder.LittleEndian };
+        var writer = new DataWriter { ByteOrder = ByteOrder.LittleEndian };
         writer.WriteString(value);
         return writer.DetachBuffer();
     }
