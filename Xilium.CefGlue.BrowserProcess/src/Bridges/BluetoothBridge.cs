@@ -223,7 +223,7 @@ public class BluetoothBridge : BaseBridge
                 }
             }
 
-            async Task<Func<CefV8Value>> sw()
+            async Task<Func<CefV8Value>> WriteValue()
             {
                 var gattCharacteristicsResult = await btState.Service.GetCharacteristicsForUuidAsync(characteristicId);
                 var retrievedCharacteristics = gattCharacteristicsResult.Characteristics;
@@ -242,7 +242,7 @@ public class BluetoothBridge : BaseBridge
                     return obj;
                 };
             }
-            ExecuteTask(func, sw);
+            ExecuteTask(func, WriteValue);
         }
         return null;
     }
@@ -277,7 +277,7 @@ public class BluetoothBridge : BaseBridge
                 }
             }
 
-            async Task<Func<CefV8Value>> sz(CancellationToken ct)
+            async Task<Func<CefV8Value>> ReadValue(CancellationToken ct)
             {
                 var gattCharacteristicsResult = await btState.Service.GetCharacteristicsForUuidAsync(characteristicId);
                 var retrievedCharacteristics = gattCharacteristicsResult.Characteristics;
@@ -316,7 +316,7 @@ public class BluetoothBridge : BaseBridge
                     return CefV8Value.CreateNull();
                 };
             }
-            ExecuteTask(second, sz);
+            ExecuteTask(second, ReadValue);
         }
         return null;
     }
@@ -474,15 +474,15 @@ public class BluetoothBridge : BaseBridge
                     // can only be created on the renderer thread.
                     return () =>
                     {
-                        CefV8Value[] servicesArray = service
+                        CefV8Value[] characteristicValues = service
                             .GetAllCharacteristics()
                             .ToArray()
                             .Select(CharacteristicsToV8Value)
                             .ToArray();
-                        var arrayCharacteristics = CefV8Value.CreateArray(servicesArray.Length);
-                        for (int i = 0; i < servicesArray.Length; i++)
+                        var arrayCharacteristics = CefV8Value.CreateArray(characteristicValues.Length);
+                        for (int i = 0; i < characteristicValues.Length; i++)
                         {
-                            arrayCharacteristics.SetValue(i, servicesArray[i]);
+                            arrayCharacteristics.SetValue(i, characteristicValues[i]);
                         }
 
                         var obj = CefV8Value.CreateObject();
