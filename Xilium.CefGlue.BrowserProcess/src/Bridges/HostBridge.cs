@@ -85,13 +85,13 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
         /// </summary>
         protected virtual void InitializeBridges(CefFrame frame)
         {
-            var oldNatives = Frame.V8Context.GetGlobal().GetValue("braroNoNative");
+            var braroNoNative = Frame.V8Context.GetGlobal().GetValue("braroNoNative");
 
-            RegisterDisposable(new IOBridge(frame, PathFormatter, oldNatives, true));
+            RegisterDisposable(new IOBridge(frame, PathFormatter, braroNoNative, true));
 
-            RegisterDisposable(new LogsBridge(frame, oldNatives, PathFormatter));
+            RegisterDisposable(new LogsBridge(frame, braroNoNative, PathFormatter));
 
-            RegisterDisposable(new WebRTCBridge(frame, oldNatives));
+            RegisterDisposable(new WebRTCBridge(frame, braroNoNative));
         }
 
         private string GetPlatformName()
