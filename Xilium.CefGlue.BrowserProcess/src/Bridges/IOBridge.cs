@@ -359,7 +359,7 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
                             {
                                 CancellationToken.ThrowIfCancellationRequested();
 
-                                var cefrReceived = CefV8Value.CreateInt((Int32)received);
+                                var cefrReceived = CefV8Value.CreateInt(received);
 
                                 var status = CefV8Value.CreateObject(null);
                                 status.SetValue("received", cefrReceived);
@@ -709,16 +709,16 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
                                 using (var memory = new MemoryStream())
                                 {
                                     var chunk = new byte[81920];
-                                    int bw;
-                                    while ((bw = await stream.ReadAsync((Memory<byte>)chunk, timeout.Token)) > 0)
+                                    int bytesRead;
+                                    while ((bytesRead = await stream.ReadAsync(chunk, timeout.Token)) > 0)
                                     {
-                                        if (memory.Length + bw > maxBytes)
+                                        if (memory.Length + bytesRead > maxBytes)
                                         {
                                             memory.Write(chunk, 0, (int)(maxBytes - memory.Length));
                                             truncated = true;
                                             break;
                                         }
-                                        memory.Write(chunk, 0, bw);
+                                        memory.Write(chunk, 0, bytesRead);
                                     }
                                     body = memory.ToArray();
                                 }
