@@ -242,22 +242,22 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
                 && arguments[2].IsUInt
                 && arguments[4].IsFunction)
             {
-                var arg0 = arguments[0];
-                var arg1 = arguments[1];
-                var arg2 = arguments[2];
-                var arg3 = arguments[3];
-                var arg4 = arguments[4];
+                var name = arguments[0];
+                var width = arguments[1];
+                var height = arguments[2];
+                var macAddress = arguments[3];
+                var callback = arguments[4];
 
                 // A server started by an earlier call is stopped, and its callback released, first.
                 if (currentOptions.HasValue)
                     Stop(obj, arguments);
                 onMessage?.Dispose();
-                onMessage = arg4;
+                onMessage = callback;
                 // onMessage is untracked so it outlives the current V8 context scope. Dispose
                 // releases it.
                 CefObjectTracker.Untrack(onMessage);
 
-                this.StartAirplay(arg0.GetStringValue(), arg1.GetUIntValue(), arg2.GetUIntValue(), arg3.GetStringValue(), false);
+                this.StartAirplay(name.GetStringValue(), width.GetUIntValue(), height.GetUIntValue(), macAddress.GetStringValue(), false);
             }
 
             return null;
@@ -311,14 +311,14 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
         {
             if (arguments.Length > 0 && arguments[0].IsObject)
             {
-                var arg0 = arguments[0];
+                var options = arguments[0];
 
                 // Every property is required, and a missing one throws back into the calling
                 // script.
-                var hostname = CefV8ValueExtensions.GetStringProperty(arg0, "hostname") ?? throw new ArgumentNullException("hostname is null");
-                var mac = CefV8ValueExtensions.GetStringProperty(arg0, "mac") ?? throw new ArgumentNullException("mac is null");
-                var name = CefV8ValueExtensions.GetStringProperty(arg0, "name") ?? throw new ArgumentNullException("name is null");
-                var pk = CefV8ValueExtensions.GetStringProperty(arg0, "pk") ?? throw new ArgumentNullException("pk is null");
+                var hostname = CefV8ValueExtensions.GetStringProperty(options, "hostname") ?? throw new ArgumentNullException("hostname is null");
+                var mac = CefV8ValueExtensions.GetStringProperty(options, "mac") ?? throw new ArgumentNullException("mac is null");
+                var name = CefV8ValueExtensions.GetStringProperty(options, "name") ?? throw new ArgumentNullException("name is null");
+                var pk = CefV8ValueExtensions.GetStringProperty(options, "pk") ?? throw new ArgumentNullException("pk is null");
                 AirplayMDns.Serve(hostname, mac, name, pk, false);
             }
 
