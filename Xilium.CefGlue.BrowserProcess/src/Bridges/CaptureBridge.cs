@@ -259,14 +259,14 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
         /// only be touched there. Nothing happens after disposal. A capture that a restart
         /// replaced (its list is no longer the current one) leaves isCapturing to the new one.
         /// </summary>
-        void ResolveCapturePromises(Exception? ex, List<CefV8Value> cefV8Values, List<CefV8Value> capturePromises)
+        void ResolveCapturePromises(Exception? ex, List<CefV8Value> promisesToSettle, List<CefV8Value> capturePromises)
         {
             if (IsDisposed)
                 return;
 
             PostRenderTask(context =>
             {
-                foreach (var promise in cefV8Values)
+                foreach (var promise in promisesToSettle)
                 {
                     // Entries that are not promises, such as the null that CreatePromiseInContext
                     // returns when context entry fails, are skipped.
