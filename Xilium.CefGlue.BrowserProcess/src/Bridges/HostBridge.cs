@@ -209,12 +209,12 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
             _pendingFrameCalls = new();
 
         /// <summary>
-        /// JS -> Host: execute a callback inside a browser or popup frame.
-        /// Returns a Promise that resolves with the callback return value.
-        /// Arguments: (kind: string, popupId: string, callbackName: string)
-        ///   kind      "browser" | "popup"
-        ///   popupId   ignored when kind === "browser"
-        ///   callback  name of a property on frameApi.callbacks
+        /// JS -> Host: execute a script inside a frame of an app frame.
+        /// Returns a Promise that resolves with the script's return value as JSON text.
+        /// Arguments: (appFrameName: string, targetFrameName: string, script: string)
+        ///   appFrameName     name of the app frame that calls (it needs injectScriptIntoFrame)
+        ///   targetFrameName  name of the frame the script runs in
+        ///   script           the script's body
         /// </summary>
         public CefV8Value ExecuteInFrame(CefV8Value obj, CefV8Value[] arguments)
         {
@@ -226,9 +226,9 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
                 return CefV8Value.CreateNull();
             }
 
-            var kind = arguments[0].GetStringValue();
-            var popupId = arguments[1].GetStringValue();
-            var callbackName = arguments[2].GetStringValue();
+            var appFrameName = arguments[0].GetStringValue();
+            var targetFrameName = arguments[1].GetStringValue();
+            var script = arguments[2].GetStringValue();
 
             var callId = Interlocked.Increment(ref _lastFrameCallId);
             var context = CefV8Context.GetCurrentContext();
@@ -264,9 +264,9 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
 
             var msg = CefProcessMessage.Create("ExecuteInFrameRequest");
             msg.Arguments.SetInt(0, callId);
-            msg.Arguments.SetString(1, kind);
-            msg.Arguments.SetString(2, popupId);
-            msg.Arguments.SetString(3, callbackName);
+            msg.Arguments.SetString(1, appFrameName);
+            msg.Arguments.SetString(2, targetFrameName);
+            msg.Arguments.SetString(3, script);
             browserFrame.SendProcessMessage(CefProcessId.Browser, msg);
 
             return promise;
