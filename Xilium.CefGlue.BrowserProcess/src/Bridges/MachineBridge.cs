@@ -86,34 +86,34 @@ public class MachineBridge : BaseBridge
     private void InitWatchers()
     {
         // Devices WatcherAudioCapture
-        TypedEventHandler<DeviceWatcher, object> tcsAudioEnumCompleted = null;
-        tcsAudioEnumCompleted = (s, a) =>
+        TypedEventHandler<DeviceWatcher, object> onAudioEnumCompleted = null;
+        onAudioEnumCompleted = (s, a) =>
         {
             firstAudioDevicesEnumCompleted = true;
-            watcherAudioDevices.EnumerationCompleted -= tcsAudioEnumCompleted;
+            watcherAudioDevices.EnumerationCompleted -= onAudioEnumCompleted;
         };
 
         // Devices AudioRender/Output
-        TypedEventHandler<DeviceWatcher, object> tcsAudioOutputEnumCompleted = null;
-        tcsAudioOutputEnumCompleted = (s, a) =>
+        TypedEventHandler<DeviceWatcher, object> onAudioOutputEnumCompleted = null;
+        onAudioOutputEnumCompleted = (s, a) =>
         {
             firstAudioOutputEnumCompleted = true;
-            watcherAudioOutputDevices.EnumerationCompleted -= tcsAudioOutputEnumCompleted;
+            watcherAudioOutputDevices.EnumerationCompleted -= onAudioOutputEnumCompleted;
         };
 
         // Devices Video
-        TypedEventHandler<DeviceWatcher, object> tcsVideoEnumCompleted = null;
-        tcsVideoEnumCompleted = (s, a) =>
+        TypedEventHandler<DeviceWatcher, object> onVideoEnumCompleted = null;
+        onVideoEnumCompleted = (s, a) =>
         {
             firstVideoDevicesEnumCompleted = true;
-            watcherVideoDevices.EnumerationCompleted -= tcsVideoEnumCompleted;
+            watcherVideoDevices.EnumerationCompleted -= onVideoEnumCompleted;
         };
 
         // EnumerationCompleted handlers are attached before Start so the first completion cannot
         // be missed.
-        watcherAudioDevices.EnumerationCompleted += tcsAudioEnumCompleted;
-        watcherAudioOutputDevices.EnumerationCompleted += tcsAudioOutputEnumCompleted;
-        watcherVideoDevices.EnumerationCompleted += tcsVideoEnumCompleted;
+        watcherAudioDevices.EnumerationCompleted += onAudioEnumCompleted;
+        watcherAudioOutputDevices.EnumerationCompleted += onAudioOutputEnumCompleted;
+        watcherVideoDevices.EnumerationCompleted += onVideoEnumCompleted;
 
         watcherAudioDevices.Added += (s, a) => DevicesUpdate();
         watcherAudioDevices.Removed += (s, a) => DevicesUpdate();
@@ -220,14 +220,14 @@ public class MachineBridge : BaseBridge
 
     private static bool IsRebootPending()
     {
-        using var rk1 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired");
-        using var rk2 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending");
-        using var rk3 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Session Manager");
+        using var autoUpdateRebootKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired");
+        using var servicingRebootKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending");
+        using var sessionManagerKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Session Manager");
         // Each of the three sources is enough: either servicing key existing, or any queued file
         // rename operation.
-        string[] pendingFileRenameOperations = (string[])(rk3?.GetValue("PendingFileRenameOperations") ?? new string[0]);
+        string[] pendingFileRenameOperations = (string[])(sessionManagerKey?.GetValue("PendingFileRenameOperations") ?? new string[0]);
 
-        return rk1 != null || rk2 != null || pendingFileRenameOperations.Length > 0;
+        return autoUpdateRebootKey != null || servicingRebootKey != null || pendingFileRenameOperations.Length > 0;
     }
     #endregion
 
@@ -859,10 +859,10 @@ public class MachineBridge : BaseBridge
     #region GetHardwareInfo
     public CefV8Value GetHardwareInfo(CefV8Value obj, CefV8Value[] arguments)
     {
-        Microsoft.Win32.RegistryKey? auKey = null;
+        Microsoft.Win32.RegistryKey? biosKey = null;
         try
         {
-            auKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS");
+            biosKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS");
         }
         catch (Exception)
         {
@@ -871,15 +871,15 @@ public class MachineBridge : BaseBridge
 
         var result = CefV8Value.CreateObject();
 
-        Action<string> getAuValue = (valueName) =>
+        Action<string> setBiosValue = (valueName) =>
         {
-            if (auKey is null) return;
+            if (biosKey is null) return;
 
             try
             {
                 // A missing or non-string BIOS value is set as "" instead of being left out; only
                 // a missing BIOS key leaves all seven out.
-                var value = auKey?.GetValue(valueName) as string ?? "";
+                var value = biosKey?.GetValue(valueName) as string ?? "";
                 result.SetValue(valueName, CefV8Value.CreateString(value), CefV8PropertyAttribute.None);
             }
             catch (Exception)
@@ -888,13 +888,13 @@ public class MachineBridge : BaseBridge
             }
         };
 
-        getAuValue("BIOSVersion");
-        getAuValue("SystemManufacturer");
-        getAuValue("SystemProductName");
-        getAuValue("SystemSKU");
-        getAuValue("BaseBoardManufacturer");
-        getAuValue("BaseBoardProduct");
-        getAuValue("BaseBoardVersion");
+        setBiosValue("BIOSVersion");
+        setBiosValue("SystemManufacturer");
+        setBiosValue("SystemProductName");
+        setBiosValue("SystemSKU");
+        setBiosValue("BaseBoardManufacturer");
+        setBiosValue("BaseBoardProduct");
+        setBiosValue("BaseBoardVersion");
 
         // May block on the first call if no snapshot exists yet; later calls return the cached one
         // and refresh it in the background once older than 30 seconds.
@@ -1105,12 +1105,12 @@ public class MachineBridge : BaseBridge
                     }
 
                     using var searcher = new System.Management.ManagementObjectSearcher("root\\cimv2", "select * from Win32_NetworkAdapterConfiguration");
-                    foreach (var networkAdapters_temp in searcher.Get())
+                    foreach (var adapter in searcher.Get())
                     {
                         string? Mac = null, Caption = null;
                         string[] IP = null;
                         var enabled = false;
-                        foreach (var data in networkAdapters_temp.Properties)
+                        foreach (var data in adapter.Properties)
                         {
                             if (data.Value is null) continue;
 
@@ -1174,9 +1174,9 @@ public class MachineBridge : BaseBridge
                 try
                 {
                     // A non-numeric or empty MemoryDevices value leaves the slot count null.
-                    if (int.TryParse(Identifier("Win32_PhysicalMemoryArray", "MemoryDevices"), out var x))
+                    if (int.TryParse(Identifier("Win32_PhysicalMemoryArray", "MemoryDevices"), out var slots))
                     {
-                        memorySlots = x;
+                        memorySlots = slots;
                     }
                     else memorySlots = null;
 
