@@ -609,14 +609,14 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
 
                 if (fileSize > 0)
                 {
-                    var writenBytes = writtenBytesRegex.Matches(text);
-                    if (writenBytes.Count > 0)
+                    var writtenBytes = writtenBytesRegex.Matches(text);
+                    if (writtenBytes.Count > 0)
                     {
                         // The percentage is the last "Written bytes" value in this chunk over the
                         // announced size. For example 0x920 (2336) of 0x1240 (4672) gives 50. It
                         // is clamped to 99 so that 100 only ever appears once RunFlash records
                         // success.
-                        var progress = (int)(Convert.ToInt64(writenBytes[^1].Groups[1].Value, 16) * 100 / fileSize);
+                        var progress = (int)(Convert.ToInt64(writtenBytes[^1].Groups[1].Value, 16) * 100 / fileSize);
                         lock (flashLock) flashPercent = Math.Max(0, Math.Min(99, progress));
                     }
                 }

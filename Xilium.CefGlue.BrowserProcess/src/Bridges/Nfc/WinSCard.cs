@@ -12,7 +12,7 @@ internal static class WinSCard
 	private const string Library = "winscard.dll";
 
 	public const uint ScardNoError = 0x00000000;
-	public const uint ScardInsuffientBuffer = 0x80100008;
+	public const uint ScardInsufficientBuffer = 0x80100008;
 	public const uint ScardSharingViolation = 0x8010000B;
 
 	public enum SCardShare : uint

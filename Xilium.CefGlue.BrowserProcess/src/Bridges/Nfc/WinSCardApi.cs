@@ -48,7 +48,7 @@ internal sealed class WinSCardApi : IPcscApi
 				readers = PcscTagEvents.ParseReaderList(buffer, (int)length);
 				return rv;
 			}
-			if(rv != WinSCard.ScardInsuffientBuffer)
+			if(rv != WinSCard.ScardInsufficientBuffer)
 				return rv;
 		}
 		return rv;
