@@ -56,7 +56,7 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
             // writing to the earlier day's file until it is closed.
             if (logStream != null) return;
 
-            string logPath = pathFormatter.FormatPath($"~/logs");
+            string logPath = pathFormatter.FormatPath("~/logs");
             if (!Directory.Exists(logPath)) Directory.CreateDirectory(logPath);
 
             // Retention: prune old daily app_yyyy-MM-dd.log files.

@@ -220,7 +220,7 @@ public class SerialPortBridge : BaseBridge
     {
         if (arguments.Length >= 1)
         {
-            var messageObject = (CefV8Value)arguments[0];
+            var messageObject = arguments[0];
             CefV8Value callback = NullableExtensions.GetValueOrFail<CefV8Value>(messageObject.GetFunctionProperty("dataCallback"), "dataCallback is missing");
             string portName = NullableExtensions.GetValueOrFail<string>(messageObject.GetStringProperty("portName"), "portName property is missing");
             int baudRate = messageObject.GetIntProperty("baudRate") ?? 9600;
@@ -502,7 +502,7 @@ public class SerialPortBridge : BaseBridge
     {
         var ports = GetPorts();
 
-        // 2. Convert to CefV8Value Array
+        // Convert to CefV8Value Array
         CefV8Value array = CefV8Value.CreateArray(ports.Count);
 
         for (int i = 0; i < ports.Count; i++)

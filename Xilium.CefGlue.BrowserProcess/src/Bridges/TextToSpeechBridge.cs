@@ -61,13 +61,12 @@ public class TextToSpeechBridge : BaseBridge
                         // frees the handle.
                         GCHandle pinnedArray = GCHandle.Alloc(bytes, GCHandleType.Pinned);
                         nint pointer = pinnedArray.AddrOfPinnedObject();
-                        Func<CefV8Value> handle = new Func<CefV8Value>(() =>
+                        return new Func<CefV8Value>(() =>
                         {
                             CefV8Value res = CefV8Value.CreateArrayBufferWithCopy(pointer, (ulong)bytes.Length);
                             pinnedArray.Free();
                             return res;
                         });
-                        return handle;
                     });
                 }
             }

@@ -40,8 +40,7 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
             var hwnd = this.browserHwnd;
             if (arguments.Length >= 1 && arguments[0].IsObject)
             {
-                var handleProp = arguments[0].GetIntProperty("handle") ?? hwnd;
-                hwnd = handleProp;
+                hwnd = arguments[0].GetIntProperty("handle") ?? hwnd;
             }
             return CefV8Value.CreateBool(User32.ShowWindow(hwnd, SW.MINIMIZE) == BOOL.TRUE);
         }
@@ -53,8 +52,7 @@ namespace Xilium.CefGlue.BrowserProcess.Bridges
             var hwnd = this.browserHwnd;
             if (arguments.Length >= 1 && arguments[0].IsObject)
             {
-                var handleProp = arguments[0].GetIntProperty("handle") ?? hwnd;
-                hwnd = handleProp;
+                hwnd = arguments[0].GetIntProperty("handle") ?? hwnd;
             }
 
             User32.ShowWindow(hwnd, SW.Restore);
